@@ -1,0 +1,87 @@
+namespace ValriNor.Core;
+
+/// <summary>
+/// The product's design data: its name, user-facing copy, setting defaults and language lists.
+/// The Views add the visual members (fonts, metrics, colours) in Views/ProductDesign.Ui.cs.
+/// </summary>
+public static partial class ProductDesign
+{
+    public const string Name = "ValriNor";
+
+    static readonly Dictionary<string, string> CopyText = new(StringComparer.Ordinal)
+    {
+        ["emptyResultNotice"] = "Nothing was heard. Nothing was typed.",
+        ["shortcutOneKey"] = "Press one key, with or without modifiers.",
+        ["shortcutReserved"] = "Windows keeps that shortcut for itself. Choose another one.",
+        ["resetConfirmation"] = "This deletes your settings, history, statistics, saved recordings and keys on this computer, then restarts " + Name + ".",
+        ["resetConfirmationTitle"] = "Reset " + Name + "?",
+        ["resetFailureBody"] = "Some local data could not be deleted.",
+        ["resetFailureTitle"] = "Reset failed",
+    };
+
+    static readonly Dictionary<string, string> Defaults = new(StringComparer.Ordinal)
+    {
+        ["openAIBaseURL"] = "https://api.openai.com/",
+        ["anthropicBaseURL"] = "https://api.anthropic.com/",
+        ["translationLanguage"] = "en",
+    };
+
+    static readonly Dictionary<string, bool> Flags = new(StringComparer.Ordinal)
+    {
+        ["doubleTapTranslates"] = true,
+        ["keepConnectionWarm"] = true,
+        ["keepMicWarm"] = false,
+        ["playSounds"] = true,
+        ["saveHistory"] = true,
+        ["restoreClipboard"] = true,
+        ["smartSpacing"] = true,
+        ["pasteLastShortcut"] = true,
+        ["useJev"] = false,
+        ["cjkSpacing"] = false,
+        ["spokenCommands"] = true,
+        ["allowFormatting"] = true,
+        ["skipLLMWhenClean"] = true,
+        ["skipLLMForShort"] = true,
+        ["compactPrompt"] = false,
+        ["skipVerifierWhenVerbatim"] = true,
+        ["openAIPriorityTier"] = false,
+        ["showPreview"] = true,
+        ["showIdleHandle"] = true,
+    };
+
+    static readonly Dictionary<string, double> Numbers = new(StringComparer.Ordinal)
+    {
+        ["translationFavoriteLimit"] = 5,
+        ["silenceSeconds"] = 60,
+    };
+
+    /// The copy for a key; an unknown key reads as itself, so a missing line shows rather than fails.
+    public static string Copy(string key) => CopyText.TryGetValue(key, out var text) ? text : key;
+
+    public static string Default(string key) => Defaults[key];
+
+    public static bool Flag(string key) => Flags[key];
+
+    public static double NumberDefault(string key) => Numbers[key];
+
+    public static readonly (string Code, string Name)[] RecognitionLanguages =
+    [
+        ("en", "English"), ("zh", "Chinese"), ("es", "Spanish"), ("fr", "French"), ("de", "German"),
+        ("it", "Italian"), ("pt", "Portuguese"), ("nl", "Dutch"), ("ja", "Japanese"), ("ko", "Korean"),
+        ("ru", "Russian"), ("pl", "Polish"), ("tr", "Turkish"), ("sv", "Swedish"), ("hi", "Hindi"),
+    ];
+
+    public static readonly TranslationLanguage[] TranslationLanguages =
+    [
+        new("en", "English", "English"),
+        new("zh-Hans", "Chinese (Simplified)", "简体中文", "Write Simplified Chinese characters."),
+        new("zh-Hant", "Chinese (Traditional)", "繁體中文", "Write Traditional Chinese characters."),
+        new("es", "Spanish", "Español"),
+        new("fr", "French", "Français"),
+        new("de", "German", "Deutsch"),
+        new("it", "Italian", "Italiano"),
+        new("pt", "Portuguese", "Português"),
+        new("ja", "Japanese", "日本語"),
+        new("ko", "Korean", "한국어"),
+    ];
+}
