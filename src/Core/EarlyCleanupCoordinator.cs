@@ -22,7 +22,7 @@ var work=new Work(text,runner(text.Trim(),fast,blocks.Count==0?precedingText:nul
 all.Add(work);return work;}
 private bool Fast(string text)=>TextPipeline.FastPath(text,settings,category);
 public void StableTextArrived(string text)
-{lock(gate){if(cancelled||diverged||finalized||settings.Mode is not(RewriteMode.Full or RewriteMode.Fast))return;
+{lock(gate){if(cancelled||diverged||finalized||settings.Mode is not(RewriteMode.Full or RewriteMode.Light))return;
     var remainder=EarlyCleanupPlanner.Remainder(text,prefix);
     // Once blocks are committed, a remainder that no longer extends the prefix, or that may revise
     // earlier words, poisons the whole session; all work is cancelled and finalization returns
@@ -33,7 +33,7 @@ public void StableTextArrived(string text)
         // Full mode commits only blocks that would not take the fast path anyway; committing a
         // block replaces any whole-text speculation, and the prefix grows by exactly the raw block
         // text.
-        if(block!=null&&(settings.Mode==RewriteMode.Fast||!Fast(block))){speculation?.Cancellation.Cancel();speculation=null;blocks.Add(Start(block,false));prefix+=block;return;}
+        if(block!=null&&(settings.Mode==RewriteMode.Light||!Fast(block))){speculation?.Cancellation.Cancel();speculation=null;blocks.Add(Start(block,false));prefix+=block;return;}
     }
     // Whole-text speculation runs only before any block is committed, at most twice, and only for
     // non-fast text up to 1800 characters.
@@ -77,7 +77,7 @@ var normalized=results.Select(r=>r.Text.Trim()).Where(t=>t.Length>0).ToArray();
 var merged=TranscriptText.Join(normalized);
 // Long or multi-paragraph output in Full mode outside chat and mail is joined as paragraphs;
 // otherwise sections are joined against their raw sources.
-if(settings.Mode==RewriteMode.Full&&category is not(AppCategory.Chat or AppCategory.Mail)
+if(settings.Mode==RewriteMode.Full&&category is not(AppCategory.Chat or AppCategory.Email)
     &&(normalized.Any(p=>p.Contains('\n'))||TextLayout.IsLong(merged)))
 {
     merged=string.Join("\n\n",normalized);

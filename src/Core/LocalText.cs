@@ -36,7 +36,7 @@ public static class LocalText{
  /// Terminal targets are not capitalised. Notes and documents keep the stricter literal punctuation
  /// spacing.
  /// </summary>
- public static string Clean(string raw,AppCategory category,bool cjkSpacing=true,IEnumerable<string>? languages=null)=>Light(raw,cjkSpacing,category is not AppCategory.Terminal,category is AppCategory.Notes or AppCategory.Document,false,languages);
+ public static string Clean(string raw,AppCategory category,bool cjkSpacing=true,IEnumerable<string>? languages=null)=>Light(raw,cjkSpacing,category is not AppCategory.Terminal,category is AppCategory.Documents,false,languages);
  public static string Light(string raw,bool cjkSpacing=true,bool capitalize=true,bool literal=false,bool polish=false,IEnumerable<string>? languages=null)
  {
   // Language-local words are not language-independent noise. Japanese `ka`,
@@ -79,7 +79,7 @@ public static class LocalText{
    return capitalize?Capitalize(text):text;
   });
  }
- public static string FullFallback(string raw,AppCategory category,bool spacing=true,IEnumerable<string>? languages=null)=>Light(raw,spacing,category is not AppCategory.Terminal,category is AppCategory.Notes or AppCategory.Document,true,languages);
+ public static string FullFallback(string raw,AppCategory category,bool spacing=true,IEnumerable<string>? languages=null)=>Light(raw,spacing,category is not AppCategory.Terminal,category is AppCategory.Documents,true,languages);
  public static bool HasIMeanMarker(string text)=>TextUnicode.Re(@"(?i)(?<![\p{L}\p{N}])i mean[,，]").IsMatch(text);
  public static string Presentation(string text,bool cjkSpacing=true)=>TextLiterals.Preserve(TextLiterals.FormatSpokenAddresses(text),part=>Capitalize(NormalizeUnprotected(part,cjkSpacing,false)));
  public static string Normalize(string text,bool cjkSpacing=true,bool literal=false,bool polish=false)=>TextLiterals.Preserve(TextLiterals.FormatSpokenAddresses(text),part=>NormalizeUnprotected(part,cjkSpacing,literal));
@@ -145,7 +145,7 @@ public static class LocalText{
  /// Quotes are straightened unless the target is a notes, document or assistant app, or the
  /// transcript already used curly quotes, or the text contains Han.
  /// </summary>
- public static string FinalQuotes(string text,string transcript,AppCategory category)=>category is AppCategory.Notes or AppCategory.Document or AppCategory.AiAssistant||!transcript.Any(c=>"‘’“”".Contains(c))&&!TextUnicode.HasHan(text)?StraightQuotes(text):text;
+ public static string FinalQuotes(string text,string transcript,AppCategory category)=>category is AppCategory.Documents or AppCategory.AiAssistant||!transcript.Any(c=>"‘’“”".Contains(c))&&!TextUnicode.HasHan(text)?StraightQuotes(text):text;
  public static bool HasAdjacentRepeat(string text)
  {string p=TextLiterals.Prose(text);return Regex.IsMatch(p,@"(?i)\b(\p{L}{2,}(?:['’]\p{L}+)?)(?:[,，]?\s+\1\b)+")||TextUnicode.Re(@"([\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9]{2,4})[，,]?\1").IsMatch(p);}
  public static bool CleanShort(string text,AppCategory category)=>TextPolicy.TokenEstimate(text)<=15&&!TextPolicy.NeedsRewrite(text,category,true,true);

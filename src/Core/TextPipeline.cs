@@ -146,8 +146,8 @@ public sealed partial class TextPipeline
     {
         // Terminals and chats pass true to the normalizer and skip list, list-intro and sign-off
         // layout, which applies only to other categories.
-        var normalized = LocalText.FinalQuotes(LocalText.Normalize(text, cfg.CjkSpacing, category is AppCategory.Terminal or AppCategory.Messaging, false), transcript, category);
-        var result = category is AppCategory.Terminal or AppCategory.Messaging ? normalized : TextLayout.SignOff(TextLayout.SeparateListIntro(TextLayout.Lists(normalized)));
+        var normalized = LocalText.FinalQuotes(LocalText.Normalize(text, cfg.CjkSpacing, category is AppCategory.Terminal or AppCategory.Chat, false), transcript, category);
+        var result = category is AppCategory.Terminal or AppCategory.Chat ? normalized : TextLayout.SignOff(TextLayout.SeparateListIntro(TextLayout.Lists(normalized)));
         // Replacements run again after layout, so text produced by the model or the layout still
         // ends in the configured forms.
         return ApplyReplacements(result, cfg.Replacements);
@@ -261,7 +261,7 @@ public sealed partial class TextPipeline
         bool customGuidance = !string.IsNullOrWhiteSpace(cfg.RewriteInstructions) || !string.IsNullOrWhiteSpace(cfg.CustomInstructions);
         // Only a Full rewrite without custom guidance gets paragraph breaks;
         // terminals and chats keep a single block.
-        bool paragraphs = cfg.Mode == RewriteMode.Full && !customGuidance && category is not (AppCategory.Terminal or AppCategory.Messaging);
+        bool paragraphs = cfg.Mode == RewriteMode.Full && !customGuidance && category is not (AppCategory.Terminal or AppCategory.Chat);
         if (paragraphs) rawOutput = TextLayout.Paragraphs(rawOutput, category != AppCategory.Email, source, !customGuidance);
         // Status precedence runs from fallback to Jev routing to the normal mode message; a single
         // routed section means Jev chose local cleanup for the whole text.

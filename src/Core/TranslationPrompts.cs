@@ -26,7 +26,7 @@ public static class TranslationPrompts
     {
         var text = RewritePrompts.Render(
             Template,
-            new()
+            new Dictionary<string, string>
             {
                 ["NAME"] = target.Name,
                 ["NATIVE"] = target.Native,

@@ -44,7 +44,7 @@ public sealed class JevVerifier(KeyStore keys, HttpClient? client = null, TimeSp
 
     /// <summary>Returns whether this exact turn stays on the one local path that can be verified.</summary>
     public static bool RoutingEligible(Settings cfg, string source, AppCategory category, string? precedingText = null) =>
-        cfg.Mode == WritingMode.Ligaand && !CaretText.Continues(precedingText) && string.IsNullOrWhiteSpace(cfg.CustomInstructions) &&
+        cfg.Mode == RewriteMode.Full && !CaretText.Continues(precedingText) && string.IsNullOrWhiteSpace(cfg.CustomInstructions) &&
         string.IsNullOrWhiteSpace(cfg.RewriteInstructions) && Platform.LanguageDetection.CanUseEnglishVerifier(source, cfg.Languages) &&
         !TextPolicy.HasSpokenEnumeration(source) && !TextPolicy.HasSelfCorrection(source) && !TextPolicy.LooksLikeLetter(source, category) &&
         !TextPolicy.NeedsModel(source, cfg.CjkSpacing, true);

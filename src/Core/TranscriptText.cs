@@ -1,0 +1,53 @@
+using System.Globalization;
+using System.Text;
+
+namespace ValriNor.Core;
+
+/// <summary>
+/// Joins the pieces a transcription arrives in, counts its characters as a reader sees them, and
+/// works out the silence added before a section's final commit.
+/// </summary>
+public static class TranscriptText
+{
+    /// <summary>Text elements, so a surrogate pair or a letter with its combining marks counts once.</summary>
+    public static int Characters(string text) => new StringInfo(text).LengthInTextElements;
+
+    // Han text and full-width punctuation take no space at a seam; everything else takes one.
+    static bool Tight(char c) => TextUnicode.IsHan(new Rune(char.IsSurrogate(c) ? ' ' : c)) || "。，、！？；：）」』”".Contains(c);
+
+    /// <summary>
+    /// Joins the pieces in order, leaving out empty ones. One space goes between two pieces unless
+    /// the seam already has whitespace or both sides are Chinese.
+    /// </summary>
+    public static string JoinPieces(IEnumerable<string?> pieces)
+    {
+        var builder = new StringBuilder();
+        foreach (var piece in pieces)
+        {
+            if (string.IsNullOrWhiteSpace(piece)) continue;
+            if (builder.Length > 0 && !char.IsWhiteSpace(builder[^1]) && !char.IsWhiteSpace(piece[0])
+                && !(Tight(builder[^1]) && (TextUnicode.HasHan(piece[..1]) || Tight(piece[0]))))
+                builder.Append(' ');
+            builder.Append(piece);
+        }
+        return builder.ToString().Trim();
+    }
+
+    /// <summary>Joins whole sections: each is trimmed first, so only the seam rule spaces them.</summary>
+    public static string Join(IEnumerable<string> sections) => JoinPieces(sections.Select(s => s.Trim()));
+
+    /// <summary>The text of the leading items that already have their final, joined.</summary>
+    public static string StablePrefix(IEnumerable<string> finals) => JoinPieces(finals);
+
+    /// <summary>
+    /// Bytes of zero PCM16 sent after a section so the provider hears its last word end: half a
+    /// second of trailing silence, less what the section already ends with. With includeOpen the
+    /// whole commit is also made at least 0.1 s long, the least audio a commit may hold.
+    /// </summary>
+    public static int Padding(int sampleRate, int section, long unpaddedBytes, int silentSamples, bool includeOpen)
+    {
+        long samples = Math.Max(0, sampleRate / 2 - silentSamples);
+        if (includeOpen) samples = Math.Max(samples, sampleRate / 10 - unpaddedBytes / 2);
+        return (int)samples * 2;
+    }
+}
