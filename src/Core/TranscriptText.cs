@@ -12,12 +12,12 @@ public static class TranscriptText
     /// <summary>Text elements, so a surrogate pair or a letter with its combining marks counts once.</summary>
     public static int Characters(string text) => new StringInfo(text).LengthInTextElements;
 
-    // Han text and full-width punctuation take no space at a seam; everything else takes one.
-    static bool Tight(char c) => TextUnicode.IsHan(new Rune(char.IsSurrogate(c) ? ' ' : c)) || "。，、！？；：）」』”".Contains(c);
+    static bool Han(char c) => !char.IsSurrogate(c) && TextUnicode.IsHan(new Rune(c));
+    static bool FullWidth(char c) => "。，、！？；：）」』”".Contains(c);
 
     /// <summary>
     /// Joins the pieces in order, leaving out empty ones. One space goes between two pieces unless
-    /// the seam already has whitespace or both sides are Chinese.
+    /// the seam already has whitespace, follows full-width punctuation or joins Chinese to Chinese.
     /// </summary>
     public static string JoinPieces(IEnumerable<string?> pieces)
     {
@@ -26,7 +26,7 @@ public static class TranscriptText
         {
             if (string.IsNullOrWhiteSpace(piece)) continue;
             if (builder.Length > 0 && !char.IsWhiteSpace(builder[^1]) && !char.IsWhiteSpace(piece[0])
-                && !(Tight(builder[^1]) && (TextUnicode.HasHan(piece[..1]) || Tight(piece[0]))))
+                && !FullWidth(builder[^1]) && !(Han(builder[^1]) && (Han(piece[0]) || FullWidth(piece[0]))))
                 builder.Append(' ');
             builder.Append(piece);
         }
