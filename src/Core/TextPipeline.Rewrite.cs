@@ -87,7 +87,7 @@ public sealed partial class TextPipeline
                 !MeaningGuard.Evaluate(piece, repaired, cfg.GuardThreshold).Accepted) return new(null, used);
             return (await Check(repaired)).Verified ? new(repaired, used) : new(null, used);
         }
-        catch (Exception error) when (!token.IsCancellationRequested && error is HttpRequestException or TimeoutException or InvalidOperationException or InvalidDataException or IOException or System.Text.Json.JsonException)
+        catch (Exception error) when (!token.IsCancellationRequested && error is HttpRequestException or TimeoutException or InvalidOperationException or InvalidDataException or IOException or KeyNotFoundException or System.Text.Json.JsonException)
         {
             return new(null, used, true);
         }

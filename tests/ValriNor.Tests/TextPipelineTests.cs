@@ -145,4 +145,18 @@ public sealed class TextPipelineTests : IDisposable
         Assert.True(result.RequiresRecovery);
         Assert.Equal("um so the the report is ready for review now", result.Text.ToLowerInvariant().TrimEnd('.'));
     }
+
+    [Theory]
+    // Jev decides only with every question answered inside the margins; one clear change refuses.
+    [InlineData(0.9, 0.1, 7, true)]
+    [InlineData(0.9, 0.4, 7, null)]
+    [InlineData(0.9, 0.1, 6, null)]
+    [InlineData(0.9, 0.8, 2, false)]
+    [InlineData(0.2, 0.0, 1, false)]
+    public void JevDecidesOnlyOnAClearAnswer(double same, double change, int answered, bool? decision)
+    {
+        string[] ids = ["same_meaning", "changed_fact", "changed_intent", "changed_polarity", "added_content", "dropped_content", "translated"];
+        var values = ids.Take(answered).ToDictionary(id => id, id => id == "same_meaning" ? same : change);
+        Assert.Equal(decision, JevVerifier.Decide(values));
+    }
 }
