@@ -14,7 +14,9 @@ public static class TextLiterals
     const string Trailing = ".,;:!?。，；：！？";
     static readonly Regex Url = TextUnicode.Re(@"(?i)(?<![\p{L}\p{N}])(?:[a-z][a-z0-9+.\-]*://|www\.)[^\s<>""“”`]+");
     static readonly Regex WindowsPath = TextUnicode.Re(@"(?i)(?<![\p{L}\p{N}])[a-z]:\\[^\s<>""|?*]*|\\\\[^\s\\<>""|?*]+\\[^\s<>""|?*]+");
-    static readonly Regex UnixPath = TextUnicode.Re(@"(?<![\p{L}\p{N}_./~\\])(?:~|\.{1,2})?/[\w.\-]+(?:/[\w.\-]*)*|(?<![\p{L}\p{N}_./\\])[\w.\-]+(?:/[\w.\-]+)+\.[A-Za-z0-9]{1,8}(?![\p{L}\p{N}])");
+    // A relative path needs a letter before its first slash and a file extension, so "1/2.5" or
+    // "and/or" stay prose.
+    static readonly Regex UnixPath = TextUnicode.Re(@"(?<![\p{L}\p{N}_./~\\])(?:~|\.{1,2})?/[\w.\-]+(?:/[\w.\-]*)*|(?<![\p{L}\p{N}_./\\])[\w.\-]*[A-Za-z_][\w.\-]*(?:/[\w.\-]+)+\.[A-Za-z][A-Za-z0-9]{0,7}(?![\p{L}\p{N}])");
     static readonly Regex Quoted = TextUnicode.Re(@"""[^""\r\n]{1,200}""|“[^“”\r\n]{1,200}”");
     static readonly Regex Code = TextUnicode.Re(@"```[\s\S]*?```|`[^`\r\n]+`");
 

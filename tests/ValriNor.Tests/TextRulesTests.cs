@@ -34,6 +34,7 @@ public class TextRulesTests
         var (missing, added) = TextLiterals.Differences(text, text.Replace("status", "log"));
         Assert.Equal(["`git status`", "`git log`"], missing.Concat(added));
         Assert.Equal("我觉得，好。", TextLiterals.NormalizeChinese("我觉得, 好."));
+        Assert.Equal(["src/Core/Text.cs", "~/notes"], TextLiterals.Ranges("and/or 1/2.5 src/Core/Text.cs ~/notes").Select(r => "and/or 1/2.5 src/Core/Text.cs ~/notes".Substring(r.Start, r.Length)));
     }
 
     [Theory]
