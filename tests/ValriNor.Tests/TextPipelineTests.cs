@@ -97,6 +97,16 @@ public sealed class TextPipelineTests : IDisposable
     }
 
     [Fact]
+    public async Task NearVerbatimLightCleanupSkipsTheVerifier()
+    {
+        cfg.Mode = RewriteMode.Light;
+        answer = r => r.Verify ? """{"verified":false,"corrected":null}""" : "So the report is ready for review now.";
+        var result = await Process("um so the the report is ready for review now");
+        Assert.Equal(("So the report is ready for review now.", "Light cleanup, wording checked"), (result.Text, result.Note));
+        Assert.DoesNotContain(requests, r => r.Verify);
+    }
+
+    [Fact]
     public async Task DroppedAddressIsRepaired()
     {
         cfg.Mode = RewriteMode.Full;
