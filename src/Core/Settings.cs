@@ -69,6 +69,8 @@ public sealed class Settings
     public bool KeepMicWarm { get; set; } = ProductDesign.Flag("keepMicWarm");
     public bool SpeculativeFinish { get; set; } = true;
     public bool SoftCommits { get; set; }
+    /// <summary>Carries the streaming engine's WebSocket upgrade; not saved.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public System.Net.Http.HttpMessageHandler? AssemblyTransport { get; set; }
     public bool SoundCues { get; set; } = ProductDesign.Flag("playSounds");
     public bool OnboardingComplete { get; set; }
     public int SetupFlowVersion { get; set; }

@@ -94,10 +94,10 @@ public sealed class RealtimeConnection : ITranscriptionSession, IAsyncDisposable
         // Caller cancellation aborts the receiver loop too.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, lifetime.Token);
         token = linked.Token;
-        socket.Options.SetRequestHeader("Authorization", key);
+        socket.Options.SetRequestHeader("Authorization", assembly ? key : "Bearer " + key);
         socket.Options.SetRequestHeader("OpenAI-Beta", "realtime=v1");
         if (!assembly) await socket.ConnectAsync(new(
-            "wss://api.openai.com/v1/realtime?intent=transcription"), token);
+            Endpoints.Build(settings.OpenAIBaseUrl, "v1/realtime", true) + "?intent=transcription"), token);
         else
         {
             // Keep-alive pings are turned off for this endpoint, and HTTP/2 is requested for the
@@ -182,7 +182,7 @@ public sealed class RealtimeConnection : ITranscriptionSession, IAsyncDisposable
     public Task SoftCommitAsync(CancellationToken token) =>
         SupportsSoftCommit ? CommitAsync(token) : Task.CompletedTask;
 
-    public async Task<string> FinishAsync(CancellationToken token, bool commitTail = true, bool tailCovered = false)
+    public async Task<string> FinishAsync(CancellationToken token, bool padded = true, bool covered = false)
     {
         // With no commits and under 0.15 s of audio there is nothing to transcribe; at 24000 Hz
         // that is under 7200 bytes.
@@ -194,18 +194,18 @@ public sealed class RealtimeConnection : ITranscriptionSession, IAsyncDisposable
             lock (itemGate)
             {
                 // Never strand an uncommitted partial at the finish.
-                if (!commitTail && !tailCovered && items.HasUncommittedPartial) commitTail = true;
+                if (!padded && !covered && items.HasUncommittedPartial) padded = true;
                 finishing = true;
                 finishingSince = DateTimeOffset.UtcNow;
                 items.BeginFinish();
-                if (commitTail)
+                if (padded)
                 {
                     items.SentCommit();
                     commits++;
                 }
             }
             // Sent outside the lock because the send may wait on the send lock and the socket.
-            if (commitTail) await SendJsonAsync(new { type = "input_audio_buffer.commit" }, token);
+            if (padded) await SendJsonAsync(new { type = "input_audio_buffer.commit" }, token);
             // Republishes the stable text right away without showing a transient partial.
             PublishItems(false);
         }

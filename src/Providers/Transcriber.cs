@@ -615,7 +615,7 @@ public sealed class Transcriber(
 
                         // OpenAI soft commit: at least 12 s since the last cut, a pause of at
                         // least 1 s, and at least 0.6 s of speech since the mark.
-                        if (cfg.Engine == RecognitionEngine.OpenAI && cfg.SoftCommits
+                        if (cfg.Engine == RecognitionEngine.OpenAILive && cfg.SoftCommits
                             && coverage >= cfg.SampleRate * 12L
                             && padding >= cfg.SampleRate
                             && energy.SpeechSamplesSinceMark >= cfg.SampleRate * 0.6)
