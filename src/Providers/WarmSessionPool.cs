@@ -14,13 +14,15 @@ public sealed class WarmSessionPool(Func<Settings, ITranscriptionSession> create
     private ITranscriptionSession? session;
     private string? madeFor;
     private volatile bool networkAvailable = true;
+    private DateTimeOffset retryAfter;
 
     private static string Fingerprint(Settings cfg, string key) => JsonSerializer.Serialize(cfg) + "\n" + key;
 
     public async Task SetNetworkAvailableAsync(bool available)
     {
         networkAvailable = available;
-        if (!available) await ResetAsync();
+        if (available) retryAfter = default;
+        else await ResetAsync();
     }
 
     public async Task WarmAsync(Settings cfg, string key)
@@ -34,13 +36,15 @@ public sealed class WarmSessionPool(Func<Settings, ITranscriptionSession> create
         try
         {
             var wanted = Fingerprint(cfg, key);
-            if (session is { IsUsable: true } && madeFor == wanted) return;
+            if (session is { IsUsable: true } && madeFor == wanted || DateTimeOffset.UtcNow < retryAfter) return;
             await DropAsync();
             var next = create(cfg);
             try { await next.ConnectAsync(key, CancellationToken.None); }
             catch
             {
-                // A failed warm-up is silent; the next dictation connects on its own.
+                // A failed warm-up is silent and waits a few seconds before the next try; the next
+                // dictation connects on its own.
+                retryAfter = DateTimeOffset.UtcNow.AddSeconds(5);
                 await next.DisposeAsync();
                 return;
             }
