@@ -314,6 +314,46 @@ public sealed partial class AudioCapture : IAudioCapture
         if (stopError != null) ExceptionDispatchInfo.Capture(stopError).Throw();
     }
 
+    public void Start(string id, int sampleRate)
+    {
+        // Serialized with rechecks and stops, so a start never races a reopen of the same run.
+        transition.Wait();
+        try
+        {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            // Each start is a new capture session: its fallback, frame count and recovery budget
+            // begin afresh.
+            fallbackUsed = false;
+            Volatile.Write(ref capturedFrames, 0);
+            Volatile.Write(ref recoveriesWithoutAudio, 0);
+            var run = Volatile.Read(ref current);
+            if (run != null && run.Parked && selected == id && rate == sampleRate && Healthy(run))
+            {
+                // The parked stream of the same device and rate is still capturing; only its
+                // forwarding is switched back on.
+                Volatile.Write(ref wanted, true);
+                lock (run.Forwarding) { run.Parked = false; run.Accepting = true; }
+                return;
+            }
+            if (run != null) CloseAsync(run).GetAwaiter().GetResult();
+            selected = openedId = id;
+            rate = sampleRate;
+            failedEndpoint = "";
+            Volatile.Write(ref wanted, true);
+            try { Open(); }
+            catch (Exception e) when (e is IOException or COMException)
+            {
+                if (!TryFallback()) throw;
+            }
+        }
+        catch
+        {
+            Volatile.Write(ref wanted, false);
+            throw;
+        }
+        finally { transition.Release(); }
+    }
+
     public Task StopAsync() => StopAsync(false);
 
     public async Task StopAsync(bool keepWarm)

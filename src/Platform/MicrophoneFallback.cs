@@ -53,7 +53,7 @@ static class  MicrophoneFallback
             using var device = enumerator.GetDevice(id);
             uint formFactorValue = 0;
             // A missing form factor stays null, which Eligible rejects.
-            uint? formFactor = device.Properties.TryGetValue(NAudio.CoreAudioApi.PropertyKeys.PKEY_AudioEndpoint_FormFactor, ref formFactorValue) ? formFactorValue : null;
+            uint? formFactor = device.Properties.TryGetValue(NAudio.CoreAudioApi.PropertyKeys.PKEY_AudioEndpoint_FormFactor, out formFactorValue) ? formFactorValue : null;
             if (Eligible(id, failing, device.State == NAudio.CoreAudioApi.DeviceState.Active, true, formFactor)) return id;
         }
         return null;

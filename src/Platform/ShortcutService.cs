@@ -150,7 +150,7 @@ public sealed class ShortcutService : IDisposable
       started.Set();
       if (keyboard == 0 || mouse == 0)
       {
-        Dispatch(() => Error?.Invoke(SetupMode != ShortcutSetupMode.Hold
+        Dispatch(() => Error?.Invoke(SetupMode != ShortcutSetupMode.None
           ? "Typer couldn’t connect to the keys. Try connecting them again below."
           : "Typer couldn’t connect to the keys. Open Help to check them."));
       }
@@ -201,7 +201,7 @@ public sealed class ShortcutService : IDisposable
     // A release is owed if a real hold-to-talk press is still down or a stop was queued but not
     // yet run. Listeners use this to finish the recording that the reconnect would otherwise
     // orphan.
-    bool deliverRelease = IsHeld && setupPressMode == ShortcutSetupMode.Hold
+    bool deliverRelease = IsHeld && setupPressMode == ShortcutSetupMode.None
                           || Volatile.Read(ref pendingStops) > 0;
     // Treat a dead connection exactly as a disabled one: clear the shared press state and
     // every event already queued for the old connection, so a key released while offline
@@ -369,7 +369,7 @@ public sealed class ShortcutService : IDisposable
         // The mode is captured per press, so changing SetupMode mid-press cannot mix test and real
         // behaviour between down and up.
         setupPressMode = SetupMode;
-        if (setupPressMode != ShortcutSetupMode.Hold)
+        if (setupPressMode != ShortcutSetupMode.None)
         {
           held = true;
           setupCheck.Down(cfg.ShortcutLabel);
@@ -397,7 +397,7 @@ public sealed class ShortcutService : IDisposable
       }
       if (stop && held)
       {
-        if (setupPressMode != ShortcutSetupMode.Hold)
+        if (setupPressMode != ShortcutSetupMode.None)
         {
           held = false;
           bool validTest = setupPressMode == ShortcutSetupMode.Check
