@@ -79,6 +79,9 @@ public sealed class TextDelivery : ITextDelivery
         if (settings is { SmartSpacing: true })
             text = CaretText.Spacing(text, now.PrecedingText, now.FollowingText, now.SelectionLength, now.Chromium,
                 settings.CjkSpacing, settings.Dictionary);
+        // Keys still held from the shortcut (Alt, Shift, Windows) would join the paste keys, so
+        // the paste waits up to two seconds for their release.
+        for (int wait = 0; wait < 40 && HeldModifier(); wait++) await Task.Delay(50, token);
         WinForms.IDataObject? saved = null;
         uint written;
         try
@@ -94,8 +97,8 @@ public sealed class TextDelivery : ITextDelivery
         }
         // Checked again just before the keys go out: a key or click since the read means the
         // caret may no longer be where it was.
-        bool pasted = actionVersion() == original.ActionVersion &&
-            Native.GetForegroundWindow() == now.Window && Native.Paste(ShiftPaste(now.Category));
+        bool ready = actionVersion() == original.ActionVersion && Native.GetForegroundWindow() == now.Window;
+        bool pasted = ready && Native.Paste(ShiftPaste(now.Category));
         if (pasted) await Task.Delay(PasteSettle, CancellationToken.None);
         // Restored only while the clipboard still holds this write, so a copy the user made
         // meanwhile is kept.
@@ -110,7 +113,7 @@ public sealed class TextDelivery : ITextDelivery
             catch (ExternalException) { }
         }
         if (!pasted)
-            return actionVersion() == original.ActionVersion
+            return ready
                 ? new(false, "Windows blocked typing into " + Named(now.App) + ". " + CopyHint, now)
                 : new(false, "You moved on before your text was ready. " + CopyHint, now);
         var after = await Task.Run(() => Read(actionVersion()), CancellationToken.None);
@@ -161,6 +164,9 @@ public sealed class TextDelivery : ITextDelivery
         _ => AppCategory.Other
     };
 
+    private static bool HeldModifier() => Native.Down(Native.VK_MENU) || Native.Down(Native.VK_SHIFT) ||
+        Native.Down(Native.VK_LWIN) || Native.Down(Native.VK_RWIN);
+
     private static string Named(string app) => app.Length > 0 ? app : "the app";
 
     private static FocusTarget Read(int actionVersion)
@@ -187,7 +193,8 @@ public sealed class TextDelivery : ITextDelivery
                 field.ControlType == ControlType.Edit || field.ControlType == ControlType.Document);
             string? preceding = null, following = null, signature = null;
             int selected = 0;
-            if (hasText && ((TextPattern)textPattern).GetSelection() is [var selection, ..])
+            if (hasText && ((TextPattern)textPattern).SupportedTextSelection != SupportedTextSelection.None &&
+                ((TextPattern)textPattern).GetSelection() is [var selection, ..])
             {
                 var before = selection.Clone();
                 before.MoveEndpointByRange(TextPatternRangeEndpoint.End, selection, TextPatternRangeEndpoint.Start);
