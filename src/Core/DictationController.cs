@@ -194,7 +194,7 @@ public sealed partial class DictationController : IAsyncDisposable
         if (!disposed) Track(action());
     });
 
-    private bool CanPasteLastNow() => Shortcuts.SetupMode == SetupMode.Idle && pasteLastAvailable;
+    private bool CanPasteLastNow() => Shortcuts.SetupMode == ShortcutSetupMode.None && pasteLastAvailable;
 
     public void StartFromUi() => RunAction(() => StartAsync(false));
 
@@ -360,7 +360,7 @@ public sealed partial class DictationController : IAsyncDisposable
             // here, after the lock, because the version may have changed while waiting.
             if (disposed || Updating || shortcutVersion is { } version && version != shortcutStartVersion) return;
             if (AccountChanging) { Notice?.Invoke("Finish or cancel account sign-in before dictating."); return; }
-            if (Shortcuts.ChoosingShortcut || Shortcuts.SetupMode != SetupMode.Idle) { Notice?.Invoke("Finish this setup check before starting a dictation."); return; }
+            if (Shortcuts.ChoosingShortcut || Shortcuts.SetupMode != ShortcutSetupMode.None) { Notice?.Invoke("Finish this setup check before starting a dictation."); return; }
             if (recovery is not null) throw new InvalidOperationException("Finish or cancel recovery before recording.");
             if (active is not null)
             {
@@ -434,9 +434,9 @@ public sealed partial class DictationController : IAsyncDisposable
             jobs.Add(job.Order, job);
             Interlocked.Increment(ref pendingJobs);
             active = job;
-            // Early cleanup runs only for plain dictation in Auto or Professional mode. It
+            // Early cleanup runs only for plain dictation in the model modes, Full or Light. It
             // rewrites stable text while the user is still speaking.
-            if (!translation && recordingSettings.Mode is RewriteMode.Auto or RewriteMode.Professional)
+            if (!translation && recordingSettings.Mode is RewriteMode.Full or RewriteMode.Light)
                 job.Early = new(archive.Manifest.Settings, target.Category, (text, fast, preceding, token) => pipeline.ProcessAsync(text, archive.Manifest.Settings, target.Category, false, _ => { }, token, fast, preceding, fast), job.Cancellation.Token, job.CleanupPrecedingText);
             job.Transcript = transcriber.RunAsync(archive, job.Audio.Reader, text => dispatcher.BeginInvoke(() =>
             {
@@ -706,6 +706,7 @@ public sealed partial class DictationController : IAsyncDisposable
         {
             job.Archive.Dispose();
             Remove(job);
+            RecordingsChanged?.Invoke();
         }
         // The status goes back to ready only when nothing is recording or processing. Pending
         // cards keep their own state through ShowNextCard.
@@ -854,7 +855,7 @@ public sealed partial class DictationController : IAsyncDisposable
             cancelledCapture = job.Finishing ?? Task.CompletedTask;
             // A ready job still being typed keeps its archive, because the delivery loop disposes
             // it once typing returns.
-            if (job.Ready && job.Delivering is false) job.Archive.Dispose();
+            if (job.Ready && job.Delivering is false) { job.Archive.Dispose(); RecordingsChanged?.Invoke(); }
         }
         CancelledRecordingPath = manuallyCancelled ? job.Archive.DirectoryPath : null;
         SetState("Ready to dictate", "");
@@ -897,7 +898,7 @@ public sealed partial class DictationController : IAsyncDisposable
                     catch (Exception) { }
                 if (job.Early is not null) await job.Early.DisposeAsync();
             }
-            finally { job.Archive.Dispose(); }
+            finally { job.Archive.Dispose(); RecordingsChanged?.Invoke(); }
         }
     }
 
