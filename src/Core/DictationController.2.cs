@@ -124,7 +124,7 @@ public sealed partial class DictationController
         if (job.Cancelled) { job.Archive.Dispose(); RecordingsChanged?.Invoke(); return; }
         if (failure is not null || result is null)
         {
-            manifest.Error = "Transcription failed; retry available";
+            manifest.Error = "Dictation failed; retry available";
             try { job.Archive.Checkpoint(); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             // The archive is closed at once so Retry can reopen the recording while the card shows.
