@@ -71,7 +71,7 @@ public sealed class SegmentEnergy
             // byte.
             var sample = (short)(bytes[offset] | bytes[offset + 1] << 8);
             squares += (double)sample * sample;
-            peak = Math.Max(peak, Math.Abs(sample));
+            peak = Math.Max(peak, Math.Abs((int)sample));
             if (++count == WindowSamples) CloseWindow();
         }
     }

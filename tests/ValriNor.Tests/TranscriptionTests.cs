@@ -327,5 +327,8 @@ public class TranscriptionTests : IDisposable
         for (var i = 0; i < 20; i++) steady.Observe(tone);
         Assert.Equal(0, steady.SpeechSamplesSinceMark);
         Assert.Throws<InvalidDataException>(() => steady.Observe(new byte[3]));
+        // A clipped sample at full negative scale is the loudest there is, not an overflow.
+        steady.Observe(Enumerable.Range(0, 240).SelectMany(_ => BitConverter.GetBytes(short.MinValue)).ToArray());
+        Assert.False(steady.LastWindowQuiet);
     }
 }
