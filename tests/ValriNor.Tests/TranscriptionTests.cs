@@ -183,8 +183,10 @@ public class TranscriptionTests : IDisposable
         List<string>? stable = null, List<string>? progress = null)
     {
         var audio = Channel.CreateBounded<byte[]>(500);
+        var state = new TranscriptionRunState();
+        // Progress notes carry whether the run counted as recovering (DeliveryOrder's wait) then.
         var run = transcriber.RunAsync(archive, audio.Reader, _ => { }, CancellationToken.None,
-            text => stable?.Add(text), text => progress?.Add(text), new TranscriptionRunState());
+            text => stable?.Add(text), text => progress?.Add(text + " " + state.IsRecovering), state);
         foreach (var pcm in chunks)
         {
             archive.Append(pcm);
@@ -266,11 +268,13 @@ public class TranscriptionTests : IDisposable
         server.Connection = _ => behaviour;
         await using var transcriber = new Transcriber(keys);
         using var archive = new RecordingArchive(storage, Cfg(), false);
+        var progress = new List<string>();
         var failure = await Assert.ThrowsAsync<IncompleteTranscriptionException>(() =>
-            DictateAsync(transcriber, archive, Enumerable.Range(0, 10).Select(_ => Chunk(true))));
+            DictateAsync(transcriber, archive, Enumerable.Range(0, 10).Select(_ => Chunk(true)), progress: progress));
         Assert.Equal(refusal, TranscriptionErrors.Refusal(failure));
         // A refusal is neither reconnected nor replayed; a dropped connection is replayed.
         Assert.Equal(refusal, server.Connections == 1);
+        Assert.Equal(!refusal, progress.Contains("Restoring the connection from saved audio… True"));
         Assert.False(archive.Manifest.TranscriptionComplete);
         Assert.Equal(48000, new FileInfo(archive.AudioPath).Length);
 
