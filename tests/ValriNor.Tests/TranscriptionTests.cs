@@ -13,7 +13,7 @@ namespace ValriNor.Tests;
 /// <summary>
 /// The realtime transcription service's side on 127.0.0.1: acknowledges session.update, counts the
 /// appended PCM, and answers each commit with committed, delta and completed events carrying the
-/// next of <see cref="Transcripts"/>. Per connection it can instead refuse or drop the connection.
+/// connection's next of <see cref="Transcripts"/>. Per connection it can instead refuse or drop the connection.
 /// Other HTTP requests go to <see cref="Http"/>. Stops itself after a minute.
 /// </summary>
 public sealed class RealtimeServer : IDisposable
@@ -22,7 +22,7 @@ public sealed class RealtimeServer : IDisposable
 
     private readonly HttpListener listener = new();
     private readonly CancellationTokenSource lifetime = new(TimeSpan.FromMinutes(1));
-    private int connections, commits;
+    private int connections;
     private long bytes;
     public readonly string Url;
     public Func<int, Behaviour> Connection = _ => Behaviour.Transcribe;
@@ -76,6 +76,7 @@ public sealed class RealtimeServer : IDisposable
     private async Task ServeAsync(WebSocket socket, Behaviour behaviour, Action drop)
     {
         var buffer = new byte[1 << 20];
+        var commits = 0;
         string? previous = null;
         Task Send(object value) => socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(value), WebSocketMessageType.Text, true, lifetime.Token);
         while (socket.State == WebSocketState.Open)
@@ -104,7 +105,7 @@ public sealed class RealtimeServer : IDisposable
                     Interlocked.Add(ref bytes, Convert.FromBase64String(message.RootElement.GetProperty("audio").GetString()!).Length);
                     break;
                 case "input_audio_buffer.commit":
-                    var index = Interlocked.Increment(ref commits) - 1;
+                    var index = commits++;
                     var id = "item_" + index;
                     var text = Transcripts[Math.Min(index, Transcripts.Length - 1)];
                     await Send(new { type = "input_audio_buffer.committed", item_id = id, previous_item_id = previous });
@@ -165,7 +166,7 @@ public class TranscriptionTests : IDisposable
 
     private Settings Cfg(RecognitionEngine engine = RecognitionEngine.OpenAIPost) => new()
     {
-        Engine = engine, OpenAIBaseUrl = server.Url, SpeculativeFinish = false, KeepConnectionWarm = false
+        Engine = engine, OpenAIBaseUrl = server.Url, KeepConnectionWarm = false
     };
 
     /// <summary>100 ms of 24 kHz PCM16: a tone for 80 ms then 20 ms of silence, so the noise
@@ -246,6 +247,8 @@ public class TranscriptionTests : IDisposable
         var cfg = Cfg(RecognitionEngine.OpenAILive);
         cfg.SoftCommits = true;
         cfg.KeepConnectionWarm = true;
+        // No speculative guesses, so the one connection is the warm one.
+        cfg.SpeculativeFinish = false;
         await using var transcriber = new Transcriber(keys);
         await transcriber.WarmUpAsync(cfg);
         Assert.Equal(1, server.Connections);
@@ -272,8 +275,9 @@ public class TranscriptionTests : IDisposable
         var failure = await Assert.ThrowsAsync<IncompleteTranscriptionException>(() =>
             DictateAsync(transcriber, archive, Enumerable.Range(0, 10).Select(_ => Chunk(true)), progress: progress));
         Assert.Equal(refusal, TranscriptionErrors.Refusal(failure));
-        // A refusal is neither reconnected nor replayed; a dropped connection is replayed.
-        Assert.Equal(refusal, server.Connections == 1);
+        // A refusal is neither reconnected nor replayed; a dropped connection is replayed, and the
+        // replay counts as recovering.
+        Assert.Equal(refusal, progress.Count == 0);
         Assert.Equal(!refusal, progress.Contains("Restoring the connection from saved audio… True"));
         Assert.False(archive.Manifest.TranscriptionComplete);
         Assert.Equal(48000, new FileInfo(archive.AudioPath).Length);
