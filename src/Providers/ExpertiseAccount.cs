@@ -23,7 +23,10 @@ public sealed record AccountState(AccountKind Kind, string? Email, BillingUsage 
 /// Client of the account (sign-in and billing) service. Sign-in asks the service for a page
 /// address and a code, shows both, then polls until the browser side approves and a session token
 /// comes back. The session is kept through KeyStore under "expertise-account" (development builds:
-/// "expertise-account-dev"). The service is not part of this program; Api is where it is reached.
+/// "expertise-account-dev"). The service is not part of this program; Api is where it is reached:
+/// POST auth/device → {url, code, device, interval}; POST auth/session {device} → 202 while
+/// pending, then {token, email}; GET account (Bearer) → {verified, paid, plan, portal,
+/// usedMinutes, includedMinutes}; POST auth/sign-out (Bearer).
 /// </summary>
 public sealed class ExpertiseAccount(KeyStore keys, HttpClient? http = null)
 {
