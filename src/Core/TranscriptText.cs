@@ -9,8 +9,17 @@ namespace ValriNor.Core;
 /// </summary>
 public static class TranscriptText
 {
-    /// <summary>Text elements, so a surrogate pair or a letter with its combining marks counts once.</summary>
-    public static int Characters(string text) => new StringInfo(text).LengthInTextElements;
+    /// <summary>
+    /// Text elements other than white space, so a surrogate pair or a letter with its combining
+    /// marks counts once and "hello wor" counts 8.
+    /// </summary>
+    public static int Characters(string text)
+    {
+        int count = 0;
+        var elements = StringInfo.GetTextElementEnumerator(text);
+        while (elements.MoveNext()) if (!string.IsNullOrWhiteSpace(elements.GetTextElement())) count++;
+        return count;
+    }
 
     static bool Han(char c) => !char.IsSurrogate(c) && TextUnicode.IsHan(new Rune(c));
     static bool FullWidth(char c) => "。，、！？；：）」』”".Contains(c);

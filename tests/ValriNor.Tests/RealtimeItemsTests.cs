@@ -25,6 +25,7 @@ public class RealtimeItemsTests
 
     [Theory]
     [InlineData("hello wor", "hello world again", true)]
+    [InlineData("a b c d e f g", "a b c d e f g hijk", true)]
     [InlineData("hello world aga", "hello world again", false)]
     [InlineData("goodbye", "hello world again", false)]
     public void AFinalFarShorterThanItsPartialIsSuspicious(string final, string partial, bool suspicious) =>
