@@ -111,4 +111,17 @@ public class ControllerRulesTests
         Assert.False(order.InsertedLater(Target, 2));
         Assert.True(order.CanInsert(third, [Job(1, overtaken: true), third], 0));
     }
+
+    [Theory]
+    [InlineData(60, 1700, false, null)]
+    [InlineData(1800, 1800, true, "Recording stops in 10 seconds.")]
+    [InlineData(1859, 1700, false, null)]                  // audio stalled, still inside the grace minute
+    [InlineData(1860, 1700, true, null)]                   // the microphone has been open too long
+    [InlineData(1750, 1745, false, "Recording stops in 1 minute. Release to finish sooner.")]
+    [InlineData(1791, 1790, false, "Recording stops in 10 seconds.")]
+    public void RecordingLimitsStopAtThirtyMinutesAndWarnInTheLastMinute(double sinceOpened, double archived, bool reached, string? warning)
+    {
+        Assert.Equal(reached, RecordingLimits.Reached(sinceOpened, archived));
+        Assert.Equal(warning, RecordingLimits.Warning(archived));
+    }
 }
