@@ -132,7 +132,7 @@ public sealed partial class DictationController
             job.ErrorMessage = SafeMessage(failure ?? new InvalidOperationException());
             job.Ready = true;
             NoteOutcome(job, null);
-            QueueCopy(job, "Your recording is saved; retry it from Saved recordings.");
+            QueueCopy(job, "Open Home to retry it.");
             RecordingsChanged?.Invoke();
             await DrainAsync();
             return;
