@@ -1,5 +1,5 @@
 using ValriNor.Core;
-using Portal;
+using static ValriNor.Views.Portal;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -80,7 +80,7 @@ internal static class OnboardingLanguageSheet
 
         var script = new PortalSelect("Chinese writing",
             [new SelectOption("Simplified", "Simplified"), new SelectOption("Traditional", "Traditional")],
-            variant, label: true) { MinWidth = 190 };
+            variant, narrow: true) { MinWidth = 190 };
         script.SelectionChanged += value => variant = (string)value;
 
         var scriptRow = OnboardingParts.Spread(

@@ -276,6 +276,8 @@ public static class Portal
 
     public sealed record TextStyle(double Size, double LineHeight, FontWeight Weight, double TrackingEm)
     {
+        public TextStyle(double size, double lineHeight) : this(size, lineHeight, FontWeights.Normal, 0) { }
+        public TextStyle(double size, double lineHeight, FontWeight weight) : this(size, lineHeight, weight, 0) { }
         /// <summary>
         /// HomeTitle and PageTitle are the only ramp entries at or above the display threshold.
         /// </summary>

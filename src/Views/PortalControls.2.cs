@@ -52,6 +52,8 @@ public static class PortalControls
     /// <summary>Ad-hoc size+weight pair for a one-of-a-kind label that is not itself a Portal.TextStyle.</summary>
     public static Portal.TextStyle Style(double size, FontWeight weight) => new(size, 0, weight, 0);
 
+    public static Portal.TextStyle Style(double size) => Style(size, FontWeights.Normal);
+
     /// <summary>A named glyph at its design size; a missing glyph shows as an outlined placeholder.</summary>
     /// <remarks>
     /// boxWidth wraps the glyph centered in a Grid of that width and height (boxHeight, else the same).

@@ -23,7 +23,7 @@ public sealed class PortalNavItem : PortalListItem
         selected = new Border { CornerRadius = new CornerRadius(radius), Visibility = Visibility.Hidden };
         selected.SetResourceReference(Border.BackgroundProperty, Portal.Key("greenSel"));
 
-        glyph = PortalControls.Glyph(glyphName, 15, height: 20, offsetY: 17);
+        glyph = PortalControls.Glyph(glyphName, 15, boxHeight: 20, boxWidth: 17);
         label = PortalControls.TextLabel(title, Portal.NavLabel);
 
         var content = new DockPanel { Margin = new Thickness(10, 0, 10, 0), LastChildFill = true };

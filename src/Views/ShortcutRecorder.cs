@@ -36,7 +36,7 @@ internal sealed class ShortcutRecorder : StackPanel
         this.close = close;
         this.busy = busy;
         Children.Add(SettingsUi.Note(ProductDesign.Copy("shortcutCaptureHelp")));
-        field = new PortalField("Dictation shortcut", ProductDesign.Copy("shortcutCapturePrompt"), hint: 6)
+        field = new PortalField("Dictation shortcut", ProductDesign.Copy("shortcutCapturePrompt"), maxLines: 6)
         {
             Margin = new Thickness(0, 12, 0, 12),
             HorizontalAlignment = HorizontalAlignment.Stretch
@@ -49,7 +49,7 @@ internal sealed class ShortcutRecorder : StackPanel
         AutomationProperties.SetLiveSetting(error, AutomationLiveSetting.Assertive);
         AutomationProperties.SetAutomationId(error, "shortcut-error");
         Children.Add(error);
-        var cancel = PortalControls.Pill("Cancel", PillKind.Soft, ControlSize.Small, onClick: close);
+        var cancel = PortalControls.Pill("Cancel", PillKind.Soft, ControlSize.Small, click: close);
         save = PortalControls.Pill("Save", PillKind.Green, ControlSize.Small, null, false, Save);
         save.IsEnabled = false;
         AutomationProperties.SetAutomationId(cancel, "shortcut-cancel");
@@ -101,9 +101,9 @@ internal sealed class ShortcutRecorder : StackPanel
     {
         var result = capture.Handle(key, down, up);
         if (result is null) return;
-        if (result.Value.Cancelled) { close(); return; }
-        candidate = result.Value.Settings;
-        error.Text = result.Value.Error ?? "";
+        if (result.Value.cancelled) { close(); return; }
+        candidate = result.Value.settings;
+        error.Text = result.Value.error ?? "";
         save.IsEnabled = candidate is not null;
         field.Text = candidate?.ShortcutLabel ?? "";
         AutomationProperties.SetName(field.TextBox, candidate?.ShortcutLabel ?? ProductDesign.Copy("shortcutCapturePrompt"));

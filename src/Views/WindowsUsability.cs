@@ -67,7 +67,7 @@ internal static class WindowsUsability
     /// <summary>
     /// Distinct drops the preset that matches the current label, so it appears once, first.
     /// </summary>
-    public static string[] Shortcuts(Settings cfg) => [cfg.ShortcutLabel, "Ctrl + Windows", "Ctrl + Space", "Alt + F9"]
+    public static string[] Shortcuts(Settings cfg) => new[] { cfg.ShortcutLabel, "Ctrl + Windows", "Ctrl + Space", "Alt + F9" }
         .Distinct().ToArray();
     public static void SetShortcut(Settings cfg, string label)
     {
