@@ -19,6 +19,9 @@ public static class Portal
     /// </summary>
     public static string Key(string token) => $"Portal.{token}";
 
+    /// The token's current brush from the application resources; null before the palette is applied.
+    public static Brush? Brush(string token) => Application.Current?.TryFindResource(Key(token)) as Brush;
+
     public static FontFamily TextFont => ProductDesign.Font;
 
     // Composites a translucent colour over another; exact for opaque backdrops.
@@ -286,6 +289,9 @@ public static class Portal
         /// Tracking is converted from em to pixels at the style's own size.
         /// </summary>
         public double Tracking => TrackingEm * Size;
+
+        /// The token's brush as the owner's resources resolve it.
+        public Brush? Brush(string token, FrameworkElement owner) => owner.TryFindResource(Key(token)) as Brush;
     }
 
     // The type ramp: size, line height, weight and tracking in em.

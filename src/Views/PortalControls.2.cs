@@ -314,6 +314,31 @@ public static class PortalControls
         return grid;
     }
 
+    /// <summary>Any element as a button face: the face dims a little while pressed.</summary>
+    public static PortalButton Clickable(FrameworkElement content, Action click)
+    {
+        var button = new PortalButton { Content = content, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
+        if (content is TextBlock text) AutomationProperties.SetName(button, text.Text);
+        Chrome.Setup(button, 4, s => content.Opacity = s.Pressed ? 0.8 : 1);
+        button.Click += (_, _) => click();
+        return button;
+    }
+
+    /// <summary>One shortcut: the label at the start, the keys at the end, then an optional caption.</summary>
+    public static Grid OneKeyRow(UIElement label, UIElement keys, string? caption)
+    {
+        var row = new Grid { Margin = new Thickness(0, 4, 0, 4) };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var value = caption == null ? keys : HStack(6, keys, Text(caption, Style(11, FontWeights.Normal), "ink4", wrap: false));
+        Grid.SetColumn(value, 1);
+        if (label is FrameworkElement leading) leading.VerticalAlignment = VerticalAlignment.Center;
+        if (value is FrameworkElement trailing) trailing.VerticalAlignment = VerticalAlignment.Center;
+        row.Children.Add(label);
+        row.Children.Add(value);
+        return row;
+    }
+
     /// <summary>Keycaps in a row, with joiner text between keys and an optional trailing caption.</summary>
     public static StackPanel KeyCaps(IEnumerable<string> keys, string? joiner = null, string? caption = null)
     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -238,6 +239,74 @@ static class SettingsUi
         return stack2;
     }
 
+    /// <summary>Shows the example the rewrite mode gives for the phrase on the left, and the note
+    /// below it.</summary>
+    public static void SetRewriteExample(TextBlock output, TextBlock note, RewriteMode mode)
+    {
+        output.Text = ProductDesign.Copy(mode switch { RewriteMode.Full => "fullRewriteExample", RewriteMode.Light => "lightRewriteExample", _ => "verbatimExample" });
+        note.Text = ProductDesign.Copy(mode == RewriteMode.None ? "exampleVerbatimHelp" : "examplePreservation");
+    }
+
+    /// <summary>Makes a text block a link: the block is the button's face, name is what assistive
+    /// tools read, and click receives the link.</summary>
+    public static SettingsTextLink Link(TextBlock label, string name, Action<SettingsTextLink> click)
+    {
+        var link = new SettingsTextLink { Content = label, HorizontalAlignment = HorizontalAlignment.Stretch, Cursor = System.Windows.Input.Cursors.Hand };
+        link.Name = name;
+        Chrome.Setup(link, 4, state => label.Opacity = state.Pressed ? 0.8 : 1);
+        link.Click += (_, _) => click(link);
+        return link;
+    }
+
+    /// <summary>Tells assistive tools that the element's text was copied.</summary>
+    public static void AnnounceCopied(UIElement element)
+    {
+        var peer = UIElementAutomationPeer.FromElement(element) ?? UIElementAutomationPeer.CreatePeerForElement(element);
+        peer?.RaiseNotificationEvent(AutomationNotificationKind.ActionCompleted,
+            AutomationNotificationProcessing.ImportantMostRecent, "Copied", "Copied");
+    }
+
+    /// <summary>Sets a text block's family, size and weight from style; a style without a line
+    /// height takes the one of lines.</summary>
+    public static void StyleText(TextBlock block, Portal.TextStyle style, Portal.TextStyle lines) =>
+        Portal.Apply(block, style.LineHeight > 0 ? style : style with { LineHeight = lines.LineHeight });
+
+    /// <summary>Controls in a row; flow lets them wrap onto more lines.</summary>
+    public static Panel Controls(UIElement[] controls, bool flow = false)
+    {
+        Panel panel = flow ? Flow() : PortalControls.HStack(8);
+        foreach (var control in controls)
+        {
+            if (flow && control is FrameworkElement element) AddToFlow(panel, element);
+            else panel.Children.Add(control);
+        }
+        return panel;
+    }
+
+    /// <summary>A one-pixel divider between settings.</summary>
+    public static Border Div()
+    {
+        var rule = new Border { Height = 1, Margin = new Thickness(0, 4, 0, 4) };
+        rule.SetResourceReference(Border.BackgroundProperty, Portal.Key("line"));
+        return rule;
+    }
+
+    /// <summary>A setting whose controls stack below its title and help.</summary>
+    public static Border Control(string id, string title, string? help, UIElement[] controls)
+    {
+        var row = PortalControls.SettingRow(title, help, PortalControls.VStack(8, controls), stacked: true, labelsControl: false);
+        AutomationProperties.SetAutomationId(row, id);
+        return row;
+    }
+
+    /// <summary>Names the button after its text and runs click when it is pressed.</summary>
+    public static PortalButton Title(PortalButton button, Action click)
+    {
+        if (button.Content is string title) AutomationProperties.SetName(button, title);
+        button.Click += (_, _) => click();
+        return button;
+    }
+
     public static Grid Avatar(out TextBlock initial, out FrameworkElement person)
     {
         var tint = new Ellipse();
@@ -257,5 +326,15 @@ static class SettingsUi
         frame.Children.Add(person);
         AutomationProperties.SetName(frame, "");
         return frame;
+    }
+}
+
+/// <summary>A text link whose Name is the name assistive tools read.</summary>
+internal sealed class SettingsTextLink : PortalButton
+{
+    public new string Name
+    {
+        get => AutomationProperties.GetName(this);
+        set => AutomationProperties.SetName(this, value);
     }
 }
