@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Writes the blank placeholder art the program loads: a transparent 16x16 tray icon and silent
+"""Writes the blank placeholder art the program loads: a plain green 32x32 tray icon and silent
 cue sounds. Run from the repository root: python3 tools/make_placeholders.py"""
 import os
 import struct
@@ -8,9 +8,9 @@ ROOT = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "src")
 
 
 def icon():
-    size = 16
-    pixels = b"\x00\x00\x00\x00" * size * size           # 32-bit BGRA, fully transparent
-    mask = b"\xff\xff\xff\xff" * size                       # AND mask rows, 4 bytes each (padded)
+    size = 32
+    pixels = b"\x4f\x5d\x05\xff" * size * size           # 32-bit BGRA, the product green, opaque
+    mask = b"\x00\x00\x00\x00" * size                       # AND mask rows, 4 bytes each (padded)
     header = struct.pack("<IiiHHIIiiII", 40, size, size * 2, 1, 32, 0, len(pixels) + len(mask), 0, 0, 0, 0)
     image = header + pixels + mask
     directory = struct.pack("<HHH", 0, 1, 1)
