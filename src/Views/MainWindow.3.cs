@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window {
         AutomationProperties.SetAutomationId(importResult, "DictionaryImportResult");
         var more = PortalControls.IconButton("ellipsis", "More actions");
         AutomationProperties.SetAutomationId(more, "DictionaryMore");
-        var fresh = PortalControls.Pill("New word", PillKind.Green, icon: "plus");
+        var fresh = PortalControls.Pill("New word", PillKind.Green, glyph: "plus");
         AutomationProperties.SetAutomationId(fresh, "NewDictionaryEntry");
         // The offset applies only when the pill's stack holds an icon and a label (more than one
         // child), which keeps the icon aligned with the text.

@@ -21,7 +21,7 @@ public sealed partial class MainWindow
     FrameworkElement Recent()
     {
         var panel = new StackPanel();
-        var heading = PortalControls.Text("Recent", Portal.SectionHead);
+        var heading = Portal.Text("Recent", Portal.SectionHead);
         heading.VerticalAlignment = VerticalAlignment.Center;
         System.Windows.Automation.AutomationProperties.SetHeadingLevel(
             heading, System.Windows.Automation.AutomationHeadingLevel.Level2);
@@ -445,12 +445,12 @@ public sealed partial class MainWindow
         {
             var value = PortalControls.HStack(6,
                 keys.SelectMany((part, index) => index == 0
-                    ? [PortalControls.Keycap(part)]
+                    ? [PortalControls.KeyCap(part)]
                     : new UIElement[]
                     {
                         PortalControls.Text("+", PortalControls.Style(13),
                             "ink3", false),
-                        PortalControls.Keycap(part)
+                        PortalControls.KeyCap(part)
                     }).ToArray());
             if (settings.ShortcutKeyCustom)
             {

@@ -206,21 +206,21 @@ public sealed partial class MainWindow : Window
             "Restarts after 15 seconds of idle time, with dictation finished and this window closed.", automaticDownload, false));
 
         var help = SettingsGroup(page, "Help", "questionmark.circle");
-        var checkSetup = PortalControls.Pill("Check setup", PillKind.Soft, ControlSize.Small, onClick: () => StartReadinessCheck());
+        var checkSetup = PortalControls.Pill("Check setup", PillKind.Soft, ControlSize.Small, click: () => StartReadinessCheck());
         AutomationProperties.SetAutomationId(checkSetup, "settings-check-setup");
         help.Children.Add(SettingsRowOf("Check setup", "Confirms shortcut, microphone and connection.", checkSetup, false));
         var recording = SettingsRowOf("How to speak", controller.Settings.RecordingHelp, null, false);
         SyncHelp(recording, current => current.RecordingHelp);
         help.Children.Add(recording);
-        var account = PortalControls.Pill("Check my account", PillKind.Soft, ControlSize.Small, onClick: CheckPersonalKeys);
-        var latest = PortalControls.Pill("Find a saved recording", PillKind.Soft, ControlSize.Small, onClick: OpenLatestRecordingInFolder);
+        var account = PortalControls.Pill("Check my account", PillKind.Soft, ControlSize.Small, click: CheckPersonalKeys);
+        var latest = PortalControls.Pill("Find a saved recording", PillKind.Soft, ControlSize.Small, click: OpenLatestRecordingInFolder);
         var recoveryButtons = SettingsUi.Flow();
         SettingsUi.AddToFlow(recoveryButtons, account);
         SettingsUi.AddToFlow(recoveryButtons, latest);
         help.Children.Add(SettingsRowOf("No words appeared?",
             "Click a text box before speaking. If ValriNor can’t type there, use Copy text on the recording bar.", recoveryButtons, false));
         var restartKeys = PortalControls.Pill("Fix speaking keys", PillKind.Soft, ControlSize.Small,
-            onClick: () => controller.ApplyAndRestart(shortcutRestart: true));
+            click: () => controller.ApplyAndRestart(shortcutRestart: true));
         help.Children.Add(SettingsRowOf("Speaking keys not responding?",
             "Restarts ValriNor’s keyboard listener.", restartKeys, false));
         var typingSteps = PortalControls.Notice(new[]
@@ -250,8 +250,8 @@ public sealed partial class MainWindow : Window
         var typingBlock = PortalControls.VStack(0, typingRow, typingSteps);
         typingHelpAnchor = typingBlock;
         help.Children.Add(typingBlock);
-        var support = PortalControls.Pill("Contact support", PillKind.Soft, ControlSize.Small, onClick: OpenSupport);
-        var copyDetails = PortalControls.Pill("Copy app details", PillKind.Soft, ControlSize.Small, onClick: CopySupportDetails);
+        var support = PortalControls.Pill("Contact support", PillKind.Soft, ControlSize.Small, click: OpenSupport);
+        var copyDetails = PortalControls.Pill("Copy app details", PillKind.Soft, ControlSize.Small, click: CopySupportDetails);
         AutomationProperties.SetName(copyDetails, "Copy app details for support");
         var supportButtons = SettingsUi.Flow();
         SettingsUi.AddToFlow(supportButtons, support);
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
             }, variant, true);
         // A null selection keeps the previous variant rather than clearing it.
         chinese.SelectionChanged += value => variant = (string?)value ?? variant;
-        var chineseRow = PortalControls.SettingRow("Chinese writing", null, chinese, accessible: true);
+        var chineseRow = PortalControls.SettingRow("Chinese writing", null, chinese, labelsControl: true);
 
         void Refresh()
         {
@@ -378,7 +378,7 @@ public sealed partial class MainWindow : Window
         Refresh();
 
         Action? close = null;
-        var cancel = PortalControls.Pill("Cancel", PillKind.Soft, ControlSize.Small, onClick: () =>
+        var cancel = PortalControls.Pill("Cancel", PillKind.Soft, ControlSize.Small, click: () =>
         {
             close?.Invoke();
         });
@@ -412,7 +412,7 @@ public sealed partial class MainWindow : Window
         try { fallback = TextPipeline.Prompt("full-rewrite"); }
         catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException) { fallback = ""; }
         var settings = controller.Settings;
-        var editor = new PortalField("Rewrite prompt instructions", multiline: true, lines: 12);
+        var editor = new PortalField("Rewrite prompt instructions", multiline: true, maxLines: 12);
         // An empty stored instruction means the default prompt is in use, so the editor shows the
         // default text instead of a blank box.
         editor.Text = settings.RewriteInstructions.Length == 0 ? fallback : settings.RewriteInstructions;
@@ -434,7 +434,7 @@ public sealed partial class MainWindow : Window
         Action? close = null;
         // Reset saves at once and closes the sheet; it does not wait for Save. Both stored strings
         // become empty, so the default prompt and no extra instructions apply.
-        var restore = PortalControls.Pill("Reset to default", PillKind.Ghost, ControlSize.Small, onClick: () =>
+        var restore = PortalControls.Pill("Reset to default", PillKind.Ghost, ControlSize.Small, click: () =>
         {
             editor.Text = fallback;
             extra.Text = "";
@@ -446,7 +446,7 @@ public sealed partial class MainWindow : Window
             close?.Invoke();
         });
         AutomationProperties.SetAutomationId(restore, "rewrite-prompt-restore");
-        var cancel = PortalControls.Pill("Cancel", PillKind.Soft, ControlSize.Small, onClick: () =>
+        var cancel = PortalControls.Pill("Cancel", PillKind.Soft, ControlSize.Small, click: () =>
         {
             close?.Invoke();
         });

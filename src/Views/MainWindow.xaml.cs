@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
 		var shortcut = SettingsGroup(page, "Shortcut", "keyboard");
 		var keys = PortalControls.Text(controller.Settings.ShortcutLabel, Portal.SettingTitle, "ink1");
 		var change = PortalControls.Pill(ProductDesign.Copy("shortcutChange"), PillKind.Soft, ControlSize.Small,
-			onActivate: OpenCustomKeysSheet);
+			click: OpenCustomKeysSheet);
 		AutomationProperties.SetAutomationId(change, "shortcut-change");
 		// Changing keys is disabled in hold-only mode.
 		settingsSync.Add(() => change.IsEnabled = !controller.Settings.HoldToTalkOnly);
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
 		var languages = SettingsGroup(page, "Languages", "globe");
 		var flow = SettingsUi.Flow();
 		var edit = PortalControls.Pill("Edit", PillKind.Soft, ControlSize.Small,
-			onActivate: OpenLanguagesSheet);
+			click: OpenLanguagesSheet);
 		AutomationProperties.SetName(edit, "Languages you speak");
 		AutomationProperties.SetAutomationId(edit, "settings-languages-edit");
 		quickSettings["Languages"] = edit;
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
 			flow.Children.Clear();
 			foreach (var code in controller.Settings.Languages)
 			{
-				var chip = PortalControls.Pill(LanguageName(code), PillKind.Soft, ControlSize.Small, onActivate: OpenLanguagesSheet);
+				var chip = PortalControls.Pill(LanguageName(code), PillKind.Soft, ControlSize.Small, click: OpenLanguagesSheet);
 				AutomationProperties.SetAutomationId(chip, "language-" + code);
 				AutomationProperties.SetName(chip, LanguageName(code));
 				flow.Children.Add(chip);
@@ -318,7 +318,7 @@ public sealed partial class MainWindow : Window
 				(settings, on) => settings.KeepUsageStatistics = on)));
 		var clearUsage = PortalControls.Pill("Clear usage statistics…",
 			PillKind.Danger, ControlSize.Small,
-			onActivate: () =>
+			click: () =>
 			{
 				if (!uiActions.Confirm("This removes the daily counts behind Insights. Saved history is not affected.", "Clear usage statistics?"))
 				{
@@ -349,7 +349,7 @@ public sealed partial class MainWindow : Window
 		EnableWhen(clearUsage, () => storage.Usage.Count > 0);
 		data.Children.Add(SettingsRowOf("Usage statistics", null, clearUsage));
 		var clearHistory = PortalControls.Pill("Clear saved history…", PillKind.Danger,
-			ControlSize.Small, onActivate: () =>
+			ControlSize.Small, click: () =>
 			{
 				if (!uiActions.Confirm("This removes all saved dictation text from this computer. Daily usage statistics are kept; you can clear them in Settings › Privacy.", "Clear saved history?"))
 				{
@@ -376,7 +376,7 @@ public sealed partial class MainWindow : Window
 		data.Children.Add(SettingsRowOf("Saved history",
 			"This removes all saved dictation text from this computer.", clearHistory));
 		var reset = PortalControls.Pill(ProductDesign.Copy("resetAction"), PillKind.Danger, ControlSize.Small,
-			onActivate: async () => await ((App)Application.Current).ResetAppAsync(storage));
+			click: async () => await ((App)Application.Current).ResetAppAsync(storage));
 		AutomationProperties.SetAutomationId(reset, "reset-app");
 		// Reset waits until no dictation, background work, UI operation or update is in progress.
 		EnableWhen(reset, () => !controller.IsBusy && !controller.HasBackgroundOperations && !HasActiveUiOperation && !controller.Updating);
