@@ -67,8 +67,14 @@ public sealed class PortalToastHost : Panel
 
     protected override Size MeasureOverride(Size available)
     {
-        foreach (UIElement child in InternalChildren) child.Measure(available);
-        return new Size(0, 0);
+        // The host wants the size of its notice, so a host aligned to an edge shrinks around it.
+        var size = new Size();
+        foreach (UIElement child in InternalChildren)
+        {
+            child.Measure(available);
+            size = new Size(Math.Max(size.Width, child.DesiredSize.Width), Math.Max(size.Height, child.DesiredSize.Height));
+        }
+        return size;
     }
 
     protected override Size ArrangeOverride(Size final)
