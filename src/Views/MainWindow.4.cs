@@ -489,7 +489,7 @@ private void UpdateHome()
 		foreach (HomeBanner item in banners)
 		{
 			PortalButton link = PortalControls.Pill(item.Action,
-				item.Primary ? PillKind.NeutralStrong : PillKind.Neutral, ControlSize.Regular, null, false, item.Run);
+				item.Primary ? PillKind.Green : PillKind.Soft, ControlSize.Regular, null, false, item.Run);
 			AutomationProperties.SetAutomationId(link, "home-banner-" + item.Id + "-action");
 			HomeA11y banner = new(
 				PortalControls.AttentionBanner(item.Glyph, item.Title, item.Lines, false, link),

@@ -202,7 +202,7 @@ public sealed partial class MainWindow
         {
             expanded = false;
             BuildTextHost();
-        }, highlightEnd: true);
+        });
         showLess.Visibility = Visibility.Collapsed;
         children.Add(showLess);
         var metaRow = PortalControls.HStack(6, children.ToArray());
@@ -523,7 +523,7 @@ public sealed partial class MainWindow
             stack.Children.Add(row);
         }
         var recheck = PortalControls.Link("Check setup ›",
-            RequestSetup, highlightEnd: true);
+            RequestSetup);
         recheck.Margin = new Thickness(8, 4, 8, 2);
         recheck.ToolTip = "Check your microphone and speaking keys again";
         System.Windows.Automation.AutomationProperties.SetName(recheck, "Check setup");
