@@ -11,7 +11,14 @@ namespace ValriNor.Core;
 public static partial class ProductDesign
 {
     /// The ordinary text family. Sizes of 28 and above use Portal.DisplayFont instead.
-    public static readonly FontFamily Font = new("Segoe UI Variable Text, Segoe UI");
+    public static FontFamily Font => UiFonts.Text;
+
+    // Held apart so that ProductDesign's own initializer never loads WPF: Core reads the copy and
+    // defaults where WPF is absent.
+    static class UiFonts
+    {
+        public static readonly FontFamily Text = new("Segoe UI Variable Text, Segoe UI");
+    }
 
     static readonly Dictionary<string, double> Metrics = new(StringComparer.Ordinal)
     {
