@@ -11,7 +11,7 @@ public static class PortalWindow
     /// Moves keyboard focus to the element once pending layout has run, so an element that was
     /// just added or rebuilt can take it.
     public static void FocusSoon(IInputElement element) =>
-        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Input, () =>
+        ((element as DispatcherObject)?.Dispatcher ?? Dispatcher.CurrentDispatcher).BeginInvoke(DispatcherPriority.Input, () =>
         {
             if (element is UIElement { IsVisible: false }) return;
             Keyboard.Focus(element);
