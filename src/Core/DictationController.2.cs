@@ -1,5 +1,4 @@
 using System.IO;
-using ValriNor.Platform;
 using ValriNor.Providers;
 
 namespace ValriNor.Core;
