@@ -19,6 +19,7 @@ public sealed class UpdaterTests : IDisposable
     readonly byte[] installer = Encoding.ASCII.GetBytes("MZ installer of the next release");
     readonly List<(string Path, string Publisher, string Version)> verified = [];
     UpdateState.Context context;
+    readonly Settings settings = new();
 
     public UpdaterTests()
     {
@@ -65,7 +66,7 @@ public sealed class UpdaterTests : IDisposable
         served["/installer.exe"] = installer;
     }
 
-    AppUpdater Updater(Storage storage) => new(storage, Release, () => new Settings(), () => context,
+    AppUpdater Updater(Storage storage) => new(storage, Release, () => settings, () => context,
         verifySignature: (path, publisher, version) => { verified.Add((path, publisher, version)); return Task.CompletedTask; },
         windowsBuild: 26100);
 
@@ -112,13 +113,21 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task AnOlderReleaseReadsAsUpToDate()
+    public async Task AnOlderReleaseIsNotInstalled()
     {
         Publish(Candidate("0.9.0.0"));
         await using var updater = Updater(new Storage(root));
         await updater.CheckAsync();
         Assert.Equal(UpdateState.Phase.UpToDate, updater.State.Current);
         Assert.Empty(verified);
+        // Once a newer release was seen, a feed rolled back below it is refused.
+        settings.AutomaticallyDownloadUpdates = false;
+        Publish(Candidate("1.0.2.0"));
+        await updater.CheckAsync();
+        Assert.Equal(UpdateState.Phase.Available, updater.State.Current);
+        Publish(Candidate("1.0.1.0"));
+        await updater.CheckAsync();
+        Assert.Equal((UpdateState.Phase.Failed, "The feed offered an older release than one already verified."), (updater.State.Current, updater.State.Failure));
     }
 
     [Fact]
