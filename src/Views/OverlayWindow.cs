@@ -734,7 +734,7 @@ public sealed class OverlayWindow : Window
         // result needs it.
         if (phase is not (OverlayPhase.Recording or OverlayPhase.Error or OverlayPhase.Result)
             && Environment.TickCount64 < noticeUntil) phase = OverlayPhase.Notice;
-        if (phase == OverlayPhase.None)
+        if (phase == OverlayPhase.Hidden)
         {
             detailTip.IsOpen = false;
             Hide();
@@ -835,7 +835,7 @@ public sealed class OverlayWindow : Window
             ? Visibility.Visible : Visibility.Collapsed;
         glow.Visibility = recording && !hc ? Visibility.Visible : Visibility.Collapsed;
         // The glow brush is regenerated only when its tint changes.
-        var tintColor = controller.Settings.Mode == PasteMode.Store ? Mint : ProductDesign.Brush("green", false).Color;
+        var tintColor = controller.Settings.Mode == RewriteMode.Local ? Mint : ProductDesign.Brush("green", false).Color;
         if (glow.Fill is not RadialGradientBrush previous
             || previous.GradientStops[0].Color.R != tintColor.R || previous.GradientStops[0].Color.G != tintColor.G)
         {
