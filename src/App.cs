@@ -24,6 +24,8 @@ public partial class App : Application
     private DispatcherTimer? updateTimer;
     private ValriNor.Platform.WindowsNetworkPath? networkPath;
     private UiLeafActions uiActions = new();
+    /// <summary>The machine side effects the windows perform; a fixture's actions once bound.</summary>
+    public UiLeafActions UiActions => uiActions;
     public App() : this(false) { }
     public App(bool fixture) => this.fixture = fixture;
 
