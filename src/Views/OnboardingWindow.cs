@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using ValriNor.Core;
 using ValriNor.Platform;
@@ -184,7 +185,7 @@ public sealed class OnboardingWindow : Window
         foreach (var tile in tiles) tile.IsVerified = passed;
         status.Text = step switch
         {
-            OnboardingStep.Microphone => passed ? "We can hear you." : "Listening…",
+            OnboardingStep.Microphone => passed ? "We can hear you." : capture != null ? "Listening…" : "",
             OnboardingStep.Shortcut => passed ? "Your speaking keys work." : "",
             OnboardingStep.Practice => passed ? "Your words arrived. Dictation works." : "",
             OnboardingStep.Ready => passed ? "" : "Something changed since you checked it. Go back and check it again.",
@@ -240,7 +241,12 @@ public sealed class OnboardingWindow : Window
         yield return HubControls.NumberedInstruction(1, "Click in the box below");
         yield return HubControls.NumberedInstruction(2, "Say a sentence", settings.RecordingHelp);
         PortalField practice = new("Practice box", "Your words appear here", multiline: true);
-        if (practice.TextBox != null) AutomationProperties.SetAutomationId(practice.TextBox, PracticeId);
+        if (practice.TextBox is { } box)
+        {
+            // The controller types practice text only into this box, found by its automation id.
+            AutomationProperties.SetAutomationId(box, PracticeId);
+            Dispatcher.BeginInvoke(() => Keyboard.Focus(box), DispatcherPriority.Input);
+        }
         yield return practice;
         if (!controller.ConnectionConfigured)
         {
@@ -288,7 +294,7 @@ public sealed class OnboardingWindow : Window
     {
         StopMicrophone();
         ShowUiError(WindowsUsability.MicrophoneError(ex));
-        status.Text = "";
+        Refresh();
         if (WindowsUsability.MicrophoneBlocked(ex))
             body.Children.Add(HubControls.HelpLink("Open microphone settings", Actions.OpenMicrophoneSettings));
         body.Children.Add(HubControls.Button("Try again", HubKind.Secondary, true, () => Go(OnboardingStep.Microphone)));
@@ -327,7 +333,11 @@ public sealed class OnboardingWindow : Window
             Content = page;
             if (languages != null) languages.Text = "Languages you speak: " + OnboardingLanguageSheet.Summary(codes);
         }, () => Content = page, out var focus);
-        Content = new Border { Child = sheet, Width = OnboardingLanguageSheet.Width, HorizontalAlignment = HorizontalAlignment.Center };
+        Content = new Border
+        {
+            Child = sheet, Width = OnboardingLanguageSheet.Width, HorizontalAlignment = HorizontalAlignment.Center,
+            LayoutTransform = (page as FrameworkElement)?.LayoutTransform ?? Transform.Identity
+        };
         Dispatcher.BeginInvoke(() => Keyboard.Focus(focus), DispatcherPriority.Input);
     }
 
