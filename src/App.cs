@@ -90,7 +90,7 @@ public partial class App : Application
         // background work, a UI operation or setup is running, while the update settings or setup
         // are on screen, or while there are unsaved edits.
         updater = new AppUpdater(storage, ReleaseInfo.Load(), () => controller.Settings, () => new UpdateState.Context(controller.IsBusy || controller.HasBackgroundOperations || hub?.HasActiveUiOperation == true || onboarding?.HasActiveOperation == true, controller.CanDismiss, hub?.UpdateSettingsVisible == true || onboarding?.IsVisible == true, hub?.HasUnsavedChanges == true));
-        hub = new MainWindow(controller, storage, keys, updater);
+        hub = new MainWindow(controller, storage, keys, updater, uiActions);
         overlay = new OverlayWindow(controller);
         overlay.TypingHelpRequested += () => { ShowHub(); hub.OpenTypingHelp(); };
         overlay.SettingsRequested += () => { ShowHub(); hub.OpenConnection(); };
