@@ -24,8 +24,6 @@ public partial class App : Application
     private DispatcherTimer? updateTimer;
     private ValriNor.Platform.WindowsNetworkPath? networkPath;
     private UiLeafActions uiActions = new();
-    /// <summary>The machine side effects the windows perform; a fixture's actions once bound.</summary>
-    public UiLeafActions UiActions => uiActions;
     public App() : this(false) { }
     public App(bool fixture) => this.fixture = fixture;
 
@@ -95,7 +93,7 @@ public partial class App : Application
         overlay.TypingHelpRequested += () => { ShowHub(); hub.OpenTypingHelp(); };
         overlay.SettingsRequested += () => { ShowHub(); hub.OpenConnection(); };
         updater.Install = InstallUpdateAsync;
-        onboarding = new OnboardingWindow(controller, () => { ShowHub(); hub.Navigate("Home"); }, keys: keys);
+        onboarding = new OnboardingWindow(controller, () => { ShowHub(); hub.Navigate("Home"); }, keys: keys) { Actions = uiActions };
         onboarding.ExitRequested += async () => await QuitAsync();
         hub.SetupRequested += ShowOnboarding;
         updater.Changed += () => hub.RefreshStatus();

@@ -19,7 +19,6 @@ public sealed class OnboardingWindow : Window
 {
     private const int Total = 5;
     private const string PracticeId = "TyperOnboardingPractice";
-    private static readonly UiLeafActions Fallback = new();
 
     private readonly DictationController controller;
     private readonly Action finished;
@@ -82,7 +81,8 @@ public sealed class OnboardingWindow : Window
         controller.Shortcuts.GestureChecked += GestureChecked;
     }
 
-    private static UiLeafActions Actions => (Application.Current as App)?.UiActions ?? Fallback;
+    /// <summary>Where the microphone settings open and how a microphone is made; App hands in its own.</summary>
+    public UiLeafActions Actions { get; init; } = new();
 
     /// <summary>A microphone check is open or still closing.</summary>
     public bool HasActiveOperation => capture is not null || !stopping.IsCompleted;
