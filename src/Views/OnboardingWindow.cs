@@ -107,11 +107,15 @@ public sealed class OnboardingWindow : Window
         base.OnClosing(e);
         if (exiting) return;
         // The window is kept for the next "Check setup"; closing hides it. Before setup was ever
-        // finished there is nothing else to go back to, so the app is asked to quit.
+        // finished there is nothing else to go back to, so the app is asked to quit. Both run
+        // after this handler, as a window can't be hidden or closed while it is closing.
         e.Cancel = true;
-        Hide();
-        if (controller.Settings.OnboardingComplete) finished();
-        else ExitRequested?.Invoke();
+        Dispatcher.BeginInvoke(() =>
+        {
+            Hide();
+            if (controller.Settings.OnboardingComplete) finished();
+            else ExitRequested?.Invoke();
+        });
     }
 
     private static string StepTitle(OnboardingStep step) => step switch
