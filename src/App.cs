@@ -88,12 +88,12 @@ public partial class App : Application
         // background work, a UI operation or setup is running, while the update settings or setup
         // are on screen, or while there are unsaved edits.
         updater = new AppUpdater(storage, ReleaseInfo.Load(), () => controller.Settings, () => new UpdateState.Context(controller.IsBusy || controller.HasBackgroundOperations || hub?.HasActiveUiOperation == true || onboarding?.HasActiveOperation == true, controller.CanDismiss, hub?.UpdateSettingsVisible == true || onboarding?.IsVisible == true, hub?.HasUnsavedChanges == true));
-        hub = new MainWindow(controller, storage, keys, updater);
+        hub = new MainWindow(controller, storage, keys, updater, uiActions);
         overlay = new OverlayWindow(controller);
         overlay.TypingHelpRequested += () => { ShowHub(); hub.OpenTypingHelp(); };
         overlay.SettingsRequested += () => { ShowHub(); hub.OpenConnection(); };
         updater.Install = InstallUpdateAsync;
-        onboarding = new OnboardingWindow(controller, () => { ShowHub(); hub.Navigate("Home"); }, keys: keys);
+        onboarding = new OnboardingWindow(controller, () => { ShowHub(); hub.Navigate("Home"); }, keys: keys) { Actions = uiActions };
         onboarding.ExitRequested += async () => await QuitAsync();
         hub.SetupRequested += ShowOnboarding;
         updater.Changed += () => hub.RefreshStatus();
