@@ -154,6 +154,15 @@ public sealed class Settings
         ShortcutWindows = choice.ShortcutWindows;
     }
 
+    /// <summary>True when the speaking keys differ from a new profile's (Ctrl + Windows).</summary>
+    public bool ShortcutKeyCustom => !SameShortcutAs(NewProfile());
+
+    /// <summary>Puts the speaking keys back to a new profile's; nothing else changes.</summary>
+    public void ResetShortcutKey() => SetShortcut(NewProfile());
+
+    /// <summary>The languages spoken, in the order chosen, each once.</summary>
+    public void SetLanguages(IEnumerable<string> codes) => Languages = codes.Distinct(StringComparer.Ordinal).ToArray();
+
     /// <summary>
     /// Null checks come first because deserialised JSON can leave any reference property null. The
     /// later checks dereference these values without guarding.

@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
     {
         // The draft holds the last persisted key value, and "pending" is always measured against
         // it, so it must be updated only after keys.Set succeeds.
-        var draft = new Draft(keys.Key(provider));
+        var draft = new Draft(keys.Get(provider));
         var entry = new PasswordBox
         {
             Width = Double.NaN,
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
                 catch (Exception e) when (e is InvalidOperationException or System.IO.IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
                 { ShowStatus("Could not save the key", false); return false; }
                 draft.Saved = value;
-                ShowStatus(value.Length == 0 ? "Key removed" : "Saved · ends with " + LastFour(value), true);
+                ShowStatus(value.Length == 0 ? "Key removed" : "Saved · ends with " + KeyTail(value), true);
                 // Providers are retried only when the stored value actually changed, including
                 // removal.
                 controller.RetryProviders();
@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window
                 { ShowStatus("The API URL changed during verification. Save the address, then check the key again.", false); }
                 else
                 {
-                    ShowStatus("The key works · ends with " + LastFour(value), true);
+                    ShowStatus("The key works · ends with " + KeyTail(value), true);
                     controller.RetryProviders();
                 }
             }

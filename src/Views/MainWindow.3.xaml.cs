@@ -522,7 +522,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class SettingSwitch
+    private sealed class SettingSwitchBinding
     {
         public MainWindow owner;
         public PortalSwitch toggle;
@@ -555,7 +555,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class ModePicker
+    private sealed class ModePickerBinding
     {
         public MainWindow owner;
         public bool? builtLocal;

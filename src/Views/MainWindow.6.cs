@@ -87,11 +87,11 @@ public sealed partial class MainWindow
     private PortalSwitch SettingSwitch(string name, Func<Settings, bool> get, Action<Settings, bool> set)
     {
         var toggle = new PortalSwitch(name, get(controller.Settings));
-        toggle.Checked += (_, _) => ApplySetting(c => set(c, true), null);
-        toggle.Unchecked += (_, _) => ApplySetting(c => set(c, false), null);
-        // Writing IsOn may raise Checked or Unchecked, which re-applies the value the settings
-        // already hold.
-        settingsSync.Add(() => toggle.IsOn = get(controller.Settings));
+        var binding = new SettingSwitchBinding { owner = this, toggle = toggle, get = get, set = set };
+        toggle.Checked += binding.OnChecked;
+        toggle.Unchecked += binding.OnUnchecked;
+        // The binding ignores the Checked or Unchecked that its own sync raises.
+        settingsSync.Add(binding.Sync);
         return toggle;
     }
 
@@ -144,37 +144,11 @@ public sealed partial class MainWindow
     private FrameworkElement ModePicker(string automationId)
     {
         var host = new Border { HorizontalAlignment = HorizontalAlignment.Left };
-        bool? builtLocal = null;
-        void Rebuild()
-        {
-            var local = LocalRewriteModel.IsLocalSelection(controller.Settings);
-            // The picker is rebuilt only when the local/remote selection flips; other settings
-            // changes leave the existing picker and its selection in place.
-            if (builtLocal == local) return;
-            builtLocal = local;
-
-            var picker = new PortalSelect(
-                "Cleanup mode",
-                ProductOptions.RewriteModes.Select(mode => new SelectOption(mode, ModeTitle(mode))),
-                controller.Settings.RewriteMode, narrow: true, category: false);
-            AutomationProperties.SetAutomationId(picker, automationId);
-            // The message is passed only on a change from None to another mode; changes between
-            // rewrite modes, or back to None, pass null.
-            picker.SelectionChanged += value => ApplySetting(
-                c => c.RewriteMode = (RewriteMode)value!,
-                controller.Settings.RewriteMode == RewriteMode.None &&
-                    ((RewriteMode)value!) != RewriteMode.None
-                        ? ProductReadiness.RewriteScreenRecordingMessage
-                        : null);
-
-            host.Child = PortalControls.VStack(12,
-                PortalControls.Text(ProductDesign.Copy(local
-                    ? ProductDesign.Copy("basicCleanupRationale")
-                    : ModeHelp(controller.Settings.RewriteMode)), Portal.Form, "ink2"),
-                picker);
-        }
-        Rebuild();
-        settingsSync.Add(Rebuild);
+        // The picker's state and handlers live in ModePickerBinding; a sync rebuilds it only when
+        // Local mode comes or goes.
+        var picker = new ModePickerBinding { owner = this, automationId = automationId, host = host };
+        picker.Build();
+        settingsSync.Add(picker.Sync);
         return host;
     }
 
@@ -227,8 +201,8 @@ public sealed partial class MainWindow
         settingsSync.Add(() =>
         {
             var s = controller.Settings;
-            autoNote.Text = $"Auto uses {ModelDisplayName(s.AnthropicRewriteModel)} with an Anthropic " +
-                $"key; otherwise {ModelDisplayName(s.OpenAIRewriteModel)} with your OpenAI key.";
+            autoNote.Text = $"Auto uses {ModelLabel(s.AnthropicRewriteModel)} with an Anthropic " +
+                $"key; otherwise {ModelLabel(s.OpenAIRewriteModel)} with your OpenAI key.";
         });
         personalKeys.Children.Add(KeyField("openai", "OpenAI",
             "Audio and text are sent to OpenAI when you dictate.", required: true));
@@ -301,16 +275,14 @@ public sealed partial class MainWindow
         row.Children.Add(field);
         row.Children.Add(save);
         var error = SettingsUi.Status("flag");
-        // Model names are trimmed before storing; addresses are stored as typed.
-        Action save_ = () => ApplySetting(s => set(s, trim ? field.Text.Trim() : field.Text), null);
-        // Every keystroke applies the setting, so Save and Enter re-apply the current text rather
-        // than being the only commit path.
-        field.TextBox.TextChanged += (_, _) => save_();
-        field.TextBox.KeyDown += (_, key) => { if (key.Key == System.Windows.Input.Key.Enter) { save_(); key.Handled = true; } };
-        save.Click += (_, _) => save_();
-        void UpdateUnsaved() => unsaved.Visibility = draft.IsDirty() ? Visibility.Visible : Visibility.Collapsed;
-        settingsSync.Add(() => UpdateUnsaved());
-        UpdateUnsaved();
+        // Model names are trimmed before storing; addresses are stored as typed. Save and Enter
+        // commit the text; typing only marks it unsaved.
+        var binding = new SettingField { field = field, draft = draft, unsaved = unsaved, save = save, trim = trim, owner = this, set = set, error = error, get = get };
+        field.TextBox.TextChanged += binding.OnTextChanged;
+        field.TextBox.KeyDown += binding.OnKeyDown;
+        save.Click += binding.OnSaveClick;
+        settingsSync.Add(binding.Sync);
+        binding.UpdateDirty();
         return PortalControls.VStack(6, header, row, error).Chain(s => s.Margin = new(0, 12, 0, 12));
     }
 
@@ -363,7 +335,7 @@ public sealed partial class MainWindow
         note.HorizontalAlignment = HorizontalAlignment.Left;
         var status = SettingsUi.Status("greenText");
         // Only the last four characters of a saved key are shown.
-        if (saved.Length > 0) SetStatus("Saved · ends with " + Last4(saved), true);
+        if (saved.Length > 0) SetStatus("Saved · ends with " + KeyTail(saved), true);
         // Set after the saved-key status so a load error always wins the status line.
         if (loadError is not null) SetStatus(loadError, false);
 
@@ -430,7 +402,7 @@ public sealed partial class MainWindow
             {
                 keys.Set(provider, key);
                 // An empty key is still written to the store, and the status reports "No key".
-                SetStatus(key.Length == 0 ? "No key" : "Saved · ends with " + Last4(key), true);
+                SetStatus(key.Length == 0 ? "No key" : "Saved · ends with " + KeyTail(key), true);
                 UpdateState();
                 controller.ClearStatus();
             }
@@ -452,8 +424,8 @@ public sealed partial class MainWindow
             {
                 // Verification uses the draft in the box, not the stored key, so unsaved keys can
                 // be checked before saving.
-                reply = await VerifyHints.Coached(provider, new HttpProviderTransport().Verify(
-                    Settings.BaseURL(provider, controller.Settings), draft.Resolved(provider)));
+                await uiActions.VerifyProviderKey(keys, provider, draft.Resolved(provider), controller.Settings, CancellationToken.None);
+                reply = "Connection works";
             }
             catch (Exception ex)
             {
@@ -514,7 +486,7 @@ public sealed partial class MainWindow
                 await account.BeginSignInAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignIn, token);
             }
-            finally { if (Cancellation?.Token == token) Cancellation = null; }
+            finally { if (Cancellation?.Token == token) { Cancellation = null; State = AccountActivity.Idle; } }
         };
         switcher.Click += async (_, _) =>
         {
@@ -524,10 +496,11 @@ public sealed partial class MainWindow
             var token = Cancellation.Token;
             try
             {
+                State = AccountActivity.SwitchingAccount;
                 await account.BeginSwitchingAccountAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignIn, token);
             }
-            finally { if (Cancellation?.Token == token) Cancellation = null; }
+            finally { if (Cancellation?.Token == token) { Cancellation = null; State = AccountActivity.Idle; } }
         };
         signOut.Click += async (_, _) =>
         {
@@ -537,10 +510,11 @@ public sealed partial class MainWindow
             var token = Cancellation.Token;
             try
             {
+                State = AccountActivity.SigningOut;
                 await account.BeginSigningOutAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignOut, token);
             }
-            finally { if (Cancellation?.Token == token) Cancellation = null; }
+            finally { if (Cancellation?.Token == token) { Cancellation = null; State = AccountActivity.Idle; } }
         };
 
         void Refresh()
@@ -580,7 +554,7 @@ public sealed partial class MainWindow
             cancel.Visibility = account.IsBusy ? Visibility.Visible : Visibility.Collapsed;
             // A null status clears the line when no session operation is running.
             status.Text = account.IsBusy && account.SessionExists
-                ? (State == WindowState.SigningOut ? "Signing out…" : State == WindowState.SwitchingAccount ? "Switching account…" : "Checking session…")
+                ? (State == AccountActivity.SigningOut ? "Signing out…" : State == AccountActivity.SwitchingAccount ? "Switching account…" : "Checking session…")
                 : null;
         }
         // Registered for later refreshes and also run once now so the card starts filled in.

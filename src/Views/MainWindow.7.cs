@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
                 ("Normal", "Normal"),
                 ("Loose", "Loose")
             },
-            current => GuardLabel(current.GuardThreshold),
+            current => SensitivityLabel(current.GuardThreshold),
             (current, value) => current.GuardThreshold = value switch
             {
                 "Strict" => 0.22,

@@ -1,4 +1,3 @@
-using ValriNor.Adapters;
 using ValriNor.Core;
 using System.Windows;
 using System.Windows.Automation;
