@@ -101,6 +101,11 @@ public sealed partial class MainWindow : Window
             Saved = read();
             Credential = credential;
         }
+
+        /// <summary>The value as it would be saved: the text without surrounding spaces.</summary>
+        public string Resolved(string? provider = null) => Read().Trim();
+
+        public bool IsDirty() => Read() != Saved;
     }
 
     private sealed class OptionLabel : System.Windows.Data.IValueConverter

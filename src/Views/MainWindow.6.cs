@@ -41,9 +41,11 @@ public sealed partial class MainWindow
         return group;
     }
 
-    private static Border SettingsRowOf(string title, string? help, FrameworkElement? control, bool stacked = false)
+    private static Border SettingsRowOf(string title, string? help, FrameworkElement? control, bool stacked = false, bool last = false)
     {
         var border = PortalControls.SettingRow(title, help, control, stacked, true);
+        // The group's last row leaves the space below it to what follows the group.
+        if (last) border.Padding = new Thickness(border.Padding.Left, border.Padding.Top, border.Padding.Right, 0);
         // Only single-line rows with a control and no help text get their title nudged to line up
         // with the control.
         if (help is null && control is not null && !stacked)
@@ -95,12 +97,13 @@ public sealed partial class MainWindow
         return toggle;
     }
 
-    private PortalSelect SettingSelect<T>(string label, IEnumerable<(T Value, string text)> options, Func<Settings, T> get, Action<Settings, T> set, bool narrow = false)
+    /// <summary>A select bound to one setting; labels marks short option labels, which take the narrow width.</summary>
+    private PortalSelect SettingSelect<T>(string label, IEnumerable<(T Value, string text)> options, Func<Settings, T> get, Action<Settings, T> set, bool labels = false)
     {
         var select = new PortalSelect(
             label,
             options.Select(o => new SelectOption(o.Value!, o.text)),
-            get(controller.Settings), narrow, false);
+            get(controller.Settings), labels, false);
         select.SelectionChanged += value =>
         {
             // Selections raised while settingsSync writes SelectedValue back are ignored, so a

@@ -156,19 +156,20 @@ public sealed partial class MainWindow : Window
         var page = SettingsPage("About & help");
 
         var updates = SettingsGroup(page, "Updates", "arrow.clockwise");
+        var updateActions = new UpdateSettings { window = this };
         var buttons = SettingsUi.Flow();
         var restart = PortalControls.Pill("Restart to update", PillKind.Green, ControlSize.Small, "arrow.clockwise",
-            false, OpenPendingUpdate);
+            false, updateActions.Restart);
         AutomationProperties.SetAutomationId(restart, "settings-restart-to-update");
         var download = PortalControls.Pill("Download update", PillKind.Soft, ControlSize.Small,
-            onClick: DownloadPendingUpdate);
+            onClick: updateActions.Download);
         var cancelDownload = PortalControls.Pill("Cancel download", PillKind.Soft, ControlSize.Small,
-            onClick: CancelUpdateDownload);
+            onClick: updateActions.CancelDownload);
         var checkButton = PortalControls.Pill("Check for updates…", PillKind.Soft, ControlSize.Small,
-            onClick: CheckForUpdatesFromSettings);
+            onClick: updateActions.Check);
         AutomationProperties.SetAutomationId(checkButton, "settings-check-for-updates");
         var downloadPage = PortalControls.Pill("Open download page", PillKind.Soft, ControlSize.Small,
-            onClick: OpenConfiguredDownloadPage);
+            onClick: updateActions.OpenDownloadPage);
         foreach (var button in new[] { restart, download, cancelDownload, checkButton, downloadPage })
             SettingsUi.AddToFlow(buttons, button);
         // Restart, download and cancel start hidden. The fields below keep references so the
@@ -241,6 +242,8 @@ public sealed partial class MainWindow : Window
             toggle.Text = !shown ? "Hide steps" : "Show steps";
         });
         typingHelpToggle = toggle;
+        updateActions.steps = typingSteps;
+        updateActions.toggle = toggle;
         var typingRow = SettingsRowOf("Typing into VS Code or Cursor",
             "Turn on the editor’s accessibility support so ValriNor can find the text cursor.",
             toggle, false);

@@ -26,13 +26,6 @@ public sealed partial class MainWindow
             + TranslationLanguage.Find(settings.TranslationLanguage).Name;
     }
 
-    /// <summary>Applies a theme the reader chose and the settings already hold.</summary>
-    private void ApplyAppearance(string theme)
-    {
-        if (syncingSettings || controller.Settings.Theme != theme) return;
-        (Application.Current as App)?.ApplyTheme(theme);
-    }
-
     /// <summary>Plays the start sound, then the stop sound a moment later.</summary>
     private void PreviewSound()
     {
@@ -72,13 +65,6 @@ public sealed partial class MainWindow
     // MARK: Dictation · microphone test
 
     private bool testingMic => micTest is not null;
-
-    /// <summary>The test button starts a test, or stops the one running.</summary>
-    private void ToggleMicTest()
-    {
-        if (micTest != null) { StopMicrophoneTestAsync(); return; }
-        StartMicrophoneTestAsync(controller.Settings.MicrophoneId);
-    }
 
     private void StopMicTest()
     {

@@ -68,22 +68,22 @@ public sealed partial class MainWindow : Window
 		var startup = new PortalSwitch("Launch at login") { IsEnabled = false };
 		var startupError = SettingsUi.Status("flag");
 		startupError.Margin = new Thickness(0, 0, 0, 8);
-		// These flags are captured by StartupChanged and SyncStartup, so reading the current
+		// These flags are captured by StartupChanged and RefreshStartupAsync, so reading the current
 		// startup state can be told apart from a change by the user.
-		var readingStartup = true;
-		var startupSaved = false;
-		startup.Checked += StartupChanged;
-		startup.Unchecked += StartupChanged;
+		var startupState = new ShortcutSettings { window = this, keys = keys, change = change, translateHint = translateHint,
+			startup = startup, startupError = startupError, readingStartup = true, startupSaved = false };
+		startup.Checked += startupState.StartupChanged;
+		startup.Unchecked += startupState.StartupChanged;
 		app.Children.Add(SettingsRowOf("Launch at login",
 			"Keep ValriNor ready after you sign in to Windows.", startup));
 		app.Children.Add(startupError);
-		SyncStartup();
+		_ = startupState.RefreshStartupAsync();
 		var theme = SettingSelect("Appearance",
 			new[] { ("System", "System"), ("Light", "Light"), ("Dark", "Dark") },
 			settings => settings.Theme,
 			(settings, value) => settings.Theme = value);
 		// The chosen theme is applied at once, not on the next sync.
-		theme.SelectionChanged += value => ApplyAppearance((string)value);
+		theme.SelectionChanged += value => startupState.ThemeChanged(value!);
 		app.Children.Add(SettingsRowOf("Appearance", "System follows your Windows color mode.", theme));
 		app.Children.Add(SettingsRowOf("Show a recording button",
 			"Keep a small button on screen to start dictating with the mouse.",
@@ -171,7 +171,8 @@ public sealed partial class MainWindow : Window
 		AutomationProperties.SetAutomationId(exampleOutput, "RewriteExample");
 		AutomationProperties.SetAutomationId(exampleNote, "RewriteExampleHelp");
 		// The before/after pair names the selected mode, and wording-only rewriting says so.
-		settingsSync.Add(() => SettingsUi.SetRewriteExample(exampleOutput, exampleNote, controller.Settings.Mode));
+		var capture = new CaptureSettings { window = this, flow = flow, edit = edit, output = exampleOutput, exampleNote = exampleNote };
+		settingsSync.Add(capture.RefreshRewriteOutput);
 		rewrite.Children.Add(example);
 		var promptLink = PortalControls.Link("View and edit prompt…", OpenPromptSheet);
 		AutomationProperties.SetAutomationId(promptLink, "edit-rewrite-prompt");
@@ -214,7 +215,7 @@ public sealed partial class MainWindow : Window
 		settingsMicMeter = meter;
 		micTestBars = meterBars;
 		var test = PortalControls.Pill("Test microphone", PillKind.Soft, ControlSize.Small,
-			onActivate: ToggleMicTest);
+			onActivate: capture.TestMicrophone);
 		AutomationProperties.SetAutomationId(test, "MicrophoneTest");
 		micTestButton = test;
 		mic.Children.Add(SettingsRowOf("Test microphone", "Check that ValriNor can hear you.",
