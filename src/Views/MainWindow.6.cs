@@ -404,10 +404,12 @@ public sealed partial class MainWindow
             try
             {
                 keys.Set(provider, key);
+                draft.Saved = draft.Read();
                 // An empty key is still written to the store, and the status reports "No key".
                 SetStatus(key.Length == 0 ? "No key" : "Saved · ends with " + KeyTail(key), true);
                 UpdateState();
                 controller.ClearStatus();
+                RefreshStatus();
             }
             catch (Exception ex) when (ex is System.IO.IOException or System.Security.Cryptography.CryptographicException
                 or System.UnauthorizedAccessException or ArgumentException)

@@ -33,8 +33,6 @@ public sealed partial class MainWindow
                 pageStale = true;
             }
             focusBeforeSettings = Keyboard.FocusedElement;
-            // Credential and address drafts count from the moment the form opens.
-            foreach (var draft in settingsDrafts) draft.Saved = draft.Read();
             settingsOpen = true;
             pageHost.Visibility = Visibility.Collapsed;
             settingsHost.Visibility = Visibility.Visible;
