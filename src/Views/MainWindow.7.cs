@@ -162,14 +162,14 @@ public sealed partial class MainWindow : Window
             false, updateActions.Restart);
         AutomationProperties.SetAutomationId(restart, "settings-restart-to-update");
         var download = PortalControls.Pill("Download update", PillKind.Soft, ControlSize.Small,
-            onClick: updateActions.Download);
+            click: updateActions.Download);
         var cancelDownload = PortalControls.Pill("Cancel download", PillKind.Soft, ControlSize.Small,
-            onClick: updateActions.CancelDownload);
+            click: updateActions.CancelDownload);
         var checkButton = PortalControls.Pill("Check for updates…", PillKind.Soft, ControlSize.Small,
-            onClick: updateActions.Check);
+            click: updateActions.Check);
         AutomationProperties.SetAutomationId(checkButton, "settings-check-for-updates");
         var downloadPage = PortalControls.Pill("Open download page", PillKind.Soft, ControlSize.Small,
-            onClick: updateActions.OpenDownloadPage);
+            click: updateActions.OpenDownloadPage);
         foreach (var button in new[] { restart, download, cancelDownload, checkButton, downloadPage })
             SettingsUi.AddToFlow(buttons, button);
         // Restart, download and cancel start hidden. The fields below keep references so the

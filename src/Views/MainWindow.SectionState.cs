@@ -106,9 +106,7 @@ public sealed partial class MainWindow : Window
 
         internal void RefreshRewriteOutput()
         {
-            var mode = window.controller.Settings.Mode;
-            output.Text = ProductDesign.Copy(mode switch { RewriteMode.Full => "fullRewriteExample", RewriteMode.Light => "lightRewriteExample", _ => "verbatimExample" });
-            exampleNote.Text = ProductDesign.Copy(mode == RewriteMode.None ? "exampleVerbatimHelp" : "examplePreservation");
+            SettingsUi.SetRewriteExample(output, exampleNote, window.controller.Settings.Mode);
         }
 
         internal bool IsSavedMicrophone((string, string) device) => device.Item1 == savedMic;

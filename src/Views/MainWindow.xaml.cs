@@ -171,8 +171,8 @@ public sealed partial class MainWindow : Window
 		AutomationProperties.SetAutomationId(exampleOutput, "RewriteExample");
 		AutomationProperties.SetAutomationId(exampleNote, "RewriteExampleHelp");
 		// The before/after pair names the selected mode, and wording-only rewriting says so.
+		settingsSync.Add(() => SettingsUi.SetRewriteExample(exampleOutput, exampleNote, controller.Settings.Mode));
 		var capture = new CaptureSettings { window = this, flow = flow, edit = edit, output = exampleOutput, exampleNote = exampleNote };
-		settingsSync.Add(capture.RefreshRewriteOutput);
 		rewrite.Children.Add(example);
 		var promptLink = PortalControls.Link("View and edit prompt…", OpenPromptSheet);
 		AutomationProperties.SetAutomationId(promptLink, "edit-rewrite-prompt");
@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
 		settingsMicMeter = meter;
 		micTestBars = meterBars;
 		var test = PortalControls.Pill("Test microphone", PillKind.Soft, ControlSize.Small,
-			onActivate: capture.TestMicrophone);
+			click: capture.TestMicrophone);
 		AutomationProperties.SetAutomationId(test, "MicrophoneTest");
 		micTestButton = test;
 		mic.Children.Add(SettingsRowOf("Test microphone", "Check that ValriNor can hear you.",
