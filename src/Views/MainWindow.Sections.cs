@@ -77,8 +77,8 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task StartMicrophoneTestAsync(string deviceId)
     {
-        var request = ++micTestRequest;
         if (micTest is not null) StopMicrophoneTestAsync();
+        var request = ++micTestRequest;
         if (micTestStop is { } stopping) await stopping;
         // A later start or a stop made while this one waited wins.
         if (request != micTestRequest || controller.IsBusy) { RefreshStatus(); return; }
