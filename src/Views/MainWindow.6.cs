@@ -384,7 +384,7 @@ public sealed partial class MainWindow
             revealed = !revealed;
             hidden.Visibility = revealed ? Visibility.Collapsed : Visibility.Visible;
             shown.Visibility = revealed ? Visibility.Visible : Visibility.Collapsed;
-            show.ToggleButton.Content = revealed ? "Hide" : "Show";
+            SettingsUi.Retitle(show, revealed ? "Hide" : "Show");
         };
         paste.Click += (_, _) =>
         {
@@ -548,14 +548,14 @@ public sealed partial class MainWindow
             // is still required.
             signIn.Visibility = account.SessionExists && account.CurrentState.Kind != AccountKind.VerificationRequired
                 ? Visibility.Collapsed : Visibility.Visible;
-            signIn.ToggleButton.Content = account.IsBusy && !account.SessionExists ? "Opening browser…" : "Sign in / create account";
-            signIn.ToggleButton.IsEnabled = account.CurrentState.Kind != AccountKind.Unconfigured;
+            SettingsUi.Retitle(signIn, account.IsBusy && !account.SessionExists ? "Opening browser…" : "Sign in / create account");
+            signIn.IsEnabled = account.CurrentState.Kind != AccountKind.Unconfigured;
             // Switching is hidden only while a busy operation runs against an existing session.
             switcher.Visibility = account.SessionExists && account.IsBusy ? Visibility.Collapsed : Visibility.Visible;
             signOut.Visibility = account.CurrentState.Kind == AccountKind.VerificationRequired && !account.IsBusy
                 ? Visibility.Visible : Visibility.Collapsed;
-            switcher.ToggleButton.IsEnabled = !account.IsBusy;
-            signOut.ToggleButton.IsEnabled = !account.IsBusy;
+            switcher.IsEnabled = !account.IsBusy;
+            signOut.IsEnabled = !account.IsBusy;
             cancel.Visibility = account.IsBusy ? Visibility.Visible : Visibility.Collapsed;
             // A null status clears the line when no session operation is running.
             status.Text = account.IsBusy && account.SessionExists

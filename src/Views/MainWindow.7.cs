@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window
         {
             var shown = typingSteps.Visibility == Visibility.Visible;
             typingSteps.Visibility = !shown ? Visibility.Visible : Visibility.Collapsed;
-            toggle.Text = !shown ? "Hide steps" : "Show steps";
+            SettingsUi.Retitle(toggle, !shown ? "Hide steps" : "Show steps");
         });
         typingHelpToggle = toggle;
         updateActions.steps = typingSteps;
