@@ -463,6 +463,8 @@ public sealed partial class MainWindow
         identity.Children.Add(info);
         var signIn = PortalControls.Pill("Sign in / create account", PillKind.Green, ControlSize.Small);
         AutomationProperties.SetAutomationId(signIn, "account-sign-in-button");
+        // OpenConnection(startSignIn: true) presses this button.
+        signInButton = signIn;
         var switcher = PortalControls.Pill("Switch account", PillKind.Soft, ControlSize.Small);
         AutomationProperties.SetAutomationId(switcher, "account-switch");
         var signOut = PortalControls.Pill("Sign out", PillKind.Soft, ControlSize.Small);

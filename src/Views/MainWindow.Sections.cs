@@ -77,7 +77,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task StartMicrophoneTestAsync(string deviceId)
     {
-        if (micTest is not null) StopMicrophoneTestAsync();
+        if (micTest is not null) _ = StopMicrophoneTestAsync();
         var request = ++micTestRequest;
         if (micTestStop is { } stopping) await stopping;
         // A later start or a stop made while this one waited wins.
