@@ -73,7 +73,14 @@ public sealed partial class MainWindow
         DockPanel.SetDock(stateDot, Dock.Left);
         statusFace.Children.Add(stateDot);
         statusFace.Children.Add(statusTexts);
-        statusButton = new PortalButton { Content = statusFace, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(6) };
+        var statusFrame = new Border { Child = statusFace, Padding = new Thickness(8, 6, 8, 6), CornerRadius = new CornerRadius(8) };
+        statusButton = new PortalButton { Content = statusFrame };
+        // The status reads as one control; it lights under the pointer like the rail's items.
+        Chrome.Setup(statusButton, 8, look =>
+        {
+            if (look.Hover) statusFrame.SetResourceReference(Border.BackgroundProperty, Portal.Key("hover"));
+            else statusFrame.Background = System.Windows.Media.Brushes.Transparent;
+        });
         AutomationProperties.SetAutomationId(statusButton, "ShellStatus");
         statusFix = PortalControls.Pill("Fix", PillKind.Soft, ControlSize.Small, null, false, FixStatus);
         AutomationProperties.SetAutomationId(statusFix, "ShellStatusFix");
@@ -88,7 +95,7 @@ public sealed partial class MainWindow
         var footer = PortalControls.VStack(4, statusButton, footerActions, settingsButton);
         settingsButton.HorizontalAlignment = HorizontalAlignment.Left;
         footer.Margin = new Thickness(8, 8, 8, 14);
-        statusChain = [statusTexts, statusFace, statusButton, footer];
+        statusChain = [statusTexts, statusFace, statusFrame, statusButton, footer];
         var rail = new DockPanel { LastChildFill = false };
         rail.SetResourceReference(Panel.BackgroundProperty, Portal.Key("rail"));
         DockPanel.SetDock(brand, Dock.Top);
