@@ -12,15 +12,7 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using ValriNor.Audio;
-using ValriNor.Controls;
 using ValriNor.Core;
-using ValriNor.Insertion;
-using ValriNor.Live.AssemblyAi;
-using ValriNor.Live.OpenAi;
-using PortalControls = ValriNor.Controls.PortalControls;
-using PortalPopup = ValriNor.Controls.PortalPopup;
-using NAudio.Wave;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 using Clipboard = System.Windows.Clipboard;
@@ -109,6 +101,11 @@ public sealed partial class MainWindow : Window
             Saved = read();
             Credential = credential;
         }
+
+        /// <summary>The value as it would be saved: the text without surrounding spaces.</summary>
+        public string Resolved(string? provider = null) => Read().Trim();
+
+        public bool IsDirty() => Read() != Saved;
     }
 
     private sealed class OptionLabel : System.Windows.Data.IValueConverter

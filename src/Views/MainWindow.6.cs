@@ -41,9 +41,11 @@ public sealed partial class MainWindow
         return group;
     }
 
-    private static Border SettingsRowOf(string title, string? help, FrameworkElement? control, bool stacked = false)
+    private static Border SettingsRowOf(string title, string? help, FrameworkElement? control, bool stacked = false, bool last = false)
     {
         var border = PortalControls.SettingRow(title, help, control, stacked, true);
+        // The group's last row leaves the space below it to what follows the group.
+        if (last) border.Padding = new Thickness(border.Padding.Left, border.Padding.Top, border.Padding.Right, 0);
         // Only single-line rows with a control and no help text get their title nudged to line up
         // with the control.
         if (help is null && control is not null && !stacked)
@@ -87,20 +89,21 @@ public sealed partial class MainWindow
     private PortalSwitch SettingSwitch(string name, Func<Settings, bool> get, Action<Settings, bool> set)
     {
         var toggle = new PortalSwitch(name, get(controller.Settings));
-        toggle.Checked += (_, _) => ApplySetting(c => set(c, true), null);
-        toggle.Unchecked += (_, _) => ApplySetting(c => set(c, false), null);
-        // Writing IsOn may raise Checked or Unchecked, which re-applies the value the settings
-        // already hold.
-        settingsSync.Add(() => toggle.IsOn = get(controller.Settings));
+        var binding = new SettingSwitchBinding { owner = this, toggle = toggle, get = get, set = set };
+        toggle.Checked += binding.OnChecked;
+        toggle.Unchecked += binding.OnUnchecked;
+        // The binding ignores the Checked or Unchecked that its own sync raises.
+        settingsSync.Add(binding.Sync);
         return toggle;
     }
 
-    private PortalSelect SettingSelect<T>(string label, IEnumerable<(T Value, string text)> options, Func<Settings, T> get, Action<Settings, T> set, bool narrow = false)
+    /// <summary>A select bound to one setting; labels marks short option labels, which take the narrow width.</summary>
+    private PortalSelect SettingSelect<T>(string label, IEnumerable<(T Value, string text)> options, Func<Settings, T> get, Action<Settings, T> set, bool labels = false)
     {
         var select = new PortalSelect(
             label,
             options.Select(o => new SelectOption(o.Value!, o.text)),
-            get(controller.Settings), narrow, false);
+            get(controller.Settings), labels, false);
         select.SelectionChanged += value =>
         {
             // Selections raised while settingsSync writes SelectedValue back are ignored, so a
@@ -144,37 +147,11 @@ public sealed partial class MainWindow
     private FrameworkElement ModePicker(string automationId)
     {
         var host = new Border { HorizontalAlignment = HorizontalAlignment.Left };
-        bool? builtLocal = null;
-        void Rebuild()
-        {
-            var local = LocalRewriteModel.IsLocalSelection(controller.Settings);
-            // The picker is rebuilt only when the local/remote selection flips; other settings
-            // changes leave the existing picker and its selection in place.
-            if (builtLocal == local) return;
-            builtLocal = local;
-
-            var picker = new PortalSelect(
-                "Cleanup mode",
-                ProductOptions.RewriteModes.Select(mode => new SelectOption(mode, ModeTitle(mode))),
-                controller.Settings.RewriteMode, narrow: true, category: false);
-            AutomationProperties.SetAutomationId(picker, automationId);
-            // The message is passed only on a change from None to another mode; changes between
-            // rewrite modes, or back to None, pass null.
-            picker.SelectionChanged += value => ApplySetting(
-                c => c.RewriteMode = (RewriteMode)value!,
-                controller.Settings.RewriteMode == RewriteMode.None &&
-                    ((RewriteMode)value!) != RewriteMode.None
-                        ? ProductReadiness.RewriteScreenRecordingMessage
-                        : null);
-
-            host.Child = PortalControls.VStack(12,
-                PortalControls.Text(ProductDesign.Copy(local
-                    ? ProductDesign.Copy("basicCleanupRationale")
-                    : ModeHelp(controller.Settings.RewriteMode)), Portal.Form, "ink2"),
-                picker);
-        }
-        Rebuild();
-        settingsSync.Add(Rebuild);
+        // The picker's state and handlers live in ModePickerBinding; a sync rebuilds it only when
+        // Local mode comes or goes.
+        var picker = new ModePickerBinding { owner = this, automationId = automationId, host = host };
+        picker.Build();
+        settingsSync.Add(picker.Sync);
         return host;
     }
 
@@ -227,8 +204,8 @@ public sealed partial class MainWindow
         settingsSync.Add(() =>
         {
             var s = controller.Settings;
-            autoNote.Text = $"Auto uses {ModelDisplayName(s.AnthropicRewriteModel)} with an Anthropic " +
-                $"key; otherwise {ModelDisplayName(s.OpenAIRewriteModel)} with your OpenAI key.";
+            autoNote.Text = $"Auto uses {ModelLabel(s.AnthropicRewriteModel)} with an Anthropic " +
+                $"key; otherwise {ModelLabel(s.OpenAIRewriteModel)} with your OpenAI key.";
         });
         personalKeys.Children.Add(KeyField("openai", "OpenAI",
             "Audio and text are sent to OpenAI when you dictate.", required: true));
@@ -301,16 +278,14 @@ public sealed partial class MainWindow
         row.Children.Add(field);
         row.Children.Add(save);
         var error = SettingsUi.Status("flag");
-        // Model names are trimmed before storing; addresses are stored as typed.
-        Action save_ = () => ApplySetting(s => set(s, trim ? field.Text.Trim() : field.Text), null);
-        // Every keystroke applies the setting, so Save and Enter re-apply the current text rather
-        // than being the only commit path.
-        field.TextBox.TextChanged += (_, _) => save_();
-        field.TextBox.KeyDown += (_, key) => { if (key.Key == System.Windows.Input.Key.Enter) { save_(); key.Handled = true; } };
-        save.Click += (_, _) => save_();
-        void UpdateUnsaved() => unsaved.Visibility = draft.IsDirty() ? Visibility.Visible : Visibility.Collapsed;
-        settingsSync.Add(() => UpdateUnsaved());
-        UpdateUnsaved();
+        // Model names are trimmed before storing; addresses are stored as typed. Save and Enter
+        // commit the text; typing only marks it unsaved.
+        var binding = new SettingField { field = field, draft = draft, unsaved = unsaved, save = save, trim = trim, owner = this, set = set, error = error, get = get };
+        field.TextBox.TextChanged += binding.OnTextChanged;
+        field.TextBox.KeyDown += binding.OnKeyDown;
+        save.Click += binding.OnSaveClick;
+        settingsSync.Add(binding.Sync);
+        binding.UpdateDirty();
         return PortalControls.VStack(6, header, row, error).Chain(s => s.Margin = new(0, 12, 0, 12));
     }
 
@@ -363,7 +338,7 @@ public sealed partial class MainWindow
         note.HorizontalAlignment = HorizontalAlignment.Left;
         var status = SettingsUi.Status("greenText");
         // Only the last four characters of a saved key are shown.
-        if (saved.Length > 0) SetStatus("Saved · ends with " + Last4(saved), true);
+        if (saved.Length > 0) SetStatus("Saved · ends with " + KeyTail(saved), true);
         // Set after the saved-key status so a load error always wins the status line.
         if (loadError is not null) SetStatus(loadError, false);
 
@@ -409,7 +384,7 @@ public sealed partial class MainWindow
             revealed = !revealed;
             hidden.Visibility = revealed ? Visibility.Collapsed : Visibility.Visible;
             shown.Visibility = revealed ? Visibility.Visible : Visibility.Collapsed;
-            show.ToggleButton.Content = revealed ? "Hide" : "Show";
+            SettingsUi.Retitle(show, revealed ? "Hide" : "Show");
         };
         paste.Click += (_, _) =>
         {
@@ -429,10 +404,12 @@ public sealed partial class MainWindow
             try
             {
                 keys.Set(provider, key);
+                draft.Saved = draft.Read();
                 // An empty key is still written to the store, and the status reports "No key".
-                SetStatus(key.Length == 0 ? "No key" : "Saved · ends with " + Last4(key), true);
+                SetStatus(key.Length == 0 ? "No key" : "Saved · ends with " + KeyTail(key), true);
                 UpdateState();
                 controller.ClearStatus();
+                RefreshStatus();
             }
             catch (Exception ex) when (ex is System.IO.IOException or System.Security.Cryptography.CryptographicException
                 or System.UnauthorizedAccessException or ArgumentException)
@@ -452,8 +429,8 @@ public sealed partial class MainWindow
             {
                 // Verification uses the draft in the box, not the stored key, so unsaved keys can
                 // be checked before saving.
-                reply = await VerifyHints.Coached(provider, new HttpProviderTransport().Verify(
-                    Settings.BaseURL(provider, controller.Settings), draft.Resolved(provider)));
+                await uiActions.VerifyProviderKey(keys, provider, draft.Resolved(provider), controller.Settings, CancellationToken.None);
+                reply = "Connection works";
             }
             catch (Exception ex)
             {
@@ -486,6 +463,8 @@ public sealed partial class MainWindow
         identity.Children.Add(info);
         var signIn = PortalControls.Pill("Sign in / create account", PillKind.Green, ControlSize.Small);
         AutomationProperties.SetAutomationId(signIn, "account-sign-in-button");
+        // OpenConnection(startSignIn: true) presses this button.
+        signInButton = signIn;
         var switcher = PortalControls.Pill("Switch account", PillKind.Soft, ControlSize.Small);
         AutomationProperties.SetAutomationId(switcher, "account-switch");
         var signOut = PortalControls.Pill("Sign out", PillKind.Soft, ControlSize.Small);
@@ -514,7 +493,7 @@ public sealed partial class MainWindow
                 await account.BeginSignInAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignIn, token);
             }
-            finally { if (Cancellation?.Token == token) Cancellation = null; }
+            finally { if (Cancellation?.Token == token) { Cancellation = null; State = AccountActivity.Idle; } }
         };
         switcher.Click += async (_, _) =>
         {
@@ -524,10 +503,11 @@ public sealed partial class MainWindow
             var token = Cancellation.Token;
             try
             {
+                State = AccountActivity.SwitchingAccount;
                 await account.BeginSwitchingAccountAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignIn, token);
             }
-            finally { if (Cancellation?.Token == token) Cancellation = null; }
+            finally { if (Cancellation?.Token == token) { Cancellation = null; State = AccountActivity.Idle; } }
         };
         signOut.Click += async (_, _) =>
         {
@@ -537,10 +517,11 @@ public sealed partial class MainWindow
             var token = Cancellation.Token;
             try
             {
+                State = AccountActivity.SigningOut;
                 await account.BeginSigningOutAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignOut, token);
             }
-            finally { if (Cancellation?.Token == token) Cancellation = null; }
+            finally { if (Cancellation?.Token == token) { Cancellation = null; State = AccountActivity.Idle; } }
         };
 
         void Refresh()
@@ -569,18 +550,18 @@ public sealed partial class MainWindow
             // is still required.
             signIn.Visibility = account.SessionExists && account.CurrentState.Kind != AccountKind.VerificationRequired
                 ? Visibility.Collapsed : Visibility.Visible;
-            signIn.ToggleButton.Content = account.IsBusy && !account.SessionExists ? "Opening browser…" : "Sign in / create account";
-            signIn.ToggleButton.IsEnabled = account.CurrentState.Kind != AccountKind.Unconfigured;
+            SettingsUi.Retitle(signIn, account.IsBusy && !account.SessionExists ? "Opening browser…" : "Sign in / create account");
+            signIn.IsEnabled = account.CurrentState.Kind != AccountKind.Unconfigured;
             // Switching is hidden only while a busy operation runs against an existing session.
             switcher.Visibility = account.SessionExists && account.IsBusy ? Visibility.Collapsed : Visibility.Visible;
             signOut.Visibility = account.CurrentState.Kind == AccountKind.VerificationRequired && !account.IsBusy
                 ? Visibility.Visible : Visibility.Collapsed;
-            switcher.ToggleButton.IsEnabled = !account.IsBusy;
-            signOut.ToggleButton.IsEnabled = !account.IsBusy;
+            switcher.IsEnabled = !account.IsBusy;
+            signOut.IsEnabled = !account.IsBusy;
             cancel.Visibility = account.IsBusy ? Visibility.Visible : Visibility.Collapsed;
             // A null status clears the line when no session operation is running.
             status.Text = account.IsBusy && account.SessionExists
-                ? (State == WindowState.SigningOut ? "Signing out…" : State == WindowState.SwitchingAccount ? "Switching account…" : "Checking session…")
+                ? (State == AccountActivity.SigningOut ? "Signing out…" : State == AccountActivity.SwitchingAccount ? "Switching account…" : "Checking session…")
                 : null;
         }
         // Registered for later refreshes and also run once now so the card starts filled in.
