@@ -10,7 +10,15 @@ public sealed record HistoryEntry(
     string Target,
     double Seconds,
     long ProcessingMs,
-    string Note = "");
+    string Note = "")
+{
+    /// <summary>
+    /// The text went through a rewrite (full, light or local cleanup) rather than being kept as
+    /// transcribed or translated.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool Rewritten => Enum.TryParse<RewriteMode>(Mode, out var mode) && Enum.IsDefined(mode) && mode != RewriteMode.None;
+}
 
 public sealed record UsageRecord(
     string Id,

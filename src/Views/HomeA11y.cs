@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace ValriNor.Views;
 
@@ -39,6 +40,20 @@ internal sealed class HomeA11y : Grid
     /// <summary>Some faces are visual compositions whose internals are noise to a screen reader.</summary>
     public bool HideChildren { get; init; }
     protected override AutomationPeer OnCreateAutomationPeer() => new Peer(this);
+
+    /// <summary>
+    /// True when node sits anywhere below ancestor. Text elements such as a Run have no visual
+    /// parent, so their logical parent is followed instead.
+    /// </summary>
+    public static bool IsDescendant(DependencyObject node, DependencyObject ancestor)
+    {
+        for (var up = Parent(node); up != null; up = Parent(up))
+            if (ReferenceEquals(up, ancestor)) return true;
+        return false;
+
+        static DependencyObject? Parent(DependencyObject child) =>
+            child is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+    }
 
     /// <summary>The role and membership are the whole content of this wrapper.</summary>
     private sealed class Peer(HomeA11y owner) : FrameworkElementAutomationPeer(owner)

@@ -103,10 +103,11 @@ public sealed partial class MainWindow : Window {
         string.Equals(a.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
 
     private void Dictionary() {
+        var dictionaryPage = new DictionaryPage { bda = this };
         // Draft tracking stays off while this page is built and is turned back on only when
         // filterRow unloads, as the page is torn down.
         trackDrafts = false;
-        drafts.Add(new Draft(UnsavedDictionaryWork, false));
+        drafts.Add(new Draft(() => dictionaryPage.sheetDraft?.Invoke() ?? "", false));
         var search = new PortalSearch("Search words", "Clear search");
         AutomationProperties.SetAutomationId(search.Field, "DictionarySearch");
         if (dictionarySearch.Length > 0) { search.Text = dictionarySearch; search.Expand(); }
@@ -152,12 +153,13 @@ public sealed partial class MainWindow : Window {
         resultRow.Margin = new Thickness(0, PageTopOffset, 0, 0);
         page.Children.Add(resultRow);
         filterRow.Unloaded += (_, _) => trackDrafts = true;
-        search.TextChanged += DictionarySearchChanged;
-        fresh.Click += NewDictionaryWord;
-        import.Click += ImportDictionaryFile;
-        more.Click += DictionaryMoreClicked;
+        (dictionaryPage.search, dictionaryPage.filterRow, dictionaryPage.gridHost, dictionaryPage.importResult, dictionaryPage.more) = (search, filterRow, gridHost, importResult, more);
+        search.TextChanged += dictionaryPage.SearchChanged;
+        fresh.Click += dictionaryPage.AddClicked;
+        import.Click += dictionaryPage.ImportClicked;
+        more.Click += dictionaryPage.MoreClicked;
         // Builds the initial list only after the search, filter and grid host are in place.
-        RefreshGrid();
+        dictionaryPage.Render();
     }
 
     private static void SetPillTitle(PortalButton pill, string title) {
@@ -315,12 +317,13 @@ public sealed partial class MainWindow : Window {
     }
 
     private void History() {
+        var view = new HistoryView { owner = this, query = historySearch.Trim(), shown = 60 };
         var search = new PortalSearch("Search history", "Clear search");
         AutomationProperties.SetAutomationId(search.Field, "HistorySearch");
         if (historySearch.Length > 0) { search.Text = historySearch; search.Expand(); }
         var more = PortalControls.IconButton("ellipsis", "More actions");
         AutomationProperties.SetAutomationId(more, "HistoryMore");
-        more.Click += HistoryMoreClicked;
+        more.Click += view.OnMoreClick;
         more.Margin = new Thickness(-0.5, 0, -1.5, 0);
         var actions = PortalControls.HStack(8, [search, more]);
         actions.RenderTransform = new TranslateTransform(0, 2);
@@ -328,8 +331,8 @@ public sealed partial class MainWindow : Window {
         PageTitle("History", null, actions);
         // Subscribed on each build. The handlers attached to search.Unloaded below are there to
         // tear page state down.
-        PreviewKeyDown += FindInHistory;
-        search.Unloaded += HistorySearchUnloaded;
+        PreviewKeyDown += view.find = view.OnKeyDown;
+        search.Unloaded += (_, _) => PreviewKeyDown -= view.find;
         var privacy = PrivacyCard();
         privacy.Margin = new Thickness(0, 0, 0, 18);
         page.Children.Add(privacy);
@@ -346,17 +349,18 @@ public sealed partial class MainWindow : Window {
         page.Children.Add(entries);
         // Typing is debounced at 160 ms, so the list is not rebuilt on every keystroke.
         var debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(160) };
-        debounce.Tick += HistoryDebounceTick;
-        search.TextChanged += HistorySearchChanged;
-        search.Unloaded += HistorySearchClosed;
+        (view.search, view.more, view.recordings, view.count, view.filterRow, view.entries, view.debounce) = (search, more, recordings, count, filterRow, entries, debounce);
+        debounce.Tick += view.OnDebounceTick;
+        search.TextChanged += view.OnSearchChanged;
+        search.Unloaded += view.OnUnloaded;
         // Stored so that outside changes, such as deletes, can refresh this list.
-        refreshHistory = RefreshHistoryList;
-        RefreshHistoryList();
+        refreshHistory = view.Render;
+        view.Render();
         if (revealRecordings) {
             revealRecordings = false;
             // Runs after layout at Loaded priority, so the recordings card exists and can be
             // scrolled to. The flag is cleared first, so this happens only once per request.
-            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(RevealSavedRecordings));
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(view.RevealRecordings));
         }
     }
 

@@ -17,11 +17,11 @@ namespace ValriNor.Views;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class SwitchRow
+    private sealed partial class HistoryToggle
     {
-        internal void OnChecked(object sender, RoutedEventArgs e) => Apply(true);
+        internal void OnChecked(object sender, RoutedEventArgs e) => OnToggled(true);
 
-        internal void OnUnchecked(object sender, RoutedEventArgs e) => Apply(false);
+        internal void OnUnchecked(object sender, RoutedEventArgs e) => OnToggled(false);
 
         internal void OnRowClicked(object sender, MouseButtonEventArgs e)
         {
@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class HistoryRow
+    private sealed class RecentHistoryRow
     {
         public bool expanded;
         public ContentControl textHost;
@@ -507,7 +507,7 @@ public sealed partial class MainWindow : Window
     private sealed class OriginalToggle
     {
         public PortalIconButton eye;
-        public HistoryRow historyRow;
+        public RecentHistoryRow historyRow;
 
         internal void Toggle()
         {

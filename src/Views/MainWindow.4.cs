@@ -40,8 +40,9 @@ private FrameworkElement PrivacyCard()
 		PortalControls.Text("Keeps your last 500 dictations on this computer. Turning this off keeps existing entries until you clear them.", Portal.Secondary, "ink3", true));
 	PortalSwitch toggle = new("Save dictation history", controller.Settings.SaveHistory);
 	AutomationProperties.SetAutomationId(toggle, "HistorySaveSwitch");
-	toggle.Checked += (_, _) => ApplyHistorySetting(true);
-	toggle.Unchecked += (_, _) => ApplyHistorySetting(false);
+	HistoryToggle history = new() { owner = this, toggle = toggle, tile = tile, text = text };
+	toggle.Checked += history.OnChecked;
+	toggle.Unchecked += history.OnUnchecked;
 	System.Windows.Controls.TextBlock switchLabel = PortalControls.Text(
 		"Save dictation history", PortalControls.Style(13, FontWeights.Normal), "ink2", false);
 	StackPanel switchRow = PortalControls.HStack(10, switchLabel, toggle);
@@ -164,7 +165,7 @@ private void RenderRecordings(Border host, bool searchEmpty, Action refresh)
 		picker = new PortalSelect("Saved recording", options, selected.Path, false, false);
 		picker.SelectionChanged += _ =>
 		{
-			selectedRecording = (string)picker.Value!;
+			selectedRecording = (string)picker.SelectedValue!;
 			refresh();
 		};
 		rows.Add(picker);
@@ -201,7 +202,7 @@ private void RenderRecordings(Border host, bool searchEmpty, Action refresh)
 		retry.Content = "Retrying…";
 		string? failure = null;
 		// A false result without an exception reports the controller's State text as the failure.
-		try { if (!await controller.RetryAsync(retry.IsKeyboardFocusWithin)) failure = controller.State; }
+		try { if (!await controller.RetryAsync(retry.IsKeyboardFocusWithin, selected.Path)) failure = controller.State; }
 		catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or UnauthorizedAccessException or TimeoutException or ObjectDisposedException or InvalidOperationException)
 		{
 			failure = "Couldn’t deliver the text. Your recording is saved; retry when your connection is ready.";
@@ -257,7 +258,7 @@ private void RenderRecordings(Border host, bool searchEmpty, Action refresh)
 	recordingCard.SetResourceReference(Border.BorderBrushProperty, "CardLineBrush");
 	AutomationProperties.SetName(recordingCard, "Saved recordings");
 	// Any change to the recordings rebuilds the whole current page rather than patching this card.
-	void RecordingsChanged() => HomeHost.Instance.Show(current);
+	void RecordingsChanged() => Dispatcher.BeginInvoke(new Action(() => ShowPage(current, true)));
 	Action changed = RecordingsChanged;
 	// The handler is attached on Loaded and removed on Unloaded, so a card that has been replaced
 	// stops reacting to changes and is not kept alive by the controller.
@@ -376,7 +377,7 @@ private void Home(bool animate)
 	{
 		// Narrow layout has no side column to move, so any leftover offset is cleared.
 		if (wide != true) { shift.Y = 0; return; }
-		ScrollViewer? host = HubHost.ScrollHost(page);
+		ScrollViewer? host = scroller;
 		if (host is null)
 			return;
 		// The side column moves down at most by the height that main has beyond it; with main 1200

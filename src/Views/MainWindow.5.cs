@@ -245,7 +245,7 @@ public sealed partial class MainWindow
                     if (!CopyToClipboard(item.Text))
                         return;
                     SettingsUi.AnnounceCopied(label);
-                    ShowToast("Copied", label);
+                    ShowToast("Copied");
                 }
                 else
                 {
@@ -335,6 +335,41 @@ public sealed partial class MainWindow
             Background = Brushes.Transparent
         };
         FrameworkElement? copy = null;
+        // Copy swaps in a check mark for a moment, then the copy button again.
+        FrameworkElement CopyButton()
+        {
+            PortalIconButton button = PortalControls.IconButton("doc.on.doc", "Copy", () =>
+            {
+                if (!CopyToClipboard(item.Text)) return;
+                var index = actions.Children.IndexOf(copy);
+                // The row may have been rebuilt and lost the button; then nothing is swapped in.
+                if (index < 0) return;
+                var hadFocus = copy!.IsKeyboardFocused;
+                PortalIconButton check = PortalControls.IconButton("checkmark", "Copied", null, ControlSize.Small);
+                actions.Children[index] = check;
+                copy = check;
+                copied = true;
+                if (hadFocus) check.Focus();
+                SetRecentRowHover(row, actions, copy, copied, row.IsMouseOver);
+                var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1.4) };
+                timer.Tick += (_, _) =>
+                {
+                    timer.Stop();
+                    // A later copy put a newer check in place; this older timer leaves it alone.
+                    var position = actions.Children.IndexOf(check);
+                    if (!ReferenceEquals(copy, check) || position < 0) return;
+                    var focused = check.IsKeyboardFocused;
+                    copy = CopyButton();
+                    actions.Children[position] = copy;
+                    copied = false;
+                    if (focused) copy.Focus();
+                    SetRecentRowHover(row, actions, copy, copied, row.IsMouseOver);
+                };
+                timer.Start();
+            }, ControlSize.Small);
+            System.Windows.Automation.AutomationProperties.SetAutomationId(button, "home-recent-copy-" + item.Id);
+            return button;
+        }
         copy = CopyButton();
         actions.Children.Add(copy);
         if (hasOriginal)
@@ -342,7 +377,7 @@ public sealed partial class MainWindow
             // Declared before assignment so the lambda can anchor the toast on the button itself.
             FrameworkElement? eye = null;
             eye = PortalControls.IconButton("eye", "Show what you said",
-                () => ShowToast("What you said", bold: false, onto: eye), ControlSize.Small);
+                () => ShowToast("What you said"), ControlSize.Small);
             eye.Margin = new Thickness(2, 0, 0, 0);
             // Row-scoped, so the buttons of two rows stay apart.
             System.Windows.Automation.AutomationProperties.SetAutomationId(

@@ -1,4 +1,3 @@
-using ValriNor.Adapters;
 using ValriNor.Core;
 using System.Windows;
 using System.Windows.Automation;
@@ -318,26 +317,26 @@ public sealed partial class MainWindow
             form.check.Checked += form.OnChecked;
             form.check.Unchecked += form.OnUnchecked;
             foreach (var box in new[] { form.wordBox, form.spokenBox })
-                box.PreviewKeyDown += form.OnEnter;
+                box.PreviewKeyDown += form.OnKeyDown;
             // Enter that reaches the sheet itself closes it; the word and spoken boxes get their
             // own Enter handling before this.
             sheet.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; closeSheet?.Invoke(); } };
 
             cancel.Click += (_, _) => closeSheet?.Invoke();
-            form.submit.Click += form.OnSubmit;
+            form.submit.Click += form.OnSubmitClick;
             if (importLink is not null)
                 importLink.Click += (_, _) => { closeSheet?.Invoke(); ImportDictionary(); };
 
             var host = bda.SheetHost();
             // The sheet closes without asking only while the form is pristine; otherwise the host
             // can treat the typed text as work to keep.
-            closeSheet = host.PresentSheet(sheet, form.IsPristine, SheetClosed, true, form.wordBox);
+            closeSheet = host.PresentSheet(sheet, form.IsUnchanged, SheetClosed, true, form.wordBox);
             // sheetDraft exposes the unsaved form contents for as long as the sheet is open;
             // SheetClosed clears it with closeSheet.
-            sheetDraft = form.Draft;
+            sheetDraft = form.DraftKey;
             // Input priority defers this until the sheet is shown and focus has settled on the
             // word box.
-            bda.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(form.RestoreWord));
+            bda.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(form.FocusWord));
             // Refresh runs last, after every field, label and handler exists, so the initial
             // enabled and visible states are computed from the complete form.
             form.Refresh();

@@ -13,7 +13,7 @@ namespace ValriNor.Views;
 
 public sealed partial class MainWindow : Window
 {
-	private sealed partial class WordSheet
+	private sealed partial class EntrySheet
 	{
 		/// <summary>
 		/// Builds the sheet's current state without changing anything: a message, an optional
@@ -22,8 +22,8 @@ public sealed partial class MainWindow : Window
 		/// </summary>
 		internal WordSheetEval Evaluate()
 		{
-			var words = bex.bde();
-			var rules = bex.bdf();
+			var words = page.GetDictionaryWords();
+			var rules = page.GetDictionaryRules();
 			var w = word.Text.Trim();
 			var s = spoken.Text.Trim();
 			var button = editing ? "Save" : "Add";
@@ -49,8 +49,8 @@ public sealed partial class MainWindow : Window
 				{
 					// Apply reloads both lists instead of reusing the ones read above, so changes
 					// made between evaluation and submit are kept.
-					var currentWords = bex.bde();
-					var currentRules = bex.bdf();
+					var currentWords = page.GetDictionaryWords();
+					var currentRules = page.GetDictionaryRules();
 					if (own >= 0)
 					{
 						// The rule is found again by key in the fresh list. If it has vanished
@@ -93,13 +93,13 @@ public sealed partial class MainWindow : Window
 				var toast = string.Join(" ", new[] { result.Added.Length == 1 ? "Added 1 word." : $"Added {result.Added.Length:N0} words." }.Concat(lines.Skip(1)));
 				return new WordSheetEval(() =>
 				{
-					var currentWords = bex.bde();
+					var currentWords = page.GetDictionaryWords();
 					// The merge is repeated against the fresh list so words added since the
 					// preview are not duplicated. The returned id points at the first newly added
 					// word.
 					var merged = DictionaryImport.Merge(currentWords, word.Text);
 					currentWords.AddRange(merged.Added);
-					return (currentWords, bex.bdf(), merged.Added.Length != 0 ? new DictionaryEntry(false, merged.Added[0], null).Id : null, toast);
+					return (currentWords, page.GetDictionaryRules(), merged.Added.Length != 0 ? new DictionaryEntry(false, merged.Added[0], null).Id : null, toast);
 				}, null, false, lines.ToArray(), label);
 			}
 
@@ -115,8 +115,8 @@ public sealed partial class MainWindow : Window
 			if (ownWord >= 0 && words[ownWord] == w) return new WordSheetEval(() => null, null, false, null, button);
 			return new WordSheetEval(() =>
 			{
-				var currentWords = bex.bde();
-				var currentRules = bex.bdf();
+				var currentWords = page.GetDictionaryWords();
+				var currentRules = page.GetDictionaryRules();
 				if (fromRule)
 				{
 					var index = currentRules.FindIndex(MatchesOwnRule);
@@ -189,13 +189,13 @@ public sealed partial class MainWindow : Window
 			var keepOpen = check.IsChecked != true && spoken.Text.Trim().Length > 0;
 			if (evaluation.Apply() is not { } change)
 			{
-				bex.closeSheet?.Invoke();
+				page.closeSheet?.Invoke();
 				return;
 			}
 			var (words, rules, id, toast) = change;
 			// A non-null error from saving keeps the sheet open with the message in amber, and
 			// nothing else changes.
-			var error = bex.bdh(words, rules);
+			var error = page.SaveDictionary(words, rules);
 			if (error != null)
 			{
 				wordLine.Text = error;
@@ -211,16 +211,16 @@ public sealed partial class MainWindow : Window
 				addedNote = id != null ? "Added “" + word.Text.Trim() + "”." : "";
 				word.Text = "";
 				check.IsChecked = true;
-				bex.bdl();
+				page.Render();
 				Refresh();
 				spokenBox.Focus();
 				spokenBox.SelectAll();
-				if (toast != null) bex.bda.ShowToast(toast, null, null);
+				if (toast != null) page.bda.ShowToast(toast, null, null);
 				return;
 			}
-			bex.closeSheet?.Invoke();
-			bex.bdm(id);
-			if (toast != null) bex.bda.ShowToast(toast, null, null);
+			page.closeSheet?.Invoke();
+			page.Reveal(id);
+			if (toast != null) page.bda.ShowToast(toast, null, null);
 		}
 
 		internal void OnWordChanged(object sender, TextChangedEventArgs e)
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
 			Refresh();
 			// Focus is deferred until after layout at Input priority, because the spoken box only
 			// becomes visible during this Refresh.
-			bex.bda.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(FocusSpoken));
+			page.bda.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(FocusSpoken));
 		}
 
 		internal void FocusSpoken()
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window
 				.Where(x => query.Length == 0 || new[] { x.Text, x.Raw, x.Target }.Any(value =>
 					!string.IsNullOrEmpty(value) && compare.IndexOf(value, query, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace | CompareOptions.IgnoreWidth) >= 0))
 				.Where(MatchesFilter)
-				.OrderByDescending(x => x.Timestamp)
+				.OrderByDescending(x => x.Date)
 				.ToArray();
 			count.Text = query.Length != 0
 				? found.Length == 1 ? "1 match" : $"{found.Length:N0} matches"
@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window
 			}
 			// Paging is applied before grouping, so a day can be split across the "Show more"
 			// boundary.
-			foreach (var day in found.Take(shown).GroupBy(x => x.Timestamp.LocalDateTime.Date))
+			foreach (var day in found.Take(shown).GroupBy(x => x.Date.LocalDateTime.Date))
 			{
 				var heading = PortalControls.Text(DayTitle(day.Key), PortalControls.Style(12.5, FontWeights.Medium), "ink3", false);
 				// The first heading gets slightly more top margin than later ones.

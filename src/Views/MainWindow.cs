@@ -83,13 +83,13 @@ public sealed partial class MainWindow : Window
     bool selectingPage;
     TextBlock accountSignInStatus;
     bool sizedForScreen;
-    string statusSub, historySearch = "", historyFilter = "all", selectedRecording = "";
+    string statusSub, historySearch = "", historyFilter = "All", selectedRecording = "";
     bool revealRecordings;
     StackPanel homeTop;
     string homeTopKey = "";
     int homeRecordings;
     bool homeWasIdle;
-    string dictionarySearch = "", dictionaryFilter = "all";
+    string dictionarySearch = "", dictionaryFilter = "All";
     PortalOverlayHost settingsOverlay;
     Action settingsDialogClose;
     readonly List<Action> settingsSheets = [], settingsSync = [];
