@@ -45,10 +45,10 @@ public sealed partial class MainWindow : Window {
         updateStatus = Hint(updater?.Status ?? "Automatic updates are not configured for this build.");
         panel.Children.Add(updateStatus);
         var row = new WrapPanel();
-        checkUpdate = Button("Check for updates", () => updater?.CheckAsync(true));
-        downloadUpdate = Button("Download update", () => updater?.DownloadAsync());
-        restartUpdate = Button("Restart to update", () => updater?.RestartAsync(), true);
-        cancelUpdate = Button("Cancel download", () => updater?.CancelDownload());
+        checkUpdate = HubControls.Button("Check for updates", HubKind.Secondary, false, () => updater?.CheckAsync(true));
+        downloadUpdate = HubControls.Button("Download update", HubKind.Secondary, false, () => updater?.DownloadAsync());
+        restartUpdate = HubControls.Button("Restart to update", HubKind.Primary, false, () => updater?.RestartAsync());
+        cancelUpdate = HubControls.Button("Cancel download", HubKind.Secondary, false, () => updater?.CancelDownload());
         foreach (var control in new[] { checkUpdate, downloadUpdate, restartUpdate, cancelUpdate }) row.Children.Add(control);
         panel.Children.Add(row);
     }
@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window {
         };
         text.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "InkBrush");
         AutomationProperties.SetName(text, "Dictation text");
-        var copy = Button("Copy", () => CopyText(item.Text, "Copied."));
+        var copy = HubControls.Button("Copy", HubKind.Secondary, false, () => CopyText(item.Text, "Copied."));
         copy.FontSize = 14;
         copy.VerticalAlignment = VerticalAlignment.Top;
         AutomationProperties.SetName(copy, "Copy dictation");

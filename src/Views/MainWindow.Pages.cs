@@ -88,6 +88,12 @@ public sealed partial class MainWindow
                 || (entry.Spoken?.Contains(query, StringComparison.CurrentCultureIgnoreCase) ?? false));
     }
 
+    // Plain text for the settings rows and older cards: a label, and the muted line that explains it.
+    private static TextBlock Label(string text, double size, bool bold) =>
+        HubControls.Text(text, size, bold ? FontWeights.SemiBold : FontWeights.Normal, "InkBrush");
+
+    private static TextBlock Hint(string text) => HubControls.Text(text, 13, FontWeights.Normal, "MutedBrush");
+
     private static TextBlock SheetMessage(string token)
     {
         var message = PortalControls.Text("", PortalControls.Style(12, FontWeights.Normal), token, true);
