@@ -75,8 +75,12 @@ public sealed partial class MainWindow
                 bda.dictionaryFilter = (string)value!;
                 Render();
             };
-            filterRow.Children.Clear();
-            filterRow.Children.Add(segments);
+            // The row holds the segments and, trailing, the search; the segments keep their full
+            // natural width before the row stacks.
+            segments.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            filterRow.MinimumLeadingWidth = segments.DesiredSize.Width;
+            if (filterRow.Children.Count == 0) { filterRow.Children.Add(segments); filterRow.Children.Add(search); }
+            else filterRow.Children[0] = segments;
             if (hadFocus) segments.Buttons.FirstOrDefault(b => b.IsChecked == true)?.Focus();
         }
 
