@@ -21,7 +21,7 @@ public sealed partial class MainWindow
     FrameworkElement Recent()
     {
         var panel = new StackPanel();
-        var heading = PortalControls.Text("Recent", Portal.SectionHead);
+        var heading = Portal.Text("Recent", Portal.SectionHead);
         heading.VerticalAlignment = VerticalAlignment.Center;
         System.Windows.Automation.AutomationProperties.SetHeadingLevel(
             heading, System.Windows.Automation.AutomationHeadingLevel.Level2);
@@ -202,7 +202,7 @@ public sealed partial class MainWindow
         {
             expanded = false;
             BuildTextHost();
-        }, highlightEnd: true);
+        });
         showLess.Visibility = Visibility.Collapsed;
         children.Add(showLess);
         var metaRow = PortalControls.HStack(6, children.ToArray());
@@ -480,12 +480,12 @@ public sealed partial class MainWindow
         {
             var value = PortalControls.HStack(6,
                 keys.SelectMany((part, index) => index == 0
-                    ? [PortalControls.Keycap(part)]
+                    ? [PortalControls.KeyCap(part)]
                     : new UIElement[]
                     {
                         PortalControls.Text("+", PortalControls.Style(13),
                             "ink3", false),
-                        PortalControls.Keycap(part)
+                        PortalControls.KeyCap(part)
                     }).ToArray());
             if (settings.ShortcutKeyCustom)
             {
@@ -558,7 +558,7 @@ public sealed partial class MainWindow
             stack.Children.Add(row);
         }
         var recheck = PortalControls.Link("Check setup ›",
-            RequestSetup, highlightEnd: true);
+            RequestSetup);
         recheck.Margin = new Thickness(8, 4, 8, 2);
         recheck.ToolTip = "Check your microphone and speaking keys again";
         System.Windows.Automation.AutomationProperties.SetName(recheck, "Check setup");
