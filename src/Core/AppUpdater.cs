@@ -174,7 +174,7 @@ public sealed class AppUpdater : IAsyncDisposable {
 
  public void CancelDownload() {
   if (State.Current is UpdateState.Phase.Checking or UpdateState.Phase.Downloading
-      or UpdateState.Phase.Verifying)
+      or UpdateState.Phase.Downloaded)
    requestCancellation?.Cancel();
  }
 

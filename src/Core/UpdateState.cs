@@ -25,10 +25,6 @@ public sealed class UpdateState
         Available,
         Downloading,
         Downloaded,
-        // The downloaded installer is verified and moved into place while Downloaded (its status
-        // reads "Verifying the installer…"); the updater and the Views name that phase so.
-        Verifying = Downloaded,
-        Replacing = Downloaded,
         Ready,
         Installing,
         UpToDate,

@@ -515,7 +515,7 @@ public sealed partial class MainWindow
         }
         if (cancelUpdate is not null)
             cancelUpdate.Visibility = updater?.Busy == true
-                && updater.State.Current is UpdateState.Phase.Checking or UpdateState.Phase.Downloading or UpdateState.Phase.Replacing
+                && updater.State.Current is UpdateState.Phase.Checking or UpdateState.Phase.Downloading or UpdateState.Phase.Downloaded
                     ? Visibility.Visible : Visibility.Collapsed;
         // A running capture stops any microphone test, so the two never hold the microphone
         // together.
