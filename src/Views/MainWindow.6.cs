@@ -490,6 +490,8 @@ public sealed partial class MainWindow
             var token = Cancellation.Token;
             try
             {
+                // The card redraws once the action is under way, so its busy line and Cancel show.
+                Dispatcher.BeginInvoke(new Action(SyncSettings));
                 await account.BeginSignInAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignIn, token);
             }
@@ -504,6 +506,8 @@ public sealed partial class MainWindow
             try
             {
                 State = AccountActivity.SwitchingAccount;
+                // The card redraws once the action is under way, so its busy line and Cancel show.
+                Dispatcher.BeginInvoke(new Action(SyncSettings));
                 await account.BeginSwitchingAccountAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignIn, token);
             }
@@ -518,6 +522,8 @@ public sealed partial class MainWindow
             try
             {
                 State = AccountActivity.SigningOut;
+                // The card redraws once the action is under way, so its busy line and Cancel show.
+                Dispatcher.BeginInvoke(new Action(SyncSettings));
                 await account.BeginSigningOutAsync(token);
                 await CompleteSignedOutAccountActionAsync(SignedOutAccountKind.SignOut, token);
             }
