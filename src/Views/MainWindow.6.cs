@@ -348,7 +348,7 @@ public sealed partial class MainWindow
             status.Foreground = accent
                 ? (Application.Current?.TryFindResource(Portal.Key("accent")) as Brush
                     ?? new SolidColorBrush(Color.FromRgb(0x19, 0x7d, 0x6d)))
-                : Portal.Brush("amberText");
+                : Portal.Brush("amber");
         }
 
         void UpdateState()
@@ -533,17 +533,17 @@ public sealed partial class MainWindow
             (subtitle.Text, subtitle.Foreground) = state.Kind switch
             {
                 AccountKind.Unconfigured => ("Not available", Portal.Brush("ink3")),
-                AccountKind.VerificationRequired => ("Verify your email to connect", Portal.Brush("amberText")),
-                AccountKind.NeedsUpdate => ("Expertise server needs updating", Portal.Brush("amberText")),
-                AccountKind.TemporarilyUnavailable => ("Expertise is unreachable", Portal.Brush("amberText")),
+                AccountKind.VerificationRequired => ("Verify your email to connect", Portal.Brush("amber")),
+                AccountKind.NeedsUpdate => ("Expertise server needs updating", Portal.Brush("amber")),
+                AccountKind.TemporarilyUnavailable => ("Expertise is unreachable", Portal.Brush("amber")),
                 AccountKind.Synchronizing => (
                     BillingPresentation.StatusText(state.Usage, BillingStatusTarget.Synchronizing),
-                    Portal.Brush(BillingStatusToken(state.Usage) == "amber" ? "amberText" : "ink3")
+                    Portal.Brush(BillingStatusToken(state.Usage) == "amber" ? "amber" : "ink3")
                 ),
-                AccountKind.Suspended => (AccountDisplayPolicy.SuspensionText(state.Plan, state.BillingPortalUrl is not null), Portal.Brush("amberText")),
+                AccountKind.Suspended => (AccountDisplayPolicy.SuspensionText(state.Plan, state.BillingPortalUrl is not null), Portal.Brush("amber")),
                 AccountKind.Available => (
                     BillingPresentation.StatusText(state.Usage, BillingStatusTarget.Account),
-                    Portal.Brush(BillingStatusToken(state.Usage) == "amber" ? "amberText" : BillingStatusToken(state.Usage))),
+                    Portal.Brush(BillingStatusToken(state.Usage) == "amber" ? "amber" : BillingStatusToken(state.Usage))),
                 _ => ("", Portal.Brush("ink3"))
             };
             // Sign-in stays visible without a session, and also with one while email verification

@@ -97,7 +97,7 @@ public sealed partial class MainWindow
         footer.Margin = new Thickness(8, 8, 8, 14);
         statusChain = [statusTexts, statusFace, statusFrame, statusButton, footer];
         var rail = new DockPanel { LastChildFill = false };
-        rail.SetResourceReference(Panel.BackgroundProperty, Portal.Key("rail"));
+        rail.SetResourceReference(Panel.BackgroundProperty, "RailBrush");
         DockPanel.SetDock(brand, Dock.Top);
         DockPanel.SetDock(railNav, Dock.Top);
         DockPanel.SetDock(footer, Dock.Bottom);
