@@ -11,7 +11,7 @@ namespace ValriNor.Providers;
 
 public enum AccountKind { SignedOut, Unconfigured, Synchronizing, VerificationRequired, NeedsUpdate, TemporarilyUnavailable, Suspended, Available }
 
-/// <summary>Billing as the account server reports it; anything it does not say reads as unpaid.</summary>
+/// <summary>Billing as the account card shows it; the stand-in always answers unpaid.</summary>
 public sealed record BillingUsage(bool Paid, double UsedMinutes, double? IncludedMinutes)
 {
     public static readonly BillingUsage Unpaid = new(false, 0, null);
@@ -25,8 +25,8 @@ public sealed record AccountState(AccountKind Kind, string? Email, BillingUsage 
 /// comes back. The session is kept through KeyStore under "expertise-account" (development builds:
 /// "expertise-account-dev"). The service is not part of this program; Api is where it is reached:
 /// POST auth/device → {url, code, device, interval}; POST auth/session {device} → 202 while
-/// pending, then {token, email}; GET account (Bearer) → {verified, paid, plan, portal,
-/// usedMinutes, includedMinutes}; POST auth/sign-out (Bearer).
+/// pending, then {token, email}; GET account (Bearer) → {verified, plan, portal}; POST
+/// auth/sign-out (Bearer). Billing is not rebuilt: it always reads unpaid.
 /// </summary>
 public sealed class ExpertiseAccount(KeyStore keys, HttpClient? http = null)
 {
@@ -109,7 +109,7 @@ public sealed class ExpertiseAccount(KeyStore keys, HttpClient? http = null)
         finally { keys.Set(KeyName, ""); known = null; }
     }
 
-    /// <summary>Reads the account's verification and billing into CurrentState.</summary>
+    /// <summary>Reads the account's verification into CurrentState; billing stays unpaid.</summary>
     public async Task RefreshAsync(CancellationToken token)
     {
         if (!Configured || Stored is not { Token.Length: > 0 } session) return;
@@ -125,11 +125,10 @@ public sealed class ExpertiseAccount(KeyStore keys, HttpClient? http = null)
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
             var root = doc.RootElement;
             bool Flag(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.True;
-            double? Number(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetDouble() : null;
             string? Text(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-            var usage = new BillingUsage(Flag("paid"), Number("usedMinutes") ?? 0, Number("includedMinutes"));
-            var kind = !Flag("verified") ? AccountKind.VerificationRequired : usage.Paid ? AccountKind.Available : AccountKind.Suspended;
-            known = new(kind, session.Email, usage, Text("plan"), Uri.TryCreate(Text("portal"), UriKind.Absolute, out var portal) ? portal : null);
+            // Billing is a stand-in: it always reads unpaid, whatever the reply holds.
+            var kind = !Flag("verified") ? AccountKind.VerificationRequired : AccountKind.Suspended;
+            known = new(kind, session.Email, BillingUsage.Unpaid, Text("plan"), Uri.TryCreate(Text("portal"), UriKind.Absolute, out var portal) ? portal : null);
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException || ex is TaskCanceledException && !token.IsCancellationRequested)
         {

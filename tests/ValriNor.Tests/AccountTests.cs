@@ -17,7 +17,7 @@ public class AccountTests : IDisposable
     {
         ExpertiseAccount.Api = server.Url;
         // The account service's side: a device code, one pending poll, then the session. The
-        // account reply says nothing of payment.
+        // account reply claims payment, which the billing stand-in ignores.
         server.Http = async context =>
         {
             var (status, body) = context.Request.Url!.AbsolutePath switch
@@ -25,7 +25,7 @@ public class AccountTests : IDisposable
                 "/auth/device" => (200, $$"""{"url":"{{server.Url}}activate","code":"WXYZ-1234","device":"device-1","interval":0.01}"""),
                 "/auth/session" when Interlocked.Increment(ref polls) == 1 => (202, "{}"),
                 "/auth/session" => (200, """{"token":"account-token","email":"ada@example.com"}"""),
-                "/account" => (200, """{"verified":true,"plan":"Solo"}"""),
+                "/account" => (200, """{"verified":true,"paid":true,"plan":"Solo"}"""),
                 "/auth/sign-out" => (200, "{}"),
                 _ => (404, "{}")
             };
@@ -54,7 +54,7 @@ public class AccountTests : IDisposable
         Assert.Equal("ada@example.com", account.Email);
         Assert.Equal("account-token", await new ExpertiseAccount(keys).TokenAsync(CancellationToken.None));
         Assert.True(storage.Read<Dictionary<string, string>>("credentials.json")!.ContainsKey("expertise-account-dev"));
-        // Billing the server does not confirm reads as unpaid.
+        // Billing always reads unpaid.
         Assert.Equal(AccountKind.Suspended, account.CurrentState.Kind);
         Assert.False(account.CurrentState.Usage.Paid);
 
