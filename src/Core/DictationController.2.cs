@@ -103,13 +103,10 @@ public sealed partial class DictationController
             var raw = await job.Transcript!;
             if (captureFailure is not null) throw captureFailure;
             job.Raw = raw;
-            if (string.IsNullOrWhiteSpace(raw)) result = new("", "Nothing was heard", false);
-            else
-            {
-                void Status(string state) { if (DisplaysProgress(job)) SetState(state); }
-                result = (job.Early is { } early ? await early.FinalizeAsync(raw, job.Cancellation.Token) : null)
-                    ?? await pipeline.ProcessAsync(raw, manifest.Settings, job.Target.Category, manifest.Translation, Status, job.Cancellation.Token, true, job.CleanupPrecedingText);
-            }
+            // An empty transcript comes back from the pipeline as empty text.
+            void Status(string state) { if (DisplaysProgress(job)) SetState(state); }
+            result = (job.Early is { } early ? await early.FinalizeAsync(raw, job.Cancellation.Token) : null)
+                ?? await pipeline.ProcessAsync(raw, manifest.Settings, job.Target.Category, manifest.Translation, Status, job.Cancellation.Token, true, job.CleanupPrecedingText);
         }
         catch (Exception ex) when (!job.Cancelled) { failure = captureFailure ?? ex; }
         catch (Exception) { }
