@@ -73,7 +73,7 @@ public static partial class ProductDesign
 
     static readonly Dictionary<string, double> Numbers = new(StringComparer.Ordinal)
     {
-        ["translationFavoriteLimit"] = 5,
+        ["translationFavoriteLimit"] = 4,
         ["silenceSeconds"] = 60,
     };
 
