@@ -77,8 +77,7 @@ public static partial class ProductDesign
         ["silenceSeconds"] = 60,
     };
 
-    /// The copy for a key; an unknown key reads as itself, so a missing line shows rather than fails.
-    public static string Copy(string key) => CopyText.TryGetValue(key, out var text) ? text : key;
+    public static string Copy(string key) => CopyText[key];
 
     public static string Default(string key) => Defaults[key];
 

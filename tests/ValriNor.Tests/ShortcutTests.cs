@@ -105,7 +105,7 @@ public class ShortcutTests
         var (settings, message, cancelled) = Press(new ShortcutCapture(), keys)!.Value;
         Assert.Null(settings);
         Assert.False(cancelled);
-        Assert.Equal(ProductDesign.Copy(error), message);
+        Assert.Equal(error.StartsWith("shortcut") ? ProductDesign.Copy(error) : error, message);
     }
 
     [Fact]
