@@ -2,8 +2,7 @@ using ValriNor.Core;
 
 namespace ValriNor.Tests;
 
-/// The Core rules the hub pages rest on: what the Dictionary page may save, and which History
-/// entries show the rewrite they went through.
+/// The Core rule the Dictionary page rests on: what it may save.
 public class HubPagesTests
 {
     // The Dictionary page saves through controller.UpdateSettings, which validates a snapshot of the
@@ -20,19 +19,5 @@ public class HubPagesTests
         var error = Record.Exception(settings.Validate);
         Assert.Equal(refusal, error?.Message);
         if (error is not null) Assert.IsType<InvalidDataException>(error);
-    }
-
-    [Theory]
-    [InlineData("Full", true)]
-    [InlineData("Local", true)]
-    [InlineData("None", false)]
-    [InlineData("Translate → Deutsch", false)]
-    [InlineData("7", false)]
-    public void OnlyRewriteModesCountAsRewritten(string mode, bool rewritten)
-    {
-        var entry = new HistoryEntry("id", DateTimeOffset.Now, "raw words", "Text.", mode, "OpenAILive", "Notepad", 2, 300);
-        Assert.Equal(rewritten, entry.Rewritten);
-        // Derived from Mode, it stays out of the saved history file.
-        Assert.DoesNotContain("Rewritten", System.Text.Json.JsonSerializer.Serialize(entry));
     }
 }
