@@ -381,45 +381,9 @@ public sealed class SpacedStackPanel : StackPanel
     }
 }
 
-/// The look a plain PortalButton takes when it is not built by PortalControls or HubControls.
-public enum PortalButtonAppearance
-{
-    Primary,
-    Secondary,
-    Tertiary
-}
-
 /// Portal button: WPF button whose state changes are repainted by Chrome.
 public class PortalButton : Button
 {
-    private PortalButtonAppearance appearance;
-
-    /// Paints the button's own fill, text and edge from the hub brushes: the action green,
-    /// a card with a line, or text alone.
-    public PortalButtonAppearance Appearance
-    {
-        get => appearance;
-        set
-        {
-            appearance = value;
-            Padding = new Thickness(14, 6, 14, 6);
-            BorderThickness = new Thickness(value == PortalButtonAppearance.Tertiary ? 0 : 1);
-            SetResourceReference(BackgroundProperty, value switch
-            {
-                PortalButtonAppearance.Primary => "ActionBrush",
-                PortalButtonAppearance.Secondary => "CardBrush",
-                _ => "PageBrush",
-            });
-            SetResourceReference(ForegroundProperty, value switch
-            {
-                PortalButtonAppearance.Primary => "ActionTextBrush",
-                PortalButtonAppearance.Secondary => "BodyBrush",
-                _ => "AccentBrush",
-            });
-            SetResourceReference(BorderBrushProperty, value == PortalButtonAppearance.Primary ? "ActionBrush" : "LineBrush");
-        }
-    }
-
     /// Acts as a click would, for keys that stand in for the button.
     public void Direct() => OnClick();
 

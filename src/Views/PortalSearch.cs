@@ -311,26 +311,7 @@ public sealed class PortalField : Grid, IPortalRefresh
         set { if (TextBox is not null) TextBox.Text = value; else if (PasswordBox is not null) PasswordBox.Password = value; }
     }
 
-    /// Raised when the text of the field's own text box changes.
-    public event TextChangedEventHandler? TextChanged;
-
-    private Grid? inner;
-
-    /// Puts another input in the field's frame in place of its own text box, for inputs the
-    /// field does not build itself.
-    public UIElement? Child
-    {
-        get => inner?.Children.Count > 1 ? inner.Children[1] : null;
-        set
-        {
-            if (inner is null) return;
-            if (inner.Children.Count > 1) inner.Children.RemoveAt(1);
-            placeholder.Text = "";
-            if (value is not null) inner.Children.Add(value);
-        }
-    }
-
-    public PortalField(string automationName = "", string? placeholder = null, bool multiline = false, int maxLines = 6, bool password = false)
+    public PortalField(string automationName, string? placeholder = null, bool multiline = false, int maxLines = 6, bool password = false)
     {
         var radius = 8d;
         ring = new Border
@@ -353,7 +334,7 @@ public sealed class PortalField : Grid, IPortalRefresh
 
         // With 7pt top and bottom insets and the 1pt stroke, a single line fills the 34pt minimum
         // height.
-        inner = new Grid { Margin = new Thickness(11, 7, 11, 7) };
+        var inner = new Grid { Margin = new Thickness(11, 7, 11, 7) };
         this.placeholder = PortalControls.Text(placeholder ?? "", PortalControls.Style(14, FontWeights.Normal), "ink3", false);
         this.placeholder.VerticalAlignment = VerticalAlignment.Center;
         this.placeholder.IsHitTestVisible = false;
@@ -369,7 +350,7 @@ public sealed class PortalField : Grid, IPortalRefresh
         else
         {
             TextBox = PortalControls.BareTextBox();
-            TextBox.TextChanged += (sender, e) => { Refresh(); TextChanged?.Invoke(sender, e); };
+            TextBox.TextChanged += (_, _) => Refresh();
             if (multiline)
             {
                 TextBox.AcceptsReturn = true;

@@ -271,42 +271,6 @@ static class SettingsUi
     public static void StyleText(TextBlock block, Portal.TextStyle style, Portal.TextStyle lines) =>
         Portal.Apply(block, style.LineHeight > 0 ? style : style with { LineHeight = lines.LineHeight });
 
-    /// <summary>Controls in a row; flow lets them wrap onto more lines.</summary>
-    public static Panel Controls(UIElement[] controls, bool flow = false)
-    {
-        Panel panel = flow ? Flow() : PortalControls.HStack(8);
-        foreach (var control in controls)
-        {
-            if (flow && control is FrameworkElement element) AddToFlow(panel, element);
-            else panel.Children.Add(control);
-        }
-        return panel;
-    }
-
-    /// <summary>A one-pixel divider between settings.</summary>
-    public static Border Div()
-    {
-        var rule = new Border { Height = 1, Margin = new Thickness(0, 4, 0, 4) };
-        rule.SetResourceReference(Border.BackgroundProperty, Portal.Key("line"));
-        return rule;
-    }
-
-    /// <summary>A setting whose controls stack below its title and help.</summary>
-    public static Border Control(string id, string title, string? help, UIElement[] controls)
-    {
-        var row = PortalControls.SettingRow(title, help, PortalControls.VStack(8, controls), stacked: true, labelsControl: false);
-        AutomationProperties.SetAutomationId(row, id);
-        return row;
-    }
-
-    /// <summary>Names the button after its text and runs click when it is pressed.</summary>
-    public static PortalButton Title(PortalButton button, Action click)
-    {
-        if (button.Content is string title) AutomationProperties.SetName(button, title);
-        button.Click += (_, _) => click();
-        return button;
-    }
-
     public static Grid Avatar(out TextBlock initial, out FrameworkElement person)
     {
         var tint = new Ellipse();
