@@ -26,6 +26,8 @@ public sealed partial class MainWindow : Window
 		AutomationProperties.SetAutomationId(change, "shortcut-change");
 		// Changing keys is disabled in hold-only mode.
 		settingsSync.Add(() => change.IsEnabled = !controller.Settings.HoldToTalkOnly);
+		// The keys shown follow a shortcut saved from the sheet below.
+		settingsSync.Add(() => keys.Text = controller.Settings.ShortcutLabel);
 		var row = SettingsRowOf("Shortcut", ProductDesign.Copy("shortcutHelp"),
 			PortalControls.HStack(12, keys, change));
 		shortcut.Children.Add(row);
