@@ -243,12 +243,7 @@ public sealed partial class MainWindow
         var details = $"ValriNor {ReleaseInfo.DisplayVersion} ({ReleaseInfo.Version})" + Environment.NewLine
             + $"Windows {Environment.OSVersion.Version}" + Environment.NewLine
             + $".NET {Environment.Version}";
-        try
-        {
-            Clipboard.SetText(details);
-            ShowToast("App details copied.");
-        }
-        catch (COMException) { ShowToast("Clipboard is busy. Try again."); }
+        CopyText(details, "App details copied.");
     }
 
     /// <summary>"Check setup" runs the setup checks again.</summary>
