@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window {
 
     // Nudge a button's own glyph, drawing nothing.
     private static void NudgeGlyph(ContentControl owner, double x, double y) {
-        if (owner.Content is DependencyObject root && FindGlyph(root) is { } glyph)
+        if (owner.Content is DependencyObject root && FindSegoeGlyph(root) is { } glyph)
             glyph.RenderTransform = new TranslateTransform(x, y);
     }
 

@@ -108,8 +108,6 @@ public sealed partial class MainWindow
     private static TextBlock SheetSectionTitle(string title) =>
         PortalControls.Text(title, PortalControls.Style(13, FontWeights.SemiBold), "ink1", false);
 
-    private static FrameworkElement? FindGlyph(DependencyObject root) => FindTextBlock(root);
-
     // Lets a pending resize settle before positions are read.
     private void WaitForLayoutPass() => UpdateLayout();
 
