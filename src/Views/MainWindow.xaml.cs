@@ -255,7 +255,8 @@ public sealed partial class MainWindow : Window
 		AutomationProperties.SetAutomationId(add, "translation-favorites-add");
 		// The click opens the menu directly and marks the event handled, so a left click shows the
 		// same menu as a right click.
-		add.Click += (_, e) => { add.ContextMenu.IsOpen = true; e.Handled = true; };
+		// Opening through IsOpen raises no ContextMenuOpening, so the click fills the menu itself.
+		add.Click += (_, e) => { if (FillFavoriteAdd(add.ContextMenu!)) add.ContextMenu.IsOpen = true; e.Handled = true; };
 		// Cancelling the opening when FillFavoriteAdd returns false keeps an empty or unusable
 		// menu from appearing.
 		add.ContextMenuOpening += (_, e) => e.Handled = !FillFavoriteAdd(add.ContextMenu!);
