@@ -10,10 +10,6 @@ public static class LanguagePreferences
         _ => $"{count} languages selected",
     };
 
-    /// Codes starting with "zh" in any case, and "yue": the languages with a Chinese writing choice.
-    public static bool IsChinese(string code) =>
-        code.StartsWith("zh", StringComparison.OrdinalIgnoreCase) || code == "yue";
-
     /// A new list holding the languages and then code.
     public static List<string> WithLanguage(IEnumerable<string> languages, string code) => [.. languages, code];
 }

@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
             done.IsEnabled = selected.Count > 0;
             // The Chinese writing choice matters only when a Chinese language is selected. It is
             // disabled otherwise, but its value is still saved with Done.
-            chineseRow.IsEnabled = selected.Any(LanguagePreferences.IsChinese);
+            chineseRow.IsEnabled = SpeaksChinese(selected);
             var query = (searchField.Text ?? "").Trim();
             var visibleRows = 0;
             foreach (var (option, row) in rows)
