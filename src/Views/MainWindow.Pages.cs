@@ -151,16 +151,11 @@ public sealed partial class MainWindow
         actions.Opacity = hover || actions.IsKeyboardFocusWithin || copied ? 1 : 0.001;
     }
 
-    private IEnumerable<object> RecentMenu(HistoryEntry item, Action refresh)
+    // The menu of a Home recent row: the items the row's closure builds (copy, copy what you said,
+    // delete with Undo).
+    private IEnumerable<object> RecentMenu(HistoryEntry item, Action refresh) => new RecentHistoryRow
     {
-        var hasOriginal = !string.IsNullOrWhiteSpace(item.Raw) && item.Raw.Trim() != item.Text.Trim();
-        var items = new List<object>
-        {
-            PortalControls.MenuEntry("Copy", () => { if (CopyToClipboard(item.Text)) ShowToast("Copied"); }),
-        };
-        if (hasOriginal)
-            items.Add(PortalControls.MenuEntry("Copy what you said", () => { if (CopyToClipboard(item.Raw)) ShowToast("Copied"); }));
-        items.Add(PortalControls.MenuEntry("Delete from history", () => DeleteHistory(item), null, true));
-        return items;
-    }
+        owner = this, item = item,
+        hasOriginal = !string.IsNullOrWhiteSpace(item.Raw) && item.Raw.Trim() != item.Text.Trim(),
+    }.ContextItems();
 }
