@@ -196,8 +196,6 @@ public sealed partial class MainWindow
         {
             controller.RetryProviders();
             controller.ClearStatus();
-            if (kind == SignedOutAccountKind.SignIn && accountFactory().SignedIn && !controller.Settings.OnboardingComplete)
-                SetupRequested?.Invoke();
         }
         SyncSettings();
         RefreshStatus();
