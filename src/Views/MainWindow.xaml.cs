@@ -26,6 +26,8 @@ public sealed partial class MainWindow : Window
 		AutomationProperties.SetAutomationId(change, "shortcut-change");
 		// Changing keys is disabled in hold-only mode.
 		settingsSync.Add(() => change.IsEnabled = !controller.Settings.HoldToTalkOnly);
+		// The keys shown follow a shortcut saved from the sheet below.
+		settingsSync.Add(() => keys.Text = controller.Settings.ShortcutLabel);
 		var row = SettingsRowOf("Shortcut", ProductDesign.Copy("shortcutHelp"),
 			PortalControls.HStack(12, keys, change));
 		shortcut.Children.Add(row);
@@ -253,7 +255,8 @@ public sealed partial class MainWindow : Window
 		AutomationProperties.SetAutomationId(add, "translation-favorites-add");
 		// The click opens the menu directly and marks the event handled, so a left click shows the
 		// same menu as a right click.
-		add.Click += (_, e) => { add.ContextMenu.IsOpen = true; e.Handled = true; };
+		// Opening through IsOpen raises no ContextMenuOpening, so the click fills the menu itself.
+		add.Click += (_, e) => { if (FillFavoriteAdd(add.ContextMenu!)) add.ContextMenu.IsOpen = true; e.Handled = true; };
 		// Cancelling the opening when FillFavoriteAdd returns false keeps an empty or unusable
 		// menu from appearing.
 		add.ContextMenuOpening += (_, e) => e.Handled = !FillFavoriteAdd(add.ContextMenu!);
