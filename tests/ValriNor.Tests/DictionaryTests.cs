@@ -8,8 +8,8 @@ public class DictionaryTests
     [Fact]
     public void ImportMergesTermsOnceAndSaysWhatItSkipped()
     {
-        var result = DictionaryImport.Merge(["Koribi"], "\uFEFFkoribi, ValriNor\r\n# comment\r\nvalrinor,<b>, " + new string('x', 101) + "\rTyper");
-        Assert.Equal(["ValriNor", "Typer"], result.Added);
+        var result = DictionaryImport.Merge(["Koribi"], "\uFEFFkoribi, ValriNor\r\n# comment\r\nvalrinor,<b>, " + new string('x', 101) + "\rVelmora");
+        Assert.Equal(["ValriNor", "Velmora"], result.Added);
         Assert.Equal((2, 2), (result.Duplicates, result.Rejected));
         Assert.Equal("Added 2 terms from words.txt. 2 were already in your dictionary. 2 entries were skipped (over 100 characters or containing < or >).", DictionaryImport.Summary(result, "words.txt"));
     }
