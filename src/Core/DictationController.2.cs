@@ -16,8 +16,11 @@ public sealed partial class DictationController
         ? keys.Get(settings.Engine == RecognitionEngine.AssemblyAI ? "assemblyai" : "openai").Length > 0
         : new ExpertiseAccount(keys).SignedIn;
 
-    /// <summary>A shortcut capture is open, so the hold switch can't change the gesture being set.</summary>
-    public bool HasConfiguredShortcut => Shortcuts.ChoosingShortcut;
+    /// <summary>
+    /// The speaking keys were changed from a new profile's hold-to-speak Ctrl + Windows; the hold
+    /// switch stays locked until Home's reset puts them back.
+    /// </summary>
+    public bool HasConfiguredShortcut => settings.ShortcutKeyCustom;
 
     /// <summary>
     /// Translation shares the dictation keys (double-press, or the number keys during a translation);
