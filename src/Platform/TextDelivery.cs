@@ -128,7 +128,8 @@ public sealed class TextDelivery : ITextDelivery
     /// <summary>
     /// Why text must not be typed into the field now in focus, or null when it may be. A version of
     /// -1 aborts; another app in front waits for the user's return; any key or click since the
-    /// capture, another field or a moved caret leave the text for copying.
+    /// capture, another field or a moved caret leave the text for copying, as does a Chromium code
+    /// editor that exposes no text and caret (its card offers Typing help).
     /// </summary>
     internal static DeliveryResult? Refuse(FocusTarget original, FocusTarget now, int version)
     {
@@ -140,6 +141,8 @@ public sealed class TextDelivery : ITextDelivery
         if (now.Error.Length > 0) return new(false, now.Error + " " + CopyHint, now, DeliveryRefusal.FocusNotReady);
         if (original.Error.Length > 0 || !SameIdentity(original, now) || now.SelectionSignature != original.SelectionSignature)
             return new(false, "The cursor moved before your text was ready. " + CopyHint, now);
+        if (now.Category == AppCategory.Code && now.Chromium && now.SelectionSignature == null)
+            return new(false, "This editor has not exposed its text and caret. Open Typing help for editor setup, or copy your text.", now);
         if (now.Secure) return new(false, "Password fields don’t take dictated text. " + CopyHint, now);
         if (!now.Editable) return new(false, "There’s no text field here to type into. " + CopyHint, now);
         return null;

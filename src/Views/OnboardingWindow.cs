@@ -151,7 +151,6 @@ public sealed class OnboardingWindow : Window
             _ => ShortcutSetupMode.Paused
         };
         controller.SetupPracticeActive = step == OnboardingStep.Practice;
-        if (step == OnboardingStep.Microphone) StartMicrophone(); else StopMicrophone();
         (meter.Parent as Panel)?.Children.Remove(meter);
         body.Children.Clear();
         tiles.Clear();
@@ -174,6 +173,8 @@ public sealed class OnboardingWindow : Window
         status.Margin = new(0, 16, 0, 0);
         body.Children.Add(status);
         scroller.ScrollToTop();
+        // Started once the page stands, so a failure's recovery buttons stay on it.
+        if (step == OnboardingStep.Microphone) StartMicrophone(); else StopMicrophone();
         Refresh();
     }
 

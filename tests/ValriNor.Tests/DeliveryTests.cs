@@ -36,6 +36,15 @@ public class DeliveryTests
         Assert.False(TextDelivery.SameIdentity(Field with { Identity = "" }, Field with { Identity = "" }));
     }
 
+    [Fact]
+    public void AChromiumEditorThatHidesItsCaretIsSentToTypingHelp()
+    {
+        var editor = Field with { App = "Code", Category = AppCategory.Code, Chromium = true, SelectionSignature = null };
+        Assert.Equal("This editor has not exposed its text and caret. Open Typing help for editor setup, or copy your text.",
+            TextDelivery.Refuse(editor, editor, 5)?.Message);
+        Assert.Null(TextDelivery.Refuse(editor with { SelectionSignature = "ab" }, editor with { SelectionSignature = "ab" }, 5));
+    }
+
     [Theory]
     [InlineData("WindowsTerminal", AppCategory.Terminal, true)]
     [InlineData("pwsh", AppCategory.Terminal, true)]
