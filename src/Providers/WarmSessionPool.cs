@@ -20,9 +20,10 @@ public sealed class WarmSessionPool(Func<Settings, ITranscriptionSession> create
 
     public async Task SetNetworkAvailableAsync(bool available)
     {
+        // Only a network that comes back clears a failed warm-up's wait.
+        if (available && !networkAvailable) retryAfter = default;
         networkAvailable = available;
-        if (available) retryAfter = default;
-        else await ResetAsync();
+        if (!available) await ResetAsync();
     }
 
     public async Task WarmAsync(Settings cfg, string key)

@@ -13,12 +13,13 @@ namespace ValriNor.Tests;
 /// <summary>
 /// The realtime transcription service's side on 127.0.0.1: acknowledges session.update, counts the
 /// appended PCM, and answers each commit with committed, delta and completed events carrying the
-/// connection's next of <see cref="Transcripts"/>. Per connection it can instead refuse or drop the connection.
+/// connection's next of <see cref="Transcripts"/>. Per connection it can instead refuse or drop the connection,
+/// or reject its upgrade with 401.
 /// Other HTTP requests go to <see cref="Http"/>. Stops itself after a minute.
 /// </summary>
 public sealed class RealtimeServer : IDisposable
 {
-    public enum Behaviour { Transcribe, Refuse, Drop }
+    public enum Behaviour { Transcribe, Refuse, Drop, Reject }
 
     private readonly HttpListener listener = new();
     private readonly CancellationTokenSource lifetime = new(TimeSpan.FromMinutes(1));
@@ -62,10 +63,11 @@ public sealed class RealtimeServer : IDisposable
                     context.Response.Close();
                     return;
                 }
+                var behaviour = Connection(Interlocked.Increment(ref connections));
+                if (behaviour == Behaviour.Reject) { context.Response.StatusCode = 401; context.Response.Close(); return; }
                 var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
                 try
                 {
-                    var behaviour = Connection(Interlocked.Increment(ref connections));
                     await (context.Request.Url.AbsolutePath == "/v3/ws" ? ServeStreamingAsync(socket) : ServeAsync(socket, behaviour, context.Response.Abort));
                 }
                 catch (Exception) { context.Response.Abort(); }
@@ -261,6 +263,22 @@ public class TranscriptionTests : IDisposable
         Assert.Equal(1, server.Connections);
         Assert.Single(archive.Manifest.SoftCommitOffsets[0]);
         Assert.Contains("First sentence.", stable);
+    }
+
+    [Fact]
+    public async Task AFailedWarmUpWaitsUntilTheNetworkComesBack()
+    {
+        server.Connection = _ => RealtimeServer.Behaviour.Reject;
+        var cfg = Cfg(RecognitionEngine.OpenAILive);
+        cfg.KeepConnectionWarm = true;
+        await using var transcriber = new Transcriber(keys);
+        // The controller warms up on every idle tick.
+        for (var tick = 0; tick < 4; tick++) await transcriber.WarmUpAsync(cfg);
+        Assert.Equal(1, server.Connections);
+        await transcriber.SetNetworkAvailableAsync(false);
+        await transcriber.SetNetworkAvailableAsync(true);
+        await transcriber.WarmUpAsync(cfg);
+        Assert.Equal(2, server.Connections);
     }
 
     [Theory]
