@@ -60,6 +60,10 @@ public sealed partial class DictationController
     {
         path ??= CancelledRecordingPath ?? RecordingArchive.List(storage).FirstOrDefault();
         if (path is null) return false;
+        // The failure card of this recording, when it is all that is left, goes as a dismiss would
+        // take it, so the retry it points to isn't refused behind it.
+        if (jobs.Count == 1 && jobs.Values.First() is { ErrorMessage: not null, PendingSince: not null, Cancelled: false } failed &&
+            failed.Archive.DirectoryPath == path) { Remove(failed); LastText = outcomeText; }
         // fromKeyboard is the caller's keyboard focus; the result shows on the status line and
         // overlay card either way.
         // The recording is closed again once recovery returns, so the list is refreshed after it.
@@ -126,7 +130,8 @@ public sealed partial class DictationController
             manifest.Error = "Dictation failed; retry available";
             try { job.Archive.Checkpoint(); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-            // The archive is closed at once so Retry can reopen the recording while the card shows.
+            // The archive is closed at once so Retry can reopen the recording while the card shows
+            // (RetryAsync takes the card away first).
             job.Archive.Dispose();
             job.ErrorMessage = SafeMessage(failure ?? new InvalidOperationException());
             job.Ready = true;
