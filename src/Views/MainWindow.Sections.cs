@@ -114,6 +114,7 @@ public sealed partial class MainWindow
             return;
         }
         if (micTestStatus is not null) micTestStatus.Text = "Speak now…";
+        if (settingsMicMeter is not null) settingsMicMeter.Visibility = Visibility.Visible;
         if (micTestButton is not null) SettingsUi.Retitle(micTestButton, "Stop test");
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
         timer.Tick += (_, _) =>
@@ -140,6 +141,7 @@ public sealed partial class MainWindow
         micTest = null;
         micTestStop = Release(capture);
         if (settingsMicMeter is not null && micTestBars is not null) SettingsUi.ShowLevel(settingsMicMeter, micTestBars, 0);
+        if (settingsMicMeter is not null) settingsMicMeter.Visibility = Visibility.Collapsed;
         if (micTestButton is not null) SettingsUi.Retitle(micTestButton, "Test microphone");
         RefreshStatus();
         return micTestStop;
