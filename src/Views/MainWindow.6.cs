@@ -570,9 +570,14 @@ public sealed partial class MainWindow
                 ? (State == AccountActivity.SigningOut ? "Signing out…" : State == AccountActivity.SwitchingAccount ? "Switching account…" : "Checking session…")
                 : null;
         }
-        // Registered for later refreshes and also run once now so the card starts filled in.
+        // Registered for later refreshes (the status refresh included) and also run once now so
+        // the card starts filled in.
         settingsSync.Add(Refresh);
+        refreshAccount = Refresh;
         Refresh();
+        // A session stored before a restart is read once, so the card leaves "Checking your plan…".
+        async void ReadStoredSession() { await account.RefreshAsync(CancellationToken.None); Refresh(); }
+        if (account.CurrentState.Kind == AccountKind.Synchronizing) ReadStoredSession();
         return new Border
         {
             CornerRadius = new(12),
