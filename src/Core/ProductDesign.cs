@@ -13,7 +13,7 @@ public static partial class ProductDesign
         ["emptyResultNotice"] = "Nothing was heard. Nothing was typed.",
         ["shortcutOneKey"] = "Press one key, with or without modifiers.",
         ["shortcutReserved"] = "Windows keeps that shortcut for itself. Choose another one.",
-        ["resetConfirmation"] = "This deletes your settings, history, statistics, saved recordings and keys on this computer, then restarts " + Name + ".",
+        ["resetConfirmation"] = "This deletes your settings, history, statistics, saved recordings and keys on this computer, then quits " + Name + ". Setup runs at the next start.",
         ["resetConfirmationTitle"] = "Reset " + Name + "?",
         ["resetFailureBody"] = "Some local data could not be deleted.",
         ["resetFailureTitle"] = "Reset failed",
