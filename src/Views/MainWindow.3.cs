@@ -140,9 +140,10 @@ public sealed partial class MainWindow : Window {
             search.Field.SelectAll();
             a.Handled = true;
         };
-        // This subscribes on the window each time the page is built, and nothing shown here
-        // removes it.
+        // This subscribes on the window each time the page is built and unsubscribes when the page
+        // unloads, so only the shown search box answers.
         PreviewKeyDown += find;
+        search.Unloaded += (_, _) => PreviewKeyDown -= find;
         page.Children.Add(filterRow);
         page.Children.Add(gridHost);
         var import = PortalControls.Link("Import from file…");
