@@ -318,9 +318,9 @@ public sealed partial class MainWindow
             form.check.Unchecked += form.OnUnchecked;
             foreach (var box in new[] { form.wordBox, form.spokenBox })
                 box.PreviewKeyDown += form.OnKeyDown;
-            // Enter that reaches the sheet itself closes it; the word and spoken boxes get their
-            // own Enter handling before this.
-            sheet.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; closeSheet?.Invoke(); } };
+            // Enter elsewhere in the sheet closes it; the sheet's tunnelling handler runs before the
+            // boxes' own, so it leaves Enter in the word and spoken boxes to them.
+            sheet.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter && !form.wordBox.IsKeyboardFocusWithin && !form.spokenBox.IsKeyboardFocusWithin) { e.Handled = true; closeSheet?.Invoke(); } };
 
             cancel.Click += (_, _) => closeSheet?.Invoke();
             form.submit.Click += form.OnSubmitClick;
