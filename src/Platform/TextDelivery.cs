@@ -64,6 +64,8 @@ public sealed class TextDelivery : ITextDelivery
     /// <summary>Time the app gets to read the clipboard after the paste keys.</summary>
     private static readonly TimeSpan PasteSettle = TimeSpan.FromMilliseconds(250);
     private const string CopyHint = "Copy this text and paste it where you want.";
+    /// <summary>The refusal whose copy card offers Typing help.</summary>
+    internal const string TypingHelpNote = "This editor has not exposed its text and caret. Open Typing help for editor setup, or copy your text.";
 
     public Task<FocusTarget> CaptureAsync(int actionVersion, CancellationToken token = default) =>
         // UI Automation is read off the UI thread, because the focused field may be one of this
@@ -142,7 +144,7 @@ public sealed class TextDelivery : ITextDelivery
         if (original.Error.Length > 0 || !SameIdentity(original, now) || now.SelectionSignature != original.SelectionSignature)
             return new(false, "The cursor moved before your text was ready. " + CopyHint, now);
         if (now.Category == AppCategory.Code && now.Chromium && now.SelectionSignature == null)
-            return new(false, "This editor has not exposed its text and caret. Open Typing help for editor setup, or copy your text.", now);
+            return new(false, TypingHelpNote, now);
         if (now.Secure) return new(false, "Password fields don’t take dictated text. " + CopyHint, now);
         if (!now.Editable) return new(false, "There’s no text field here to type into. " + CopyHint, now);
         return null;

@@ -1002,9 +1002,8 @@ public sealed class OverlayWindow : Window
             resultNote.Text = noteText;
             resultNote.ToolTip = noteText.Length > 0 ? noteText : null;
             resultNote.Visibility = noteText.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            // Typing help shows only for this exact note text, so a change to that message
-            // elsewhere must be matched here.
-            typingHelp.Visibility = noteText == "This editor has not exposed its text and caret. Open Typing help for editor setup, or copy your text."
+            // Typing help shows only for TextDelivery's refusal of an editor that hides its caret.
+            typingHelp.Visibility = noteText == TextDelivery.TypingHelpNote
                 ? Visibility.Visible : Visibility.Collapsed;
         }
         else
