@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using ValriNor.Core;
@@ -27,16 +26,11 @@ public sealed class TextPipelineTests : IDisposable
 
     public TextPipelineTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        var url = Loopback.Listen(listener);
         _ = Task.Run(ServeAsync);
         var keys = new KeyStore(new Storage(root));
         keys.Set("openai", "sk-loopback");
-        cfg = new Settings { OpenAIBaseUrl = $"http://127.0.0.1:{port}/", UsePersonalKeys = true, Languages = ["en"] };
+        cfg = new Settings { OpenAIBaseUrl = url, UsePersonalKeys = true, Languages = ["en"] };
         pipeline = new TextPipeline(new ChatClient(keys, null), keys, null);
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -23,13 +22,7 @@ public sealed class UpdaterTests : IDisposable
 
     public UpdaterTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        origin = $"http://127.0.0.1:{port}/";
-        listener.Prefixes.Add(origin);
-        listener.Start();
+        origin = Loopback.Listen(listener);
         _ = ServeAsync();
     }
 
