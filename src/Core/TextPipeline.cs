@@ -115,7 +115,7 @@ public sealed partial class TextPipeline
             // or closed reasoning preamble, then parse the verdict only if it
             // itself starts a JSON object. Without this the whole attempt was
             // discarded and a correct candidate fell back to a local rule.
-            if (!r.TrimStart().StartsWith('<'))
+            if (!r.TrimStart().StartsWith('{'))
             {
                 try
                 {

@@ -77,12 +77,15 @@ public sealed class TextPipelineTests : IDisposable
         Assert.Empty(requests);
     }
 
-    [Fact]
-    public async Task FullRewriteIsVerified()
+    [Theory]
+    // A verdict may follow the model's reasoning block.
+    [InlineData(Verified)]
+    [InlineData("<think>The meaning is kept.</think>" + Verified)]
+    public async Task FullRewriteIsVerified(string verdict)
     {
         cfg.Mode = RewriteMode.Full;
         cfg.SkipVerifierWhenVerbatim = false;
-        answer = r => r.Verify ? Verified : "<output>I think we should ship it on Thursday, because the demo is on Friday.</output>";
+        answer = r => r.Verify ? verdict : "<output>I think we should ship it on Thursday, because the demo is on Friday.</output>";
         var result = await Process("um so I think we should uh ship it on on thursday because the demo is on friday");
         Assert.Equal("I think we should ship it on Thursday, because the demo is on Friday.", result.Text);
         Assert.Equal(("Full rewrite, meaning checked", true, false), (result.Note, result.UsedModel, result.RequiresRecovery));
