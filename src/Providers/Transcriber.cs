@@ -628,6 +628,8 @@ public sealed class Transcriber(
                             current.Pulse();
                             energy.Mark();
                             current.QuietTail = true;
+                            previousCut = offset;
+                            unpadded = 0;
                         }
                         else if (current.Guess is { Committed: false } frozen
                             && padding >= cfg.SampleRate * 0.6
