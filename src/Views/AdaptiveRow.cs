@@ -54,12 +54,12 @@ public sealed class AdaptiveRow : Panel
         _trailIdeal = trail.DesiredSize;
 
         var width = available.Width;
-        // With infinite width the row reports the lead's natural width plus gap plus button, which
-        // always passes SideBySide when that sum is finite.
+        // With infinite width the row reports the lead's natural width (at least MinimumLeadingWidth)
+        // plus gap plus button, which always passes SideBySide when that sum is finite.
         if (double.IsInfinity(width))
         {
             lead.Measure(available);
-            width = lead.DesiredSize.Width + Gap + _trailIdeal.Width;
+            width = System.Math.Max(lead.DesiredSize.Width, MinimumLeadingWidth) + Gap + _trailIdeal.Width;
         }
 
         if (SideBySide(width))
