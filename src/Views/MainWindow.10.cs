@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         ToolTipService.SetInitialShowDelay(entry, 0);
         ToolTipService.SetShowDuration(entry, 32767);
         AutomationProperties.SetName(entry, title + " API key");
-        var shown = new PortalField { Width = Double.NaN, MinWidth = 240, VerticalAlignment = VerticalAlignment.Center, ToolTip = entry.ToolTip };
+        var shown = new PortalField { Width = Double.NaN, MinWidth = 240, VerticalAlignment = VerticalAlignment.Center, ToolTip = entry.ToolTip, Text = draft.Saved, Visibility = Visibility.Collapsed };
         var shownBox = (TextBox)((Decorator)shown.Child!).Child;
         shownBox.FontFamily = entry.FontFamily;
         shownBox.FontSize = entry.FontSize;
@@ -204,6 +204,7 @@ public sealed partial class MainWindow : Window
         holder.Children.Add(new Border { Height = Sp(6) });
         holder.Children.Add(actions);
         AutomationProperties.SetName(status, title + " API key status");
+        Evaluate();
 
         // Enter saves in either field; marking it handled stops it from also reaching a default
         // button.
