@@ -271,10 +271,10 @@ public sealed partial class MainWindow
             if (!expanded && clip < item.Text.Length)
             {
                 // Break at the last space at or before the clip point, but never below half the
-                // text, so a long unbroken word cannot shrink the preview to almost nothing. With
-                // 120 characters and no space, cut is -1 and clip becomes 60.
+                // clip point, so a long unbroken word cannot shrink the preview to almost nothing.
+                // With a clip of 101 and no space, cut is -1 and clip becomes 50.
                 var cut = item.Text.LastIndexOf(' ', clip);
-                clip = Math.Max(item.Text.Length >> 1, cut + 1);
+                clip = Math.Max(clip >> 1, cut + 1);
             }
             // Never split a surrogate pair: stepping back one keeps the high half from being left
             // alone before the ellipsis.
