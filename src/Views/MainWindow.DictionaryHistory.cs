@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window {
         string.Equals(a.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
 
     private void Dictionary() {
-        var dictionaryPage = new DictionaryPage { bda = this };
+        var dictionaryPage = new DictionaryPage { owner = this };
         // Draft tracking stays off while this page is built and is turned back on only when
         // filterRow unloads, as the page is torn down.
         trackDrafts = false;

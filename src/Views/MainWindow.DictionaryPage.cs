@@ -23,7 +23,7 @@ public sealed partial class MainWindow
             // The trimmed text is what filters, but the untrimmed text is stored so the search box
             // comes back exactly as typed.
             var query = search.Text.Trim();
-            bda.dictionarySearch = search.Text;
+            owner.dictionarySearch = search.Text;
             // Rules are listed before words; a rule shows its written form as the text and its
             // spoken phrase beside it, while a word has no spoken phrase.
             var entries = rules.Select(r => new DictionaryEntry(true, r.To, r.From))
@@ -37,7 +37,7 @@ public sealed partial class MainWindow
             {
                 // The empty view gets the total entry count and the query, which lets it tell an
                 // empty dictionary apart from a search with no matches.
-                gridHost.Content = bda.DictionaryEmpty(words.Count + rules.Count, query);
+                gridHost.Content = owner.DictionaryEmpty(words.Count + rules.Count, query);
                 return;
             }
             var grid = new DictionaryChipGrid();
@@ -70,14 +70,14 @@ public sealed partial class MainWindow
             // entry would otherwise be filtered out.
             if (entry is not null && !DictionaryEntryMatches(entry, search.Text.Trim()))
             {
-                bda.dictionaryFilter = "All";
+                owner.dictionaryFilter = "All";
                 search.Text = "";
                 if (segments is not null) segments.SelectedValue = "All";
             }
             Render();
             // Loaded priority waits until the freshly rendered grid is laid out; before that the
             // chip has no presentation source and BringIntoView would do nothing.
-            bda.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+            owner.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
             {
                 // The chip may be missing if the entry was removed again or the page went away
                 // before this ran, so both are checked rather than assumed.
@@ -121,14 +121,14 @@ public sealed partial class MainWindow
             }
             // If saving fails, the page is not re-rendered and no undo is offered, since the
             // removal may not have been stored.
-            if (SaveDictionary(words, rules) is string noSave) { bda.ShowToast(noSave); return; }
+            if (SaveDictionary(words, rules) is string noSave) { owner.ShowToast(noSave); return; }
             Render();
 
             // These snapshots describe the dictionary as the delete left it; the undo compares
             // against them to tell whether anything changed in between.
             var leftWords = GetDictionaryWords();
             var leftRules = GetDictionaryRules();
-            bda.ShowToast($"Removed {entry.Display} from dictionary", "Undo", () =>
+            owner.ShowToast($"Removed {entry.Display} from dictionary", "Undo", () =>
             {
                 // Only restore when the dictionary is still the state the delete produced;
                 // writing this snapshot back over a later change would silently undo that work.
@@ -139,7 +139,7 @@ public sealed partial class MainWindow
                     restoredRules.Insert(Math.Min(index, restoredRules.Count), new ValriNor.Core.Replacement(entry.Spoken, entry.Text));
                 else
                     restoredWords.Insert(Math.Min(index, restoredWords.Count), entry.Text);
-                if (SaveDictionary(restoredWords, restoredRules) is string noRestore) { bda.ShowToast(noRestore); return; }
+                if (SaveDictionary(restoredWords, restoredRules) is string noRestore) { owner.ShowToast(noRestore); return; }
                 // Reveal clears a search or filter that would hide the restored entry, so the user
                 // sees the undo take effect.
                 Reveal(entry.Id);
@@ -153,7 +153,7 @@ public sealed partial class MainWindow
             // Every entry point that changes the dictionary checks Unavailable first, so nothing
             // is written while the dictionary cannot be changed.
             if (Unavailable()) return;
-            if (bda.uiActions.ChooseDictionaryFile(bda) is not string path) return;
+            if (owner.uiActions.ChooseDictionaryFile(owner) is not string path) return;
             try
             {
                 var info = new FileInfo(path);
@@ -177,16 +177,16 @@ public sealed partial class MainWindow
                     var outcome = SaveDictionary(words, GetDictionaryRules());
                     // On a save failure the summary is not shown, since it would claim terms were
                     // added that were not stored.
-                    if (outcome is not null) { bda.ShowToast(outcome); return; }
+                    if (outcome is not null) { owner.ShowToast(outcome); return; }
                 }
                 var summary = DictionaryImport.Summary(result, info.Name);
                 importResult.Text = summary;
                 importResult.Visibility = Visibility.Visible;
-                bda.ShowToast(summary);
+                owner.ShowToast(summary);
                 Render();
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
-            { bda.ShowToast(exception is InvalidDataException ? exception.Message : "That file could not be read."); }
+            { owner.ShowToast(exception is InvalidDataException ? exception.Message : "That file could not be read."); }
         }
 
         internal void ReplaceReplacements()
@@ -214,7 +214,7 @@ public sealed partial class MainWindow
             // the multi-line field never replaces every rule.
             sheet.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; closeSheet?.Invoke(); } };
 
-            var host = bda.SheetHost();
+            var host = owner.SheetHost();
             // An empty or whitespace-only field lets the sheet close freely; the close callback
             // also clears both fields so a new sheet can open.
             closeSheet = host.PresentSheet(sheet, () => field.Text.Trim().Length == 0, () => { closeSheet = null; sheetDraft = null; }, true, field.TextBox);
@@ -236,7 +236,7 @@ public sealed partial class MainWindow
                 if (outcome is not null) { problem.Text = outcome; problem.Visibility = Visibility.Visible; return; }
                 closeSheet?.Invoke();
                 Render();
-                bda.ShowToast(entries.Count == 1 ? "Replacements now hold 1 rule." : $"Replacements now hold {entries.Count:N0} rules.");
+                owner.ShowToast(entries.Count == 1 ? "Replacements now hold 1 rule." : $"Replacements now hold {entries.Count:N0} rules.");
             };
         }
 
@@ -327,7 +327,7 @@ public sealed partial class MainWindow
             if (importLink is not null)
                 importLink.Click += (_, _) => { closeSheet?.Invoke(); ImportDictionary(); };
 
-            var host = bda.SheetHost();
+            var host = owner.SheetHost();
             // The sheet closes without asking only while the form is pristine; otherwise the host
             // can treat the typed text as work to keep.
             closeSheet = host.PresentSheet(sheet, form.IsUnchanged, SheetClosed, true, form.wordBox);
@@ -336,7 +336,7 @@ public sealed partial class MainWindow
             sheetDraft = form.DraftKey;
             // Input priority defers this until the sheet is shown and focus has settled on the
             // word box.
-            bda.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(form.FocusWord));
+            owner.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(form.FocusWord));
             // Refresh runs last, after every field, label and handler exists, so the initial
             // enabled and visible states are computed from the complete form.
             form.Refresh();
@@ -346,7 +346,7 @@ public sealed partial class MainWindow
         {
             closeSheet = null;
             sheetDraft = null;
-            bda.RefreshStatus();
+            owner.RefreshStatus();
         }
     }
 

@@ -215,12 +215,12 @@ public sealed partial class MainWindow : Window
 				Refresh();
 				spokenBox.Focus();
 				spokenBox.SelectAll();
-				if (toast != null) page.bda.ShowToast(toast, null, null);
+				if (toast != null) page.owner.ShowToast(toast, null, null);
 				return;
 			}
 			page.closeSheet?.Invoke();
 			page.Reveal(id);
-			if (toast != null) page.bda.ShowToast(toast, null, null);
+			if (toast != null) page.owner.ShowToast(toast, null, null);
 		}
 
 		internal void OnWordChanged(object sender, TextChangedEventArgs e)
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
 			Refresh();
 			// Focus is deferred until after layout at Input priority, because the spoken box only
 			// becomes visible during this Refresh.
-			page.bda.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(FocusSpoken));
+			page.owner.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(FocusSpoken));
 		}
 
 		internal void FocusSpoken()

@@ -15,7 +15,7 @@ public sealed partial class MainWindow
 {
     private sealed partial class DictionaryPage
     {
-        public MainWindow bda = null!;
+        public MainWindow owner = null!;
         public PortalSearch search = null!;
         public AdaptiveRow filterRow = null!;
         public PortalSegmented? segments;
@@ -28,20 +28,20 @@ public sealed partial class MainWindow
         public Func<string>? sheetDraft;
 
         // Copies, so a caller can edit the lists and hand them to SaveDictionary.
-        internal List<string> GetDictionaryWords() => [.. bda.controller.Settings.Dictionary];
+        internal List<string> GetDictionaryWords() => [.. owner.controller.Settings.Dictionary];
 
-        internal List<Replacement> GetDictionaryRules() => [.. bda.controller.Settings.Replacements];
+        internal List<Replacement> GetDictionaryRules() => [.. owner.controller.Settings.Replacements];
 
         // Writes both lists through the controller; null when saved, else the reason to show.
         internal string? SaveDictionary(List<string> words, List<Replacement> rules)
         {
             try
             {
-                var settings = bda.controller.Settings.Snapshot();
+                var settings = owner.controller.Settings.Snapshot();
                 settings.Dictionary = words;
                 settings.Replacements = rules;
-                bda.controller.UpdateSettings(settings);
-                bda.RefreshStatus();
+                owner.controller.UpdateSettings(settings);
+                owner.RefreshStatus();
                 return null;
             }
             catch (Exception error)
@@ -53,8 +53,8 @@ public sealed partial class MainWindow
         // The dictionary is not changed while a dictation or sign-in is running.
         internal bool Unavailable()
         {
-            if (!bda.controller.IsBusy) return false;
-            bda.ShowToast("Finish the current dictation before changing your dictionary.");
+            if (!owner.controller.IsBusy) return false;
+            owner.ShowToast("Finish the current dictation before changing your dictionary.");
             return true;
         }
 
@@ -69,10 +69,10 @@ public sealed partial class MainWindow
                 new Segment("All", "All", words + rules),
                 new Segment("Words", "Words", words),
                 new Segment("Replacements", "Replacements", rules),
-            }, bda.dictionaryFilter, ControlSize.Regular, "Show");
+            }, owner.dictionaryFilter, ControlSize.Regular, "Show");
             segments.SelectionChanged += value =>
             {
-                bda.dictionaryFilter = (string)value!;
+                owner.dictionaryFilter = (string)value!;
                 Render();
             };
             // The row holds the segments and, trailing, the search; the segments keep their full
@@ -86,7 +86,7 @@ public sealed partial class MainWindow
 
         // An entry shows when it fits the filter and its text or spoken phrase holds the query.
         internal bool DictionaryEntryMatches(DictionaryEntry entry, string query) =>
-            (bda.dictionaryFilter == "All" || (bda.dictionaryFilter == "Replacements") == entry.IsRule)
+            (owner.dictionaryFilter == "All" || (owner.dictionaryFilter == "Replacements") == entry.IsRule)
             && (query.Length == 0
                 || entry.Text.Contains(query, StringComparison.CurrentCultureIgnoreCase)
                 || (entry.Spoken?.Contains(query, StringComparison.CurrentCultureIgnoreCase) ?? false));
