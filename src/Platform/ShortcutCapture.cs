@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ValriNor.Core;
+using static ValriNor.Platform.Native;
 
 namespace ValriNor.Platform;
 
@@ -15,8 +16,8 @@ sealed class ShortcutCapture {
     if(down && !pressed.Add(code)) return null;
     if(up) pressed.Remove(code);
     if(down) {
-      if(code==0x1B) cancel=true;
-      else if(code is not (0x10 or 0x11 or 0x12 or 0x5B or 0x5C or 0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5)) {
+      if(code==VK_ESCAPE) cancel=true;
+      else if(code is not (VK_SHIFT or VK_CONTROL or VK_MENU or VK_LWIN or VK_RWIN or VK_LSHIFT or VK_RSHIFT or VK_LCONTROL or VK_RCONTROL or VK_LMENU or VK_RMENU)) {
         // Two different non-modifier keys held together mark the capture as invalid.
         if(key is uint old && old!=code && pressed.Contains(old)) multiple=true;
         key=code;
@@ -25,11 +26,11 @@ sealed class ShortcutCapture {
       // first keeps the earlier combination.
       if(key is not { } actual || pressed.Contains(actual))
         candidate=new() {
-          ShortcutKey=(int)(key ?? 0x5B),
-          ShortcutControl=pressed.Overlaps(new uint[] { 0x11, 0xA2, 0xA3 }),
-          ShortcutShift=pressed.Overlaps(new uint[] { 0x10, 0xA0, 0xA1 }),
-          ShortcutAlt=pressed.Overlaps(new uint[] { 0x12, 0xA4, 0xA5 }),
-          ShortcutWindows=pressed.Overlaps(new uint[] { 0x5B, 0x5C })
+          ShortcutKey=(int)(key ?? VK_LWIN),
+          ShortcutControl=pressed.Overlaps(new uint[] { VK_CONTROL, VK_LCONTROL, VK_RCONTROL }),
+          ShortcutShift=pressed.Overlaps(new uint[] { VK_SHIFT, VK_LSHIFT, VK_RSHIFT }),
+          ShortcutAlt=pressed.Overlaps(new uint[] { VK_MENU, VK_LMENU, VK_RMENU }),
+          ShortcutWindows=pressed.Overlaps(new uint[] { VK_LWIN, VK_RWIN })
         };
     }
     // A result is reported only once every key is released.
@@ -55,8 +56,8 @@ sealed class ShortcutCapture {
         ? null
         : "Use Ctrl + Windows, or add a letter or function key.";
     var reserved=cfg.ShortcutWindows || cfg.ShortcutKey==0x7B
-      || cfg.ShortcutAlt && cfg.ShortcutKey is 0x09 or 0x73
-      || cfg.ShortcutControl && cfg.ShortcutKey==0x1B
+      || cfg.ShortcutAlt && cfg.ShortcutKey is VK_TAB or 0x73
+      || cfg.ShortcutControl && cfg.ShortcutKey==VK_ESCAPE
       || cfg.ShortcutControl && cfg.ShortcutAlt && cfg.ShortcutKey is 0x2E or 0x56;
     if(reserved) return ProductDesign.Copy("shortcutReserved");
     var usable=cfg.ShortcutKey is >= 0x30 and <= 0x39 or >= 0x41 and <= 0x5A or >= 0x60 and <= 0x87

@@ -111,7 +111,7 @@ public class ShortcutTests
     [Fact]
     public void EscapeCancelsCaptureAndCheckMatchesOnlyTheSameShortcut()
     {
-        var (settings, error, cancelled) = Press(new ShortcutCapture(), LCtrl, 0x1B, K)!.Value;
+        var (settings, error, cancelled) = Press(new ShortcutCapture(), LCtrl, Native.VK_ESCAPE, K)!.Value;
         Assert.True(settings is null && error is null && cancelled);
         var check = new ShortcutCheck();
         check.Down("Ctrl + Shift + Space");
