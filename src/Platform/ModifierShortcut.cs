@@ -1,3 +1,5 @@
+using static ValriNor.Platform.Native;
+
 namespace ValriNor.Platform;
 
 // Detects the modifier-only Ctrl+Win shortcut.
@@ -19,15 +21,15 @@ internal sealed class ModifierShortcut
     public bool MaskStart { get; private set; }
     public void Reset() { down.Clear(); swallowedWindows = 0; active = blocked = cycle = false; }
 
-    public (bool Opened, bool Closed, bool Swallow, bool DoubleTap) Handle(uint key, bool keyDown, bool keyUp)
+    public (bool Opened, bool Closed, bool Swallow, bool Failed) Handle(uint key, bool keyDown, bool keyUp)
     {
         Cancelled = false; ReplayWindows = 0; MaskStart = false;
         // Auto-repeat key-downs are not first presses, so they never open or cancel the shortcut.
         bool first = keyDown && down.Add(key);
         if (keyUp) down.Remove(key);
-        bool ctrl = down.Contains(0xa2) || down.Contains(0xa3) || down.Contains(0x11);
-        bool win = down.Contains(0x5b) || down.Contains(0x5c);
-        bool modifier = key is 0x11 or >= 0x5b and <= 0x5c or >= 0xa2 and <= 0xa3;
+        bool ctrl = down.Contains(VK_LCONTROL) || down.Contains(VK_RCONTROL) || down.Contains(VK_CONTROL);
+        bool win = down.Contains(VK_LWIN) || down.Contains(VK_RWIN);
+        bool modifier = key is VK_CONTROL or >= VK_LWIN and <= VK_RWIN or >= VK_LCONTROL and <= VK_RCONTROL;
         // Swallow stays true for the key-up of the Win key that was swallowed, so its release is
         // hidden too.
         bool owned = key == swallowedWindows && swallowedWindows != 0;
@@ -41,7 +43,7 @@ internal sealed class ModifierShortcut
         if (opened)
         {
             cycle = active = true;
-            if (key is 0x5b or 0x5c) { swallowedWindows = key; owned = true; }
+            if (key is VK_LWIN or VK_RWIN) { swallowedWindows = key; owned = true; }
             else MaskStart = true;
         }
 
