@@ -44,10 +44,10 @@ internal static class ChromiumAccessibility
         // Refuses unless the target is still foreground, so a window that lost focus is never
         // walked or accepted.
         if (window == 0 || child == 0 || Native.GetForegroundWindow() != window) return false;
-        Native.GetWindowThreadProcessId(window, out var owner);
+        Native.GetWindowThreadProcessId(window, out var windowPid);
         Native.GetWindowThreadProcessId(child, out var childPid);
         // A zero child pid means the child process could not be identified, so it is rejected.
-        if (owner != pid || childPid == 0) return false;
+        if (windowPid != pid || childPid == 0) return false;
         bool descendant = Native.IsChild(window, child);
         nint root = Native.GetAncestor(child, 2/*GA_ROOT*/);
         // A child in the app's own process is accepted as the window itself or as a true
@@ -99,7 +99,7 @@ internal static class ChromiumAccessibility
                 {
                     native = Marshal.GetObjectForIUnknown(accessible);
                     // Reading the name only exercises the native object; the value is discarded.
-                    if (native is IAccessible messageSource) _ = messageSource.get_accName(0);
+                    if (native is IAccessible accessibleObject) _ = accessibleObject.get_accName(0);
                 }
                 catch (COMException) { }
                 finally

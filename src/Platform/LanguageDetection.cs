@@ -90,7 +90,7 @@ public static class LanguageDetection
         var foreignWords = words.Count(ForeignWords.Contains);
         // Two or more foreign words reject the text only when they outnumber the English words, so
         // a single borrowed word does not.
-        if (foreignWords is not 0 and var count && count >= 2 && count > words.Count(EnglishWords.Contains))
+        if (foreignWords >= 2 && foreignWords > words.Count(EnglishWords.Contains))
             return false;
 
         // When every expected language is English or Chinese, the script checks above are enough;

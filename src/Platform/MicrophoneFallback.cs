@@ -32,8 +32,8 @@ static class  MicrophoneFallback
         // to avoid.
         if (string.IsNullOrEmpty(failing))
         {
-            using var fallback = enumerator.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Capture, NAudio.CoreAudioApi.Role.Multimedia);
-            failing = fallback.ID;
+            using var defaultDevice = enumerator.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Capture, NAudio.CoreAudioApi.Role.Multimedia);
+            failing = defaultDevice.ID;
         }
         // At most 128 devices are examined, and cancellation is checked before each one.
         foreach (var candidate in candidates.Take(128))

@@ -13,7 +13,7 @@ internal static class OverlayPlacement {
   const nint HwndTopmost=-1, HwndTop=0;
   const uint SwpNoSize=0x1, SwpNoZOrder=0x4, SwpNoActivate=0x10;
 
-  static IDesktop? desktops;
+  static IVirtualDesktopManager? desktopManager;
 
   public static Size AvailableSize(Window window) {
     var area = Forms.Screen.FromHandle(Native.GetForegroundWindow()).WorkingArea;
@@ -24,45 +24,45 @@ internal static class OverlayPlacement {
   }
 
   public static void FollowDestination(Window window) {
-    var owner = new WindowInteropHelper(window).Handle;
+    var handle = new WindowInteropHelper(window).Handle;
     var focus = Native.GetForegroundWindow();
     // Nothing to follow when either handle is missing or the overlay itself has focus.
-    if(owner==0 || focus==0 || focus==owner) return;
+    if(handle==0 || focus==0 || focus==handle) return;
     try {
       // The virtual desktop COM object is created once and reused; a COM failure clears it so the
       // next call tries again.
-      desktops??=(IDesktop)Activator.CreateInstance(Type.GetTypeFromCLSID(new("AA509086-5CA9-4C25-8F95-589D3C07B48A"), throwOnError: true)!)!;
+      desktopManager??=(IVirtualDesktopManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new("AA509086-5CA9-4C25-8F95-589D3C07B48A"), throwOnError: true)!)!;
       // Each call must return zero (success) before its out value is trusted; the overlay moves
       // only when it is not already on the current desktop.
-      if(desktops.IsWindowOnCurrentVirtualDesktop(owner, out var current)==0 && !current && desktops.GetWindowDesktopId(focus, out var id)==0)
-        desktops.MoveWindowToDesktop(owner, ref id);
+      if(desktopManager.IsWindowOnCurrentVirtualDesktop(handle, out var current)==0 && !current && desktopManager.GetWindowDesktopId(focus, out var id)==0)
+        desktopManager.MoveWindowToDesktop(handle, ref id);
     } catch(COMException) {
-      desktops=null;
+      desktopManager=null;
     }
     var area=Forms.Screen.FromHandle(focus).WorkingArea;
-    if(!GetWindowRect(owner, out var rect)) return;
+    if(!GetWindowRect(handle, out var rect)) return;
     var width=rect.Right-rect.Left;
     var height=rect.Bottom-rect.Top;
     // Centered horizontally, 24 pixels above the work area bottom; Math.Max keeps an oversized
     // window's top-left corner on screen.
-    SetWindowPos(owner, HwndTopmost, Math.Max(area.Left, area.Left+(area.Width-width)/2), Math.Max(area.Top, area.Bottom-height-24), 0, 0, SwpNoSize|SwpNoActivate);
+    SetWindowPos(handle, HwndTopmost, Math.Max(area.Left, area.Left+(area.Width-width)/2), Math.Max(area.Top, area.Bottom-height-24), 0, 0, SwpNoSize|SwpNoActivate);
   }
 
   public static void KeepVisible(Window window, bool topmost=true) {
-    var owner=new WindowInteropHelper(window).Handle;
-    if(owner==0 || !window.IsVisible || !GetWindowRect(owner, out var rect)) return;
-    var area=Forms.Screen.FromHandle(owner).WorkingArea;
+    var handle=new WindowInteropHelper(window).Handle;
+    if(handle==0 || !window.IsVisible || !GetWindowRect(handle, out var rect)) return;
+    var area=Forms.Screen.FromHandle(handle).WorkingArea;
     // The upper bound never drops below the lower one, so a window wider than the area stays
     // pinned to the left edge instead of Clamp throwing.
     var left=Math.Clamp(rect.Left, area.Left, Math.Max(area.Left, area.Right-(rect.Right-rect.Left)));
     var top=Math.Clamp(rect.Top, area.Top, Math.Max(area.Top, area.Bottom-(rect.Bottom-rect.Top)));
     // Moving only when the window is out of bounds avoids a needless reposition on every call.
     if(left!=rect.Left || top!=rect.Top)
-      SetWindowPos(owner, topmost ? HwndTopmost : HwndTop, left, top, 0, 0, SwpNoSize|SwpNoActivate|(topmost ? 0 : SwpNoZOrder));
+      SetWindowPos(handle, topmost ? HwndTopmost : HwndTop, left, top, 0, 0, SwpNoSize|SwpNoActivate|(topmost ? 0 : SwpNoZOrder));
   }
 
   [ComImport, Guid("A5CD92FF-29BE-454C-8D04-D82879FB3F1B"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-  interface IDesktop {
+  interface IVirtualDesktopManager {
     [MethodImpl(MethodImplOptions.PreserveSig)]
     int IsWindowOnCurrentVirtualDesktop(IntPtr hwnd, [MarshalAs(UnmanagedType.Bool)] out bool current);
 

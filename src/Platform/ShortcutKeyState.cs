@@ -44,7 +44,7 @@ internal sealed class ShortcutChordState
     uint trigger = Physical((uint)cfg.ShortcutKey);
     // Read before the release below clears cycleKey. A trigger release that did not end a started
     // cycle counts as failed.
-    bool atDownStart = cycleKey == trigger;
+    bool cycleWasOpen = cycleKey == trigger;
     bool firstDown = keyDown && down.Add(key);
     if (keyUp) down.Remove(key);
     bool keyConsumed = consumed.Contains(key);
@@ -58,10 +58,10 @@ internal sealed class ShortcutChordState
     bool eligible = enabled && down.Contains(trigger) && ModifiersMatch(cfg);
     // A running press needs only the required modifiers. Pressing an extra modifier while holding
     // does not stop it.
-    bool pairReady = enabled && down.Contains(trigger)
+    bool chordHeld = enabled && down.Contains(trigger)
                      && (!cfg.ShortcutControl || Control) && (!cfg.ShortcutShift || Shift)
                      && (!cfg.ShortcutAlt || Alt) && (!cfg.ShortcutWindows || Windows);
-    bool stop = activeKey.HasValue && (activeKey != trigger || !pairReady);
+    bool stop = activeKey.HasValue && (activeKey != trigger || !chordHeld);
     if (stop) activeKey = null;
     bool triggerInput = key == trigger
       || (cfg.ShortcutControl && key is >= VK_LCONTROL and <= VK_RCONTROL)
@@ -89,7 +89,7 @@ internal sealed class ShortcutChordState
     // Any other key pressed during the chord, or any key while disabled, marks the gesture as
     // failed.
     bool failed = (keyDown && (!enabled || !triggerInput))
-                  || (keyUp && key == trigger && !atDownStart);
+                  || (keyUp && key == trigger && !cycleWasOpen);
     return (start, stop, keyConsumed, failed);
   }
 }

@@ -20,7 +20,7 @@ public sealed class ShortcutService : IDisposable
   private Thread? hookThread;
   private nint keyboard;
   private nint mouse;
-  private bool held, pasteHeld, handledDown, stopOnRelease, shortcutRegistered;
+  private bool held, pasteHeld, recordingAtPress, stopOnRelease, shortcutRegistered;
   private const int RegistrationId = 21593;
   private const int ProbeId = 21594;
   private int setupMode;                    // Stored as int for atomic thread handoff.
@@ -378,13 +378,13 @@ public sealed class ShortcutService : IDisposable
         }
         held = true;
         pressed = key.Time;
-        handledDown = recording();
+        recordingAtPress = recording();
         bool translate = !cfg.HoldToTalkOnly && cfg.DoubleTapTranslates
                          && SecondTap(lastTap, pressed);
         // Pressing while recording stops at once, and the release of that same press must not stop
         // again.
-        stopOnRelease = handledDown && !translate;
-        if (handledDown && !translate)
+        stopOnRelease = recordingAtPress && !translate;
+        if (recordingAtPress && !translate)
         {
           lastTap = null;
           DispatchStop();
@@ -556,7 +556,7 @@ public sealed class ShortcutService : IDisposable
     if (hookThread is not null && Thread.CurrentThread != hookThread) hookThread.Join();
     hookDispatcher = null;
     hookThread = null;
-    held = pasteHeld = handledDown = stopOnRelease = false;
+    held = pasteHeld = recordingAtPress = stopOnRelease = false;
     lastTap = null;
     Interlocked.Exchange(ref pendingStops, 0);
     setupCheck.Reset();

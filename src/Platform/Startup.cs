@@ -36,10 +36,9 @@ public static class Startup
             return key?.GetValue("ValriNor") is string;
         }
         var task = await Windows.ApplicationModel.StartupTask.GetAsync("ValriNorStartup");
-        var state = task.State;
         // EnabledByPolicy also counts as on, since the user did choose startup even though policy
         // controls it.
-        return state is Windows.ApplicationModel.StartupTaskState.Enabled
+        return task.State is Windows.ApplicationModel.StartupTaskState.Enabled
             or Windows.ApplicationModel.StartupTaskState.EnabledByPolicy;
     }
 

@@ -43,9 +43,9 @@ internal sealed class WasapiAudioInput : IAudioInput, IAsyncDisposable {
                 // multimedia role that Resolve uses.
                 if (selected.Length == 0 && change.Flow == DataFlow.Capture && change.Role == Role.Multimedia) ConfigurationChanged?.Invoke();
             };
-            notifications.DeviceRemoved += (_, device) => Changed(device.DeviceId);
-            notifications.DeviceStateChanged += (_, device) => Changed(device.DeviceId);
-            notifications.PropertyValueChanged += (_, device) => Changed(device.DeviceId);
+            notifications.DeviceRemoved += (_, args) => Changed(args.DeviceId);
+            notifications.DeviceStateChanged += (_, args) => Changed(args.DeviceId);
+            notifications.PropertyValueChanged += (_, args) => Changed(args.DeviceId);
         } catch {
             notifications?.Dispose();
             recorder?.Dispose();
