@@ -83,11 +83,11 @@ public sealed class ExpertiseAccount(KeyStore keys, HttpClient? http = null)
         var root = device.RootElement;
         var interval = TimeSpan.FromSeconds(root.TryGetProperty("interval", out var seconds) ? seconds.GetDouble() : 2);
         prompt(root.GetProperty("url").GetString()!, root.GetProperty("code").GetString()!);
-        var code = root.GetProperty("device").GetString();
+        var deviceCode = root.GetProperty("device").GetString();
         while (true)
         {
             await Task.Delay(interval, token);
-            using var poll = await SendAsync(HttpMethod.Post, "auth/session", new { device = code }, null, token);
+            using var poll = await SendAsync(HttpMethod.Post, "auth/session", new { device = deviceCode }, null, token);
             // 202 means the browser side has not approved yet.
             if (poll.StatusCode == HttpStatusCode.Accepted) continue;
             var session = JsonSerializer.Deserialize<Session>(await poll.Content.ReadAsStringAsync(token));

@@ -30,7 +30,7 @@ public sealed class JevVerifier(KeyStore keys, HttpClient? client = null, TimeSp
         var valid = values.Where(x => ids.Contains(x.Key) && double.IsFinite(x.Value) && x.Value is >= 0 and <= 1).ToDictionary(x => x.Key, x => x.Value);
         // Rejection wins even on a partial answer: same_meaning at or below 0.3, or any change
         // question at 0.7 or above, is enough to return false.
-        if ((valid.TryGetValue("same_meaning", out var identity) && identity <= .3) || valid.Any(x => x.Key != "same_meaning" && x.Value >= .7)) return false;
+        if ((valid.TryGetValue("same_meaning", out var sameMeaning) && sameMeaning <= .3) || valid.Any(x => x.Key != "same_meaning" && x.Value >= .7)) return false;
         // A missing question leaves the decision open instead of guessing in either direction.
         if (!ids.All(valid.ContainsKey)) return null;
         // Acceptance needs same_meaning at least 0.82 and every other score at most 0.35; for
@@ -97,6 +97,6 @@ public sealed class JevVerifier(KeyStore keys, HttpClient? client = null, TimeSp
         var result = await AskAsync(new { source }, "router", token);
         // Null when the router answer lacks needs_edit, including when it failed validation in
         // AskAsync.
-        return result?.TryGetValue("needs_edit", out var noul) == true ? noul : null;
+        return result?.TryGetValue("needs_edit", out var needsEdit) == true ? needsEdit : null;
     }
 }

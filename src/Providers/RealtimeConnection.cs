@@ -210,11 +210,11 @@ public sealed class RealtimeConnection : ITranscriptionSession, IAsyncDisposable
             PublishItems(false);
         }
         // Seconds of 16-bit mono audio sent.
-        var span = Interlocked.Read(ref audioBytes) / (settings.SampleRate * 2d);
+        var audioSeconds = Interlocked.Read(ref audioBytes) / (settings.SampleRate * 2d);
         // Timeout grows with recording length; 60 s of audio gives 45 + 60 = 105 s, short clips
         // get at least 30 s, long ones at most 240 s.
-        var poll = TimeSpan.FromSeconds(Math.Min(120, Math.Max(30, span * 0.75)) + Math.Min(120, span));
-        return await complete.Task.WaitAsync(poll, token);
+        var timeout = TimeSpan.FromSeconds(Math.Min(120, Math.Max(30, audioSeconds * 0.75)) + Math.Min(120, audioSeconds));
+        return await complete.Task.WaitAsync(timeout, token);
     }
 
     private void PublishItems(bool publishPartial = true)

@@ -102,24 +102,24 @@ public sealed class RealtimeItems
     public static bool HasEllipsisOmission(string final, string partial)
     {
         if (final.Length > 32 * 1024 || partial.Length > 32 * 1024) return false;
-        var editedFinal = final.Trim();
-        var editedPartial = partial.Trim();
-        var omissions = OmissionEllipsis.Matches(editedFinal);
+        var trimmedFinal = final.Trim();
+        var trimmedPartial = partial.Trim();
+        var omissions = OmissionEllipsis.Matches(trimmedFinal);
         // An ellipsis in the partial, or a correction word in either text, means the shortening
         // may be intended, so it is not treated as omission.
-        if (omissions.Count == 0 || omissions.Count > 8 || editedPartial.Length == 0 || OmissionEllipsis.IsMatch(editedPartial) || ExplicitCorrection.IsMatch(editedPartial) || ExplicitCorrection.IsMatch(editedFinal)) return false;
-        var literals = Core.TextLiterals.Ranges(editedFinal);
+        if (omissions.Count == 0 || omissions.Count > 8 || trimmedPartial.Length == 0 || OmissionEllipsis.IsMatch(trimmedPartial) || ExplicitCorrection.IsMatch(trimmedPartial) || ExplicitCorrection.IsMatch(trimmedFinal)) return false;
+        var literals = Core.TextLiterals.Ranges(trimmedFinal);
         // Ellipses inside literal ranges of the final are quoted text, not omissions.
         if (omissions.Cast<Match>().Any(match => literals.Any(span => span.Overlaps(new(match.Index, match.Length))))) return false;
         var finalPieces = new List<string[]>();
         var start = 0;
         foreach (Match match in omissions)
         {
-            finalPieces.Add(OmissionTokens(editedFinal[start..match.Index]));
+            finalPieces.Add(OmissionTokens(trimmedFinal[start..match.Index]));
             start = match.Index + match.Length;
         }
-        finalPieces.Add(OmissionTokens(editedFinal[start..]));
-        var tokens = OmissionTokens(editedPartial);
+        finalPieces.Add(OmissionTokens(trimmedFinal[start..]));
+        var tokens = OmissionTokens(trimmedPartial);
         var minimum = finalPieces.Sum(values => values.Length);
         // At least two leading tokens and four tokens overall must anchor the match, and the
         // partial must be strictly longer. This keeps short or unrelated finals from matching.
@@ -183,7 +183,7 @@ public sealed class RealtimeItems
                 continue;
             }
             // An apostrophe or right single quote stays inside a word, so "don't" is one token.
-            // Line 149 trims it at word edges.
+            // Flush trims it at word edges.
             if (character.Value is 39 or 8217 && word.Length > 0) word.Append('\'');
             else Flush();
         }

@@ -29,13 +29,13 @@ public sealed class SegmentEnergy
             // The floor is the 10th percentile level. With 500 windows, the lowest level whose
             // cumulative count reaches 50.
             var needed = Math.Max(1, (int)Math.Ceiling(history.Count * .1));
-            var remaining = 0;
+            var cumulative = 0;
             // levels is a histogram over the integer dB levels 0 to 99 in history, so the
             // percentile needs no sort.
             for (var level = 0; level < 100; level++)
             {
-                remaining += levels[level];
-                if (remaining >= needed) return level;
+                cumulative += levels[level];
+                if (cumulative >= needed) return level;
             }
             return null;
         }
@@ -44,7 +44,7 @@ public sealed class SegmentEnergy
     /// The +0.5 centres the amplitude in the dB bucket that truncation produced. For example, level
     /// 30 gives 10^1.525, about 33.5.
     /// </summary>
-    public double? NoiseFloor => Floor is { } dba ? Math.Pow(10, (dba + .5) / 20) : default;
+    public double? NoiseFloor => Floor is { } level ? Math.Pow(10, (level + .5) / 20) : default;
     public int WindowsSinceMark => marked.Count;
     public int SpeechSamplesSinceMark => SpeechSamples(0);
     public void Mark() => marked.Clear();

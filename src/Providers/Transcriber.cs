@@ -187,8 +187,8 @@ public sealed class Transcriber(
         var shadowFailed = false;
         var delayedCut = false;
         var lastStable = "";
-        // Zero, negative, NaN or infinite lengths would make the per-section byte limit at line
-        // 493 zero or meaningless.
+        // Zero, negative, NaN or infinite lengths would make the per-section byte limit
+        // (`SampleRate * 2 * _segmentSeconds`) zero or meaningless.
         if (!double.IsFinite(_segmentSeconds) || _segmentSeconds <= 0)
             throw new ArgumentOutOfRangeException("segmentSeconds");
 
@@ -567,15 +567,15 @@ public sealed class Transcriber(
             {
                 if (section is null)
                     section = NewSection(pause: delayedCut);
-                var chunk = 0;
-                while (chunk < bytes.Length)
+                var consumed = 0;
+                while (consumed < bytes.Length)
                 {
                     var current = section!;
                     var count = (int)Math.Min(
-                        bytes.Length - chunk,
+                        bytes.Length - consumed,
                         (long)(cfg.SampleRate * 2 * _segmentSeconds) - (offset - current.Start));
-                    var batch = bytes.AsSpan(chunk, count).ToArray();
-                    chunk += count;
+                    var batch = bytes.AsSpan(consumed, count).ToArray();
+                    consumed += count;
                     lock (stateGate)
                     {
                         energy.Observe(batch);
@@ -590,7 +590,7 @@ public sealed class Transcriber(
                         // Bytes halved gives samples, which is what the energy counters count.
                         var coverage = unpadded / 2L;
 
-                        var padding = Math.Min(energy.PauseSamples, coverage);
+                        var pause = Math.Min(energy.PauseSamples, coverage);
                         current.QuietTail = energy.LastWindowQuiet
                             && energy.LowEnergySamples + energy.PendingSamples >= coverage
                             && energy.SpeechSamplesSinceMark == 0;
@@ -598,11 +598,11 @@ public sealed class Transcriber(
                         var guess = current.Guess;
                         if (guess is not null)
                         {
-                            var holds = (offset - guess.Covered) / 2L;
+                            var samplesAfterCut = (offset - guess.Covered) / 2L;
                             // A committed guess is dropped when audio after its cut holds voice,
                             // or when the uncut span passes 20 s (`SampleRate * 2 * 20` bytes).
-                            if (guess.Committed && holds > 0 && (!energy.LastWindowQuiet
-                                || energy.LowEnergySamples + energy.PendingSamples < holds
+                            if (guess.Committed && samplesAfterCut > 0 && (!energy.LastWindowQuiet
+                                || energy.LowEnergySamples + energy.PendingSamples < samplesAfterCut
                                 || energy.SpeechSamples(guess.WindowMark) > 0)
                                 || unpadded > cfg.SampleRate * 2L * 20)
                                 Release(current);
@@ -617,7 +617,7 @@ public sealed class Transcriber(
                         // least 1 s, and at least 0.6 s of speech since the mark.
                         if (cfg.Engine == RecognitionEngine.OpenAILive && cfg.SoftCommits
                             && coverage >= cfg.SampleRate * 12L
-                            && padding >= cfg.SampleRate
+                            && pause >= cfg.SampleRate
                             && energy.SpeechSamplesSinceMark >= cfg.SampleRate * 0.6)
                         {
                             // The torn-off guess would otherwise keep billing and feed its
@@ -632,7 +632,7 @@ public sealed class Transcriber(
                             unpadded = 0;
                         }
                         else if (current.Guess is { Committed: false } frozen
-                            && padding >= cfg.SampleRate * 0.6
+                            && pause >= cfg.SampleRate * 0.6
                             && energy.SpeechSamplesSinceMark >= cfg.SampleRate * 0.6
                             && (offset - frozen.Initial) / 2.0
                                 >= Math.Max(cfg.SampleRate * 0.5, 0.2 * (frozen.Initial - frozen.Start) / 2)
@@ -687,7 +687,7 @@ public sealed class Transcriber(
                             energy.BeginTurn();
                         }
                     }
-                    if (section is null && chunk < bytes.Length) section = NewSection(pause: delayedCut);
+                    if (section is null && consumed < bytes.Length) section = NewSection(pause: delayedCut);
                 }
             }
 
@@ -708,9 +708,9 @@ public sealed class Transcriber(
                     var guess = section.Guess;
                     if (guess is { Committed: true })
                     {
-                        var holds = (offset - guess.Covered) / 2L;
-                        if (holds > 0 && (!energy.LastWindowQuiet
-                            || energy.LowEnergySamples + energy.PendingSamples < holds
+                        var samplesAfterCut = (offset - guess.Covered) / 2L;
+                        if (samplesAfterCut > 0 && (!energy.LastWindowQuiet
+                            || energy.LowEnergySamples + energy.PendingSamples < samplesAfterCut
                             || energy.SpeechSamples(guess.WindowMark) > 0))
                             Release(section);
                     }
@@ -729,15 +729,15 @@ public sealed class Transcriber(
             }
 
             // Recovery is provider-independent and reads the same local files.
-            var servedOpen = sections.Where(s =>
+            var unfinished = sections.Where(s =>
                 !archive.TranscriptsSnapshot().ContainsKey(s.Index)).ToArray();
             // A refusal is not replayed. It ends the run with the first refused section's error.
-            if (servedOpen.Any(s => s.Error is { } ex && TranscriptionErrors.Refusal(ex)))
+            if (unfinished.Any(s => s.Error is { } ex && TranscriptionErrors.Refusal(ex)))
                 throw new IncompleteTranscriptionException(
-                    servedOpen.First(s => s.Error is { } ex && TranscriptionErrors.Refusal(ex)).Error!);
+                    unfinished.First(s => s.Error is { } ex && TranscriptionErrors.Refusal(ex)).Error!);
             // Open sections are replayed one at a time from saved audio; the first failure stops
             // the run.
-            foreach (var retry in servedOpen)
+            foreach (var retry in unfinished)
             {
                 lock (stateGate) replaying = true;
                 progress?.Invoke("Restoring the connection from saved audio…");
