@@ -334,7 +334,7 @@ public sealed partial class MainWindow
         row.Children.Add(fields);
         foreach (var action in new PortalButton[] { show, paste, save, verify }) row.Children.Add(action);
         var note = SettingsUi.Note(help, "ink3");
-        note.MaxWidth = 470;
+        note.MaxWidth = Portal.Metrics.RowHelpMaxWidth;
         note.HorizontalAlignment = HorizontalAlignment.Left;
         var status = SettingsUi.Status("greenText");
         // Only the last four characters of a saved key are shown.
@@ -442,8 +442,8 @@ public sealed partial class MainWindow
             verifying = false;
         };
         // Enter in either box triggers Save and is marked handled so it goes no further.
-        entry.KeyDown += (_, key) => { if (key.Key == System.Windows.Input.Key.Enter) { save.Direct(); key.Handled = true; } };
-        shownBox.KeyDown += (_, key) => { if (key.Key == System.Windows.Input.Key.Enter) { save.Direct(); key.Handled = true; } };
+        entry.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) { save.Direct(); e.Handled = true; } };
+        shownBox.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) { save.Direct(); e.Handled = true; } };
         UpdateState();
         return PortalControls.VStack(6, header, row, note, status).Chain(s => s.Margin = new(0, 12, 0, 12));
     }

@@ -23,15 +23,15 @@ public sealed partial class MainWindow : Window {
     /// work, which beats setup and connection problems, which beat update progress. Only when none
     /// apply does it show the shortcut hint and version.
     /// </summary>
-    private (string Main, string? Subtitle, bool Shine, string DotKind, bool Waveform, ShellFix Fix) RailStatus(bool setup, bool connected) {
+    private (string Main, string? Subtitle, bool ClampDetail, string DotKind, bool DotPulse, ShellFix Fix) RailStatus(bool setup, bool connected) {
         var app = controller.Settings;
         var shortcut = app.ShortcutLabel;
         if (controller.IsRecording) return ("Listening…", app.HoldToTalkOnly ? $"Release {shortcut} to finish. Esc to cancel." : $"Press {shortcut} to finish. Esc to cancel.", false, "ok", true, ShellFix.None);
         if (controller.HasDictationWork) return (Transcribing ? "Transcribing" : "Finishing your text", null, false, "ok", false, ShellFix.None);
         if (!setup) return ("Setup incomplete", "Continue your microphone, shortcut and practice checks.", false, "warnDot", false, ShellFix.Onboarding);
         if (!connected) return ("Connection unavailable", "Open Settings to restore your connection.", false, "warnDot", false, ShellFix.Connection);
-        // While the updater is busy its own status replaces the shortcut hint, and Shine is the
-        // only true flag this method returns.
+        // While the updater is busy its own status replaces the shortcut hint, and this is the only
+        // branch that sets ClampDetail.
         if (updater?.Busy == true) return ("Ready", updater.Status, true, "ok", false, ShellFix.None);
         var devPreview = ExpertiseAccount.DevelopmentBuild ? "Dev preview · " : "";
         // A staged install names the staged version, falling back to the running version when the
@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window {
         AutomationProperties.SetAutomationId(fresh, "NewDictionaryEntry");
         // The offset applies only when the pill's stack holds an icon and a label (more than one
         // child), which keeps the icon aligned with the text.
-        if ((fresh.Content as Grid)?.Children.OfType<StackPanel>().FirstOrDefault() is { Children.Count: > 1 } again) again.Children[0].RenderTransform = new TranslateTransform(0, 0.67);
+        if ((fresh.Content as Grid)?.Children.OfType<StackPanel>().FirstOrDefault() is { Children.Count: > 1 } pillStack) pillStack.Children[0].RenderTransform = new TranslateTransform(0, 0.67);
         more.Margin = new Thickness(1.2, 0, -1.2, 0);
         var actions = PortalControls.HStack(8, [more, fresh]);
         actions.RenderTransform = new TranslateTransform(0, 1.67);
@@ -133,12 +133,12 @@ public sealed partial class MainWindow : Window {
         PageTitle("Dictionary", null, actions);
         // Ctrl+F expands and focuses the search. Marking the event handled stops the key from
         // reaching other controls.
-        System.Windows.Input.KeyEventHandler find = (_, a) => {
-            if (a.Key != Key.F || (Keyboard.Modifiers & ModifierKeys.Control) == 0) return;
+        System.Windows.Input.KeyEventHandler find = (_, e) => {
+            if (e.Key != Key.F || (Keyboard.Modifiers & ModifierKeys.Control) == 0) return;
             search.Expand();
             search.Field.Focus();
             search.Field.SelectAll();
-            a.Handled = true;
+            e.Handled = true;
         };
         // This subscribes on the window each time the page is built and unsubscribes when the page
         // unloads, so only the shown search box answers.

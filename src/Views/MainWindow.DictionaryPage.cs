@@ -158,7 +158,7 @@ public sealed partial class MainWindow
             {
                 var info = new FileInfo(path);
                 // A term list is tens of kilobytes; refuse anything absurd before reading it.
-                if (info.Length > 1_000_000) throw new InvalidDataException("That file is too large for a term list.");
+                if (info.Length > DictionaryImport.MaximumBytes) throw new InvalidDataException("That file is too large for a term list.");
                 // Strict UTF-8: Encoding.UTF8 substitutes U+FFFD silently, which would write
                 // corrupt terms into the dictionary with no warning.
                 string content;
@@ -229,8 +229,7 @@ public sealed partial class MainWindow
                 catch (Exception exception) { problem.Text = SafeError(exception); problem.Visibility = Visibility.Visible; return; }
                 // Words are carried over unchanged; only the rule list is replaced wholesale by
                 // the parsed entries.
-                var outcome = SaveDictionary(GetDictionaryWords(),
-                    entries.Select(x => new ValriNor.Core.Replacement(x.From, x.To)).ToList());
+                var outcome = SaveDictionary(GetDictionaryWords(), entries);
                 // A failed save keeps the sheet open with the reason shown, rather than closing
                 // and losing the input.
                 if (outcome is not null) { problem.Text = outcome; problem.Visibility = Visibility.Visible; return; }

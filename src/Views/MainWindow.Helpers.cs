@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         string label,
         IEnumerable<string> keys,
         string? caption,
-        ref MainWindow.cw section)
+        ref MainWindow.ShortcutList section)
     {
         // Keys are materialised once, because the list is used both for the key caps and for the
         // accessible name below.
@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         textBlock.RenderTransform = new TranslateTransform(0.0, -0.8);
         System.Windows.Controls.StackPanel stackPanel = PortalControls.VStack(6.0, textBlock, PortalControls.KeyCaps(list, null, caption));
         stackPanel.Margin = new Thickness(8.0, 7.0, 8.0, 9.0);
-        ((System.Windows.Controls.Panel)section.stack).Children.Add(new HomeA11y(stackPanel, label + ": " + string.Join(" + ", list) + ((caption != null) ? (", " + caption) : ""), null, AutomationControlType.Text, true));
+        section.stack.Children.Add(new HomeA11y(stackPanel, label + ": " + string.Join(" + ", list) + ((caption != null) ? (", " + caption) : ""), null, AutomationControlType.Text, true));
     }
 
     internal static string SoundPath(string kind)
@@ -112,20 +112,16 @@ public sealed partial class MainWindow : Window
     {
         public object Convert(object value, Type target, object parameter, System.Globalization.CultureInfo culture)
         {
-            object result;
             if (value is RecognitionEngine)
             {
                 switch ((RecognitionEngine)value)
                 {
                     case RecognitionEngine.OpenAIPost:
-                        result = "OpenAI · after recording";
-                        return result;
+                        return "OpenAI · after recording";
                     case RecognitionEngine.OpenAILive:
-                        result = "OpenAI · live";
-                        return result;
+                        return "OpenAI · live";
                     case RecognitionEngine.AssemblyAI:
-                        result = "AssemblyAI · live";
-                        return result;
+                        return "AssemblyAI · live";
                 }
             }
             else if (value is RewriteMode)
@@ -133,24 +129,19 @@ public sealed partial class MainWindow : Window
                 switch ((RewriteMode)value)
                 {
                     case RewriteMode.Full:
-                        result = "Full rewrite";
-                        return result;
+                        return "Full rewrite";
                     case RewriteMode.Light:
-                        result = "Light rewrite";
-                        return result;
+                        return "Light rewrite";
                     case RewriteMode.None:
-                        result = "No rewrite";
-                        return result;
+                        return "No rewrite";
                     case RewriteMode.Local:
-                        result = "Basic cleanup (local)";
-                        return result;
+                        return "Basic cleanup (local)";
                 }
             }
             // This covers any engine or rewrite value without a case above, as well as every other
             // type. A null value throws here, since ToString is called on it before the ??
             // applies.
-            result = value.ToString() ?? "";
-            return result;
+            return value.ToString() ?? "";
         }
 
         public object ConvertBack(object value, Type target, object parameter, System.Globalization.CultureInfo culture)

@@ -153,10 +153,10 @@ private void RenderRecordings(Border host, bool searchEmpty, Action refresh)
 	// First cannot throw here, because the line above guarantees selectedRecording names an entry
 	// in choices.
 	RecordingChoice selected = choices.First(c => c.Path == selectedRecording);
-	System.Windows.Controls.TextBlock count = HubControls.Text(choices.Count == 1 ? "Your recording is saved" : "Your recordings are saved", 15, FontWeights.SemiBold, null, false);
-	StackPanel header = PortalControls.HStack(6, PortalControls.Glyph("arrow.clockwise.circle", 15, null, 17, 0), count);
+	System.Windows.Controls.TextBlock title = HubControls.Text(choices.Count == 1 ? "Your recording is saved" : "Your recordings are saved", 15, FontWeights.SemiBold, null, false);
+	StackPanel header = PortalControls.HStack(6, PortalControls.Glyph("arrow.clockwise.circle", 15, null, 17, 0), title);
 	header.SetResourceReference(TextElement.ForegroundProperty, "InkBrush");
-	AutomationProperties.SetHeadingLevel(count, AutomationHeadingLevel.Level2);
+	AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
 	List<UIElement> rows = [header];
 	PortalSelect? picker = null;
 	if (choices.Count > 1)
@@ -209,13 +209,13 @@ private void RenderRecordings(Border host, bool searchEmpty, Action refresh)
 		}
 		// On success the button is reset here, although the recording list may also be rebuilt
 		// through RecordingsChanged.
-		if (failure is null) { SetFeedback(); return; }
+		if (failure is null) { ResetRetryButton(); return; }
 		// The page is rebuilt only when the retry state is stable and a connection is configured;
 		// otherwise the button is just re-enabled for another attempt.
 		if (controller.HasStableTranscriptionRetryState(failure) && ConnectionConfigured()) Navigate(current);
-		else SetFeedback();
+		else ResetRetryButton();
 	};
-	void SetFeedback()
+	void ResetRetryButton()
 	{
 		retry.IsEnabled = true;
 		retry.Content = "Retry recording";
@@ -238,14 +238,14 @@ private void RenderRecordings(Border host, bool searchEmpty, Action refresh)
 		// discarded, host.Child is null.
 		if (host.Child is not null) PortalWindow.FocusSoon(discard);
 	};
-	SetFeedback();
+	ResetRetryButton();
 	// Discard stands alone on the right; the paired actions lead on the left.
 	DockPanel actionDock = new() { LastChildFill = false };
 	DockPanel.SetDock(discard, Dock.Right);
 	actionDock.Children.Add(discard);
-	StackPanel trailing = PortalControls.HStack(8, retry, reveal);
-	DockPanel.SetDock(trailing, Dock.Left);
-	actionDock.Children.Add(trailing);
+	StackPanel pairedActions = PortalControls.HStack(8, retry, reveal);
+	DockPanel.SetDock(pairedActions, Dock.Left);
+	actionDock.Children.Add(pairedActions);
 	rows.Add(actionDock);
 	StrokedBorder recordingCard = new()
 	{

@@ -380,7 +380,7 @@ public sealed partial class MainWindow : Window
             if (hadFocus)
                 check.Focus();
             UpdateActions();
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.4) };
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Portal.Timing.CopiedFeedback) };
             timer.Tick += (_, _) =>
             {
                 timer.Stop();

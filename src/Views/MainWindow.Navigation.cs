@@ -230,14 +230,14 @@ public sealed partial class MainWindow
         }
         else if (Keyboard.Modifiers == ModifierKeys.Control)
         {
-            var handled = e.Key switch
+            var target = e.Key switch
             {
                 Key.D1 or Key.NumPad1 => "Home",
                 Key.D2 or Key.NumPad2 => "History",
                 Key.D3 or Key.NumPad3 => "Dictionary",
                 _ => null
             };
-            if (handled is not null) { e.Handled = true; Navigate(handled); }
+            if (target is not null) { e.Handled = true; Navigate(target); }
             else if (e.Key == Key.OemComma) { e.Handled = true; OpenSettings(); }   // Ctrl+, opens the settings
         }
     }
@@ -359,7 +359,7 @@ public sealed partial class MainWindow
     Grid PageTitle(string title, string? lead = null, FrameworkElement? trailing = null)
     {
         // The header row is two columns at wide widths and two rows once the window narrows.
-        var header = new Grid { Margin = new(0, 0, 0, 18), MinHeight = 44 };
+        var header = new Grid { Margin = new(0, 0, 0, Portal.Metrics.TitleRowBottom), MinHeight = Portal.Metrics.TitleRowMinHeight };
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         header.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -387,7 +387,7 @@ public sealed partial class MainWindow
                 var stacked = header.ActualWidth < 640;
                 Grid.SetColumn(trailing, stacked ? 0 : 1);
                 Grid.SetRow(trailing, stacked ? 1 : 0);
-                trailing.Margin = stacked ? new Thickness(0, 12, 0, 0) : new Thickness(16, 0, 0, 0);
+                trailing.Margin = stacked ? new Thickness(0, 12, 0, 0) : new Thickness(Portal.Metrics.TitleRowGap, 0, 0, 0);
                 trailing.HorizontalAlignment = stacked ? HorizontalAlignment.Left : HorizontalAlignment.Right;
             };
         }
@@ -426,7 +426,7 @@ public sealed partial class MainWindow
     public void RefreshStatus()
     {
         var changed = PageHasChanges;
-        var settings = SettingsHaveChanges;
+        var settingsChanged = SettingsHaveChanges;
         if (savePage is not null)
         {
             savePage.IsEnabled = changed && !controller.IsBusy;
@@ -437,20 +437,20 @@ public sealed partial class MainWindow
             // Credential drafts are counted apart from the rest because the key is saved from
             // Account and not by this button; only non-credential changes enable it.
             var normal = settingsDrafts.Any(d => !d.Credential && d.Read() != d.Saved);
-            var key = settingsDrafts.Any(d => d.Credential && d.Read() != d.Saved);
+            var keyChanged = settingsDrafts.Any(d => d.Credential && d.Read() != d.Saved);
             savePreferences.IsEnabled = normal && !controller.IsBusy;
-            settingsSaveState.Text = key
+            settingsSaveState.Text = keyChanged
                 ? (normal ? "Save these changes. Save your key separately in Account."
                     : "Your key is waiting in Account. Save it there.")
-                : settings ? "You have changes to save." : "All changes saved.";
+                : settingsChanged ? "You have changes to save." : "All changes saved.";
         }
         // Runs on every call, even when the visible status is unchanged.
         refreshAccount?.Invoke();
         var ready = controller.Settings.OnboardingComplete;
         var connected = ConnectionConfigured();
-        var (text, sub, subStays, subColorKey, subAnimates, fix) = RailStatus(ready, connected);
+        var (text, sub, clampDetail, dotColor, dotPulse, fix) = RailStatus(ready, connected);
         var staged = updater?.State.HasStagedInstall == true;
-        var status = (text, sub, subStays, subColorKey, subAnimates, fix, staged);
+        var status = (text, sub, clampDetail, dotColor, dotPulse, fix, staged);
         // The tuple compares by value, so the footer rebuild and the layout passes below run only
         // when some part of the shown status, or the staged install, actually differs.
         if (shownStatus != status)
@@ -461,11 +461,11 @@ public sealed partial class MainWindow
             FitStatusSub();
             statusDetail.Visibility = sub == null ? Visibility.Collapsed : Visibility.Visible;
             // Two lines at a 12-point size: for a line spacing of 1.33, that is ceiling(15.96) =
-            // 16, giving a cap of 32; a detail that does not stay has no cap.
-            statusDetail.MaxHeight = subStays ? 2 * Math.Ceiling(Portal.TextFont.LineSpacing * 12) : double.PositiveInfinity;
-            statusDetail.TextTrimming = subStays ? TextTrimming.CharacterEllipsis : TextTrimming.None;
-            stateDot.Set(subColorKey, subAnimates);
-            compactDot.Set(subColorKey, subAnimates);   // the two consumers read one decision
+            // 16, giving a cap of 32; a detail that is not clamped has no cap.
+            statusDetail.MaxHeight = clampDetail ? 2 * Math.Ceiling(Portal.TextFont.LineSpacing * 12) : double.PositiveInfinity;
+            statusDetail.TextTrimming = clampDetail ? TextTrimming.CharacterEllipsis : TextTrimming.None;
+            stateDot.Set(dotColor, dotPulse);
+            compactDot.Set(dotColor, dotPulse);   // the two consumers read one decision
             AutomationProperties.SetName(statusButton, $"Status: {text}");
             AutomationProperties.SetHelpText(statusButton, sub ?? "");
             compactState.Text = text;

@@ -351,7 +351,7 @@ public sealed partial class MainWindow
                 copied = true;
                 if (hadFocus) check.Focus();
                 SetRecentRowHover(row, actions, copy, copied, row.IsMouseOver);
-                var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1.4) };
+                var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(Portal.Timing.CopiedFeedback) };
                 timer.Tick += (_, _) =>
                 {
                     timer.Stop();
@@ -374,9 +374,7 @@ public sealed partial class MainWindow
         actions.Children.Add(copy);
         if (hasOriginal)
         {
-            // Declared before assignment so the lambda can anchor the toast on the button itself.
-            FrameworkElement? eye = null;
-            eye = PortalControls.IconButton("eye", "Show what you said",
+            var eye = PortalControls.IconButton("eye", "Show what you said",
                 () => ShowToast("What you said"), ControlSize.Small);
             eye.Margin = new Thickness(2, 0, 0, 0);
             // Row-scoped, so the buttons of two rows stay apart.
@@ -578,17 +576,17 @@ public sealed partial class MainWindow
         var pencil = glyph == "pencil.line";
         // The pencil glyph is drawn smaller and nudged down to sit optically centred in the
         // square.
-        var trim = pencil ? 10.625 : 12.5;
-        var glyphView = PortalControls.Glyph(glyph, trim, "ink2", 24);
+        var glyphSize = pencil ? 10.625 : 12.5;
+        var glyphView = PortalControls.Glyph(glyph, glyphSize, "ink2", 24);
         if (pencil) glyphView.RenderTransform = new TranslateTransform(0, pencilSlide);
-        var circle = new StrokedBorder
+        var tile = new StrokedBorder
         {
             Width = 26, Height = 26, CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1), Child = glyphView,
             VerticalAlignment = VerticalAlignment.Center
         };
-        circle.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
-        circle.SetResourceReference(Border.BorderBrushProperty, Portal.Key("line"));
+        tile.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
+        tile.SetResourceReference(Border.BorderBrushProperty, Portal.Key("line"));
         var captionText = PortalControls.Text(caption,
             PortalControls.Style(11.5, FontWeights.Normal), "ink3");
         captionText.TextTrimming = TextTrimming.None;
@@ -642,7 +640,7 @@ public sealed partial class MainWindow
         }
         Grid.SetColumn(texts, 2);
         Grid.SetColumn(chevron, 4);
-        grid.Children.Add(circle);
+        grid.Children.Add(tile);
         grid.Children.Add(texts);
         grid.Children.Add(chevron);
         var hover = new Border { CornerRadius = new CornerRadius(10), Opacity = 0 };
@@ -661,7 +659,7 @@ public sealed partial class MainWindow
         };
         // Hover highlight fades in for any state not explicitly false.
         Chrome.Setup(row, 10, state =>
-            Chrome.Fade(hover, state.Hover != false ? 1 : 0, state.Animate, .15), 0.42);
+            Chrome.Fade(hover, state.Hover != false ? 1 : 0, state.Animate, Portal.Timing.Hover), Portal.Metrics.DisabledOpacity);
         AutomationProperties.SetName(row, caption + ": " + value);
         AutomationProperties.SetAutomationId(row, "home-setup-" + id);
         row.Click += (_, _) => open();

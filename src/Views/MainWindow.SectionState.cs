@@ -9,8 +9,7 @@ using ValriNor.Core;
 
 namespace ValriNor.Views;
 
-// The settings sections' own state and handlers (moved from MainWindow.10.cs, whose account card
-// and key field are the generation the build leaves out).
+// The settings sections' own state and handlers.
 public sealed partial class MainWindow : Window
 {
     // MARK: - Shortcut / start-with-Windows bindings
@@ -24,7 +23,7 @@ public sealed partial class MainWindow : Window
         public bool startupSaved;
         public PortalSwitch startup = null!;
         public SettingsStatusText startupError = null!;
-        public bool readingStartup;
+        public bool startupBusy;
 
         internal void RefreshShortcutLabel()
         {
@@ -51,21 +50,21 @@ public sealed partial class MainWindow : Window
                 startup.IsEnabled = true;
             }
             catch { startupError.Text = "Windows couldn’t read the startup setting. You can check it in Windows Settings → Apps → Startup."; }
-            finally { readingStartup = false; }
+            finally { startupBusy = false; }
         }
 
         internal async void StartupChanged(object sender, RoutedEventArgs args)
         {
             // Setting IsChecked from code raises this handler again; the flag makes those
             // programmatic changes, and toggles during a pending write, do nothing.
-            if (readingStartup) { return; }
+            if (startupBusy) { return; }
             var on = startup.IsChecked == true;
-            readingStartup = true;
+            startupBusy = true;
             startup.IsEnabled = false;
             window.busyActions++;
             try { await window.uiActions.SetStartup(on); startupSaved = on; startupError.Text = ""; }
-            catch (Exception toggle) { startup.IsChecked = startupSaved; startupError.Text = SettingsError(toggle); }
-            finally { readingStartup = false; startup.IsEnabled = true; window.busyActions--; window.RefreshStatus(); }
+            catch (Exception error) { startup.IsChecked = startupSaved; startupError.Text = SettingsError(error); }
+            finally { startupBusy = false; startup.IsEnabled = true; window.busyActions--; window.RefreshStatus(); }
         }
 
         internal void ThemeChanged(object value)
@@ -203,7 +202,7 @@ public sealed partial class MainWindow : Window
         internal void OpenDownloadPage()
         {
             try { window.uiActions.OpenUrl(ReleaseInfo.Load().DownloadUrl); }
-            catch (Exception browser) { window.ShowToast(SettingsError(browser)); }
+            catch (Exception error) { window.ShowToast(SettingsError(error)); }
         }
         internal bool UpdateConfigured() => window.updater?.IsConfigured ?? false;
     }

@@ -181,12 +181,12 @@ public sealed partial class MainWindow
     /// <summary>How double-press and the tray start translation, as the settings stand.</summary>
     private string TranslationSummary()
     {
-        var state = controller.Settings;
-        return state.HoldToTalkOnly
+        var settings = controller.Settings;
+        return settings.HoldToTalkOnly
             ? "Turn off Hold to speak in General to use double-press."
-            : state.DoubleTapTranslates
-                ? "Once you are speaking, press " + state.ShortcutLabel + " once to finish."
-                : "Turn on double-press to use this gesture. You can also start translation from the tray menu and press " + state.ShortcutLabel + " to finish.";
+            : settings.DoubleTapTranslates
+                ? "Once you are speaking, press " + settings.ShortcutLabel + " once to finish."
+                : "Turn on double-press to use this gesture. You can also start translation from the tray menu and press " + settings.ShortcutLabel + " to finish.";
     }
 
     // MARK: Account
@@ -231,9 +231,9 @@ public sealed partial class MainWindow
     /// <summary>Opens the product's page named in release.json, where support is reached.</summary>
     private void OpenSupport()
     {
-        var page = ReleaseInfo.Load().DownloadUrl;
-        if (page.Length == 0) { ShowToast("No support page is configured for this build. Copy app details and send them to your administrator."); return; }
-        try { uiActions.OpenUrl(page); }
+        var url = ReleaseInfo.Load().DownloadUrl;
+        if (url.Length == 0) { ShowToast("No support page is configured for this build. Copy app details and send them to your administrator."); return; }
+        try { uiActions.OpenUrl(url); }
         catch (Exception ex) { ShowToast(SettingsError(ex)); }
     }
 

@@ -80,7 +80,7 @@ public sealed partial class MainWindow
         SyncPageChoice();
         SyncNavigation();
         RefreshStatus();
-        (focusBeforeSettings as IInputElement)?.Focus();
+        focusBeforeSettings?.Focus();
         focusBeforeSettings = null;
         return true;
     }

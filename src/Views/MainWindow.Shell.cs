@@ -12,7 +12,7 @@ namespace ValriNor.Views;
 public sealed partial class MainWindow
 {
     /// <summary>The captured locals of AddShortcut's list: the panel its rows go into.</summary>
-    private struct cw
+    private struct ShortcutList
     {
         public StackPanel stack;
     }
@@ -126,7 +126,7 @@ public sealed partial class MainWindow
         compactBar.Children.Add(PortalControls.HStack(0, compactDot, compactState));
 
         // Page host: the page scrolls above its save bar.
-        page = new StackPanel { Margin = new Thickness(40, PageTopOffset, 40, 32), MaxWidth = 1080 };
+        page = new StackPanel { Margin = new Thickness(40, PageTopOffset, 40, 32), MaxWidth = Portal.Metrics.PageMaxWidth };
         scroller = new ScrollViewer
         {
             Content = page,

@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
     TextBlock settingsHeading;
     Action updateShell;
     Button checkUpdate, downloadUpdate, restartUpdate, cancelUpdate;
-    const double RailColumn = 216, WideHome = 800, CompactWidth = 680, PageTopOffset = 22;
+    const double RailColumn = Portal.Metrics.RailColumn, WideHome = 800, CompactWidth = 680, PageTopOffset = 22;
     readonly StackPanel page;
     readonly TextBlock state, statusDetail, compactState;
     readonly ShellStatusDot stateDot, compactDot;
@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
     readonly PortalIconButton settingsButton;
     ShellFix statusFixAction = ShellFix.None;
     FrameworkElement[] statusChain = [];
-    (string title, string detail, bool tracking, string actionText, bool updateAvailable, ShellFix fix, bool working)? shownStatus;
+    (string title, string detail, bool clampDetail, string dotColor, bool dotPulse, ShellFix fix, bool staged)? shownStatus;
     readonly DockPanel pageHost;
     readonly Grid settingsHost;
     readonly StackPanel settingsContent, settingsTop;

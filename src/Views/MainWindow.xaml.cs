@@ -66,14 +66,14 @@ public sealed partial class MainWindow : Window
 			PortalControls.HStack(12, pasteKeys, pasteLastToggle)));
 
 		var app = SettingsGroup(page, "App", "slider.horizontal.3");
-		// The switch starts disabled until SyncStartup has read the real state.
+		// The switch starts disabled until RefreshStartupAsync has read the real state.
 		var startup = new PortalSwitch("Launch at login") { IsEnabled = false };
 		var startupError = SettingsUi.Status("flag");
 		startupError.Margin = new Thickness(0, 0, 0, 8);
 		// These flags are captured by StartupChanged and RefreshStartupAsync, so reading the current
 		// startup state can be told apart from a change by the user.
 		var startupState = new ShortcutSettings { window = this, keys = keys, change = change, translateHint = translateHint,
-			startup = startup, startupError = startupError, readingStartup = true, startupSaved = false };
+			startup = startup, startupError = startupError, startupBusy = true, startupSaved = false };
 		startup.Checked += startupState.StartupChanged;
 		startup.Unchecked += startupState.StartupChanged;
 		app.Children.Add(SettingsRowOf("Launch at login",
