@@ -34,7 +34,7 @@ public sealed class RecordingArchive : IDisposable
     public string AudioPath => Path.Combine(DirectoryPath, "audio.pcm");
     public RecordingManifest Manifest { get; }
     /// <summary>
-    /// Samples are 16-bit mono, two bytes each: 32000 bytes at 16000 Hz is 2.0 seconds.
+    /// Samples are 16-bit mono, two bytes each: 32000 bytes at 16000 Hz is 1.0 second.
     /// </summary>
     public double Seconds => Manifest.ByteCount / (double)(Manifest.SampleRate * 2);
     private FileStream? writer;

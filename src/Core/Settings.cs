@@ -56,7 +56,7 @@ public sealed class Settings
     public static Settings NewProfile(bool personal = false) => new() {
         SetupFlowVersion = 1,
         UsePersonalKeys = personal,
-        ShortcutKey = 91, ShortcutControl = true, ShortcutShift = false, ShortcutWindows = true,
+        ShortcutKey = (int)System.Windows.Forms.Keys.LWin, ShortcutControl = true, ShortcutShift = false, ShortcutWindows = true,
         HoldToTalkOnly = true, DoubleTapTranslates = false
     };
     public string RecordingHelp => HoldToTalkOnly

@@ -30,7 +30,7 @@ public static class TranslationPrompts
             {
                 ["NAME"] = target.Name,
                 ["NATIVE"] = target.Native,
-                ["EMAIL_RULE"] = "Preserve existing email addresses character-for-character, including case, repeated characters, dots, plus tags and underscores. In an explicitly dictated email address, join individually spelled letters and render spoken at/艾特 as @ and dot/点 as . only when the full domain was spoken. Example: email is A L E X at gmail dot com → email is alex@gmail.com. Never infer missing letters, a provider or .com. Ordinary prose containing at, dot, or acronyms stays prose.",
+                ["EMAIL_RULE"] = EmailAddresses.CleanupRule,
             }
         );
         // Per-language guidance is appended as an extra rule bullet after the template's rules.

@@ -30,7 +30,7 @@ public static class UsageDays
         for (var i = 0; i < ranges.Count; i++)
         {
             var range = ranges[i];
-            if (!IsKey(range.From) || range.Source is not ("history" or "tally")) return false;
+            if (!IsKey(range.From) || range.Source is not (UsageCoverageRange.History or UsageCoverageRange.Tally)) return false;
             if (range.To is null)
             {
                 // An open-ended range is accepted only as the last entry. An empty list passes.
