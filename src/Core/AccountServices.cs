@@ -35,19 +35,19 @@ public sealed class Storage
         // The usage file is seeded from history only the first time. After that, its contents
         // stand on their own even if history changes.
         var hadUsageFile = File.Exists(Path.Combine(Root, "usage.json"));
-        Settings? savedUsagePolicy = null;
+        Settings? savedSettings = null;
         if (hadUsageFile) usage.AddRange((Read<List<UsageRecord>>("usage.json") ?? []).Where(x => x is not null));
         else
         {
-            savedUsagePolicy = Read<Settings>("settings.json");
+            savedSettings = Read<Settings>("settings.json");
             // With no readable settings, statistics are kept by default.
-            if (savedUsagePolicy?.KeepUsageStatistics ?? true)
+            if (savedSettings?.KeepUsageStatistics ?? true)
                 usage.AddRange(History.Select(UsageRecord.From).OfType<UsageRecord>().DistinctBy(x => x.Id));
             try { Write("usage.json", usage); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             { Warning = UsageWarning = "Usage totals could not be saved. Existing records are unchanged."; }
         }
-        LoadCoverage(!hadUsageFile, savedUsagePolicy);
+        LoadCoverage(!hadUsageFile, savedSettings);
     }
 
     private void LoadCoverage(bool migratedNow, Settings? saved)
@@ -55,14 +55,14 @@ public sealed class Storage
         // An existing coverage file that fails to parse or validate is treated as damaged. It is
         // preserved on the next write, and counting restarts without being rebuilt from history,
         // because the rebuild only runs when no coverage file existed.
-        var coverageRead = File.Exists(Path.Combine(Root, "usage-coverage.json"));
-        var read = coverageRead ? Read<UsageCoverageFile>("usage-coverage.json") : null;
+        var coverageExists = File.Exists(Path.Combine(Root, "usage-coverage.json"));
+        var read = coverageExists ? Read<UsageCoverageFile>("usage-coverage.json") : null;
         if (read?.Coverage is { } ranges && UsageDays.IsValid(ranges))
         {
             coverage.AddRange(ranges);
             return;
         }
-        if (coverageRead)
+        if (coverageExists)
         {
             unreadable.Add("usage-coverage.json");
             UsageWarning = "Usage statistics couldn't be read. A copy was kept and counting started again.";
@@ -70,7 +70,7 @@ public sealed class Storage
 
         var active = usage.Where(x => !string.IsNullOrWhiteSpace(x.Id) && x.Words > 0)
             .Select(x => UsageDays.Key(x.Date)).OrderBy(x => x, StringComparer.Ordinal).ToArray();
-        if (!coverageRead && active.Length > 0)
+        if (!coverageExists && active.Length > 0)
         {
             var today = UsageDays.Key(DateTime.Today);
             var first = active[0];
@@ -84,7 +84,7 @@ public sealed class Storage
             // A record dated in the future must not stretch the range past today.
             if (string.CompareOrdinal(to, today) > 0) to = today;
             if (string.CompareOrdinal(first, to) <= 0)
-                coverage.Add(new UsageCoverageRange(first, to, "history"));
+                coverage.Add(new UsageCoverageRange(first, to, UsageCoverageRange.History));
         }
         PersistCoverage();
     }
@@ -108,13 +108,13 @@ public sealed class Storage
                 var last = coverage.LastOrDefault();
                 // If the last tally range ended today or later, it is reopened rather than
                 // followed by a second range starting on the same day.
-                if (last?.Source == "tally" && last.To is { } lastDay && string.CompareOrdinal(lastDay, today) >= 0)
+                if (last?.Source == UsageCoverageRange.Tally && last.To is { } lastDay && string.CompareOrdinal(lastDay, today) >= 0)
                     coverage[^1] = last with { To = null };
                 else
                 {
                     // A new range starts after any later end, so that ranges never overlap.
                     var from = last?.To is { } end && string.CompareOrdinal(end, today) > 0 ? end : today;
-                    coverage.Add(new UsageCoverageRange(from, null, "tally"));
+                    coverage.Add(new UsageCoverageRange(from, null, UsageCoverageRange.Tally));
                 }
             }
             else
@@ -290,7 +290,7 @@ public sealed class Storage
             coverage.Clear();
             // If counting was active, a fresh open range starts today, so tallying continues after
             // the clear.
-            if (keepTallying) coverage.Add(new UsageCoverageRange(UsageDays.Key(DateTime.Today), null, "tally"));
+            if (keepTallying) coverage.Add(new UsageCoverageRange(UsageDays.Key(DateTime.Today), null, UsageCoverageRange.Tally));
         }
         PersistCoverage(); UsageChanged?.Invoke();
     }
@@ -315,8 +315,8 @@ public sealed class KeyStore(Storage storage)
     {
         lock (gate)
         {
-            var v = Read();
-            if (!v.TryGetValue(provider, out var encoded)) return "";
+            var credentials = Read();
+            if (!credentials.TryGetValue(provider, out var encoded)) return "";
             // The stored value is base64 of DPAPI data bound to the current Windows user and this
             // entropy. It cannot be decrypted under another account.
             try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(encoded), Entropy, DataProtectionScope.CurrentUser)); }

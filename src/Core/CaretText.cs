@@ -63,11 +63,11 @@ public static class CaretText
         // An echo means a run of 20 such characters from the preceding text appears in the output
         // but not in the source; shorter preceding text cannot be checked.
         if (prior.Length < 20) return false;
-        string output20 = string.Concat(Letters(output)), source20 = string.Concat(Letters(source));
+        string outputLetters = string.Concat(Letters(output)), sourceLetters = string.Concat(Letters(source));
         for (int index = 0; index <= prior.Length - 20; index++)
         {
-            string six = string.Concat(prior.Skip(index).Take(20));
-            if (output20.Contains(six, StringComparison.Ordinal) && !source20.Contains(six, StringComparison.Ordinal)) return true;
+            string run = string.Concat(prior.Skip(index).Take(20));
+            if (outputLetters.Contains(run, StringComparison.Ordinal) && !sourceLetters.Contains(run, StringComparison.Ordinal)) return true;
         }
         return false;
     }

@@ -697,7 +697,7 @@ public sealed partial class DictationController : IAsyncDisposable
                     job.Archive.Manifest.Translation ? "Translate → " + TranslationLanguage.Find(job.Archive.Manifest.Settings.TranslationLanguage).Native : job.Archive.Manifest.Settings.Mode.ToString(),
                     job.Archive.Manifest.Settings.Engine.ToString(), job.Target.App, job.Archive.Seconds, job.Processing.ElapsedMilliseconds, job.Note ?? "");
                 try { if (settings.KeepUsageStatistics) storage.AddUsage(entry); }
-                catch (Exception archiveFailure) when (archiveFailure is IOException or UnauthorizedAccessException) { savingFailure = archiveFailure; }
+                catch (Exception usageFailure) when (usageFailure is IOException or UnauthorizedAccessException) { savingFailure = usageFailure; }
                 if (settings.SaveHistory) storage.AddHistory(entry);
             }
         }
@@ -761,25 +761,25 @@ public sealed partial class DictationController : IAsyncDisposable
         // returning flag prevents two ticks from typing the same card.
         if (returning || IsRecording) return;
         var pending = jobs.Values.FirstOrDefault(x => x.PendingSince is not null && x.Delivered is false && x.Cancelled is false);
-        if (pending?.ErrorMessage is null && pending?.Return is { Armed: true } retry && orderPolicy.InsertedLater(pending.Target.ProcessId, pending.Order) is false)
+        if (pending?.ErrorMessage is null && pending?.Return is { Armed: true } returnWatch && orderPolicy.InsertedLater(pending.Target.ProcessId, pending.Order) is false)
         {
             // The card waits until the target app is in front again and the clipboard has not
             // changed since, except for the app's own clipboard writes. Until then it just
             // refreshes its reason.
-            if (retry.Ready(foregroundProcess(), clipboardSequence(), Now, ClipboardChanges.IsOwn) is false) { RefreshReturnReason(pending); return; }
+            if (returnWatch.Ready(foregroundProcess(), clipboardSequence(), Now, ClipboardChanges.IsOwn) is false) { RefreshReturnReason(pending); return; }
             returning = true; pending.Delivering = true; var began = Now;
             try
             {
                 var target = pending.Target with { ActionVersion = Shortcuts.ActionVersion };
                 // Typing aborts with -1 if the watcher is disarmed or a newer dictation reached
                 // that app during the attempt.
-                var result = await delivery.InsertAsync(target, pending.Text!, pending.Archive.Manifest.Settings.RestoreClipboard, () => retry.Armed && orderPolicy.InsertedLater(pending.Target.ProcessId, pending.Order) is false ? Shortcuts.ActionVersion : -1, pending.Cancellation.Token, pending.Archive.Manifest.Settings);
-                retry.Attempted(result.Submitted, result.Refusal == DeliveryRefusal.CopyOnly, began, Now, clipboardSequence());
+                var result = await delivery.InsertAsync(target, pending.Text!, pending.Archive.Manifest.Settings.RestoreClipboard, () => returnWatch.Armed && orderPolicy.InsertedLater(pending.Target.ProcessId, pending.Order) is false ? Shortcuts.ActionVersion : -1, pending.Cancellation.Token, pending.Archive.Manifest.Settings);
+                returnWatch.Attempted(result.Submitted, result.Refusal == DeliveryRefusal.CopyOnly, began, Now, clipboardSequence());
                 RefreshReturnReason(pending);
                 if (result.Submitted) { NoteInsertion(pending, result.After); Complete(pending); ReportDelivery(pending); await DrainAsync(); }
             }
             catch (OperationCanceledException) when (pending.Cancelled) { }
-            catch (Exception ex) { retry.Disarm(); Report(ex); }
+            catch (Exception ex) { returnWatch.Disarm(); Report(ex); }
             finally { returning = false; pending.Delivering = false; if (pending.Cancelled) pending.Archive.Dispose(); }
         }
     }

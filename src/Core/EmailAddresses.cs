@@ -38,27 +38,27 @@ public static class EmailAddresses{
  /// 2048 characters read on each side of it.
  /// </summary>
  public static string Format(string text){
-  var separations=Ranges(text);
+  var existingAddresses=Ranges(text);
   var edits=new List<(TextSpan Span,string Replacement)>();
   foreach(Match marker in Separator.Matches(text)){
    // Markers inside an address that already exists are skipped, so its case and characters stay as
    // written.
-   if(separations.Any(r=>r.Overlaps(new TextSpan(marker.Index,marker.Length))))continue;
-   int start=Math.Max(0,marker.Index-2048),right=marker.Index+marker.Length,stop=Math.Min(text.Length,right+2048);
+   if(existingAddresses.Any(r=>r.Overlaps(new TextSpan(marker.Index,marker.Length))))continue;
+   int start=Math.Max(0,marker.Index-2048),markerEnd=marker.Index+marker.Length,stop=Math.Min(text.Length,markerEnd+2048);
    // Token matching runs under .NET's regex timeout, not only its character count. A
    // full 4 KiB window full of single characters/marks turns this email-only pass
-   // into a worst-case scan. 4 KiB is already far beyond every provider's 320-character
-   // local-part and 255-character domain limits, so this bounds the parser without
+   // into a worst-case scan. 4 KiB is already far beyond every provider's 64-character
+   // local-part and 253-character domain limits, so this bounds the parser without
    // changing a valid address. Keep the exact neighbouring character when narrowing,
-   // because the 64-character label test below still decides a real 65th character.
+   // because the 63-character label test below still decides a real 64th character.
    if(start>0&&char.IsLowSurrogate(text[start]))start--;
    // Steps back so the window never ends between the two halves of a surrogate pair.
    if(stop<text.Length&&char.IsLowSurrogate(text[stop]))stop--;
-   string left=text[start..marker.Index],right0=text[right..stop];
-   var before=Tokens.Matches(left).ToArray();var after=Tokens.Matches(right0).ToArray();
+   string left=text[start..marker.Index],rightText=text[markerEnd..stop];
+   var before=Tokens.Matches(left).ToArray();var after=Tokens.Matches(rightText).ToArray();
    // The local part must end right before the marker and the domain must start right after it,
    // with only spaces or tabs between them.
-   int last=before.Length-1;if(last<0||after.Length==0||!OnlySpace(left,before[last].Index+before[last].Length,left.Length)||!OnlySpace(right0,0,after[0].Index))continue;
+   int last=before.Length-1;if(last<0||after.Length==0||!OnlySpace(left,before[last].Index+before[last].Length,left.Length)||!OnlySpace(rightText,0,after[0].Index))continue;
    // A lone '.', '_', '+' or '-' cannot be the last part of a local part.
    if(Symbol(before[last])!=null&&before[last].Length==1)continue;
    string localPart=before[last].Value;int localCount=IsCharacter(before[last])?1:0;bool localSpelled=IsCharacter(before[last]);
@@ -68,8 +68,8 @@ public static class EmailAddresses{
    (string label,int finish,int position,bool spelled) Letters(int first){
     string label=after[first].Value;int finish=after[first].Index+after[first].Length,position=first+1;bool spelled=false;
     // "g mail" is joined into "gmail". Any other single letter starts a run of spelled letters.
-    if(label.Equals("g",StringComparison.OrdinalIgnoreCase)&&position<after.Length&&after[position].Value.Equals("mail",StringComparison.OrdinalIgnoreCase)&&OnlySpace(right0,finish,after[position].Index)){label="gmail";finish=after[position].Index+after[position].Length;position++;}
-    else if(IsCharacter(after[first]))while(position<after.Length&&IsCharacter(after[position])&&OnlySpace(right0,finish,after[position].Index)){label+=after[position].Value;finish=after[position].Index+after[position].Length;position++;spelled=true;}
+    if(label.Equals("g",StringComparison.OrdinalIgnoreCase)&&position<after.Length&&after[position].Value.Equals("mail",StringComparison.OrdinalIgnoreCase)&&OnlySpace(rightText,finish,after[position].Index)){label="gmail";finish=after[position].Index+after[position].Length;position++;}
+    else if(IsCharacter(after[first]))while(position<after.Length&&IsCharacter(after[position])&&OnlySpace(rightText,finish,after[position].Index)){label+=after[position].Value;finish=after[position].Index+after[position].Length;position++;spelled=true;}
     if(label.Equals("g-mail",StringComparison.OrdinalIgnoreCase))label="gmail";
     if(label.StartsWith("g-mail.",StringComparison.OrdinalIgnoreCase))label="gmail"+label[6..];
     return (label,finish,position,spelled);
@@ -77,17 +77,17 @@ public static class EmailAddresses{
    (string domain,int end,int index,bool dictated)=Letters(0);
    // Adds a label for each spoken dot that has a word after it. "dictated" tracks only whether the
    // last label was spelled out.
-   while(index+1<after.Length&&Symbol(after[index])=="."&&Symbol(after[index+1])==null&&OnlySpace(right0,end,after[index].Index)&&OnlySpace(right0,after[index].Index+after[index].Length,after[index+1].Index)){var next=Letters(index+1);domain+="."+next.label;end=next.finish;index=next.position;dictated=next.spelled;}
+   while(index+1<after.Length&&Symbol(after[index])=="."&&Symbol(after[index+1])==null&&OnlySpace(rightText,end,after[index].Index)&&OnlySpace(rightText,after[index].Index+after[index].Length,after[index+1].Index)){var next=Letters(index+1);domain+="."+next.label;end=next.finish;index=next.position;dictated=next.spelled;}
    // Applies DNS label rules and requires an all-letter last label of at least two characters. For
    // example, "gmail.c" is rejected.
    string[] labels=domain.Split('.');if(labels.Length<2||labels.Any(l=>l.Length is<1 or>63||l[0]=='-'||l[^1]=='-'||!l.All(c=>char.IsAsciiLetterOrDigit(c)||c=='-'))||labels[^1].Length<2||!labels[^1].All(char.IsAsciiLetter)||localPart.Length>64||domain.Length>253)continue;
    // A spelled last label followed by more tokens would be cut short, so the candidate is dropped
    // and no characters are guessed.
-   if(dictated&&index<after.Length&&OnlySpace(right0,end,after[index].Index))continue;
+   if(dictated&&index<after.Length&&OnlySpace(rightText,end,after[index].Index))continue;
    // A token touching a window edge that was clipped may continue past the window, so it is not
    // rewritten.
-   if(start>0&&before[last].Index==0||stop<text.Length&&end==right0.Length)continue;
-   int from=start+before[last].Index,to=right+end;
+   if(start>0&&before[last].Index==0||stop<text.Length&&end==rightText.Length)continue;
+   int from=start+before[last].Index,to=markerEnd+end;
    var edited=new TextSpan(from,to-from);
    // Rewrite the whole dictated span. Narrowing an edit to letters/@/dot would
    // strand mixed-case joiners (GmailDotCom) on a high-confidence path.
@@ -102,7 +102,7 @@ public static class EmailAddresses{
    string replacement=localPart.ToLowerInvariant()+"@"+domain.ToLowerInvariant();
    // The candidate must read back as exactly one valid address and must not touch any address that
    // already exists.
-   if(!Values(replacement).SequenceEqual([replacement])||separations.Any(edited.Overlaps))continue;
+   if(!Values(replacement).SequenceEqual([replacement])||existingAddresses.Any(edited.Overlaps))continue;
    // Marker detection is over tokens in the local window and the right-side
    // window. A marker and its preceding word can be detected from either side
    // (for example insertion immediately after "me at" before dictating the

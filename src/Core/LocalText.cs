@@ -48,38 +48,38 @@ public static class LocalText{
   if(!CleanupLanguagePolicy.PermitsWordRemoval(raw,languages))return Normalize(raw,cjkSpacing,literal);
   return TextLiterals.Preserve(TextLiterals.FormatSpokenAddresses(raw),part=>{
    // "Mm" directly after a digit is kept, so "5 mm" survives while "mm, okay" loses its filler.
-   var text=TextUnicode.R(polish?MeaningGuard.ResolveValueCorrections(part):part,@"(?<![\p{L}\p{N}'’-])(?:[Uu]u*m+|[Uu]u*h+|[Uu]hm|[Ee]e*r+m*|[Hh]mm+|(?<![0-9][ \t]?)[Mm]m+|[Aa]h+)(?![\p{L}\p{N}'’-])[,，]?\s*","");
-   text=TextUnicode.R(text,@"(?i)(?<![\p{L}\p{N}])you know[,，]\s*","");
-   text=TextUnicode.R(text,@"(?im)(^|[.!?。！？][ \t]+)[ \t]*i mean[,，][ \t]*","$1");
-   text=TextUnicode.R(text,@"(?:嗯+|呃+)[，,]?\s*|(?<![\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])额+(?![\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])[，,]?\s*","");
+   var text=TextUnicode.Replace(polish?MeaningGuard.ResolveValueCorrections(part):part,@"(?<![\p{L}\p{N}'’-])(?:[Uu]u*m+|[Uu]u*h+|[Uu]hm|[Ee]e*r+m*|[Hh]mm+|(?<![0-9][ \t]?)[Mm]m+|[Aa]h+)(?![\p{L}\p{N}'’-])[,，]?\s*","");
+   text=TextUnicode.Replace(text,@"(?i)(?<![\p{L}\p{N}])you know[,，]\s*","");
+   text=TextUnicode.Replace(text,@"(?im)(^|[.!?。！？][ \t]+)[ \t]*i mean[,，][ \t]*","$1");
+   text=TextUnicode.Replace(text,@"(?:嗯+|呃+)[，,]?\s*|(?<![\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])额+(?![\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])[，,]?\s*","");
    text=LeadingChineseFillers.Replace(text,"");
-   text=TextUnicode.R(text,@"(?:^|(?<=[，。！？；：,.!?;:]))\s*(?:就是说|就是|然后)[，,]\s*","");
+   text=TextUnicode.Replace(text,@"(?:^|(?<=[，。！？；：,.!?;:]))\s*(?:就是说|就是|然后)[，,]\s*","");
    // Collapses repeated single words, for example "the the" becomes "the". Words in the
    // KeptDoubles list, such as "very very", stay because the repeat is meant.
-   text=TextUnicode.R(text,@"(?i)\b(?!(?:had|that|very|so|really|no|too|much|yes|bye|ha)\b)(\p{L}{2,}(?:['’]\p{L}+)?)(?:[,，]?\s+\1\b)+","$1");
+   text=TextUnicode.Replace(text,@"(?i)\b(?!(?:had|that|very|so|really|no|too|much|yes|bye|ha)\b)(\p{L}{2,}(?:['’]\p{L}+)?)(?:[,，]?\s+\1\b)+","$1");
    // Collapses repeated phrases of two to four words. This runs after the single-word pass, so
    // single-word doubles are already handled.
-   text=TextUnicode.R(text,@"(?i)\b((?:\p{L}+(?:['’]\p{L}+)?\s+){1,3}\p{L}+(?:['’]\p{L}+)?)(?:[,，]?\s+\1\b)+","$1");
-   text=TextUnicode.R(text,@"(我觉得|我们|你们|他们|这个|那个|就是|然后|所以|但是|因为|如果)(?:[，,]?\s*\1)+","$1");
-   text=TextUnicode.R(text,@"(?:^|(?<=[\s，。！？；：、,.!?;:]))([我你他她它这那])(?:[，,]?\s*\1)+","$1");
+   text=TextUnicode.Replace(text,@"(?i)\b((?:\p{L}+(?:['’]\p{L}+)?\s+){1,3}\p{L}+(?:['’]\p{L}+)?)(?:[,，]?\s+\1\b)+","$1");
+   text=TextUnicode.Replace(text,@"(我觉得|我们|你们|他们|这个|那个|就是|然后|所以|但是|因为|如果)(?:[，,]?\s*\1)+","$1");
+   text=TextUnicode.Replace(text,@"(?:^|(?<=[\s，。！？；：、,.!?;:]))([我你他她它这那])(?:[，,]?\s*\1)+","$1");
    // Collapses one to four Han characters repeated after a comma or space. The repeat must not run
    // into more Han text, so "谢谢" and similar words written without a gap are untouched.
-   text=TextUnicode.R(text,@"([\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9]{1,4})(?:(?:[，,]\s*|\s+)\1(?![\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9]))+","$1");
+   text=TextUnicode.Replace(text,@"([\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9]{1,4})(?:(?:[，,]\s*|\s+)\1(?![\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9]))+","$1");
    // "Okay, so the review is here" -> "Okay, the review is here": treat "so"
    // as an uncertain English connector unless it is the start of an idiom.
    // Do not require another comma: "Okay, so because..." must also lose the
    // bare connector while remaining conservative for "so far/much/that...".
    //
-   // This is opt-in for FullCleanup/DirectCorrection only. SoftClean is the
+   // This is opt-in for FullFallback only. Clean is the
    // conservative invariant and the same spelling can be meaningful in another
    // target language, so the ordinary transcript cleanup must not perform this
    // rewrite mechanically.
-   if(polish)text=TextUnicode.R(text,@"(?im)^([ \t]*)(?:(?:okay|ok|alright|all right)[,.]?[ \t]+)?so\b[,.]?[ \t]+(?!(?:far|much|many|that|what|long|to|too|very|on)\b)(?=\S)","$1");
+   if(polish)text=TextUnicode.Replace(text,@"(?im)^([ \t]*)(?:(?:okay|ok|alright|all right)[,.]?[ \t]+)?so\b[,.]?[ \t]+(?!(?:far|much|many|that|what|long|to|too|very|on)\b)(?=\S)","$1");
    text=NormalizeUnprotected(text,cjkSpacing,literal);
    return capitalize?Capitalize(text):text;
   });
  }
- public static string FullFallback(string raw,AppCategory category,bool spacing=true,IEnumerable<string>? languages=null)=>Light(raw,spacing,category is not AppCategory.Terminal,category is AppCategory.Documents,true,languages);
+ public static string FullFallback(string raw,AppCategory category,bool cjkSpacing=true,IEnumerable<string>? languages=null)=>Light(raw,cjkSpacing,category is not AppCategory.Terminal,category is AppCategory.Documents,true,languages);
  public static bool HasIMeanMarker(string text)=>TextUnicode.Re(@"(?i)(?<![\p{L}\p{N}])i mean[,，]").IsMatch(text);
  public static string Presentation(string text,bool cjkSpacing=true)=>TextLiterals.Preserve(TextLiterals.FormatSpokenAddresses(text),part=>Capitalize(NormalizeUnprotected(part,cjkSpacing,false)));
  public static string Normalize(string text,bool cjkSpacing=true,bool literal=false,bool polish=false)=>TextLiterals.Preserve(TextLiterals.FormatSpokenAddresses(text),part=>NormalizeUnprotected(part,cjkSpacing,literal));
@@ -88,10 +88,10 @@ public static class LocalText{
   // NFKC is for comparison and vocabulary identity. The public insertion path
   // is NFC-only and must not compatibility-fold user-visible text.
   string t=TextLiterals.NormalizeChinese(text).Replace("\r\n","\n",StringComparison.Ordinal);
-  t=TextUnicode.R(t,@"(?<=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])[ \t]+(?=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])","");
+  t=TextUnicode.Replace(t,@"(?<=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])[ \t]+(?=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])","");
   // Removes space before closing full-width punctuation and after opening full-width punctuation.
-  t=TextUnicode.R(t,@"\s+([，。！？、；：）」』”])","$1");t=TextUnicode.R(t,@"([（「『“])\s+","$1");
-  t=TextUnicode.R(t,@"(?<=[，。！？、；：])[ \t]+(?=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9\p{L}\p{N}])","");
+  t=TextUnicode.Replace(t,@"\s+([，。！？、；：）」』”])","$1");t=TextUnicode.Replace(t,@"([（「『“])\s+","$1");
+  t=TextUnicode.Replace(t,@"(?<=[，。！？、；：])[ \t]+(?=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9\p{L}\p{N}])","");
   // International punctuation is deliberately not spelling normalization.
   // CLDR/ICU attaches U+00A0 before ; : ! ?; comma/full stop are ordinary
   // left-hugging spaces. The required cross-locale vector is
@@ -99,17 +99,17 @@ public static class LocalText{
   if(LooksFrench(t))
   {
    // Puts one space before ! ? ; : in French text, following the spacing rule given above.
-   t=TextUnicode.R(t,@"[ \t\u00A0\u202F]+([!?;:])(?=\s|$)"," $1");
+   t=TextUnicode.Replace(t,@"[ \t\u00A0\u202F]+([!?;:])(?=\s|$)"," $1");
    // In literal mode only spaces before commas are removed, so a spoken " ." stays as dictated.
-   t=TextUnicode.R(t,literal?@"\s+(,)(?=\s|$)":@"\s+([,.])(?=\s|$)","$1");
+   t=TextUnicode.Replace(t,literal?@"\s+(,)(?=\s|$)":@"\s+([,.])(?=\s|$)","$1");
   }
-  else t=TextUnicode.R(t,literal?@"\s+([,!?;:])(?=\s|$)":@"\s+([,.!?;:])(?=\s|$)","$1");
+  else t=TextUnicode.Replace(t,literal?@"\s+([,!?;:])(?=\s|$)":@"\s+([,.!?;:])(?=\s|$)","$1");
   // UAX #14: the default boundary around Chinese punctuation is no break.
   // Both transcript polish and deterministic Light use this single place, so
-  // Chinese text does not depend on whether the local CleanUp sponge ran.
-  if(cjkSpacing){t=TextUnicode.R(t,@"(?<=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])(?=[A-Za-z0-9])"," ");
-    t=TextUnicode.R(t,@"(?<=[A-Za-z0-9%])(?=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])"," ");}
-  t=TextUnicode.R(t,@"[ \t]{2,}"," ");
+  // Chinese text does not depend on whether the local cleanup ran.
+  if(cjkSpacing){t=TextUnicode.Replace(t,@"(?<=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])(?=[A-Za-z0-9])"," ");
+    t=TextUnicode.Replace(t,@"(?<=[A-Za-z0-9%])(?=[\u3006\u3007\u3021-\u3029\u3038-\u303A\u3400-\u4DBF\u4E00-\u9FFF\uF900-\uFA6D\uFA70-\uFAD9])"," ");}
+  t=TextUnicode.Replace(t,@"[ \t]{2,}"," ");
   // Trims each line and the whole text, so a blank line is kept as an empty line.
   return string.Join("\n",t.Split('\n').Select(x=>x.Trim())).Trim();
  }

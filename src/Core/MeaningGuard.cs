@@ -119,15 +119,15 @@ public static class MeaningGuard
         // values so a range correction is not split up by the single-value pattern.
         var rangeExpression = TextUnicode.Re(start + RangeJoin + "(" + SpokenValue + ")" + correctionBlock + prefix + "(" + SpokenValue + RangeJoin + SpokenValue + ")(?![\\p{N}])");
         var valueExpression = TextUnicode.Re(start + correctionBlock + prefix + "(" + SpokenValue + ")(?![\\p{N}])");
-        foreach (var item in new (Regex Expression, int Numerator, int Replacement)[]
+        foreach (var item in new (Regex Expression, int PrefixGroup, int ValueGroup)[]
         {
             (rangeExpression, 4, 5),
             (valueExpression, 3, 4)
         })
         {
             var expression = item.Expression;
-            var numerator = item.Numerator;
-            var replacement = item.Replacement;
+            var prefixGroup = item.PrefixGroup;
+            var replacement = item.ValueGroup;
             string source = text;
             // Matches are applied from last to first so earlier match indexes stay valid while
             // text is rewritten. They are read from the unmodified source.
@@ -148,10 +148,10 @@ public static class MeaningGuard
                 // Keeps the leading frame words of the first value, minus as many as the corrected
                 // value brings itself. "at 3, no, at 4" becomes "at 4", not "at at 4".
                 var prefixWords = Regex.Matches(match.Groups[1].Value, @"\S+").Select(x => x.Value).ToArray();
-                var valueWords = Regex.Matches(match.Groups[numerator].Value, @"\S+").Select(x => x.Value).ToArray();
-                var changedDate =
+                var valueWords = Regex.Matches(match.Groups[prefixGroup].Value, @"\S+").Select(x => x.Value).ToArray();
+                var frameWords =
                     prefixWords.Take(Math.Max(0, prefixWords.Length - valueWords.Length)).Concat(valueWords).ToArray();
-                var spokenPrefix = changedDate.Length == 0 ? "" : string.Join(" ", changedDate) + " ";
+                var spokenPrefix = frameWords.Length == 0 ? "" : string.Join(" ", frameWords) + " ";
                 text = text[..match.Index] + spokenPrefix + match.Groups[replacement].Value + text[(match.Index + match.Length)..];
             }
         }
@@ -163,8 +163,8 @@ public static class MeaningGuard
             text = Repairs[i].Expression.Replace(text, Repairs[i].Replacement);
 
         // Chinese weekday and duration repairs, in the "X，不对，Y" form.
-        int[] hierarchyRepairs = [6, 7, 8];
-        foreach (var i in hierarchyRepairs)
+        int[] chineseRepairs = [6, 7, 8];
+        foreach (var i in chineseRepairs)
             text = Repairs[i].Expression.Replace(text, Repairs[i].Replacement);
         // Days always use the strict correction block. "actually, no" counts as a strong marker
         // here, while a bare "actually" does not.
@@ -219,7 +219,7 @@ public static class MeaningGuard
         text = SpokenNumbers.Comparison(text);
         foreach (var filler in ContextualFillers)
             text = filler.Expression.Replace(text, filler.Replacement);
-        return TextUnicode.R(text, @"(?<=\p{L})['’]s\b", "");
+        return TextUnicode.Replace(text, @"(?<=\p{L})['’]s\b", "");
     }
 
     public static HashSet<string> Lemmas(string word)
@@ -282,7 +282,7 @@ public static class MeaningGuard
                     @"(?:^|(?<=[.!?,;:—–]))\s*i\s+mean\s*(?=[,;:—–])", @"\bi['’]m\s+like\b",
                     @"\bwhat\s+i['’]m\s+(?:saying|trying\s+to\s+say)\s+is\b",
                     @"\bwhat\s+i\s+mean\s+is\b" })
-            source = TextUnicode.R(source, $@"(?i){phrase}", " ");
+            source = TextUnicode.Replace(source, $@"(?i){phrase}", " ");
         var words = Comparison(ComparisonText(output));
         if (words.Length == 0) return false;
 
@@ -437,9 +437,9 @@ public static class MeaningGuard
                 changeValuesSource.Add(candidate);
         }
 
-        var changed = ComparisonText(cleaned);
-        var outputWords = Comparison(changed);
-        var requested = new Verdict(false, 1, "output did not preserve the transcript");
+        var outputText = ComparisonText(cleaned);
+        var outputWords = Comparison(outputText);
+        var rejection = new Verdict(false, 1, "output did not preserve the transcript");
         Verdict? falseStart = null;
 
         // Several literal-only equivalences still expose units or currency
@@ -455,17 +455,17 @@ public static class MeaningGuard
             // Protected values must match in order and in count. Reordering "3 then 5" into "5
             // then 3" is rejected.
             if (!Matches(ProtectedValues, checkNumeric).Select(t => SmallNumbers.GetValueOrDefault(t, t))
-                    .SequenceEqual(Matches(ProtectedValues, changed).Select(t => SmallNumbers.GetValueOrDefault(t, t))))
-                requested = new Verdict(false, 1, "a number changed");
+                    .SequenceEqual(Matches(ProtectedValues, outputText).Select(t => SmallNumbers.GetValueOrDefault(t, t))))
+                rejection = new Verdict(false, 1, "a number changed");
             else if (check == resolvedAnalysis && check != resolved &&
-                     !NumberContext(checkNumeric).SequenceEqual(NumberContext(changed)))
-                requested = new Verdict(false, 1, "a number's context changed");
+                     !NumberContext(checkNumeric).SequenceEqual(NumberContext(outputText)))
+                rejection = new Verdict(false, 1, "a number's context changed");
             else if (!Matches(DurationValues, check).Select(NormalizeDuration).SequenceEqual(Matches(DurationValues, cleaned).Select(NormalizeDuration)))
-                requested = new Verdict(false, 1, "a duration changed");
+                rejection = new Verdict(false, 1, "a duration changed");
             else if (!Matches(Currencies, check).Select(Currency).SequenceEqual(Matches(Currencies, cleaned).Select(Currency)))
-                requested = new Verdict(false, 1, "a currency changed");
+                rejection = new Verdict(false, 1, "a currency changed");
             else if (!Matches(Negations, check).Select(Polarity).SequenceEqual(Matches(Negations, cleaned).Select(Polarity)))
-                requested = new Verdict(false, 1, "a negation changed");
+                rejection = new Verdict(false, 1, "a negation changed");
             else
             {
                 var checkComparison = Comparison(ComparisonText(check));
@@ -478,11 +478,11 @@ public static class MeaningGuard
                         if (outputWords.Length == 0) return new(true, 0, "nothing to compare");
                         continue;
                     }
-                    if (outputWords.Length == 0) { requested = new(false, 1, "output empty"); continue; }
+                    if (outputWords.Length == 0) { rejection = new(false, 1, "output empty"); continue; }
                     double lengthRatio = (double)outputWords.Length / expected.Length;
                     // Example: 10 expected words allow 4 to 16 output words. 3 or 17 words would
                     // be rejected.
-                    if (lengthRatio < 0.35 || lengthRatio > 1.6) { requested = new(false, 1, "output length changed too much"); continue; }
+                    if (lengthRatio < 0.35 || lengthRatio > 1.6) { rejection = new(false, 1, "output length changed too much"); continue; }
 
                     var outputSet = outputWords.ToHashSet();
                     var outputStems = outputSet.SelectMany(Lemmas).ToHashSet();
@@ -496,14 +496,14 @@ public static class MeaningGuard
 
                     // Ending check: the last up to three expected words must appear in order
                     // within the last max(12, n) output words. Lemma matches count.
-                    var source = expected[^Math.Min(3, expected.Length)..];
-                    int suffix = 0;
-                    foreach (var word in outputWords[Math.Max(0, outputWords.Length - Math.Max(12, source.Length))..])
+                    var ending = expected[^Math.Min(3, expected.Length)..];
+                    int matched = 0;
+                    foreach (var word in outputWords[Math.Max(0, outputWords.Length - Math.Max(12, ending.Length))..])
                     {
-                        if (suffix >= source.Length) break;
-                        if (word == source[suffix] || Lemmas(word).Overlaps(Lemmas(source[suffix]))) suffix++;
+                        if (matched >= ending.Length) break;
+                        if (word == ending[matched] || Lemmas(word).Overlaps(Lemmas(ending[matched]))) matched++;
                     }
-                    if (suffix != source.Length) { requested = new(false, 1, "the ending changed or is missing"); continue; }
+                    if (matched != ending.Length) { rejection = new(false, 1, "the ending changed or is missing"); continue; }
 
                     var edits = EditDistance(expected, outputWords);
                     var ratio = (double)edits / expected.Length;
@@ -512,8 +512,8 @@ public static class MeaningGuard
                         // A false start is treated as verifiable only with an "i mean" marker, at
                         // most 12 edits, and a ratio of at most min(threshold, 0.22).
                         var canVerifyFalseStart = FalseStart.IsMatch(TextLiterals.Prose(check)) && edits <= 12 && ratio <= Math.Min(threshold, .22);
-                        requested = new(false, ratio, "a content word is missing", canVerifyFalseStart);
-                        if (canVerifyFalseStart && (falseStart is null || ratio < falseStart.Ratio)) falseStart = requested;
+                        rejection = new(false, ratio, "a content word is missing", canVerifyFalseStart);
+                        if (canVerifyFalseStart && (falseStart is null || ratio < falseStart.Ratio)) falseStart = rejection;
                         continue;
                     }
 
@@ -524,11 +524,11 @@ public static class MeaningGuard
                     if (accepted) return verdict;
                     // Keeps the lowest-ratio rejection. Earlier fixed rejections carry ratio 1, so
                     // any scored rejection replaces them.
-                    if (ratio < requested.Ratio) requested = verdict;
+                    if (ratio < rejection.Ratio) rejection = verdict;
                 }
             }
         }
 
-        return falseStart ?? requested;
+        return falseStart ?? rejection;
     }
 }

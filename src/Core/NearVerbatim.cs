@@ -144,8 +144,8 @@ public static class NearVerbatim
                 var sound = TextUnicode.HalfWidth(text[token.Start..(token.Start + token.Length)]);
                 // A filler-like sound that directly follows a number may be a time or unit
                 // contour, so the filler check is told about it.
-                bool contour = index > 0 && !tokens[index - 1].Han && tokens[index - 1].Text.All(char.IsDigit);
-                if (LocalText.IsFillerSound(sound, contour))
+                bool afterNumber = index > 0 && !tokens[index - 1].Han && tokens[index - 1].Text.All(char.IsDigit);
+                if (LocalText.IsFillerSound(sound, afterNumber))
                     token.Free = true;
                 else if (token.Text is "like"
                     && (index > 0 && tokens[index - 1].Free && !tokens[index - 1].Han || Comma(PreviousVisible(text, token.Start)) || Comma(NextVisible(text, token.End))))
@@ -158,16 +158,16 @@ public static class NearVerbatim
                 }
             }
         }
-        var index0 = Enumerable.Range(0, tokens.Count).Where(i => !tokens[i].Free).ToArray();
+        var keptIndexes = Enumerable.Range(0, tokens.Count).Where(i => !tokens[i].Free).ToArray();
         bool Comma(Rune? r) => r is { Value: ',' or '，' };
         int k = 0;
-        while (k < index0.Length)
+        while (k < keptIndexes.Length)
         {
             bool repetition = false;
-            for (int length = Math.Min(4, (index0.Length - k) / 2); length >= 1; length--)
+            for (int length = Math.Min(4, (keptIndexes.Length - k) / 2); length >= 1; length--)
             {
-                var a = index0[k..(k + length)].Select(i => tokens[i]).ToArray();
-                var b = index0[(k + length)..(k + 2 * length)].Select(i => tokens[i]).ToArray();
+                var a = keptIndexes[k..(k + length)].Select(i => tokens[i]).ToArray();
+                var b = keptIndexes[(k + length)..(k + 2 * length)].Select(i => tokens[i]).ToArray();
                 if (a.Select(t => t.Text).SequenceEqual(b.Select(t => t.Text)))
                 {
                     // A repeated negation or number is kept, because "no no" or "two two" may be
@@ -254,14 +254,14 @@ public static class NearVerbatim
         // The question count is compared only when the source has sentence punctuation, since
         // unpunctuated speech gives no question marks to compare.
         if (spoken.Any(".!?。！？".Contains) && Questions(spoken) != Questions(TextLiterals.Prose(output))) return false;
-        var trusted = Tokens(output);
+        var outputTokens = Tokens(output);
         // Both the raw source and its self-corrected form are tried, and either one aligning is
         // enough. Distinct avoids aligning twice when they are the same.
         foreach (var input in new[] { source, MeaningGuard.ResolveCorrections(source) }.Distinct())
         {
             var tokens = Tokens(input);
             MarkFree(tokens, input);
-            if (Align(tokens, trusted)) return true;
+            if (Align(tokens, outputTokens)) return true;
         }
         return false;
     }

@@ -91,14 +91,14 @@ public static class RewriteGuard
     {
         if (string.IsNullOrWhiteSpace(rewritten))
             return LocalText.IsEmptyOrHesitationOnly(raw) ? null : "empty";
-        // Dictated punctuation ("dot", "point") is formatting, not a literal, so
+        // Dictated punctuation ("dot", "period") is formatting, not a literal, so
         // verify preservation against the converted form.
         var rawFormatted = TextLiterals.FormatSpokenAddresses(raw);
         if (!EmailAddresses.Preserved(rawFormatted, rewritten)) return "email";
         if (!TextLiterals.Preserved(rawFormatted, rewritten)) return "literal";
         if (!MixedLanguageGuard.Preserved(rawFormatted, rewritten)) return "mixed";
-        var (added, removed) = NumberDifferences(rawFormatted, rewritten);
-        if (added.Length > 0 || removed.Length > 0) return "numbers";
+        var (missing, added) = NumberDifferences(rawFormatted, rewritten);
+        if (missing.Length > 0 || added.Length > 0) return "numbers";
         return AddedBrackets(rawFormatted, rewritten).Length > 0 ? "brackets" : null;
     }
 
@@ -118,10 +118,10 @@ public static class RewriteGuard
         // content.
         if (rewrittenMarkers.Length < 2 || !rewrittenMarkers.SequenceEqual(Enumerable.Range(1, rewrittenMarkers.Length)))
             return false;
-        var (afterAdded, afterRemoved) = NumberDifferences(
+        var (missing, added) = NumberDifferences(
             raw,
             LeadingListNumber.Replace(rewritten, ""));
-        return afterAdded.Length == 0 && afterRemoved.Length == 0;
+        return missing.Length == 0 && added.Length == 0;
     }
 
     /// <summary>
@@ -130,10 +130,10 @@ public static class RewriteGuard
     /// removed when they qualify. The first pairing with no difference returns empty arrays at
     /// once.
     /// </summary>
-    public static (string[] Added, string[] Removed) NumberDifferences(string raw, string rewritten)
+    public static (string[] Missing, string[] Added) NumberDifferences(string raw, string rewritten)
     {
         var formatted = TextLiterals.FormatSpokenAddresses(raw);
-        var sourceUnits = new List<string[]> { NumericTokens(rewritten) };
+        var rewriteTokenSets = new List<string[]> { NumericTokens(rewritten) };
         var rewrittenMarkers = LeadingListNumber.Matches(rewritten)
             .Select(m => int.Parse(Regex.Match(m.Value, "[0-9]+").Value))
             .ToArray();
@@ -142,29 +142,29 @@ public static class RewriteGuard
         if (TextPolicy.HasSpokenEnumeration(formatted)
             && rewrittenMarkers.Length >= 2
             && rewrittenMarkers.SequenceEqual(Enumerable.Range(1, rewrittenMarkers.Length)))
-            sourceUnits.Add(NumericTokens(LeadingListNumber.Replace(rewritten, "")));
+            rewriteTokenSets.Add(NumericTokens(LeadingListNumber.Replace(rewritten, "")));
         // Literal transcription and an explicit replacement imply different source
         // figures; the assignment with the fewest differences wins.
-        (string[] Added, string[] Removed)? best = null;
+        (string[] Missing, string[] Added)? best = null;
         foreach (var source in new[] { formatted, MeaningGuard.ResolveCorrections(formatted) })
         {
-            foreach (var target in sourceUnits)
+            foreach (var target in rewriteTokenSets)
             {
                 var remaining = target.ToList();
-                var added = new List<string>();
+                var missing = new List<string>();
                 // Multiset match: each source token consumes one equal rewrite token. A figure
                 // repeated in speech must therefore appear as many times in the rewrite.
                 foreach (var token in NumericTokens(source))
-                    if (!remaining.Remove(token)) added.Add(token);
+                    if (!remaining.Remove(token)) missing.Add(token);
                 // A figure written as digits is accepted when the speech says it in words.
                 var spelled = SpokenNumbers.Values(source, true).ToList();
-                // Rewrite figures left unmatched count as removed only if no spoken-word number
+                // Rewrite figures left unmatched count as added only if no spoken-word number
                 // accounts for them. Each spoken value is consumed once, so "two ... two" covers
                 // at most two 2s.
-                var removed = remaining.Where(word => !spelled.Remove(SpokenNumbers.CanonicalDigits(word))).ToArray();
-                if (best is null || added.Count + removed.Length < best.Value.Added.Length + best.Value.Removed.Length)
-                    best = (added.ToArray(), removed);
-                if (added.Count == 0 && removed.Length == 0) return ([], []);
+                var added = remaining.Where(word => !spelled.Remove(SpokenNumbers.CanonicalDigits(word))).ToArray();
+                if (best is null || missing.Count + added.Length < best.Value.Missing.Length + best.Value.Added.Length)
+                    best = (missing.ToArray(), added);
+                if (missing.Count == 0 && added.Length == 0) return ([], []);
             }
         }
         return best ?? ([], []);

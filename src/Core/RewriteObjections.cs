@@ -402,9 +402,9 @@ public static class RewriteObjections
         // corrections. A quote the speaker never said is not counted as kept.
         if (claimKey.Length == 0 || !claimKey.All(w => heard.Any(h => Same(h, w))))
             return false;
-        // Anchored means the quote holds at most one content word longer than one character. Such
+        // needsFollowingWords means the quote holds at most one content word longer than one character. Such
         // a span is too weak to match alone, so its following words are checked too.
-        var anchored = claimKey.Count(w => w.Length > 1) <= 1;
+        var needsFollowingWords = claimKey.Count(w => w.Length > 1) <= 1;
         if (OccursInOrder(segments))
             return true;
         // Modal, person or condition words carry meaning. A quote holding them must match with its
@@ -427,7 +427,7 @@ public static class RewriteObjections
                 return false;
             // A span of at most one content word must also keep the words
             // that follow it.
-            if (!anchored)
+            if (!needsFollowingWords)
                 return true;
             // Each resolved occurrence claims a distinct output occurrence whose next content
             // words agree. This stops one kept use from standing in for two different ones.

@@ -172,14 +172,14 @@ public static class RewriteRepair
             }
             // the spoken sentence sharing most words with the clause tells how many of its marks were said
             var words = MeaningGuard.Tokens(clause.Value).Except(ignored).ToHashSet();
-            var kept = heard
+            var closestSentence = heard
                 .Select(s => (Sentence: s, Score: MeaningGuard.Tokens(s).Except(ignored).Intersect(words).Count()))
                 .Where(s => s.Score > 0)
                 .OrderByDescending(s => s.Score)
                 .FirstOrDefault();
             // With no matching spoken sentence, every mark in the clause counts as added;
             // otherwise only those beyond the spoken sentence's own count do.
-            var count = marks.Length - (kept.Sentence == null ? 0 : FrenchNe.Matches(kept.Sentence).Count);
+            var count = marks.Length - (closestSentence.Sentence == null ? 0 : FrenchNe.Matches(closestSentence.Sentence).Count);
             if (count <= 0)
             {
                 continue;
@@ -187,7 +187,7 @@ public static class RewriteRepair
             var remove = Math.Min(count, missing);
             // The first marks of a clause are taken, so with two marks and one added, the earlier
             // one goes.
-            added.AddRange(marks.Take(remove).Select(m => new TextSpan(m.Start, m.Length)));
+            added.AddRange(marks.Take(remove));
             missing -= remove;
         }
         if (added.Count == 0)
@@ -201,7 +201,7 @@ public static class RewriteRepair
         {
             // an elided "n'" after a pronoun leaves the pronoun elided instead ("je n'ai" becomes
             // "j'ai"); any other "ne" goes together with the space after it
-            var (start, end, apostrophe) = (mark.Start, mark.End, "");
+            var (start, end, elided) = (mark.Start, mark.End, "");
             // The pronoun search and the replacement text read from the original rewrite, which is
             // still valid because later marks were already cut from the end.
             var attached = rewritten[start..mark.End];
@@ -216,7 +216,7 @@ public static class RewriteRepair
                 {
                     var pronoun = subject.Groups[1].Value;               // elided pronoun keeps its case
                     start = subject.Index;
-                    apostrophe = pronoun[..^1] + attached[^1];
+                    elided = pronoun[..^1] + attached[^1];
                 }
             }
             else
@@ -227,10 +227,10 @@ public static class RewriteRepair
                     end += following.Length;
                 }
             }
-            fixedText = fixedText[..start] + apostrophe + fixedText[end..];
+            fixedText = fixedText[..start] + elided + fixedText[end..];
             // A capitalised "Ne" starting a sentence passes its capital to the next letter, e.g.
             // "Ne sais pas" becomes "Sais pas".
-            if (upper && apostrophe.Length == 0 && start < fixedText.Length)
+            if (upper && elided.Length == 0 && start < fixedText.Length)
             {
                 var letter = StringInfo.GetNextTextElement(fixedText, start);
                 fixedText = fixedText[..start] + letter.ToUpperInvariant() + fixedText[(start + letter.Length)..];
@@ -333,10 +333,10 @@ public static class RewriteRepair
                 {
                     number = determiner.Groups[1].Value + " " + number;
                 }
-                var grew = TextUnicode.Re(@"(?i)^\s+(percent|per\s+cent)(?![\p{L}])").Match(formatted[(phrase.Start + phrase.Length)..]);
-                if (grew.Success)
+                var percentWord = TextUnicode.Re(@"(?i)^\s+(percent|per\s+cent)(?![\p{L}])").Match(formatted[(phrase.Start + phrase.Length)..]);
+                if (percentWord.Success)
                 {
-                    number += " " + grew.Groups[1].Value;
+                    number += " " + percentWord.Groups[1].Value;
                 }
                 problems.Add(new Sticky("number", number, [.. new[] { SpokenContext(formatted, new TextSpan(phrase.Start, phrase.Length)) }.Where(c => c.Length > 0)]));
             }
@@ -391,10 +391,10 @@ public static class RewriteRepair
             var wrapped = added.Where(l => l.Contains('`') && WithoutBackticks(l).Length > 0 && source.Contains(WithoutBackticks(l), StringComparison.Ordinal)).ToArray();
             var inner = wrapped.Select(WithoutBackticks).ToArray();
             // A missing literal that reappears inside backticks is not reported missing as well.
-            var field = missing.Where(w => !inner.Any(i => i.Contains(w, StringComparison.Ordinal))).ToArray();
-            var fields = added.Except(wrapped).ToArray();
-            if (field.Length != 0) problems.Add("literal: " + Quote(field) + " must be copied exactly as in the transcript");
-            if (fields.Length != 0) problems.Add("literal: " + Quote(fields) + " is not in the transcript");
+            var missingLiterals = missing.Where(w => !inner.Any(i => i.Contains(w, StringComparison.Ordinal))).ToArray();
+            var addedLiterals = added.Except(wrapped).ToArray();
+            if (missingLiterals.Length != 0) problems.Add("literal: " + Quote(missingLiterals) + " must be copied exactly as in the transcript");
+            if (addedLiterals.Length != 0) problems.Add("literal: " + Quote(addedLiterals) + " is not in the transcript");
             if (inner.Length != 0) problems.Add("literal: remove the backticks around " + Quote(inner) + " (the transcript has none there)");
         }
         else if (basic == "email")
@@ -444,10 +444,10 @@ public static class RewriteRepair
         // itself.
         if (TextUnicode.HasHan(source) && !introductions.Any(i => source.Contains(i, StringComparison.Ordinal)))
         {
-            var staged = introductions.Where(i => candidate.Contains(i, StringComparison.Ordinal)).ToArray();
-            if (staged.Length != 0)
+            var introduced = introductions.Where(i => candidate.Contains(i, StringComparison.Ordinal)).ToArray();
+            if (introduced.Length != 0)
             {
-                problems.Add("added: the Chinese words " + Quote(staged) + " are not in the transcript: " +
+                problems.Add("added: the Chinese words " + Quote(introduced) + " are not in the transcript: " +
                     "the list introduction keeps the speaker's own words (for example \"有几个问题：\", never \"问题如下：\")");
             }
         }
@@ -500,16 +500,16 @@ public static class RewriteRepair
             return null;       // an empty review counts as a pass
         }
         var quotes = RewriteObjections.Quotes(review);
-        var leader = review.IndexOfAny([':', '：']);
+        var colon = review.IndexOfAny([':', '：']);
         // The text before the first colon, half- or full-width, must be a known kind name for an
         // unquoted review to count.
-        var named = leader >= 0 && VerifierKinds.Contains(review[..leader].Trim().ToLowerInvariant());
+        var named = colon >= 0 && VerifierKinds.Contains(review[..colon].Trim().ToLowerInvariant());
         if (!named && quotes.Length == 0)
         {
             return null;
         }
         // the objection counts only when it names a word the speaker actually said
-        var complaint = quotes.Length != 0 ? string.Join(" ", quotes) : review[(leader + 1)..];
+        var complaint = quotes.Length != 0 ? string.Join(" ", quotes) : review[(colon + 1)..];
         var heard = new HashSet<string>(MeaningGuard.Tokens(transcript));
         // The review counts only if it names a word from the transcript that is not a common word;
         // a single letter counts only when it is a Han character.
@@ -574,10 +574,10 @@ public static class RewriteRepair
             return "ordinal";
         }
         // only a sticky word the draft still had and the repair lost counts
-        var kept = MissingSticky(transcript, candidate);
+        var alreadyMissing = MissingSticky(transcript, candidate);
         // Sticky words are matched by label and spoken text, so a word the draft had already lost
         // doesn't fault the repair.
-        if (MissingSticky(transcript, repaired).Any(w => !kept.Any(k => k.Label == w.Label && k.Spoken == w.Spoken)))
+        if (MissingSticky(transcript, repaired).Any(w => !alreadyMissing.Any(k => k.Label == w.Label && k.Spoken == w.Spoken)))
         {
             return "sticky";
         }
@@ -592,10 +592,9 @@ public static class RewriteRepair
         {
             return text;
         }
-        var opener = TextUnicode.R(text, @"(?i)^\s*<(?:rewrite|final|output)>\s*", "");
+        var withoutOpener = TextUnicode.Replace(text, @"(?i)^\s*<(?:rewrite|final|output)>\s*", "");
         // Repeated trailing tags are all taken off, with or without the pipes and the closing
         // bracket.
-        var trimmed = TextUnicode.R(opener, @"(?i)(?:\s*</?\|?(?:im_end|im_start|endoftext|final|rewrite|output|answer|problem|transcript)\|?>?)+\s*$", "");
-        return trimmed;
+        return TextUnicode.Replace(withoutOpener, @"(?i)(?:\s*</?\|?(?:im_end|im_start|endoftext|final|rewrite|output|answer|problem|transcript)\|?>?)+\s*$", "");
     }
 }

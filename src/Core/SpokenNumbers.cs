@@ -108,7 +108,7 @@ public static class SpokenNumbers
     /// Drops thousands separators only before exactly three digits, so "1,234,567" becomes
     /// "1234567" while "1,23" is left as written.
     /// </summary>
-    public static string CanonicalDigits(string text) => TextUnicode.R(text, @"(?<=[0-9]),(?=[0-9]{3}(?![0-9]))", "");
+    public static string CanonicalDigits(string text) => TextUnicode.Replace(text, @"(?<=[0-9]),(?=[0-9]{3}(?![0-9]))", "");
 
     public static string Comparison(string text)
     {
@@ -118,6 +118,6 @@ public static class SpokenNumbers
             text = text[..phrase.Start] + phrase.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) + text[(phrase.Start + phrase.Length)..];
         // Both "per cent" and "%" become " percent", so "5%" and "five per cent" read alike once
         // digits replace the words.
-        return CanonicalDigits(TextUnicode.R(TextUnicode.R(text, @"(?i)\bper\s+cent\b", "percent"), @"\s*%", " percent"));
+        return CanonicalDigits(TextUnicode.Replace(TextUnicode.Replace(text, @"(?i)\bper\s+cent\b", "percent"), @"\s*%", " percent"));
     }
 }

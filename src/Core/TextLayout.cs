@@ -141,8 +141,8 @@ public static class TextLayout
             bool standsAlone = (i == 0 || Blank(i - 1)) && (j + 1 == lines.Count || Blank(j + 1));
             var lead = before.EnumerateRunes().LastOrDefault();
             var wordStart = after.EnumerateRunes().FirstOrDefault();
-            bool endsLowercase = before.Length > 0 && (Rune.IsLetter(lead) || Rune.IsNumber(lead) || lead.Value is ',' or '，');
-            bool freestanding = endsLowercase && !ListItem.IsMatch(before)
+            bool endsOpen = before.Length > 0 && (Rune.IsLetter(lead) || Rune.IsNumber(lead) || lead.Value is ',' or '，');
+            bool freestanding = endsOpen && !ListItem.IsMatch(before)
                 && !Greeting.IsMatch(before) && !Closing.IsMatch(before);
             bool continues = after.Length > 0 && Rune.IsLetter(wordStart)
                 && Rune.IsLower(wordStart) && !ListItem.IsMatch(after);
@@ -222,20 +222,20 @@ public static class TextLayout
     {
         if (!text.Contains('\n')) return text;
         string[] lines = text.Split('\n');
-        var work = new List<int>();
+        var intros = new List<int>();
         for (int i = 0; i < lines.Length;)
         {
             if (!ListItem.IsMatch(lines[i])) { i++; continue; }
             int intro = i - 1;
             while (intro >= 0 && string.IsNullOrWhiteSpace(lines[intro])) intro--;
-            if (intro >= 0) work.Add(intro);
+            if (intro >= 0) intros.Add(intro);
             // Skips to the end of the list, so only the line above its first item is taken as the
             // lead-in.
             while (++i < lines.Length && ListItem.IsMatch(lines[i])) { }
         }
         // Intros are handled last-first so replacing one line with two never shifts lines still to
         // be handled.
-        foreach (int intro in work.AsEnumerable().Reverse())
+        foreach (int intro in intros.AsEnumerable().Reverse())
         {
             string line = lines[intro];
             if (line.TrimEnd().LastOrDefault() is not (':' or '：')

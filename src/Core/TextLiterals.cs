@@ -31,12 +31,12 @@ public static class TextLiterals
     {
         if (!TextUnicode.HasHan(prose)) return prose;
         var han = "[" + TextUnicode.HanRange + "]";
-        prose = TextUnicode.R(prose, $@"(?<={han})[ \t]*,[ \t]*", "，");
-        prose = TextUnicode.R(prose, $@"(?<={han})[ \t]*\.(?=\s|$)", "。");
-        prose = TextUnicode.R(prose, $@"(?<={han})[ \t]*\?", "？");
-        prose = TextUnicode.R(prose, $@"(?<={han})[ \t]*!", "！");
-        prose = TextUnicode.R(prose, $@"(?<={han})[ \t]*;[ \t]*", "；");
-        return TextUnicode.R(prose, $@"(?<={han})[ \t]*:[ \t]*(?=\D|$)", "：");
+        prose = TextUnicode.Replace(prose, $@"(?<={han})[ \t]*,[ \t]*", "，");
+        prose = TextUnicode.Replace(prose, $@"(?<={han})[ \t]*\.(?=\s|$)", "。");
+        prose = TextUnicode.Replace(prose, $@"(?<={han})[ \t]*\?", "？");
+        prose = TextUnicode.Replace(prose, $@"(?<={han})[ \t]*!", "！");
+        prose = TextUnicode.Replace(prose, $@"(?<={han})[ \t]*;[ \t]*", "；");
+        return TextUnicode.Replace(prose, $@"(?<={han})[ \t]*:[ \t]*(?=\D|$)", "：");
     });
 
     /// <summary>

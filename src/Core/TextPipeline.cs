@@ -54,17 +54,17 @@ public sealed partial class TextPipeline
         // Jev races the model verifier in Full mode only. A verdict from Jev
         // that arrives first decides; if the model request fails, Jev's
         // verdict is used instead. Light keeps the single model verifier.
-        var modelCheck = mode == RewriteMode.Full && jevVerifier.Configured(cfg) ? jevVerifier.VerifyAsync(cfg, source, candidate, requests.Token) : null;
+        var jevCheck = mode == RewriteMode.Full && jevVerifier.Configured(cfg) ? jevVerifier.VerifyAsync(cfg, source, candidate, requests.Token) : null;
         try
         {
-            if (modelCheck is null) return await model;
+            if (jevCheck is null) return await model;
             // When Jev answers first with a verdict it decides alone; a null verdict from Jev
             // defers to the model verifier, so a null never counts as a rejection.
-            if (ReferenceEquals(await Task.WhenAny(model, modelCheck), modelCheck)) return await modelCheck is { } fast ? (fast, null) : await model;
+            if (ReferenceEquals(await Task.WhenAny(model, jevCheck), jevCheck)) return await jevCheck is { } fast ? (fast, null) : await model;
             try { return await model; }
             catch when (!token.IsCancellationRequested)
             {
-                if (await modelCheck is { } retry) return (retry, null);
+                if (await jevCheck is { } retry) return (retry, null);
                 throw;
             }
         }
@@ -75,7 +75,7 @@ public sealed partial class TextPipeline
             // unobserved after the method returns.
             requests.Cancel();
             try { await model; } catch { }
-            if (modelCheck is not null) try { await modelCheck; } catch { }
+            if (jevCheck is not null) try { await jevCheck; } catch { }
         }
 
         async Task<(bool, string?)> ModelVerificationAsync()
@@ -104,10 +104,10 @@ public sealed partial class TextPipeline
             // Dictionary terms and replacement targets go to the verifier so they are not judged
             // as errors; Distinct removes entries listed in both.
             var json = JsonSerializer.Serialize(new { source, candidate, dictionary = cfg.Dictionary.Concat(cfg.Replacements.Select(x => x.To)).Distinct().ToArray() });
-            var r = await HedgedRequest.RunAsync(hedge, callToken => chat.CompleteAsync(cfg, system, json, callToken, 40, true), limit.Token);
-            if (r.TrimStart().StartsWith('{'))
+            var reply = await HedgedRequest.RunAsync(hedge, callToken => chat.CompleteAsync(cfg, system, json, callToken, 40, true), limit.Token);
+            if (reply.TrimStart().StartsWith('{'))
             {
-                var probe = JsonSerializer.Deserialize<VerificationProbe>(r);
+                var probe = JsonSerializer.Deserialize<VerificationProbe>(reply);
                 return (probe.verified, probe.corrected);
             }
             // Some models prepend chain-of-thought wrapped in <think></think>
@@ -115,22 +115,22 @@ public sealed partial class TextPipeline
             // or closed reasoning preamble, then parse the verdict only if it
             // itself starts a JSON object. Without this the whole attempt was
             // discarded and a correct candidate fell back to a local rule.
-            if (!r.TrimStart().StartsWith('{'))
+            if (!reply.TrimStart().StartsWith('{'))
             {
                 try
                 {
                     // An opening <think> with no closing tag means the reasoning was cut off;
                     // everything up to and including the tag is dropped so the JSON search starts
                     // after it.
-                    if (r.Contains("<think>", StringComparison.OrdinalIgnoreCase) && !r.Contains("</think>", StringComparison.OrdinalIgnoreCase))
-                        r = r[(r.IndexOf("<think>", StringComparison.OrdinalIgnoreCase) + "<think>".Length)..];
-                    r = System.Text.RegularExpressions.Regex.Replace(r, "<think>.*?</think>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    if (reply.Contains("<think>", StringComparison.OrdinalIgnoreCase) && !reply.Contains("</think>", StringComparison.OrdinalIgnoreCase))
+                        reply = reply[(reply.IndexOf("<think>", StringComparison.OrdinalIgnoreCase) + "<think>".Length)..];
+                    reply = System.Text.RegularExpressions.Regex.Replace(reply, "<think>.*?</think>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     // Parsing starts at the first brace, so a preamble before the object is
                     // skipped; a malformed object falls to the FormatException below.
-                    var objectStart = r.IndexOf('{');
+                    var objectStart = reply.IndexOf('{');
                     if (objectStart >= 0)
                     {
-                        var probe = JsonSerializer.Deserialize<VerificationProbe>(r[objectStart..]);
+                        var probe = JsonSerializer.Deserialize<VerificationProbe>(reply[objectStart..]);
                         return (probe.verified, probe.corrected);
                     }
                 }
@@ -237,14 +237,14 @@ public sealed partial class TextPipeline
             foreach (var (attempt, fellBack) in results)
             {
                 var piece = pieces[index++];
-                var routedAttempt = providerFailed ? new Attempt(null, false, true) : attempt;
+                var effectiveAttempt = providerFailed ? new Attempt(null, false, true) : attempt;
                 used |= attempt.UsedModel;
                 fallback |= fellBack;
                 routed |= attempt.Routed;
                 // In Full mode an output counts as accepted only when it did not fall back to
                 // Light; in Light mode any returned text counts as accepted.
-                if (routedAttempt.Text != null) { outputs.Add(routedAttempt.Text); if (cfg.Mode != RewriteMode.Full || !fellBack) accepted.Add(outputs.Count - 1); }
-                else { outputs.Add(cfg.Mode == RewriteMode.Full ? LocalText.FullFallback(piece, category, cfg.CjkSpacing, cfg.Languages) : piece); fallback = true; providerFailed |= routedAttempt.ProviderFailed; }
+                if (effectiveAttempt.Text != null) { outputs.Add(effectiveAttempt.Text); if (cfg.Mode != RewriteMode.Full || !fellBack) accepted.Add(outputs.Count - 1); }
+                else { outputs.Add(cfg.Mode == RewriteMode.Full ? LocalText.FullFallback(piece, category, cfg.CjkSpacing, cfg.Languages) : piece); fallback = true; providerFailed |= effectiveAttempt.ProviderFailed; }
             }
         }
         var rawOutput = TextSections.Join(outputs, pieces, accepted);
@@ -280,7 +280,7 @@ public sealed partial class TextPipeline
             var route = jevVerifier.Configured(cfg) && JevVerifier.RoutingEligible(cfg, piece, category, preceding) ? jevVerifier.RouteAsync(cfg, piece, limit.Token) : null;
             var candidates = new List<Task> { full, light };
             if (route != null) candidates.Add(route);
-            Attempt? firstText = null, finishedLight = null;
+            Attempt? finishedFull = null, finishedLight = null;
             try
             {
                 while (candidates.Count > 0)
@@ -288,22 +288,22 @@ public sealed partial class TextPipeline
                     var done = await Task.WhenAny(candidates); candidates.Remove(done);
                     if (done == full)
                     {
-                        firstText = await full;
-                        if (firstText.Text is not null) return (firstText, false);
+                        finishedFull = await full;
+                        if (finishedFull.Text is not null) return (finishedFull, false);
                     }
                     else if (done == light) finishedLight = await light;
                     else
                     {
-                        var robot = await route!;
+                        var routeScore = await route!;
                         // A routing score at or below 0.12 ends the race with local cleanup,
                         // marked as routed and not as a model result, even if Full or Light has
                         // not yet finished.
-                        if (robot is <= 0.12) return (new(LocalText.Clean(piece, category, cfg.CjkSpacing), false, false, true), false);
+                        if (routeScore is <= 0.12) return (new(LocalText.Clean(piece, category, cfg.CjkSpacing), false, false, true), false);
                     }
                     // Once Full has finished without text and Light has finished, the Light text
                     // is returned with the fallback flag set; the provider counts as failed only
                     // when both attempts report a provider failure.
-                    if (firstText is not null && finishedLight is not null) return (new(finishedLight.Text, firstText.UsedModel || finishedLight.UsedModel, firstText.ProviderFailed && finishedLight.ProviderFailed, false), true);
+                    if (finishedFull is not null && finishedLight is not null) return (new(finishedLight.Text, finishedFull.UsedModel || finishedLight.UsedModel, finishedFull.ProviderFailed && finishedLight.ProviderFailed, false), true);
                 }
                 // Reached only when every candidate finished without a decision, for example a
                 // Full attempt with no text while Light never completed successfully before the

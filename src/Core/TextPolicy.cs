@@ -72,7 +72,7 @@ public static class TextPolicy
     private static readonly Regex FalseStartCompound = TextUnicode.Re("(?i)\\b(any|some|every)[\\s,，]+\\1(?:thing|one|body)\\b");
 
     // Conversational fillers that carry no message of their own.
-    private static readonly Regex WorkTic = TextUnicode.Re("(?i)\\b(?:like|oh|ah)\\b");
+    private static readonly Regex VerbalTic = TextUnicode.Re("(?i)\\b(?:like|oh|ah)\\b");
     /// <summary>
     /// Matches only the word directly before "like"; the trailing $ is applied to the text cut off
     /// at the match.
@@ -137,10 +137,10 @@ public static class TextPolicy
         return words + han / 1.5;
     }
 
-    public static bool HasWorkTicToReview(string raw)
+    public static bool HasVerbalTicToReview(string raw)
     {
         string prose = TextLiterals.Prose(raw);
-        MatchCollection hits = WorkTic.Matches(prose);
+        MatchCollection hits = VerbalTic.Matches(prose);
         // Two or more "like"s are treated as a tic without checking context.
         if (hits.Count(m => m.Value.Equals("like", StringComparison.OrdinalIgnoreCase)) > 1) return true;
         foreach (Match hit in hits)
@@ -178,7 +178,7 @@ public static class TextPolicy
     public static bool NeedsRewrite(string text, AppCategory category, bool cjkSpacing = true, bool spokenCommands = true)
     {
         return NeedsModel(text, cjkSpacing, spokenCommands)
-            || HasWorkTicToReview(text)
+            || HasVerbalTicToReview(text)
             || HasSpokenEnumeration(text)
             || HasSelfCorrection(text)
             || HasFalseStartCompound(text)

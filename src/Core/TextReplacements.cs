@@ -65,7 +65,7 @@ public static class TextReplacements
             Regex pattern = TextUnicode.Re(cjk ? body : "(?i)(?<![\\p{L}\\p{N}])" + body + "(?![\\p{L}\\p{N}])");
             // An entry is a name, and a name inside an address stops being one: replacing it there
             // would turn the address into a different, undeliverable one.
-            List<TextSpan> mailto = EmailAddresses.Ranges(text);
+            List<TextSpan> addresses = EmailAddresses.Ranges(text);
             TextSpan[] resulting = TextUnicode.Re("(?i)" + Regex.Escape(item.To)).Matches(text)
                 .Select(m => new TextSpan(m.Index, m.Length)).ToArray();
             var replaced = new List<TextSpan>();
@@ -74,7 +74,7 @@ public static class TextReplacements
                 var span = new TextSpan(m.Index, m.Length);
                 // An address is not replaced - not even when the entry matches a strict part of it,
                 // since any part of an address is still a quote.
-                if (mailto.Any(email => span.Overlaps(email) && (span.Start > email.Start || span.End < email.End))) continue;
+                if (addresses.Any(email => span.Overlaps(email) && (span.Start > email.Start || span.End < email.End))) continue;
                 // Where the replacement already stands around this match, that whole span is taken
                 // instead, so an entry never rewrites inside its own output.
                 TextSpan whole = resulting.FirstOrDefault(r => r.Start <= span.Start && r.End >= span.End && r.Length > span.Length);

@@ -24,9 +24,9 @@ public static class TextSections{
     if(end<characters.Length){
       // Break candidates are searched only in the back half of the window, keeping pieces at least
       // half the limit long.
-      int lower=Math.Max(start+limit/2,start+1),n=end;
+      int lower=Math.Max(start+limit/2,start+1);
       int choose(Func<string,bool> predicate){
-        for(int i=n-1;i>=lower;i--)if(safe[i+1]&&predicate(characters[i]))return i+1;
+        for(int i=end-1;i>=lower;i--)if(safe[i+1]&&predicate(characters[i]))return i+1;
         return -1;
       }
       // Preference order: line break, then sentence punctuation, then any whitespace, else a hard

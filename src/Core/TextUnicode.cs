@@ -16,7 +16,7 @@ public static class TextUnicode
 
     public static Regex Re(string pattern) => Cache.GetOrAdd(pattern, p => new Regex(p, RegexOptions.CultureInvariant, Timeout));
 
-    public static string R(string input, string pattern, string replacement) => Re(pattern).Replace(input, replacement);
+    public static string Replace(string input, string pattern, string replacement) => Re(pattern).Replace(input, replacement);
 
     public static bool IsHan(Rune rune) => rune.Value is 0x3006 or 0x3007 or >= 0x3021 and <= 0x3029 or >= 0x3038 and <= 0x303A
         or >= 0x3400 and <= 0x4DBF or >= 0x4E00 and <= 0x9FFF or >= 0xF900 and <= 0xFA6D or >= 0xFA70 and <= 0xFAD9;

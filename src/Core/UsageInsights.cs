@@ -35,12 +35,12 @@ public sealed class UsageInsights
     private readonly int busiest;
     private readonly DateTime firstDay;
 
-    public UsageInsights(IReadOnlyList<UsageRecord> records, IReadOnlyList<UsageCoverageRange> coverage, DateTime today, DayOfWeek firstDay)
+    public UsageInsights(IReadOnlyList<UsageRecord> records, IReadOnlyList<UsageCoverageRange> coverage, DateTime today, DayOfWeek firstWeekday)
     {
         this.today = today.Date;
         todayKey = UsageDays.Key(this.today);
         this.coverage = coverage;
-        FirstWeekday = firstDay;
+        FirstWeekday = firstWeekday;
         // As UsageSummary counts them: one record per id, with words, not dated after today.
         this.records = records.Where(x => x is not null && !string.IsNullOrWhiteSpace(x.Id) && x.Words > 0
                 && string.CompareOrdinal(UsageDays.Key(x.Date), todayKey) <= 0)
