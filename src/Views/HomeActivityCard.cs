@@ -49,8 +49,8 @@ sealed class HomeActivityCard: Border {
         heatmap.ColumnsChanged += SyncPager;
         stack.Children.Add(heatmap);
 
-        earlier = Pager("chevron.left", "Earlier weeks", () => Move(4));
-        later = Pager("chevron.right", "Later weeks", () => Move(-4));
+        earlier = Pager("chevron.left", "Earlier weeks", () => Move(HomeHeatmap.PageStep));
+        later = Pager("chevron.right", "Later weeks", () => Move(-HomeHeatmap.PageStep));
         listLink = PortalControls.Link(panel.ListOpen ? "Hide list" : "Show as list", ToggleList);
         listLink.Margin = new Thickness(8, 0, 0, 0);
         AutomationProperties.SetAutomationId(listLink, "insights-show-list");
@@ -62,7 +62,7 @@ sealed class HomeActivityCard: Border {
         stack.Children.Add(footer);
 
         if (panel.ListOpen) { list = List(); stack.Children.Add(list); }
-        Child = PortalControls.Card(stack, new Thickness(16, 16, 16, 14), 14,
+        Child = PortalControls.Card(stack, new Thickness(16, 16, 16, 14), Portal.Radius.Card,
             false);
         // Once for the test runners; UIA merges names up its one-child chain at read time.
         AutomationProperties.SetAutomationId(this, "insights-activity");

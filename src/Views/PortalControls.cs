@@ -138,7 +138,7 @@ public static class PortalControls
         bool small = size == ControlSize.Small;
         // The corner radius is half the height, 13 or 16, which gives fully round ends at the
         // fixed height.
-        double height = small ? 26 : 32, pad = small ? 11 : 14, corner = height / 2;
+        double height = small ? Portal.Metrics.PillSmallHeight : Portal.Metrics.PillHeight, pad = small ? Portal.Metrics.PillSmallPadding : Portal.Metrics.PillPadding, corner = height / 2;
         // .pill .title or .pill.sm .title, per size.
         var titleStyle = small ? Portal.PillSmall : Portal.Pill;
         var button = new PortalButton { HorizontalAlignment = fullWidth ? HorizontalAlignment.Stretch : HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
@@ -164,8 +164,8 @@ public static class PortalControls
             var dock = new DockPanel { LastChildFill = true };
             if (glyph != null)
             {
-                var icon = Glyph(glyph, 13, boxWidth: 15);
-                icon.Margin = new Thickness(0, 0, 6, 0);
+                var icon = Glyph(glyph, 13, boxWidth: Portal.Metrics.PillIcon);
+                icon.Margin = new Thickness(0, 0, Portal.Metrics.PillGap, 0);
                 icon.VerticalAlignment = VerticalAlignment.Center;
                 DockPanel.SetDock(icon, Dock.Left);
                 dock.Children.Add(icon);
@@ -174,7 +174,7 @@ public static class PortalControls
             dock.Children.Add(titleBlock);
             content = dock;
         }
-        else content = HStack(6, glyph == null ? null : Glyph(glyph, 13, boxWidth: 15), titleBlock);
+        else content = HStack(Portal.Metrics.PillGap, glyph == null ? null : Glyph(glyph, 13, boxWidth: Portal.Metrics.PillIcon), titleBlock);
 
         content.HorizontalAlignment = HorizontalAlignment.Center;
         content.VerticalAlignment = VerticalAlignment.Center;
@@ -199,7 +199,7 @@ public static class PortalControls
         button.Content = grid;
         AutomationProperties.SetName(button, title);
 
-        Chrome.Setup(button, 999,
+        Chrome.Setup(button, Chrome.Capsule,
             s =>
             {
                 // Re-applied on every state change.
@@ -240,7 +240,7 @@ public static class PortalControls
     }
 
     /// <summary>A card surface (card background + 1px cardEdge/line border).</summary>
-    public static Border Card(UIElement content, Thickness? padding = null, double radius = 14, bool bordered = false)
+    public static Border Card(UIElement content, Thickness? padding = null, double radius = Portal.Radius.Card, bool bordered = false)
     {
         var card = new StrokedBorder
         {
@@ -253,7 +253,7 @@ public static class PortalControls
     }
 
     /// <summary>Panel on a fillThin layer, with an optional dot grid beneath the content.</summary>
-    public static FrameworkElement PortalPanel(UIElement content, Thickness? padding = null, double radius = 16, bool dotGrid = false)
+    public static FrameworkElement PortalPanel(UIElement content, Thickness? padding = null, double radius = Portal.Radius.Panel, bool dotGrid = false)
     {
         var fill = Layer("fillThin", radius);
         var containing = new Border { Child = content, Padding = padding ?? new Thickness(8) };
@@ -291,17 +291,17 @@ public static class PortalControls
     /// <summary>A keyboard key (.kbd).</summary>
     public static FrameworkElement KeyCap(string key)
     {
-        const double corner = 6;
+        const double corner = Portal.Radius.KeyCap;
 
         // Offset copy of the key shape drawn beneath the face.
         var shadow = Layer("lineStrong", corner);
         // The shadow copy is shifted 1px down while keeping its size, so a 1px edge shows under
         // the face.
         shadow.Margin = new Thickness(0, 1, 0, -1);
-        var face = new StrokedBorder { Height = 24, MinWidth = 24, Padding = new Thickness(7, 0, 7, 0), CornerRadius = new CornerRadius(corner), BorderThickness = new Thickness(1) };
+        var face = new StrokedBorder { Height = Portal.Metrics.KeyCapHeight, MinWidth = Portal.Metrics.KeyCapMinWidth, Padding = new Thickness(Portal.Metrics.KeyCapPadding, 0, Portal.Metrics.KeyCapPadding, 0), CornerRadius = new CornerRadius(corner), BorderThickness = new Thickness(1) };
         face.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
         face.SetResourceReference(Border.BorderBrushProperty, Portal.Key("lineStrong"));
-        var caption = Text(key, Style(12.5, FontWeights.SemiBold), "ink1", wrap: false);
+        var caption = Text(key, Style(Portal.Metrics.KeyCapFont, FontWeights.SemiBold), "ink1", wrap: false);
         caption.HorizontalAlignment = HorizontalAlignment.Center;
         caption.VerticalAlignment = VerticalAlignment.Center;
         face.Child = caption;
@@ -330,7 +330,7 @@ public static class PortalControls
         var row = new Grid { Margin = new Thickness(0, 4, 0, 4) };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var value = caption == null ? keys : HStack(6, keys, Text(caption, Style(11, FontWeights.Normal), "ink4", wrap: false));
+        var value = caption == null ? keys : HStack(6, keys, Text(caption, Style(Portal.Metrics.KeyCapCaptionFont, FontWeights.Normal), "ink4", wrap: false));
         Grid.SetColumn(value, 1);
         if (label is FrameworkElement leading) leading.VerticalAlignment = VerticalAlignment.Center;
         if (value is FrameworkElement trailing) trailing.VerticalAlignment = VerticalAlignment.Center;
@@ -351,20 +351,20 @@ public static class PortalControls
             if (count++ > 0 && joiner != null) children.Add(Text(joiner, Style(11, FontWeights.Normal), "ink4", wrap: false));
             children.Add(KeyCap(key));
         }
-        if (caption != null) children.Add(Text(caption, Style(11, FontWeights.Normal), "ink4", wrap: false));
-        return HStack(5, children.ToArray());
+        if (caption != null) children.Add(Text(caption, Style(Portal.Metrics.KeyCapCaptionFont, FontWeights.Normal), "ink4", wrap: false));
+        return HStack(Portal.Metrics.KeyCapGap, children.ToArray());
     }
 
     /// <summary>A large keycap for a modifier hint beside larger text, where the 24px KeyCap would be too small.</summary>
     public static FrameworkElement BigKeyCap(string key)
     {
-        const double corner = 11;
+        const double corner = Portal.Radius.BigKeyCap;
 
         var shadow = Layer("lineStrong", corner);
         // The big key's shadow is shifted 2px down, and the grid below moves up 1px to offset that
         // visual drop.
-        shadow.Margin = new Thickness(0, 2, 0, -2);
-        var face = new StrokedBorder { Height = 44, MinWidth = 56, Padding = new Thickness(13, 0, 13, 0), CornerRadius = new CornerRadius(corner), BorderThickness = new Thickness(1) };
+        shadow.Margin = new Thickness(0, Portal.Metrics.BigKeyCapEdge, 0, -Portal.Metrics.BigKeyCapEdge);
+        var face = new StrokedBorder { Height = Portal.Metrics.BigKeyCapHeight, MinWidth = Portal.Metrics.BigKeyCapMinWidth, Padding = new Thickness(Portal.Metrics.BigKeyCapPadding, 0, Portal.Metrics.BigKeyCapPadding, 0), CornerRadius = new CornerRadius(corner), BorderThickness = new Thickness(1) };
         face.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
         face.SetResourceReference(Border.BorderBrushProperty, Portal.Key("lineStrong"));
         var caption = Portal.Text(key, Portal.BigKeyCap, "ink1", false);
@@ -382,7 +382,7 @@ public static class PortalControls
     /// <summary>Amber attention banner: an icon slot beside title, lines and optional actions, on an amberSoft fill.</summary>
     public static Border AttentionBanner(string glyph, string title, IEnumerable<string>? lines = null, bool selectable = false, params UIElement[] actions)
     {
-        var iconSlot = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(9), Child = Glyph(glyph, 14, "amber") };
+        var iconSlot = new Border { Width = Portal.Metrics.BannerIconTile, Height = Portal.Metrics.BannerIconTile, CornerRadius = new CornerRadius(Portal.Radius.BannerIconTile), Child = Glyph(glyph, 14, "amber") };
         iconSlot.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
         iconSlot.VerticalAlignment = VerticalAlignment.Center;
 
@@ -398,7 +398,7 @@ public static class PortalControls
         grid.Children.Add(iconSlot);
         grid.Children.Add(copy);
 
-        var banner = new Border { Child = grid, Padding = new Thickness(14, 12, 14, 12), CornerRadius = new CornerRadius(14) };
+        var banner = new Border { Child = grid, Padding = new Thickness(14, 12, 14, 12), CornerRadius = new CornerRadius(Portal.Radius.Banner) };
         banner.SetResourceReference(Border.BackgroundProperty, Portal.Key("amberSoft"));
         return banner;
     }
@@ -419,7 +419,7 @@ public static class PortalControls
         grid.Children.Add(icon);
         grid.Children.Add(copy);
 
-        var notice = new Border { Child = grid, Padding = new Thickness(12, 10, 12, 10), CornerRadius = new CornerRadius(10) };
+        var notice = new Border { Child = grid, Padding = new Thickness(12, 10, 12, 10), CornerRadius = new CornerRadius(Portal.Radius.Notice) };
         notice.SetResourceReference(Border.BackgroundProperty, Portal.Key("fillThin"));
         return notice;
     }
@@ -465,7 +465,7 @@ public static class PortalControls
         TextBlock? m = null;
         if (message != null) { m = Text(message, Style(13.5, FontWeights.Normal), "ink3"); m.TextAlignment = TextAlignment.Center; }
         var panel = VStack(6, t, m);
-        panel.Margin = new Thickness(16, 72, 16, 72);
+        panel.Margin = new Thickness(Portal.Metrics.EmptyHorizontalPadding, Portal.Metrics.EmptyVerticalPadding, Portal.Metrics.EmptyHorizontalPadding, Portal.Metrics.EmptyVerticalPadding);
         panel.HorizontalAlignment = HorizontalAlignment.Center;
         return panel;
     }
@@ -475,7 +475,7 @@ public static class PortalControls
     {
         var label = Text(title, Portal.SettingTitle, "ink1");
         TextBlock? helper = null;
-        if (help != null) { helper = Text(help, Portal.Secondary, "ink3"); helper.MaxWidth = 470; helper.HorizontalAlignment = HorizontalAlignment.Left; }
+        if (help != null) { helper = Text(help, Portal.Secondary, "ink3"); helper.MaxWidth = Portal.Metrics.RowHelpMaxWidth; helper.HorizontalAlignment = HorizontalAlignment.Left; }
 
         var textPanel = VStack(2, label, helper);
 
@@ -485,26 +485,26 @@ public static class PortalControls
 
         UIElement content;
         if (control == null) content = textPanel;
-        else if (stacked) { control.HorizontalAlignment = HorizontalAlignment.Left; content = VStack(10, textPanel, control); }
+        else if (stacked) { control.HorizontalAlignment = HorizontalAlignment.Left; content = VStack(Portal.Metrics.RowStackedGap, textPanel, control); }
         else
         {
             // The title is measured at 14 Medium and the help at 13 Normal, and these must match
             // the SettingTitle and Secondary styles used above. If they drift apart, the row will
             // stack too late or too early. A null help measures as 0 in WidestWord.
             double minimumLeading = Math.Max(120, Math.Max(WidestWord(title, 14, FontWeights.Medium), WidestWord(help, 13, FontWeights.Normal)));
-            content = new AdaptiveRow { Gap = 24, StackedGap = 10, MinimumLeadingWidth = minimumLeading, Children = { textPanel, control } };
+            content = new AdaptiveRow { Gap = Portal.Metrics.RowControlGap, StackedGap = Portal.Metrics.RowStackedGap, MinimumLeadingWidth = minimumLeading, Children = { textPanel, control } };
         }
 
-        return new Border { Child = content, Padding = new Thickness(0, 12, 0, 12) };
+        return new Border { Child = content, Padding = new Thickness(0, Portal.Metrics.RowVerticalPadding, 0, Portal.Metrics.RowVerticalPadding) };
     }
 
-    public static FrameworkElement GroupHeader(string title, string glyph, double topSpacing = 30)
+    public static FrameworkElement GroupHeader(string title, string glyph, double topSpacing = Portal.Metrics.GroupTopSpacing)
     {
         // Announced as a heading to assistive technology.
         var label = TextLabel(title, Style(14, FontWeights.SemiBold));
         AutomationProperties.SetHeadingLevel(label, AutomationHeadingLevel.Level3);
-        var row = HStack(8, Glyph(glyph, 14, boxWidth: 16), label);
-        row.Margin = new Thickness(0, 0, 0, 10);
+        var row = HStack(8, Glyph(glyph, 14, boxWidth: Portal.Metrics.GroupHeaderGlyph), label);
+        row.Margin = new Thickness(0, 0, 0, Portal.Metrics.GroupHeaderBottom);
         var rule = new System.Windows.Shapes.Rectangle { Height = 1 };
         rule.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, Portal.Key("line"));
         var panel = new StackPanel { Margin = new Thickness(0, topSpacing, 0, 4), Children = { row, rule } };
@@ -600,15 +600,15 @@ public static class PortalControls
         if (Chrome.ReduceMotion)
         {
             // With reduced motion only the opacity fades, and no transform is set.
-            page.BeginAnimation(UIElement.OpacityProperty, Chrome.Curve(1, 0.15, Chrome.EaseInOut));
+            page.BeginAnimation(UIElement.OpacityProperty, Chrome.Curve(1, Portal.Timing.ReduceMotion, Chrome.EaseInOut));
             return;
         }
-        var lift = new TranslateTransform(0, 4);
+        var lift = new TranslateTransform(0, Portal.Timing.PageRise);
         page.RenderTransform = lift;
-        page.BeginAnimation(UIElement.OpacityProperty, Chrome.Curve(1, 0.2, Chrome.EaseOut));
+        page.BeginAnimation(UIElement.OpacityProperty, Chrome.Curve(1, Portal.Timing.Page, Chrome.EaseOut));
         // The 4px offset animates to 0 over the same 0.2s as the fade, so the rise and the fade
         // end together.
-        lift.BeginAnimation(TranslateTransform.YProperty, Chrome.Curve(0, 0.2, Chrome.EaseOut));
+        lift.BeginAnimation(TranslateTransform.YProperty, Chrome.Curve(0, Portal.Timing.Page, Chrome.EaseOut));
     }
 
     /// <summary>Publishes the derived theme brushes; high-contrast mode maps them to system colors.</summary>
@@ -644,12 +644,12 @@ public static class PortalControls
         var cream = ProductDesign.Brush("cream", dark).Color;
         // In light mode the disabled fill is the fixed colour given here, not a blend, so changes
         // to the cream token have no effect on it there.
-        var isolatedTop = dark ? Mix(greenBase, cream) : Color.FromRgb(141, 179, 171);
-        resources["ActionDisabledBrush"] = FrozenBrush(isolatedTop);
+        var disabledFill = dark ? Mix(greenBase, cream) : Color.FromRgb(141, 179, 171);
+        resources["ActionDisabledBrush"] = FrozenBrush(disabledFill);
         // The ring mixes the button green over the disabled fill, so it sits 45% of the way from
         // the fill back toward the green and reads as a slightly stronger edge around the same
         // muted colour.
-        resources["ActionDisabledRingBrush"] = FrozenBrush(Mix(greenBase, isolatedTop));
+        resources["ActionDisabledRingBrush"] = FrozenBrush(Mix(greenBase, disabledFill));
 
         // pill.red.soft/.line.
         var flag = ProductDesign.Brush("flag", dark).Color;

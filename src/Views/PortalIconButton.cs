@@ -22,8 +22,8 @@ public sealed class PortalIconButton : PortalButton
                             string? tooltip = null)
     {
         var small = size == ControlSize.Small;
-        var side = small ? 26d : 32d;
-        var radius = small ? 7d : 8d;
+        var side = small ? Portal.Metrics.IconButtonSmall : 32d;
+        var radius = small ? Portal.Radius.IconButtonSmall : Portal.Radius.IconButton;
 
         hover = new Border { CornerRadius = new CornerRadius(radius), Opacity = 0 };
         hover.SetResourceReference(Border.BackgroundProperty, Portal.Key("hover"));
@@ -34,13 +34,13 @@ public sealed class PortalIconButton : PortalButton
         on = new Border { CornerRadius = new CornerRadius(radius), Visibility = Visibility.Collapsed };
         on.SetResourceReference(Border.BackgroundProperty, Portal.Key("greenSoft"));
 
-        badge = new Ellipse { Width = 6, Height = 6, HorizontalAlignment = HorizontalAlignment.Right,
+        badge = new Ellipse { Width = Portal.Metrics.BadgeDot, Height = Portal.Metrics.BadgeDot, HorizontalAlignment = HorizontalAlignment.Right,
                               VerticalAlignment = VerticalAlignment.Top,
-                              Margin = new Thickness(0, 5, 5, 0), Visibility = Visibility.Collapsed,
+                              Margin = new Thickness(0, Portal.Metrics.BadgeInset, Portal.Metrics.BadgeInset, 0), Visibility = Visibility.Collapsed,
                               IsHitTestVisible = false };
         badge.SetResourceReference(Shape.FillProperty, Portal.Key("flag"));
 
-        var glyphView = PortalControls.Glyph(glyph, small ? 15 : 16);
+        var glyphView = PortalControls.Glyph(glyph, small ? Portal.Metrics.IconButtonSmallGlyph : Portal.Metrics.IconButtonGlyph);
         glyphView.HorizontalAlignment = HorizontalAlignment.Center;
         glyphView.VerticalAlignment = VerticalAlignment.Center;
 

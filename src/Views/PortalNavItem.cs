@@ -14,7 +14,7 @@ public sealed class PortalNavItem : PortalListItem
 
     public PortalNavItem(string glyphName, string title, string? hint = null)
     {
-        const double radius = 9;
+        const double radius = Portal.Radius.Nav;
         hover = new Border { CornerRadius = new CornerRadius(radius), Opacity = 0 };
         hover.SetResourceReference(Border.BackgroundProperty, Portal.Key("hover"));
 
@@ -23,10 +23,10 @@ public sealed class PortalNavItem : PortalListItem
         selected = new Border { CornerRadius = new CornerRadius(radius), Visibility = Visibility.Hidden };
         selected.SetResourceReference(Border.BackgroundProperty, Portal.Key("greenSel"));
 
-        glyph = PortalControls.Glyph(glyphName, 15, boxHeight: 20, boxWidth: 17);
+        glyph = PortalControls.Glyph(glyphName, 15, boxHeight: 20, boxWidth: Portal.Metrics.NavGlyph);
         label = PortalControls.TextLabel(title, Portal.NavLabel);
 
-        var content = new DockPanel { Margin = new Thickness(10, 0, 10, 0), LastChildFill = true };
+        var content = new DockPanel { Margin = new Thickness(Portal.Metrics.NavItemPadding, 0, Portal.Metrics.NavItemPadding, 0), LastChildFill = true };
         DockPanel.SetDock(glyph, Dock.Left);
         glyph.VerticalAlignment = VerticalAlignment.Center;
         content.Children.Add(glyph);
@@ -41,17 +41,17 @@ public sealed class PortalNavItem : PortalListItem
             this.hint.VerticalAlignment = VerticalAlignment.Center;
             content.Children.Add(this.hint);
         }
-        label.Margin = new Thickness(10, 0, 0, 0);
+        label.Margin = new Thickness(Portal.Metrics.NavItemGap, 0, 0, 0);
         label.VerticalAlignment = VerticalAlignment.Center;
         content.Children.Add(label);
 
-        var root = new Grid { Height = 36 };
+        var root = new Grid { Height = Portal.Metrics.NavItemHeight };
         root.Children.Add(hover);
         root.Children.Add(selected);
         root.Children.Add(content);
 
         Content = root;
-        Height = 36;
+        Height = Portal.Metrics.NavItemHeight;
         // The title, not the hint, is the accessible name, so the name does not depend on the hint
         // being visible.
         AutomationProperties.SetName(this, title);

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CoreColor = System.Windows.Media.Color;
 
 namespace ValriNor.Views;
 
@@ -41,21 +40,21 @@ public sealed class PortalSearch : Grid, IPortalRefresh
     /// Starts at 32 to match the resting Width, so the first Refresh sees no change and does not
     /// animate.
     /// </summary>
-    private double targetWidth = 32;
+    private double targetWidth = Portal.Metrics.SearchCollapsed;
 
     public PortalSearch(string placeholder, string clearLabel)
     {
         // The control's own Width is what Refresh animates between 32 and 210; the inner grid
         // stays 210 wide and the frame clips it.
-        Height = Width = 32;
+        Height = Width = Portal.Metrics.SearchCollapsed;
         HorizontalAlignment = HorizontalAlignment.Left;
         VerticalAlignment = VerticalAlignment.Center;
 
         ring = new Border
         {
-            Margin = new Thickness(-3),
-            CornerRadius = new CornerRadius(32 / 2d + 3),
-            BorderThickness = new Thickness(3),
+            Margin = new Thickness(-Portal.Metrics.FocusRingWidth),
+            CornerRadius = new CornerRadius(Portal.Metrics.SearchCollapsed / 2d + Portal.Metrics.FocusRingWidth),
+            BorderThickness = new Thickness(Portal.Metrics.FocusRingWidth),
             Visibility = Visibility.Collapsed,
             IsHitTestVisible = false
         };
@@ -63,26 +62,26 @@ public sealed class PortalSearch : Grid, IPortalRefresh
 
         frame = new StrokedBorder
         {
-            CornerRadius = new CornerRadius(32 / 2d),
+            CornerRadius = new CornerRadius(Portal.Metrics.SearchCollapsed / 2d),
             BorderThickness = new Thickness(1),
             ClipToBounds = true
         };
 
         // Fixed at 210 so text does not reflow while the width animates; ClipToBounds on the frame
         // hides the overflow.
-        var inner = new Grid { Width = 210, HorizontalAlignment = HorizontalAlignment.Left };
-        this.placeholder = PortalControls.Text(placeholder, PortalControls.Style(13.5, FontWeights.Normal), "ink3", false);
+        var inner = new Grid { Width = Portal.Metrics.SearchExpanded, HorizontalAlignment = HorizontalAlignment.Left };
+        this.placeholder = PortalControls.Text(placeholder, PortalControls.Style(Portal.Metrics.SearchFont, FontWeights.Normal), "ink3", false);
         // The 32pt left inset clears the magnifier button and the 30pt right inset clears the 20pt
         // clear button plus its 5pt margin.
-        this.placeholder.Margin = new Thickness(32, 0, 30, 0);
+        this.placeholder.Margin = new Thickness(Portal.Metrics.SearchLeadingInset, 0, Portal.Metrics.SearchTrailingInset, 0);
         this.placeholder.VerticalAlignment = VerticalAlignment.Center;
         this.placeholder.IsHitTestVisible = false;
 
         Field = PortalControls.BareTextBox();
         Field.FontFamily = Portal.TextFont;
-        Field.FontSize = 13.5;
+        Field.FontSize = Portal.Metrics.SearchFont;
         Field.SetResourceReference(Control.ForegroundProperty, Portal.Key("ink1"));
-        Field.Margin = new Thickness(32, 0, 30, 0);
+        Field.Margin = new Thickness(Portal.Metrics.SearchLeadingInset, 0, Portal.Metrics.SearchTrailingInset, 0);
         Field.VerticalAlignment = VerticalAlignment.Center;
         // The visible placeholder is hit-test hidden text, so the field is named separately for
         // screen readers.
@@ -95,25 +94,25 @@ public sealed class PortalSearch : Grid, IPortalRefresh
         var glyph = PortalControls.Glyph("magnifyingglass", 14, null, 0, 0);
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
-        var face = new Grid { Width = 32, Height = 32 };
+        var face = new Grid { Width = Portal.Metrics.SearchCollapsed, Height = Portal.Metrics.SearchCollapsed };
         face.Children.Add(glyph);
         open = new PortalButton
         {
             Content = face,
-            Width = 32,
-            Height = 32,
+            Width = Portal.Metrics.SearchCollapsed,
+            Height = Portal.Metrics.SearchCollapsed,
             HorizontalAlignment = HorizontalAlignment.Left,
             ToolTip = placeholder
         };
         AutomationProperties.SetName(open, placeholder);
-        Chrome.Setup(open, 999,
+        Chrome.Setup(open, Chrome.Capsule,
             state => Refresh(),
-            0.42);
+            Portal.Metrics.DisabledOpacity);
         // The open button stays on top of the field and takes the click only while closed; Refresh
         // turns its hit testing off once open.
         open.Click += (_, _) => Open();
 
-        clearPlate = new Border { Width = 20, Height = 20, CornerRadius = new CornerRadius(10) };
+        clearPlate = new Border { Width = Portal.Metrics.SearchClear, Height = Portal.Metrics.SearchClear, CornerRadius = new CornerRadius(10) };
         var clearGlyph = PortalControls.Glyph("xmark", 9, null, 0, 0);
         clearGlyph.HorizontalAlignment = HorizontalAlignment.Center;
         clearGlyph.VerticalAlignment = VerticalAlignment.Center;
@@ -121,20 +120,20 @@ public sealed class PortalSearch : Grid, IPortalRefresh
         clear = new PortalButton
         {
             Content = clearPlate,
-            Width = 20,
-            Height = 20,
+            Width = Portal.Metrics.SearchClear,
+            Height = Portal.Metrics.SearchClear,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 0, 5, 0),
+            Margin = new Thickness(0, 0, Portal.Metrics.SearchClearInset, 0),
             ToolTip = clearLabel,
             Visibility = Visibility.Hidden
         };
         AutomationProperties.SetName(clear, clearLabel);
-        Chrome.Setup(clear, 999, state =>
+        Chrome.Setup(clear, Chrome.Capsule, state =>
         {
             clearPlate.SetResourceReference(TextElement.ForegroundProperty, Portal.Key(state.Hover ? "ink1" : "ink3"));
             if (state.Active) clearPlate.SetResourceReference(Border.BackgroundProperty, Portal.Key("hover"));
             else clearPlate.Background = Brushes.Transparent;
-        }, 0.42);
+        }, Portal.Metrics.DisabledOpacity);
         // Clearing keeps the field open and refocused; without setting expanded, emptying the text
         // would make IsOpen false and collapse it.
         clear.Click += (_, _) =>
@@ -241,7 +240,7 @@ public sealed class PortalSearch : Grid, IPortalRefresh
         var focused = Field.IsKeyboardFocusWithin || Chrome.GetForceFocus(this);
         var hover = IsMouseOver || Chrome.GetForceHover(this);
 
-        var width = isOpen ? 210d : 32d;
+        var width = isOpen ? Portal.Metrics.SearchExpanded : Portal.Metrics.SearchCollapsed;
         // Only a real change starts an animation, so repeated Refresh calls during one transition
         // do not restart it.
         if (width != targetWidth)
@@ -250,7 +249,7 @@ public sealed class PortalSearch : Grid, IPortalRefresh
             // Before the control is loaded, or with reduced motion, the width is set without
             // animating.
             Chrome.Animate(this, WidthProperty, width, IsLoaded && !Chrome.ReduceMotion,
-                0.20, Chrome.EaseInOut);
+                Portal.Timing.Search, Chrome.EaseInOut);
         }
 
         frame.SetResourceReference(Border.BackgroundProperty, Portal.Key(isOpen ? "card" : (hover ? "selected" : "fillTough")));
@@ -313,12 +312,12 @@ public sealed class PortalField : Grid, IPortalRefresh
 
     public PortalField(string automationName, string? placeholder = null, bool multiline = false, int maxLines = 6, bool password = false)
     {
-        var radius = 8d;
+        var radius = Portal.Radius.Field;
         ring = new Border
         {
-            Margin = new Thickness(-3),
-            CornerRadius = new CornerRadius(radius + 3),
-            BorderThickness = new Thickness(3),
+            Margin = new Thickness(-Portal.Metrics.FocusRingWidth),
+            CornerRadius = new CornerRadius(radius + Portal.Metrics.FocusRingWidth),
+            BorderThickness = new Thickness(Portal.Metrics.FocusRingWidth),
             Visibility = Visibility.Collapsed,
             IsHitTestVisible = false
         };
@@ -328,14 +327,14 @@ public sealed class PortalField : Grid, IPortalRefresh
         {
             CornerRadius = new CornerRadius(radius),
             BorderThickness = new Thickness(1),
-            MinHeight = 34
+            MinHeight = Portal.Metrics.FieldHeight
         };
         frame.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
 
         // With 7pt top and bottom insets and the 1pt stroke, a single line fills the 34pt minimum
         // height.
-        var inner = new Grid { Margin = new Thickness(11, 7, 11, 7) };
-        this.placeholder = PortalControls.Text(placeholder ?? "", PortalControls.Style(14, FontWeights.Normal), "ink3", false);
+        var inner = new Grid { Margin = new Thickness(Portal.Metrics.FieldPadding, 7, Portal.Metrics.FieldPadding, 7) };
+        this.placeholder = PortalControls.Text(placeholder ?? "", PortalControls.Style(Portal.Metrics.FieldFont, FontWeights.Normal), "ink3", false);
         this.placeholder.VerticalAlignment = VerticalAlignment.Center;
         this.placeholder.IsHitTestVisible = false;
         inner.Children.Add(this.placeholder);
@@ -362,7 +361,7 @@ public sealed class PortalField : Grid, IPortalRefresh
             input = TextBox;
         }
         input.FontFamily = Portal.TextFont;
-        input.FontSize = 14;
+        input.FontSize = Portal.Metrics.FieldFont;
         input.SetResourceReference(Control.ForegroundProperty, Portal.Key("ink1"));
         input.VerticalAlignment = VerticalAlignment.Center;
 
@@ -393,6 +392,6 @@ public sealed class PortalField : Grid, IPortalRefresh
         ring.Visibility = focused ? Visibility.Visible : Visibility.Collapsed;
         placeholder.Visibility = Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         // 0.42 matches the disabled opacity passed to Chrome.Setup elsewhere.
-        Opacity = IsEnabled ? 1 : 0.42;
+        Opacity = IsEnabled ? 1 : Portal.Metrics.DisabledOpacity;
     }
 }

@@ -30,8 +30,8 @@ public sealed class PortalSegmented : Border
         // construction.
         this.selected = selected;
         var small = size == ControlSize.Small;
-        var height = small ? 26d : 30d;
-        const double padding = 4, gap = 4;
+        var height = small ? Portal.Metrics.SegmentSmallHeight : Portal.Metrics.SegmentHeight;
+        const double padding = Portal.Metrics.SegmentTrackPadding, gap = Portal.Metrics.SegmentGap;
 
         // The outer radius is the segment radius plus the padding, e.g. 30/2 + 4 = 19, so the
         // track's curve follows the rounded cards inside it.
@@ -112,18 +112,18 @@ public sealed class PortalSegmented : Border
                                  IsHitTestVisible = false };
         hover.SetResourceReference(BackgroundProperty, Portal.Key("hover"));
 
-        var title = PortalControls.TextLabel(segment.Title, PortalControls.Style(small ? 13d : 13.5, FontWeights.Normal));
+        var title = PortalControls.TextLabel(segment.Title, PortalControls.Style(small ? Portal.Metrics.SegmentSmallFont : Portal.Metrics.SegmentFont, FontWeights.Normal));
         TextBlock? count = null;
         if (segment.Count is { } n)
         {
             count = PortalControls.Text(n.ToString("N0", System.Globalization.CultureInfo.CurrentUICulture),
-                PortalControls.Style(12, FontWeights.Normal), "ink3");
+                PortalControls.Style(Portal.Metrics.SegmentCountFont, FontWeights.Normal), "ink3");
             Typography.SetNumeralAlignment(count, FontNumeralAlignment.Tabular);
         }
-        var glyph = segment.Glyph == null ? null : PortalControls.Glyph(segment.Glyph, 12, segment.GlyphToken, 14);
+        var glyph = segment.Glyph == null ? null : PortalControls.Glyph(segment.Glyph, 12, segment.GlyphToken, Portal.Metrics.SegmentIcon);
         SnapTextBoxes(title, count, glyph);
         var content = PortalControls.HStack(6, glyph, title, count);
-        content.Margin = new Thickness(small ? 11d : 12, 0, small ? 11d : 12, 0);
+        content.Margin = new Thickness(small ? Portal.Metrics.SegmentSmallPadding : Portal.Metrics.SegmentPadding, 0, small ? Portal.Metrics.SegmentSmallPadding : Portal.Metrics.SegmentPadding, 0);
         content.VerticalAlignment = VerticalAlignment.Center;
 
         var root = new Grid();
@@ -139,7 +139,7 @@ public sealed class PortalSegmented : Border
             AutomationProperties.SetItemStatus(button, itemCount.ToString("N0", System.Globalization.CultureInfo.CurrentUICulture));
         button.Checked += (_, _) => SelectedValue = segment.Value;
         button.KeyDown += (_, e) => Arrow(button, e);
-        Chrome.Setup(button, 999, state =>
+        Chrome.Setup(button, Chrome.Capsule, state =>
         {
             var isChecked = button.IsChecked == true;
             // The card fades in with animation but disappears at once when unchecked, so the old
@@ -178,14 +178,14 @@ public sealed class PortalSegmented : Border
         // Aligns the cap's ink 9 units right of the glyph ink's right edge, after removing the
         // glyph width and the 6 unit stack gap from the margin.
         if (glyph == null || title.Text.Length == 0) return;
-        var middle = GlyphInkRight(glyph);
-        if (middle == null) return;
+        var glyphInkRight = GlyphInkRight(glyph);
+        if (glyphInkRight == null) return;
         var capFormatted = new FormattedText(title.Text[..1], System.Globalization.CultureInfo.CurrentUICulture,
                                              FlowDirection.LeftToRight, typeface, title.FontSize,
                                              System.Windows.Media.Brushes.Black, 1);
         var capInk = capFormatted.BuildGeometry(new Point(0, 0)).Bounds;
         var capInkLeft = capInk.IsEmpty ? 0 : capInk.Left;
-        var measureLeft = middle.Value + 9 - capInkLeft;
+        var measureLeft = glyphInkRight.Value + 9 - capInkLeft;
         title.Margin = new Thickness(measureLeft - glyph.Width - 6, 0, 0, 0);
     }
 

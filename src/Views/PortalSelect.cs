@@ -12,7 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using CoreColor = System.Windows.Media.Color;
 
 namespace ValriNor.Views;
 
@@ -79,32 +78,32 @@ public sealed class PortalSelect : PortalButton
             face.Children.Add(stroke);
             face.Children.Add(content);
             Height = capsuleHeight;
-            Chrome.Setup(this, 999,
-                state => Chrome.Fade(tint, state.Active ? 1 : 0, state.Animate, 0.15),
-                0.42);
+            Chrome.Setup(this, Chrome.Capsule,
+                state => Chrome.Fade(tint, state.Active ? 1 : 0, state.Animate, Portal.Timing.Hover),
+                Portal.Metrics.DisabledOpacity);
         }
         else
         {
-            var radius = 8d;
+            var radius = Portal.Radius.PillSelect;
             stroke = new StrokedBorder { CornerRadius = new CornerRadius(radius), BorderThickness = new Thickness(1) };
             stroke.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
             value = PortalControls.TextLabel("", PortalControls.Style(13.5, FontWeights.Normal), false);
             // The 32pt right margin leaves room for the chevron and its 10pt margin so a long
             // title does not run under it.
-            value.Margin = new Thickness(11, 0, 32, 0);
+            value.Margin = new Thickness(Portal.Metrics.SelectLeadingPadding, 0, Portal.Metrics.SelectTrailingPadding, 0);
             value.VerticalAlignment = VerticalAlignment.Center;
-            var chevron = PortalControls.Glyph("chevron.down", 10, "ink3", 14, 0);
+            var chevron = PortalControls.Glyph("chevron.down", 10, "ink3", Portal.Metrics.SelectChevron, 0);
             chevron.HorizontalAlignment = HorizontalAlignment.Right;
-            chevron.Margin = new Thickness(0, 0, 10, 0);
+            chevron.Margin = new Thickness(0, 0, Portal.Metrics.SelectChevronInset, 0);
             face.Children.Add(stroke);
             face.Children.Add(value);
             face.Children.Add(chevron);
-            Height = 32;
-            MinWidth = narrow ? 150 : 210;
+            Height = Portal.Metrics.SelectHeight;
+            MinWidth = narrow ? Portal.Metrics.SelectNarrowMinWidth : Portal.Metrics.SelectMinWidth;
             Chrome.Setup(this, radius,
                 state => stroke.SetResourceReference(Border.BorderBrushProperty, Portal.Key(state.Hover ? "ink4" : "lineStrong")),
-                0.42);
-            MinWidth = narrow ? 150 : 210;
+                Portal.Metrics.DisabledOpacity);
+            MinWidth = narrow ? Portal.Metrics.SelectNarrowMinWidth : Portal.Metrics.SelectMinWidth;
         }
 
         Content = face;
@@ -199,9 +198,7 @@ public sealed class PortalSelect : PortalButton
         choices.Items.Clear();
         foreach (var option in options)
         {
-            // Copied per iteration so each entry's action captures its own option.
-            var choice = option;
-            choices.Items.Add(PortalControls.MenuEntry(option.Title, () => SelectedValue = choice.Value, null, false,
+            choices.Items.Add(PortalControls.MenuEntry(option.Title, () => SelectedValue = option.Value, null, false,
                 Equals(option.Value, selected), true));
         }
     }

@@ -98,7 +98,7 @@ public sealed class ShadowLayer : StrokedBorder
         set => SetValue(ShadowBrushProperty, value);
     }
 
-    /// Theme token (e.g. "deepShadow"); resolves per theme and repaints on
+    /// Theme token (e.g. "popShadow"); resolves per theme and repaints on
     /// swap.
     public string Token
     {
@@ -190,8 +190,8 @@ public sealed class DotGrid : FrameworkElement
         if (Fill is null) return;
         if (tile is null)
         {
-            const double size = 8;
-            double dot = 2;
+            const double size = Portal.Metrics.DotGridSpacing;
+            double dot = Portal.Metrics.DotGridDot;
             tile = new DrawingBrush(new GeometryDrawing(Fill, null,
                     new EllipseGeometry(new Point(size / 2, size / 2), dot / 2, dot / 2)))
                 {
