@@ -9,7 +9,7 @@ namespace ValriNor.Views;
 /// This replaces the whole family of "@300% it worked at 100%" failures —
 /// fixed widths, window-width triggers, font-dependent thresholds.
 ///
-/// - Width-only propagation, so no cycle with the window (see StatsWindow).
+/// - Width-only propagation, so no cycle with the window.
 /// - Infinite width (a measure that hasn't pinned the row yet) → side by side.
 /// - Tolerance: entering stacked mode never reflows a pixel for nothing.
 /// </summary>
@@ -20,7 +20,7 @@ public sealed class AdaptiveRow : Panel
 
     /// <summary>
     /// The leading (label) part must keep at least this much room before going
-    /// stacked — below it the row is degenerate either way (300% of WORK stats).
+    /// stacked — below it the row is degenerate either way.
     /// Nothing like MaxWidth: AT THIS zoom there's lots of unused space to the
     /// right of the button; the window floor can't reach that far because the
     /// 800px form column IS the window's width — the only fix is going stacked.

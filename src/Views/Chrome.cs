@@ -170,7 +170,7 @@ public static class Chrome
     /// inflation to the 32px floor, focus ring, and a visual-state
     /// pipeline that owns IsEnabled/IsMouseOver/IsPressed/IsKeyboardFocused.
     public static void Setup(Control control, double ringRadius, Action<ChromeState> paint,
-        double disabledOpacity = 0.42)
+        double disabledOpacity = Portal.Metrics.DisabledOpacity)
     {
         // Neutralize the stock template first so it adds no chrome of its
         // own (rules/ux-system.mdc rule 1). Content sits on transparency;
@@ -240,9 +240,9 @@ public static class Chrome
         if (!infos.TryGetValue(control, out var info) || info.Hit is null) return;
         // Each side grows by half the shortfall, so a 24-wide control gets 4 on each side and
         // reaches 32. Controls already 32 or larger keep a zero margin.
-        double innerX = Math.Max(0, (MinimumHit - size.Width) / 2);
-        double innerY = Math.Max(0, (MinimumHit - size.Height) / 2);
-        info.Hit.Margin = new Thickness(-innerX, -innerY, -innerX, -innerY);
+        double growX = Math.Max(0, (MinimumHit - size.Width) / 2);
+        double growY = Math.Max(0, (MinimumHit - size.Height) / 2);
+        info.Hit.Margin = new Thickness(-growX, -growY, -growX, -growY);
     }
 
     /// Call from a subclass OnPropertyChanged so forced and real input
@@ -251,8 +251,8 @@ public static class Chrome
     {
         // Only focus that arrives while the keyboard was the last input device shows a ring. Focus
         // gained from a click leaves the flag false.
-        if (e.Property == UIElement.IsKeyboardFocusedProperty && infos.TryGetValue(control, out var focus))
-            focus.KeyboardFocusVisible = (bool)e.NewValue!
+        if (e.Property == UIElement.IsKeyboardFocusedProperty && infos.TryGetValue(control, out var info))
+            info.KeyboardFocusVisible = (bool)e.NewValue!
                 && InputManager.Current.MostRecentInputDevice is KeyboardDevice;
         // Only these state properties trigger a repaint. Any other property change is ignored.
         if (e.Property == UIElement.IsMouseOverProperty
@@ -285,7 +285,7 @@ public static class Chrome
         // A non-Control, or a control that never went through Setup, is left untouched.
         if (d is not Control control || !infos.TryGetValue(control, out var info)) return;
 
-        bool hover = GetForceHover(control);
+        bool forcedHover = GetForceHover(control);
         // A forced pressed state is repaint-only; otherwise ButtonBase.IsPressed
         // reports a captured press.
         bool pressed = GetForcePressed(control)
@@ -298,11 +298,11 @@ public static class Chrome
         if (info.Ring is not null)
             info.Ring.Visibility = focused ? Visibility.Visible : Visibility.Hidden;
         info.Paint(new ChromeState(
-            Hover: hover || control.IsMouseOver,
+            Hover: forcedHover || control.IsMouseOver,
             Pressed: pressed,
             Enabled: control.IsEnabled,
             Focused: focused,
-            Animate: control.IsLoaded && !hover && !GetForcePressed(control)));
+            Animate: control.IsLoaded && !forcedHover && !GetForcePressed(control)));
     }
 
     private sealed class Info(Action<ChromeState> paint, double disabledOpacity, double ringRadius)
@@ -330,7 +330,7 @@ public sealed class SpacedStackPanel : StackPanel
     protected override Size MeasureOverride(Size available)
     {
         bool vertical = Orientation == Orientation.Vertical;
-        var gap = 0.0;
+        var extent = 0.0;
         var cross = 0.0;
         int visible = 0;
         var childAvailable = vertical
@@ -345,13 +345,12 @@ public sealed class SpacedStackPanel : StackPanel
                 continue;
             // The spacing goes only between visible children. Three visible children of height 10
             // with Spacing 4 measure 38.
-            if (visible++ > 0) gap += Spacing;
+            if (visible++ > 0) extent += Spacing;
             var desired = child.DesiredSize;
-            // In this method gap accumulates the total stacked extent, not only the spacing.
-            if (vertical) { gap += desired.Height; cross = Math.Max(cross, desired.Width); }
-            else { gap += desired.Width; cross = Math.Max(cross, desired.Height); }
+            if (vertical) { extent += desired.Height; cross = Math.Max(cross, desired.Width); }
+            else { extent += desired.Width; cross = Math.Max(cross, desired.Height); }
         }
-        return vertical ? new Size(cross, gap) : new Size(gap, cross);
+        return vertical ? new Size(cross, extent) : new Size(extent, cross);
     }
 
     protected override Size ArrangeOverride(Size final)

@@ -25,13 +25,13 @@ public sealed class DictionaryCheckBox : PortalToggle
             Child = this.mark,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        var child = PortalControls.Text(title, PortalControls.Style(13), "ink2", false);
-        base.Content = PortalControls.HStack(6, this.box, child);
+        var label = PortalControls.Text(title, PortalControls.Style(13), "ink2", false);
+        base.Content = PortalControls.HStack(6, this.box, label);
         base.HorizontalAlignment = HorizontalAlignment.Left;
         base.IsChecked = isChecked;
         AutomationProperties.SetName(this, title);
-        // Paint runs through Chrome.Setup, which supplies a callback the control uses to redraw
-        // the box when its state changes.
+        // The control passes its Paint to Chrome.Setup, which calls it to redraw the box when its
+        // state changes.
         Chrome.Setup(this, 4, _ => this.Paint());
     }
 

@@ -34,7 +34,7 @@ public sealed class DictionaryChipGrid : Panel
     /// in three columns is (700 - 16) / 3 = 228 per chip. It is clamped at zero so a very narrow
     /// panel never gives a negative size.
     /// </summary>
-    private double ColumnWidth(double width) => Math.Max(0, (width - ((columns - 1) * 8)) / columns);
+    private double ColumnWidth(double width) => Math.Max(0, (width - ((columns - 1) * Portal.Gap.WordGridColumn)) / columns);
 
     protected override Size MeasureOverride(Size available)
     {
@@ -48,38 +48,37 @@ public sealed class DictionaryChipGrid : Panel
         var count = this.InternalChildren.Count;
         // Ceiling division gives the row count. For example, 7 chips in 3 columns make 3 rows, and
         // an empty panel makes 0 rows and a height of 0.
-        var count2 = (count + columns - 1) / columns;
-        this.rows = new double[count2];
+        var rowCount = (count + columns - 1) / columns;
+        this.rows = new double[rowCount];
         for (var i = 0; i < count; i++)
         {
-            var uIElement = this.InternalChildren[i];
+            var child = this.InternalChildren[i];
             // Chips are measured with unbounded height so each row takes the height of its tallest
             // chip.
-            uIElement.Measure(new Size(column, double.PositiveInfinity));
-            this.rows[i / columns] = Math.Max(this.rows[i / columns], uIElement.DesiredSize.Height);
+            child.Measure(new Size(column, double.PositiveInfinity));
+            this.rows[i / columns] = Math.Max(this.rows[i / columns], child.DesiredSize.Height);
         }
         // Row heights are summed, plus a 10 px gap between rows, never after the last row.
-        var desiredHeight = this.rows.Sum() + (Math.Max(0, count2 - 1) * 10);
-        return new Size(width, desiredHeight);
+        return new Size(width, this.rows.Sum() + (Math.Max(0, rowCount - 1) * Portal.Gap.WordGridRow));
     }
 
     protected override Size ArrangeOverride(Size final)
     {
         var column = this.ColumnWidth(final.Width);
-        var num = 0.0;
+        var top = 0.0;
         for (var i = 0; i < this.InternalChildren.Count; i++)
         {
-            var num2 = i / columns;
-            var num3 = i % columns;
+            var row = i / columns;
+            var col = i % columns;
             // The top offset moves down only when a new row starts, by the previous row's height
             // plus the 10 px row gap.
-            if (num3 == 0 && num2 > 0)
+            if (col == 0 && row > 0)
             {
-                num += this.rows[num2 - 1] + 10;
+                top += this.rows[row - 1] + Portal.Gap.WordGridRow;
             }
             // Every chip in a row is given the full row height, so tiles in one row line up. The
             // bounds check guards against children added after the last Measure.
-            this.InternalChildren[i].Arrange(new Rect(num3 * (column + 8), num, column, (num2 < this.rows.Length) ? this.rows[num2] : 0.0));
+            this.InternalChildren[i].Arrange(new Rect(col * (column + Portal.Gap.WordGridColumn), top, column, (row < this.rows.Length) ? this.rows[row] : 0.0));
         }
         return final;
     }
@@ -124,10 +123,10 @@ public sealed class DictionaryChip : Grid
 
     public DictionaryChip(string id, bool isRule, string text, string spoken, string query, string tileTip, Action edit, Action remove, Func<IEnumerable<object>> menuItems)
     {
-        // c is the corner radius and d is the focus ring thickness. The ring sits d outside the
-        // card with a radius of c + d, so its curve stays concentric with the card.
-        var c = 10.0;
-        var d = 3.0;
+        // The ring sits ringWidth outside the card with a radius of radius + ringWidth, so its
+        // curve stays concentric with the card.
+        var radius = Portal.Radius.Chip;
+        var ringWidth = Portal.Metrics.FocusRingWidth;
         this.ChipId = id;
         this.edit = edit;
         this.remove = remove;
@@ -135,45 +134,45 @@ public sealed class DictionaryChip : Grid
         this.Focusable = true;
         this.FocusVisualStyle = null;
         this.Background = Brushes.Transparent;
-        this.MinHeight = 42;
+        this.MinHeight = Portal.Metrics.ChipMinHeight;
         KeyboardNavigation.SetIsTabStop(this, true);
         this.ring = new Border
         {
-            Margin = new Thickness(-d),
-            CornerRadius = new CornerRadius(c + d),
-            BorderThickness = new Thickness(d),
+            Margin = new Thickness(-ringWidth),
+            CornerRadius = new CornerRadius(radius + ringWidth),
+            BorderThickness = new Thickness(ringWidth),
             Visibility = Visibility.Hidden,
             IsHitTestVisible = false,
         };
         this.ring.SetResourceReference(Border.BorderBrushProperty, Portal.Key("focusRing"));
-        var border = new StrokedBorder
+        var card = new StrokedBorder
         {
-            CornerRadius = new CornerRadius(c),
+            CornerRadius = new CornerRadius(radius),
             BorderThickness = new Thickness(1),
             IsHitTestVisible = false,
         };
-        border.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
-        border.SetResourceReference(Border.BorderBrushProperty, Portal.Key("line"));
+        card.SetResourceReference(Border.BackgroundProperty, Portal.Key("card"));
+        card.SetResourceReference(Border.BorderBrushProperty, Portal.Key("line"));
         this.hover = new Border
         {
-            CornerRadius = new CornerRadius(c),
+            CornerRadius = new CornerRadius(radius),
             Opacity = 0,
             IsHitTestVisible = false,
         };
         this.hover.SetResourceReference(Border.BackgroundProperty, Portal.Key("hover"));
         var flashRing = new Border
         {
-            Margin = new Thickness(-d),
-            CornerRadius = new CornerRadius(c + d),
-            BorderThickness = new Thickness(d),
+            Margin = new Thickness(-ringWidth),
+            CornerRadius = new CornerRadius(radius + ringWidth),
+            BorderThickness = new Thickness(ringWidth),
         };
         flashRing.SetResourceReference(Border.BorderBrushProperty, Portal.Key("focusRing"));
-        var border2 = new Border
+        var flashOutline = new Border
         {
-            CornerRadius = new CornerRadius(c),
+            CornerRadius = new CornerRadius(radius),
             BorderThickness = new Thickness(1.5),
         };
-        border2.SetResourceReference(Border.BorderBrushProperty, Portal.Key("greenText"));
+        flashOutline.SetResourceReference(Border.BorderBrushProperty, Portal.Key("greenText"));
         this.flash = new Border
         {
             Opacity = 0,
@@ -183,26 +182,26 @@ public sealed class DictionaryChip : Grid
                 Children =
                 {
                     flashRing,
-                    border2,
+                    flashOutline,
                 },
             },
         };
-        var border3 = new Border
+        var tile = new Border
         {
-            Width = 24,
-            Height = 24,
-            CornerRadius = new CornerRadius(7),
+            Width = Portal.Metrics.ChipIconTile,
+            Height = Portal.Metrics.ChipIconTile,
+            CornerRadius = new CornerRadius(Portal.Radius.ChipIconTile),
             VerticalAlignment = VerticalAlignment.Center,
             ToolTip = tileTip,
             Child = TileGlyph(isRule),
         };
-        border3.SetResourceReference(Border.BackgroundProperty, Portal.Key(isRule ? "greenSoft" : "fillTough"));
+        tile.SetResourceReference(Border.BackgroundProperty, Portal.Key(isRule ? "greenSoft" : "fillTough"));
         this.label = new TextBlock
         {
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(9, LabelDrop, 0, 0),
+            Margin = new Thickness(Portal.Metrics.ChipGap, LabelDrop, 0, 0),
         };
         // The typeface below must match the style applied here, or the overflow check measures the
         // wrong width.
@@ -229,18 +228,18 @@ public sealed class DictionaryChip : Grid
         var panel = new DockPanel
         {
             LastChildFill = true,
-            Margin = new Thickness(8, 0, 8, 0),
+            Margin = new Thickness(Portal.Metrics.ChipPadding, 0, Portal.Metrics.ChipPadding, 0),
         };
-        DockPanel.SetDock(border3, Dock.Left);
-        panel.Children.Add(border3);
+        DockPanel.SetDock(tile, Dock.Left);
+        panel.Children.Add(tile);
         panel.Children.Add(this.label);
-        var item = isRule ? "Replacement" : "Word";
-        var portalIconButton = PortalControls.IconButton("pencil", $"Edit {full}", edit, ControlSize.Small, "Edit");
-        portalIconButton.Margin = new Thickness(3);
+        var kind = isRule ? "Replacement" : "Word";
+        var editButton = PortalControls.IconButton("pencil", $"Edit {full}", edit, ControlSize.Small, "Edit");
+        editButton.Margin = new Thickness(3);
         var more = PortalControls.IconButton("ellipsis", $"More actions for {full}", null, ControlSize.Small, "More actions");
         more.Margin = new Thickness(3);
         more.Click += (_, _) => this.OpenMenu(more);
-        var stackPanel = new StackPanel
+        this.actions = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -249,11 +248,10 @@ public sealed class DictionaryChip : Grid
             Opacity = 0,
             IsHitTestVisible = false,
         };
-        this.actions = stackPanel;
-        this.actions.Children.Add(portalIconButton);
+        this.actions.Children.Add(editButton);
         this.actions.Children.Add(more);
         this.Children.Add(this.ring);
-        this.Children.Add(border);
+        this.Children.Add(card);
         this.Children.Add(this.hover);
         this.Children.Add(panel);
         this.Children.Add(this.actions);
@@ -272,7 +270,7 @@ public sealed class DictionaryChip : Grid
             this.menuOpen = false;
             this.Refresh();
         };
-        AutomationProperties.SetName(this, $"{item}: {full}");
+        AutomationProperties.SetName(this, $"{kind}: {full}");
         AutomationProperties.SetHelpText(this, "Enter edits. Delete removes.");
         // Sets the resting look immediately, with no animation, before the chip is loaded.
         this.Refresh(animate: false);
@@ -280,18 +278,18 @@ public sealed class DictionaryChip : Grid
 
     private static FrameworkElement TileGlyph(bool isRule)
     {
-        var frameworkElement = PortalControls.Glyph(isRule ? "arrow.right.tile" : "pencil.tile", isRule ? 9 : 10.5, isRule ? "greenText" : "ink3", 24);
-        frameworkElement.RenderTransform = new TranslateTransform(0, isRule ? 1 : 0.6);
-        return frameworkElement;
+        var glyph = PortalControls.Glyph(isRule ? "arrow.right.tile" : "pencil.tile", isRule ? 9 : 10.5, isRule ? "greenText" : "ink3", 24);
+        glyph.RenderTransform = new TranslateTransform(0, isRule ? 1 : 0.6);
+        return glyph;
     }
 
     private void AddRuns(string text, string query, string token)
     {
-        foreach (var (text2, flag) in HistoryRow.Split(text, query))
+        foreach (var (part, isMatch) in HistoryRow.Split(text, query))
         {
-            var run = new Run(text2);
+            var run = new Run(part);
             run.SetResourceReference(TextElement.ForegroundProperty, Portal.Key(token));
-            if (flag)
+            if (isMatch)
             {
                 run.SetResourceReference(TextElement.BackgroundProperty, Portal.Key("highlight"));
             }
@@ -356,13 +354,13 @@ public sealed class DictionaryChip : Grid
         {
             return;
         }
-        var flag = this.IsMouseOver || this.IsKeyboardFocusWithin || this.menuOpen;
-        Chrome.Fade(this.hover, flag ? 1 : 0, animate);
-        Chrome.Fade(this.actions, flag ? 1 : 0, animate);
-        this.actions.IsHitTestVisible = flag;
+        var engaged = this.IsMouseOver || this.IsKeyboardFocusWithin || this.menuOpen;
+        Chrome.Fade(this.hover, engaged ? 1 : 0, animate);
+        Chrome.Fade(this.actions, engaged ? 1 : 0, animate);
+        this.actions.IsHitTestVisible = engaged;
         // Reserving room for the actions only while they are visible lets idle labels use the full
         // width.
-        this.label.Margin = new Thickness(9, LabelDrop, flag ? ActionsReserve : 0, 0);
+        this.label.Margin = new Thickness(Portal.Metrics.ChipGap, LabelDrop, engaged ? ActionsReserve : 0, 0);
         this.ring.Visibility = this.IsKeyboardFocused && this.keyboardFocus ? Visibility.Visible : Visibility.Hidden;
     }
 
@@ -394,19 +392,19 @@ public sealed class DictionaryChip : Grid
 
     public void Flash()
     {
-        var seconds = 1.6;
-        var doubleAnimationUsingKeyFrames = new DoubleAnimationUsingKeyFrames
+        var seconds = Portal.Timing.ChipFlash;
+        var fade = new DoubleAnimationUsingKeyFrames
         {
             Duration = TimeSpan.FromSeconds(seconds),
         };
         // The flash holds at full opacity for the first 30% of the 1.6 s (0.48 s), then eases out
         // to zero. With FillBehavior.Stop, opacity falls back to the 0 set just before the
         // animation starts.
-        doubleAnimationUsingKeyFrames.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-        doubleAnimationUsingKeyFrames.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(seconds * 0.3))));
-        doubleAnimationUsingKeyFrames.KeyFrames.Add(new SplineDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(seconds)), Chrome.EaseOut));
-        doubleAnimationUsingKeyFrames.FillBehavior = FillBehavior.Stop;
+        fade.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+        fade.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(seconds * 0.3))));
+        fade.KeyFrames.Add(new SplineDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(seconds)), Chrome.EaseOut));
+        fade.FillBehavior = FillBehavior.Stop;
         this.flash.Opacity = 0;
-        this.flash.BeginAnimation(OpacityProperty, doubleAnimationUsingKeyFrames);
+        this.flash.BeginAnimation(OpacityProperty, fade);
     }
 }

@@ -178,7 +178,7 @@ public static class Glyphs
         var (fluent, mdl2) = pair;
 
         // Names missing from the scale table draw at exactly the requested size.
-        var sizeScale = inkScale.TryGetValue(name, out var measured) ? measured : 1.0;
+        var sizeScale = inkScale.TryGetValue(name, out var scale) ? scale : 1.0;
 
         var glyphSize = size * sizeScale;
         // Half the growth on each side; for size 16 and scale 1.2 the glyph box is 19.2, so bleed
@@ -282,7 +282,7 @@ public static class Glyphs
         UIElement inner = layers.Count == 1 ? icon : new Grid { Children = { layers[0], layers[1] } };
         // The outer box keeps the requested size so layout sees the nominal size even when the
         // glyph is scaled past it.
-        var hit = new Border
+        var frame = new Border
         {
             Width = size,
             Height = size,
@@ -292,7 +292,7 @@ public static class Glyphs
             Child = inner,
         };
         // The wrapper is kept silent too, so only the surrounding control names the icon.
-        AutomationProperties.SetName(hit, "");
-        return hit;
+        AutomationProperties.SetName(frame, "");
+        return frame;
     }
 }

@@ -34,7 +34,7 @@ public sealed class HistoryRow : Grid
     private readonly PortalButton showFull;
     private readonly FrameworkElement metaRow;
     private readonly HistoryRowOptions options;
-    private readonly System.Windows.Threading.DispatcherTimer copiedTimer = new() { Interval = TimeSpan.FromSeconds(1.4) };
+    private readonly System.Windows.Threading.DispatcherTimer copiedTimer = new() { Interval = TimeSpan.FromSeconds(Portal.Timing.CopiedFeedback) };
     private bool menuOpen;
     private bool copied;
     private bool expanded;
@@ -188,8 +188,8 @@ public sealed class HistoryRow : Grid
         // The actions stay visible while a menu is open, while "Copied" shows, and while the raw
         // block is open, so the state they control stays reachable.
         bool show = IsMouseOver || IsKeyboardFocusWithin || menuOpen || copied || rawOpen;
-        Chrome.Fade(actions, show ? 1 : 0.001, animate, 0.15);
-        Chrome.Fade(hoverFill, IsMouseOver ? 1 : 0, animate, 0.15);
+        Chrome.Fade(actions, show ? 1 : 0.001, animate, Portal.Timing.Hover);
+        Chrome.Fade(hoverFill, IsMouseOver ? 1 : 0, animate, Portal.Timing.Hover);
     }
 
     private PortalIconButton Action(string glyph, string label, string? tooltip, Action? click)
@@ -216,10 +216,10 @@ public sealed class HistoryRow : Grid
         if (copy.Content is Grid copyStack
             && copyStack.Children.OfType<TextBlock>().FirstOrDefault() is { } glyph)
         {
-            var swatch = Glyphs.Make(value ? "checkmark" : "doc.on.doc", 15);
+            var newGlyph = Glyphs.Make(value ? "checkmark" : "doc.on.doc", 15);
             // Glyphs.Make can return either a bare TextBlock or one wrapped in a Border. Only its
             // text is reused, and it goes into the existing glyph so the button keeps its layout.
-            var text = swatch as TextBlock ?? (TextBlock)((Border)swatch).Child!;
+            var text = newGlyph as TextBlock ?? (TextBlock)((Border)newGlyph).Child!;
             glyph.Text = text.Text;
             if (value) glyph.SetResourceReference(TextBlock.ForegroundProperty, Portal.Key("greenText"));
             else glyph.ClearValue(TextBlock.ForegroundProperty);
@@ -296,10 +296,10 @@ public sealed class HistoryRow : Grid
         if (width <= 0) return;
         // The same face the RichTextBox renders; `Run` boundaries don't induce breaks, so one string.
         var typeface = new Typeface(Portal.TextFont, FontStyles.Normal, Portal.RowText.Weight, FontStretches.Normal);
-        double scale = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double pixelsPerDip = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var measured = new FormattedText(
             Entry.Text, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeface,
-            Portal.RowText.Size, Brushes.Black, scale)
+            Portal.RowText.Size, Brushes.Black, pixelsPerDip)
         { MaxTextWidth = Math.Max(1, width), LineHeight = Portal.RowText.LineHeight };
         // The text overflows only when it is taller than three lines plus half a pixel of
         // tolerance. With a 20 px line height the limit is 60.5 px, so a measured 80 px (four
@@ -397,7 +397,7 @@ public sealed class HistoryRow : Grid
             label.SetResourceReference(TextBlock.ForegroundProperty, Portal.Key(state.Hover ? "ink1" : "ink3"));
             label.TextDecorations = state.Hover ? TextDecorations.Underline : null;
             label.Opacity = state.Pressed ? 0.8 : 1;
-        }, 0.42);
+        }, Portal.Metrics.DisabledOpacity);
         button.Click += (_, _) => click();
         return button;
     }

@@ -163,11 +163,11 @@ internal sealed class HomeHeatmap : Grid
             // The first cell of each column gives the week's date; only activity days add to the
             // word total.
             var label = $"Week of {HomeInsightsCopy.ShortDate(weeks[c][0].Date, today)}: {InsightsFormat.Count(weekWords)} words";
-            var peer = new HomeA11y(column, label, null, AutomationControlType.Text, true)
+            var weekColumn = new HomeA11y(column, label, null, AutomationControlType.Text, true)
             {
                 Margin = new(c > 0 ? CellGap : 0, 0, 0, 0)
             };
-            body.Children.Add(peer);
+            body.Children.Add(weekColumn);
         }
         region.Children.Add(body);
         Children.Add(region);
@@ -180,13 +180,13 @@ internal sealed class HomeHeatmap : Grid
     {
         // The week a month begins in (its first day in the window), 0-based from the
         // left; the partial month at the left edge gets one when no label sits near it.
-        var starts = new List<(int, int)>();
+        var starts = new List<(int Column, int Month)>();
         for (var c = 0; c < weeks.Count; c++)
             foreach (var cell in weeks[c])
                 if (cell.Date.Day == 1) starts.Add((c, cell.Date.Month));
         // A left-edge label is added when no month starts in the window or the first start is
         // three or more columns in, taken from the last day of the first week.
-        if (starts.Count == 0 || starts[0].Item1 >= 3)
+        if (starts.Count == 0 || starts[0].Column >= 3)
             if (weeks.Count > 0) starts.Insert(0, (0, weeks[0][^1].Date.Month));
         var names = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedMonthNames;
         var labels = new List<(int, string)>();
@@ -227,7 +227,7 @@ internal sealed class HomeHeatmap : Grid
             holder.RenderTransform = scale;
             holder.Opacity = 0;
             // 12 ms per column: column 20 starts 0.24 s after the first.
-            var delay = TimeSpan.FromSeconds(column * 0.012);
+            var delay = TimeSpan.FromSeconds(column * Portal.Timing.HeatmapColumn);
             var grow = new DoubleAnimation(0.55, 1, TimeSpan.FromSeconds(0.3)) { BeginTime = delay, EasingFunction = new BackEase { Amplitude = 0.35, EasingMode = EasingMode.EaseOut } };
             scale.BeginAnimation(ScaleTransform.ScaleXProperty, grow);
             scale.BeginAnimation(ScaleTransform.ScaleYProperty, grow);
@@ -250,9 +250,9 @@ internal sealed class HomeHeatmap : Grid
             }
             case UsageInsights.CellKind.Activity:
             {
-                var level_ = new Border { Width = size, Height = size, CornerRadius = new(radius) };
-                level_.SetResourceReference(Border.BackgroundProperty, Portal.Key("hm" + Math.Clamp(level, 0, 4)));
-                return level_;
+                var square = new Border { Width = size, Height = size, CornerRadius = new(radius) };
+                square.SetResourceReference(Border.BackgroundProperty, Portal.Key("hm" + Math.Clamp(level, 0, 4)));
+                return square;
             }
             default:
             {

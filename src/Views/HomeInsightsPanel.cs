@@ -78,7 +78,7 @@ internal sealed class HomeInsightsPanel : Border {
             }
             Add(block);
         }
-        Child = PortalControls.PortalPanel(stack, new(14), 20, true);
+        Child = PortalControls.PortalPanel(stack, new(14), Portal.Radius.Insights, true);
         StartCount(animate);
 
         // Only elements after the first get the extra 12 added to their own top margin; the first
@@ -86,7 +86,7 @@ internal sealed class HomeInsightsPanel : Border {
         void Add(UIElement element) {
             if (stack.Children.Count > 0 && element is FrameworkElement fe)
                 // Section spacing comes from this stack rather than each child's width-sensitive margin.
-                fe.Margin = new(fe.Margin.Left, fe.Margin.Top + 12, fe.Margin.Right, fe.Margin.Bottom);
+                fe.Margin = new(fe.Margin.Left, fe.Margin.Top + Portal.Gap.Insights, fe.Margin.Right, fe.Margin.Bottom);
             stack.Children.Add(element);
         }
     }
@@ -141,7 +141,7 @@ internal sealed class HomeInsightsPanel : Border {
             // Progress reaches 1 after 0.3 s of wall-clock time, so a slow or stalled dispatcher
             // shortens the visible roll instead of stretching it; every counter reads the same
             // clock.
-            var linear = Math.Min(1, (DateTime.UtcNow - started).TotalSeconds / 0.3);
+            var linear = Math.Min(1, (DateTime.UtcNow - started).TotalSeconds / Portal.Timing.Counter);
             // Cubic ease-out: at linear 0.5 the counters show 1 - 0.5³ = 0.875 of their final
             // value, so most of the rise happens early.
             var eased = 1 - Math.Pow(1 - linear, 3);
@@ -163,7 +163,7 @@ internal sealed class HomeInsightsPanel : Border {
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
         periodPill = new(
             "Usage period",
-            [.. HomeInsightsCopy.Periods.Select(p => new SelectOption(p.Item1, p.Item2))],
+            [.. HomeInsightsCopy.Periods.Select(p => new SelectOption(p.Period, p.Label))],
             SessionPeriod);
         AutomationProperties.SetAutomationId(periodPill, "usage-period");
         periodPill.SelectionChanged += value => {
@@ -192,8 +192,8 @@ internal sealed class HomeInsightsPanel : Border {
     private FrameworkElement StatGrid(UsageInsights.Summary summary) {
         // Two equal columns.
         var grid = new Grid();
-        GridLength[] columns = [new(1, GridUnitType.Star), new(12), new(1, GridUnitType.Star)];
-        GridLength[] rows = [GridLength.Auto, new(12), GridLength.Auto];
+        GridLength[] columns = [new(1, GridUnitType.Star), new(Portal.Gap.StatGrid), new(1, GridUnitType.Star)];
+        GridLength[] rows = [GridLength.Auto, new(Portal.Gap.StatGrid), GridLength.Auto];
         foreach (var width in columns)
             grid.ColumnDefinitions.Add(new() { Width = width });
         foreach (var height in rows)
@@ -276,8 +276,8 @@ internal sealed class HomeInsightsPanel : Border {
         number.Children.Add(value);
         // Screen readers get the final value as one name, while the animated children are hidden
         // from automation.
-        var hiddenValue = stat.Parts.Length > 0 ? InsightsFormat.Text(stat.Parts) : "Not available yet";
-        AutomationProperties.SetName(number, $"{stat.Title}: {hiddenValue}");
+        var spokenValue = stat.Parts.Length > 0 ? InsightsFormat.Text(stat.Parts) : "Not available yet";
+        AutomationProperties.SetName(number, $"{stat.Title}: {spokenValue}");
         AutomationProperties.SetHelpText(number, stat.Explanation);
         AutomationProperties.SetAutomationId(number, stat.Id);
         var label = PortalControls.Text(stat.Title, PortalControls.Style(13, FontWeights.Normal), "ink3", true);
@@ -324,7 +324,7 @@ internal sealed class HomeInsightsPanel : Border {
                 fill.SetResourceReference(Border.BackgroundProperty, Portal.Key("hover"));
             else
                 fill.Background = null;   // The idle circle carries no fill.
-        }, 0.42);
+        }, Portal.Metrics.DisabledOpacity);
         Popup popup = null;
         var closedAt = DateTime.MinValue;
         button.Click += (_, _) => {

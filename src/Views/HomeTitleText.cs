@@ -31,7 +31,7 @@ internal sealed class HomeTitleText : ContentControl
         // Measured unbounded to get its full single-line width, which is compared with the actual
         // width.
         tracked.Measure(new(double.PositiveInfinity, double.PositiveInfinity));
-        var next = tracked.DesiredSize.Width <= ActualWidth + 0.5 ? (FrameworkElement)tracked : wrapped;
+        var next = tracked.DesiredSize.Width <= ActualWidth + 0.5 ? tracked : wrapped;
         // Content is reassigned only on a real change, so resizes that keep the same version do
         // not trigger extra layout.
         if (!ReferenceEquals(Content, next)) Content = next;

@@ -199,7 +199,7 @@ public static class HubControls
         {
             button.MinHeight = 36;
             label.Opacity = state.Pressed ? 0.8 : 1;
-        }, disabledOpacity: 0.42);
+        }, disabledOpacity: Portal.Metrics.DisabledOpacity);
         if (click != null) button.Click += (_, _) => click();
         return button;
     }
@@ -245,7 +245,7 @@ public sealed class HubDisclosure : PortalToggle
             // Every chrome state change, including a toggle, rebuilds the chevron so it follows
             // IsChecked.
             Sync();
-        }, disabledOpacity: 0.42);
+        }, disabledOpacity: Portal.Metrics.DisabledOpacity);
     }
 
     private readonly Canvas glyphBox = new() { Width = 9.5, Height = 13 };

@@ -5,9 +5,9 @@ using System.Windows.Controls;
 namespace ValriNor.Views;
 
 /// <summary>
-/// A16: screen-reader role for a named region that visually labels a container
-/// (the four Bindings groups) without changing its layout — DataGrid accepts only
-/// a grid peer, whose Grouping role reads odd, so the label element gets this.
+/// Screen-reader role for a named custom element, such as the dictionary grid and its
+/// chips, history rows, segmented tracks and the Home insights regions: it reports the
+/// control type the owner passes in, without changing its layout.
 /// </summary>
 internal sealed class NamedGroupPeer : FrameworkElementAutomationPeer
 {

@@ -47,7 +47,7 @@ internal static class OnboardingLanguageSheet
         var title = new TrackedText
         {
             Text = "Languages you speak",
-            Style2 = new TextStyle(24, 0, FontWeights.SemiBold, -0.016666666666666666),
+            TextStyle = new TextStyle(24, 0, FontWeights.SemiBold, -0.016666666666666666),
         };
         title.SetResourceReference(TrackedText.ForegroundProperty, "InkBrush");
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level1);
@@ -175,13 +175,12 @@ internal static class OnboardingLanguageSheet
         // Added last so LastChildFill gives the list the space left between header and footer.
         var frame = new ListFrame { Child = scroll };
 
-        var content = new DockPanel
+        return new DockPanel
         {
             LastChildFill = true,
             Margin = new Thickness(28),
             Children = { header, footer, frame },
         };
-        return content;
     }
 
     /// <summary>

@@ -55,10 +55,10 @@ public static class OverlayScroll
         }
 
         var hit = e.GetPosition(bar);
-        var card = new Rect(bar.RenderSize);
+        var zone = new Rect(bar.RenderSize);
         // Four pixels either way give a target wider than the thin bar.
-        card.Inflate(4, 4);
-        return card.Contains(hit);
+        zone.Inflate(4, 4);
+        return zone.Contains(hit);
     }
 
     // Pads the ends of each bar so its thumb stays clear of the container's
@@ -212,13 +212,13 @@ public static class OverlayScroll
         state.Horizontal = viewer.Template?.FindName("PART_HorizontalScrollBar", viewer) as ScrollBar;
         state.Presenter = viewer.Template?.FindName("PART_ScrollContentPresenter", viewer) as FrameworkElement;
 
-        var reduce = SystemParameters.HighContrast;
+        var highContrast = SystemParameters.HighContrast;
         if (state.Presenter is not null)
         {
             // Let the content run under the bars; High Contrast keeps the
             // ordinary one-cell layout.
-            Grid.SetColumnSpan(state.Presenter, reduce ? 1 : 2);
-            Grid.SetRowSpan(state.Presenter, reduce ? 1 : 2);
+            Grid.SetColumnSpan(state.Presenter, highContrast ? 1 : 2);
+            Grid.SetRowSpan(state.Presenter, highContrast ? 1 : 2);
         }
 
         Inset(viewer, state);
@@ -232,7 +232,7 @@ public static class OverlayScroll
 
         // High Contrast overrides any earlier hidden state, and Show, Idle and HideAll all leave
         // it alone.
-        if (reduce)
+        if (highContrast)
         {
             // High Contrast keeps the bars fully visible.
             state.Timer.Stop();

@@ -671,9 +671,9 @@ public sealed class OverlayWindow : Window
         var duration = new Duration(Tick);
         for (var distance = 0; distance <= half; distance++)
         {
-            // Bars further from the centre are damped linearly, down to 40% of the level at the
-            // outermost slot. With BarCount 21, half is 10: distance 0 keeps 100%, distance 10
-            // keeps 1 - 10/11 * 0.6, about 45%.
+            // Bars further from the centre are damped linearly, by 0.6 / (half + 1) per step. With
+            // BarCount 9, half is 4: distance 0 keeps 100%, distance 4 keeps 1 - 4/5 * 0.6, which
+            // is 52%.
             var level = history[Math.Min(distance, history.Length - 1)] * (1 - (double)distance / (half + 1) * 0.6);
             // The centre bar takes distance 0 alone; every other distance drives the mirrored pair
             // on both sides. With an even BarCount, half + half can reach BarCount, and the bounds
@@ -777,11 +777,11 @@ public sealed class OverlayWindow : Window
     private void RefreshBar(OverlayPhase phase, bool recording, bool hc)
     {
         var state = controller.State;
-        var ai = state.Contains("translat", StringComparison.OrdinalIgnoreCase);
-        var phases = phase is OverlayPhase.Recording or OverlayPhase.Working;
+        var translating = state.Contains("translat", StringComparison.OrdinalIgnoreCase);
+        var active = phase is OverlayPhase.Recording or OverlayPhase.Working;
         var (glyph, symbol, tint) = phase switch
         {
-            OverlayPhase.Recording => ai ? ("globe", "globe", Tone(1)) : ("microphone", "mic.fill.bar", Tone(1)),
+            OverlayPhase.Recording => translating ? ("globe", "globe", Tone(1)) : ("microphone", "mic.fill.bar", Tone(1)),
             OverlayPhase.Inserted => ("check", "checkmark.bold", hc ? SystemColors.WindowTextBrush : Frozen(Success)),
             OverlayPhase.Notice => ("notice", "exclamationmark.circle.bar", Tone(0.8)),
             _ => state.Contains("Transcrib", StringComparison.OrdinalIgnoreCase)
@@ -799,12 +799,12 @@ public sealed class OverlayWindow : Window
         waveform.Visibility = recording ? Visibility.Visible : Visibility.Collapsed;
         status.Visibility = recording ? Visibility.Collapsed : Visibility.Visible;
         status.Text = phase == OverlayPhase.Notice ? briefNotice : phase == OverlayPhase.Inserted
-            ? "Inserted" : ai ? "Translating…" : "Finishing…";
+            ? "Inserted" : translating ? "Translating…" : "Finishing…";
         status.Foreground = phase == OverlayPhase.Notice ? Tone(0.9) : phase == OverlayPhase.Inserted
             ? (hc ? SystemColors.WindowTextBrush : Frozen(Success)) : Tone(0.85);
         elapsed.Visibility = recording ? Visibility.Visible : Visibility.Collapsed;
         if (recording) StopTip();
-        var detailFull = !phases ? "" : noteText.Length > 0 ? noteText
+        var detailFull = !active ? "" : noteText.Length > 0 ? noteText
             : phase == OverlayPhase.Working && state.EndsWith('…') && state is not ("Transcribing…" or "Rewriting…") ? state : "";
         detail.Visibility = detailFull.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         detailTip.Content = detailFull;
@@ -812,9 +812,9 @@ public sealed class OverlayWindow : Window
         // A note is named as a warning; otherwise the detail's own text serves as its name.
         AutomationProperties.SetName(detail, noteText.Length > 0 ? "Recording warning" : detailFull);
         if (detail.Visibility != Visibility.Visible) detailTip.IsOpen = false;
-        RefreshTargets(ai && phase == OverlayPhase.Recording, hc);
+        RefreshTargets(translating && phase == OverlayPhase.Recording, hc);
         var compact = targets.Visibility == Visibility.Visible;
-        language.Visibility = ai && phases ? Visibility.Visible : Visibility.Collapsed;
+        language.Visibility = translating && active ? Visibility.Visible : Visibility.Collapsed;
         var name = TranslationLanguage.Find(controller.Settings.TranslationLanguage).Native;
         // The flag stops this programmatic selection from reaching the SelectionChanged handler
         // and being written back to settings as a user's choice.
@@ -822,15 +822,15 @@ public sealed class OverlayWindow : Window
         language.SelectedItem = name;
         selectingLanguage = false;
         languageName.Text = name;
-        var presentation = compact ? (object)languageCompact : languagePill;
+        var presentation = compact ? languageCompact : languagePill;
         // The picker's Tag holds which presentation it shows: the compact chevron when the
         // favorite chips are visible, else the full pill with the language name.
         if (!ReferenceEquals(language.Tag, presentation)) language.Tag = presentation;
         language.Padding = compact ? new Thickness(0) : new Thickness(9, 0, 10, 0);
         language.Margin = compact ? new Thickness(-1, 0, -5, 0) : new Thickness(8, 0, 0, 0);
-        preview.Visibility = controller.Settings.ShowPreview && phases ? Visibility.Visible : Visibility.Collapsed;
+        preview.Visibility = controller.Settings.ShowPreview && active ? Visibility.Visible : Visibility.Collapsed;
         stop.Visibility = recording ? Visibility.Visible : Visibility.Collapsed;
-        cancel.Visibility = phases ? Visibility.Visible : Visibility.Collapsed;
+        cancel.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
         recover.Visibility = phase == OverlayPhase.Notice && controller.CancelledRecordingPath is not null
             ? Visibility.Visible : Visibility.Collapsed;
         glow.Visibility = recording && !hc ? Visibility.Visible : Visibility.Collapsed;
@@ -897,7 +897,7 @@ public sealed class OverlayWindow : Window
         // Everything visible except the warning and the preview counts as fixed width; those two
         // share what is left.
         foreach (UIElement child in barRow.Children)
-            if (child.Visibility == Visibility.Visible && child != (UIElement)detail && child != (UIElement)preview)
+            if (child.Visibility == Visibility.Visible && child != detail && child != preview)
                 fixedWidth += Natural(child);
         var trailingAvailable = maximum - fixedWidth;
         var trailingRequired = preview.Visibility == Visibility.Visible;

@@ -136,7 +136,7 @@ public static class Portal
         // styles fall through to a TextBlock.
         if (!wrap && Math.Abs(style.Tracking) >= 0.1)
         {
-            var tracked = new TrackedText { Text = text, Style2 = style };
+            var tracked = new TrackedText { Text = text, TextStyle = style };
             // Foreground is set as a resource reference, so swapping the palette through Apply
             // updates text that already exists.
             tracked.SetResourceReference(TrackedText.ForegroundProperty, Key(token));

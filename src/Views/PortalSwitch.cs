@@ -20,12 +20,12 @@ public sealed class PortalSwitch : PortalToggle
         IsChecked = isOn;
         HorizontalAlignment = HorizontalAlignment.Left;
         VerticalAlignment = VerticalAlignment.Center;
-        var m = Portal.Metrics.SwitchHeight;
+        var height = Portal.Metrics.SwitchHeight;
         track = new Border
         {
             Width = Portal.Metrics.SwitchWidth,
-            Height = m,
-            CornerRadius = new CornerRadius(m / 2),
+            Height = height,
+            CornerRadius = new CornerRadius(height / 2),
         };
         var knob = new Border
         {

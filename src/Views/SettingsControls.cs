@@ -89,16 +89,16 @@ internal sealed class SettingsKeyRow : Panel
         var field = InternalChildren[0];
         // The layout is chosen again from the arranged width, relying on buttonsWidth from the
         // last measure.
-        bool one = OneLine(final.Width);
-        double fieldWidth = one ? final.Width - buttonsWidth - Spacing : final.Width;
+        bool oneLine = OneLine(final.Width);
+        double fieldWidth = oneLine ? final.Width - buttonsWidth - Spacing : final.Width;
         double fieldHeight = field.DesiredSize.Height;
-        double pair = one ? Math.Max(fieldHeight, buttonsHeight) : fieldHeight;
+        double lineHeight = oneLine ? Math.Max(fieldHeight, buttonsHeight) : fieldHeight;
         // In one line the field is centred within the taller of itself and the buttons.
-        field.Arrange(new(0, (pair - fieldHeight) / 2, Math.Max(0, fieldWidth), fieldHeight));
+        field.Arrange(new(0, (lineHeight - fieldHeight) / 2, Math.Max(0, fieldWidth), fieldHeight));
 
-        double x = one ? fieldWidth + Spacing : 0;
-        double y = one ? 0 : fieldHeight + LineSpacing;
-        double h = one ? pair : buttonsHeight;
+        double x = oneLine ? fieldWidth + Spacing : 0;
+        double y = oneLine ? 0 : fieldHeight + LineSpacing;
+        double h = oneLine ? lineHeight : buttonsHeight;
         foreach (var child in InternalChildren.Cast<UIElement>().Skip(1))
         {
             // Collapsed buttons get an empty rect and take no space or spacing.

@@ -116,7 +116,7 @@ static class SettingsUi
     }
 
     /// <summary>Drop one term. The mark brightens under a hovered cursor,
-    /// and the plate behind it appears only while the cursor holds it.</summary>
+    /// and the plate behind it appears while the button is hovered or pressed.</summary>
     public static PortalButton ChipRemove(string label, Action click)
     {
         var plate = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9) };
@@ -126,14 +126,14 @@ static class SettingsUi
         plate.Child = mark;
         var button = new PortalButton { Content = plate, Width = 18, Height = 18, ToolTip = "Remove", VerticalAlignment = VerticalAlignment.Center };
         AutomationProperties.SetName(button, label);
-        Chrome.Setup(button, 999, state =>
+        Chrome.Setup(button, Chrome.Capsule, state =>
         {
             // Foreground is set on the plate so the glyph inside inherits it.
             plate.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, Portal.Key(state.Hover ? "ink1" : "ink3"));
-            // The plate shows only while pressed; hover changes just the mark's colour.
+            // The plate shows while hovered or pressed; hover also brightens the mark.
             if (state.Active) plate.SetResourceReference(Border.BackgroundProperty, Portal.Key("hover"));
             else plate.Background = Brushes.Transparent;
-        }, 0.42);
+        }, Portal.Metrics.DisabledOpacity);
         button.Click += (_, _) => click();
         return button;
     }
@@ -198,12 +198,12 @@ static class SettingsUi
             // Read from the toggle each time, so the box follows the checked state however it
             // changed.
             var on = toggle.IsChecked == true;
-            Chrome.Fade(hover, state.Hover ? 1 : 0, state.Animate, 0.15);
+            Chrome.Fade(hover, state.Hover ? 1 : 0, state.Animate, Portal.Timing.Hover);
             box.SetResourceReference(Border.BackgroundProperty, Portal.Key(on ? "green" : "card"));
             box.SetResourceReference(Border.BorderBrushProperty, Portal.Key(on ? "green" : "lineStrong"));
             // Hidden rather than Collapsed keeps the check's space, so the box does not resize.
             check.Visibility = on ? Visibility.Visible : Visibility.Hidden;
-        }, 0.42);
+        }, Portal.Metrics.DisabledOpacity);
         // Fires for user clicks and for programmatic changes of IsChecked alike.
         toggle.Checked += (_, _) => changed(true);
         toggle.Unchecked += (_, _) => changed(false);
@@ -231,12 +231,12 @@ static class SettingsUi
         Column(0, "You say", ProductDesign.Copy("verbatimExample"), "ink2");
         // Left empty; the caller fills the output and note through the out parameters.
         output = Column(2, "ValriNor writes", "", "ink1");
-        var rule = new Border { Child = grid, Padding = new Thickness(14, 12, 14, 12), CornerRadius = new CornerRadius(10) };
-        rule.SetResourceReference(Border.BackgroundProperty, Portal.Key("fillThin"));
+        var exampleBox = new Border { Child = grid, Padding = new Thickness(14, 12, 14, 12), CornerRadius = new CornerRadius(10) };
+        exampleBox.SetResourceReference(Border.BackgroundProperty, Portal.Key("fillThin"));
         note = Note("");
-        var stack2 = PortalControls.VStack(8, rule, note);
-        stack2.Margin = new Thickness(0, 0, 0, 4);
-        return stack2;
+        var example = PortalControls.VStack(8, exampleBox, note);
+        example.Margin = new Thickness(0, 0, 0, 4);
+        return example;
     }
 
     /// <summary>Shows the example the rewrite mode gives for the phrase on the left, and the note

@@ -124,7 +124,7 @@ sealed class ShellStatusDot : Grid
             scale.ScaleX = scale.ScaleY = 1;
             return;
         }
-        var period = TimeSpan.FromSeconds(1.4);
+        var period = TimeSpan.FromSeconds(Portal.Timing.StatusPulse);
         var ease = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
         var grow = new System.Windows.Media.Animation.DoubleAnimation(1, 1.5, period) { EasingFunction = ease, RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever };
         // Starts at the resting opacity so each cycle begins where the still halo sits.

@@ -25,7 +25,7 @@ public sealed class TrackedText : FrameworkElement
     }
 
     private Portal.TextStyle style = Portal.Body;
-    public Portal.TextStyle Style2
+    public Portal.TextStyle TextStyle
     {
         get => style;
         set { style = value; InvalidateMeasure(); InvalidateVisual(); }
@@ -74,9 +74,9 @@ public sealed class TrackedText : FrameworkElement
         nudges = new double[text.Length];
 
         double pen = 0;
-        double line = Portal.RenderSize(style.Size);
+        double fontSize = Portal.RenderSize(style.Size);
         var (baseline, lineHeight) = Portal.MacLine(
-            style.UsesDisplay ? Portal.DisplayFont : Portal.TextFont, line);
+            style.UsesDisplay ? Portal.DisplayFont : Portal.TextFont, fontSize);
         height = lineHeight; this.baseline = baseline;
 
         bool tabular = Tabular;
@@ -86,7 +86,7 @@ public sealed class TrackedText : FrameworkElement
         // set when present, otherwise from each digit formatted alone.
         if (tabular)
             for (char d = '0'; d <= '9'; d++)
-                advance = Math.Max(advance, figures is { } gt ? gt.AdvanceWidths[(ushort)(TabularZero + d - '0')] * line
+                advance = Math.Max(advance, figures is { } gt ? gt.AdvanceWidths[(ushort)(TabularZero + d - '0')] * fontSize
                     : Format(d.ToString()).WidthIncludingTrailingWhitespace);
 
         for (int i = 0; i < text.Length; i++)
@@ -95,7 +95,7 @@ public sealed class TrackedText : FrameworkElement
             // Digits read their width from the tabular glyph set only when it is present; every
             // other character is formatted on its own.
             double intrinsic = char.IsAsciiDigit(text[i]) && figures is { } glyphs
-                ? glyphs.AdvanceWidths[(ushort)(TabularZero + text[i] - '0')] * line
+                ? glyphs.AdvanceWidths[(ushort)(TabularZero + text[i] - '0')] * fontSize
                 : Format(text[i].ToString()).WidthIncludingTrailingWhitespace;
             double width = intrinsic;
             if (tabular && char.IsAsciiDigit(text[i]))
@@ -125,7 +125,7 @@ public sealed class TrackedText : FrameworkElement
     {
         // Centres the measured line box vertically when the element is taller than the text.
         double top = (ActualHeight - height) / 2;
-        double line = Portal.RenderSize(style.Size);
+        double fontSize = Portal.RenderSize(style.Size);
         var figures = Tabular ? Glyphs() : null;
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         for (int i = 0; i < text.Length; i++)
@@ -138,9 +138,9 @@ public sealed class TrackedText : FrameworkElement
             if (figures is { } gt && char.IsAsciiDigit(text[i]))
             {
                 ushort index = (ushort)(TabularZero + text[i] - '0');
-                var visual = new GlyphRun(gt, 0, false, line, (float)dpi,
-                    [index], new Point(x, top + baseline), [gt.AdvanceWidths[index] * line], null, null, null, null, null, null);
-                dc.DrawGlyphRun(Foreground, visual);
+                var glyphRun = new GlyphRun(gt, 0, false, fontSize, (float)dpi,
+                    [index], new Point(x, top + baseline), [gt.AdvanceWidths[index] * fontSize], null, null, null, null, null, null);
+                dc.DrawGlyphRun(Foreground, glyphRun);
             }
             else
             {
