@@ -115,27 +115,24 @@ public sealed partial class TextPipeline
             // or closed reasoning preamble, then parse the verdict only if it
             // itself starts a JSON object. Without this the whole attempt was
             // discarded and a correct candidate fell back to a local rule.
-            if (!reply.TrimStart().StartsWith('{'))
+            try
             {
-                try
+                // An opening <think> with no closing tag means the reasoning was cut off;
+                // everything up to and including the tag is dropped so the JSON search starts
+                // after it.
+                if (reply.Contains("<think>", StringComparison.OrdinalIgnoreCase) && !reply.Contains("</think>", StringComparison.OrdinalIgnoreCase))
+                    reply = reply[(reply.IndexOf("<think>", StringComparison.OrdinalIgnoreCase) + "<think>".Length)..];
+                reply = System.Text.RegularExpressions.Regex.Replace(reply, "<think>.*?</think>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // Parsing starts at the first brace, so a preamble before the object is
+                // skipped; a malformed object falls to the FormatException below.
+                var objectStart = reply.IndexOf('{');
+                if (objectStart >= 0)
                 {
-                    // An opening <think> with no closing tag means the reasoning was cut off;
-                    // everything up to and including the tag is dropped so the JSON search starts
-                    // after it.
-                    if (reply.Contains("<think>", StringComparison.OrdinalIgnoreCase) && !reply.Contains("</think>", StringComparison.OrdinalIgnoreCase))
-                        reply = reply[(reply.IndexOf("<think>", StringComparison.OrdinalIgnoreCase) + "<think>".Length)..];
-                    reply = System.Text.RegularExpressions.Regex.Replace(reply, "<think>.*?</think>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                    // Parsing starts at the first brace, so a preamble before the object is
-                    // skipped; a malformed object falls to the FormatException below.
-                    var objectStart = reply.IndexOf('{');
-                    if (objectStart >= 0)
-                    {
-                        var probe = JsonSerializer.Deserialize<VerificationProbe>(reply[objectStart..]);
-                        return (probe.verified, probe.corrected);
-                    }
+                    var probe = JsonSerializer.Deserialize<VerificationProbe>(reply[objectStart..]);
+                    return (probe.verified, probe.corrected);
                 }
-                catch (JsonException) { }
             }
+            catch (JsonException) { }
             throw new FormatException("Verifier did not return strict JSON");
         }
         catch (JsonException ex) { throw new FormatException("Verifier returned invalid JSON", ex); }
