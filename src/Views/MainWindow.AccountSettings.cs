@@ -560,7 +560,7 @@ public sealed partial class MainWindow
             signIn.IsEnabled = account.CurrentState.Kind != AccountKind.Unconfigured;
             // Switching is hidden only while a busy operation runs against an existing session.
             switcher.Visibility = account.SessionExists && account.IsBusy ? Visibility.Collapsed : Visibility.Visible;
-            signOut.Visibility = account.CurrentState.Kind == AccountKind.VerificationRequired && !account.IsBusy
+            signOut.Visibility = account.SessionExists && !account.IsBusy
                 ? Visibility.Visible : Visibility.Collapsed;
             switcher.IsEnabled = !account.IsBusy;
             signOut.IsEnabled = !account.IsBusy;

@@ -133,11 +133,9 @@ public sealed partial class MainWindow : Window
 		var built = "";
 		void SyncLanguages()
 		{
-			// The summary is the change key, so only the first two names and the count are
-			// compared. Swapping the third and fourth language, for example, leaves "English,
-			// French +2" unchanged and the chips are not rebuilt.
-			if (built == SettingsLanguageSummary(controller.Settings.Languages)) { return; }
-			built = SettingsLanguageSummary(controller.Settings.Languages);
+			// The whole list of codes is the change key, so a change anywhere in it rebuilds the chips.
+			if (built == string.Join(",", controller.Settings.Languages)) { return; }
+			built = string.Join(",", controller.Settings.Languages);
 			AppTips.Set(flow, $"{LanguageHint()}. Edit languages");
 			flow.Children.Clear();
 			foreach (var code in controller.Settings.Languages)
@@ -261,16 +259,14 @@ public sealed partial class MainWindow : Window
 		// menu from appearing.
 		add.ContextMenuOpening += (_, e) => e.Handled = !FillFavoriteAdd(add.ContextMenu!);
 		add.ContextMenu = new ContextMenu();
-		// The seed is a value SettingsLanguageSummary never returns for real codes, so the first
-		// SyncFavorites always builds the chips, even when the favorites list is empty and the
-		// summary is "".
+		// The seed is a value no joined list of real codes equals, so the first SyncFavorites
+		// always builds the chips, even when the favorites list is empty and the key is "".
 		var built = "\u0001";
 		void SyncFavorites()
 		{
-			// Like the languages row, this compares only the summary: a change past the second
-			// favorite that keeps the count the same does not rebuild the chips.
-			if (built == SettingsLanguageSummary(controller.Settings.TranslationFavorites)) { return; }
-			built = SettingsLanguageSummary(controller.Settings.TranslationFavorites);
+			// Like the languages row, the whole list of codes is the change key.
+			if (built == string.Join(",", controller.Settings.TranslationFavorites)) { return; }
+			built = string.Join(",", controller.Settings.TranslationFavorites);
 			AppTips.Set(favorites, SettingsLanguageSummary(controller.Settings.TranslationFavorites));
 			favorites.Children.Clear();
 			foreach (var code in controller.Settings.TranslationFavorites)
